@@ -1,0 +1,19 @@
+using System;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.Controller.Contracts;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public class EnterPasswordCertificateAction : UserAction
+    {
+        public RemedyProperties RemedyProperties { get; }
+        public Func<SignedData> CreateSignedDataFunction { get; }
+
+        /// <summary>
+        /// Built from the class name: "Action" is removed and the first letter lowered, giving
+        /// "enterPasswordCertificate". Renaming the class changes this value.
+        /// </summary>
+        public override string Type => nameof(EnterPasswordCertificateAction).Replace("Action", "", StringComparison.Ordinal)[0..1].ToLower() +
+                                       nameof(EnterPasswordCertificateAction).Replace("Action", "", StringComparison.Ordinal).Substring(1);
+    }
+}

@@ -1,0 +1,34 @@
+using System.Threading;
+
+namespace Shared.Utility.Thread;
+
+public static class LongThread
+{
+    private static int _threadCount;
+
+    private static readonly object ThreadCountLocker = new();
+
+    /// <summary>
+    /// Starts a dedicated thread instead of using the pool. The returned handle is the only way to
+    /// wait for it.
+    /// </summary>
+    public static LongThreadHandle Run(ThreadStart func, string name)
+    {
+        int thisThread;
+        // The lock keeps counter numbers unique when threads start concurrently. The count never
+        // decreases.
+        lock (ThreadCountLocker)
+        {
+            thisThread = ++_threadCount;
+        }
+
+        if (Debug.Log.IsTraceEnabled)
+            Debug.Log.Trace($"Starting thread {name} (count #{thisThread})");
+        var t = new System.Threading.Thread(func) {Name = name};
+        t.Start();
+        if (Debug.Log.IsTraceEnabled)
+            Debug.Log.Trace($"Started thread {name} (count #{thisThread}, Id:{t.ManagedThreadId})");
+
+        return new(t);
+    }
+}
