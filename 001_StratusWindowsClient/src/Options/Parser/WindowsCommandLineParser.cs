@@ -132,7 +132,7 @@ namespace Stratus.WindowsClient.Options.Parser
         {
             // Inserts a blank line before each section heading and uses the custom builder's
             // heading texts.
-            helpString = helpString.Replace("ERRORS(S):", Environment.NewLine + newBuilder.ErrorsHeadingText());
+            helpString = helpString.Replace("ERROR(S):", Environment.NewLine + newBuilder.ErrorsHeadingText());
             helpString = helpString.Replace("USAGE:", Environment.NewLine + newBuilder.UsageHeadingText());
             helpString = helpString.Replace("EXAMPLES:", Environment.NewLine + newBuilder.UsageHeadingText());
 

@@ -1,0 +1,66 @@
+using CommandLine;
+using Shared.Client.Service.Logging;
+using Shared.Debug;
+using Stratus.WindowsClient.Application;
+using Stratus.WindowsClient.Application.Interfaces;
+using Stratus.WindowsClient.Options;
+using Stratus.WindowsClient.Options.Parser;
+
+namespace Stratus.WindowsClient
+{
+    /// <summary>
+    /// The start: picks the mode from the verb and runs its application through the fixed
+    /// lifecycle; the exit code is the application's.
+    /// </summary>
+    public static class Program
+    {
+        public static async Task<int> Main(string[] args)
+        {
+            // The configurator has a verb grammar of its own, which the main parse would reject.
+            if (args.Length > 0 && args[0] == "configurator")
+            {
+                throw new NotImplementedException("issue 4");
+            }
+
+            var parser = WindowsCommandLineParser.Parse<ClientOptions, HeadlessOptions, PlapOptions,
+                PlapBackwardCompatibilityOptions, UpdaterOptions, UtilityOptions, ConfiguratorOptions>(args, Console.Out);
+            // PlapBackwardCompatibilityOptions derives from PlapOptions, so the PlapOptions branch
+            // takes both forms.
+            return await parser.MapResultAsync(
+                (ClientOptions _) => throw new NotImplementedException("issue 5"),
+                (HeadlessOptions _) => throw new NotImplementedException("issue 10"),
+                (PlapOptions _) => throw new NotImplementedException("issue 11"),
+                (PlapBackwardCompatibilityOptions _) => throw new NotImplementedException("issue 11"),
+                (UpdaterOptions _) => throw new NotImplementedException("issue 3"),
+                (UtilityOptions o) => RunAsync(new UtilityApplication(o), o.LogLevel),
+                (ConfiguratorOptions _) => throw new NotImplementedException("issue 4"),
+                errors => Task.FromResult(errors.IsHelp() || errors.IsVersion() ? 0 : -1)).ConfigureAwait(false);
+        }
+
+        private static async Task<int> RunAsync(IWindowsApplication application, string? logLevel)
+        {
+            application.SetupLog(logLevel?.ToLogLevel() ?? LogLevel.Info);
+            // Migration runs before the configuration reads the settings and before the update
+            // check, so a new version does not install the update it came from.
+            if (application.UpgradeRequired())
+            {
+                await application.MigrateAsync().ConfigureAwait(false);
+            }
+
+            var configuration = application.CreateConfiguration();
+            var requirements = application.CheckRequirements(configuration);
+            if (requirements != 0)
+            {
+                return requirements;
+            }
+
+            // True means an installer was started in place of this version.
+            if (await application.CheckUpdateAvailableAsync(configuration.VersionUpdateLogic).ConfigureAwait(false))
+            {
+                return 0;
+            }
+
+            return await application.Start(configuration).ConfigureAwait(false);
+        }
+    }
+}

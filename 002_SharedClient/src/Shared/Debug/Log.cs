@@ -1,0 +1,76 @@
+using System.Runtime.CompilerServices;
+
+namespace Shared.Debug;
+
+/// <summary>
+/// The process-wide log: lines below Level are dropped, the others go to Logger with the caller's
+/// file, member and line.
+/// </summary>
+public static class Log
+{
+    private static LogLevel _level = LogLevel.Info;
+
+    public static event Action<LogLevel>? OnLogLevelChanged;
+
+    public static ILogger? Logger { get; set; }
+
+    public static LogLevel Level
+    {
+        get => _level;
+        set
+        {
+            if (_level == value)
+            {
+                return;
+            }
+
+            _level = value;
+            OnLogLevelChanged?.Invoke(value);
+        }
+    }
+
+    public static bool IsDebugEnabled => _level <= LogLevel.Debug;
+
+    public static bool IsTraceEnabled => _level <= LogLevel.Trace;
+
+    public static void Dump(string message, [CallerMemberName] string member = "",
+        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Dump, message, member, file, line);
+
+    public static void Trace(string message, [CallerMemberName] string member = "",
+        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Trace, message, member, file, line);
+
+    public static void Debug(string message, [CallerMemberName] string member = "",
+        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Debug, message, member, file, line);
+
+    public static void Info(string message, [CallerMemberName] string member = "",
+        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Info, message, member, file, line);
+
+    public static void Warn(string message, [CallerMemberName] string member = "",
+        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Warn, message, member, file, line);
+
+    public static void Error(string message, [CallerMemberName] string member = "",
+        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Error, message, member, file, line);
+
+    public static void Fatal(string message, [CallerMemberName] string member = "",
+        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Fatal, message, member, file, line);
+
+    private static void Write(LogLevel level, string message, string member, string file, int line)
+    {
+        var logger = Logger;
+        if (logger is null || level < _level || level == LogLevel.None)
+        {
+            return;
+        }
+
+        // The file name alone, whichever separator the building machine used.
+        var fileName = file[(file.LastIndexOfAny(['/', '\\']) + 1)..];
+        logger.Write(level, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] [{fileName}:{line} {member}] {message}");
+    }
+}
