@@ -48,6 +48,31 @@ public class StartTests
     }
 
     [Fact]
+    public void UtilityOpensATargetWithTheDesktopHandler()
+    {
+        using var runner = new ProgramRunner();
+        // The desktop's handler, xdg-open, is played by a script that records what it is given.
+        var handlerFolder = Directory.CreateDirectory(Path.Combine(runner.ConfigFolder, "bin")).FullName;
+        var record = Path.Combine(runner.ConfigFolder, "opened");
+        var handler = Path.Combine(handlerFolder, "xdg-open");
+        File.WriteAllText(handler, $"#!/bin/sh\necho \"$@\" > {record}.tmp && mv {record}.tmp {record}\n");
+        File.SetUnixFileMode(handler, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        var (code, _) = runner.Run(
+            new Dictionary<string, string> { ["PATH"] = handlerFolder + ":" + Environment.GetEnvironmentVariable("PATH") },
+            "utility", "-o", "https://example.com/a b");
+
+        Assert.Equal(0, code);
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!File.Exists(record) && DateTime.UtcNow < deadline)
+        {
+            Thread.Sleep(50);
+        }
+
+        Assert.Equal("https://example.com/a b", File.ReadAllText(record).Trim());
+    }
+
+    [Fact]
     public void UtilityRdpNeedsMstsc()
     {
         using var runner = new ProgramRunner();
