@@ -31,7 +31,7 @@ namespace Stratus.WindowsClient
                 (HeadlessOptions _) => throw new NotImplementedException("issue 10"),
                 (PlapOptions _) => throw new NotImplementedException("issue 11"),
                 (PlapBackwardCompatibilityOptions _) => throw new NotImplementedException("issue 11"),
-                (UpdaterOptions _) => throw new NotImplementedException("issue 3"),
+                (UpdaterOptions o) => RunAsync(new UpdaterApplication(), o.LogLevel),
                 (UtilityOptions o) => RunAsync(new UtilityApplication(o), o.LogLevel),
                 (ConfiguratorOptions _) => throw new NotImplementedException("issue 4"),
                 errors => Task.FromResult(errors.IsHelp() || errors.IsVersion() ? 0 : -1)).ConfigureAwait(false);

@@ -12,6 +12,19 @@ public sealed class ProgramRunner : IDisposable
 
     public (int ExitCode, string Output) Run(IDictionary<string, string>? environment, params string[] args)
     {
+        using var process = Start(environment, args);
+        process.StandardInput.Close();
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output + error.Result);
+    }
+
+    /// <summary>
+    /// Starts the program and leaves it running; the caller ends it.
+    /// </summary>
+    public Process Start(IDictionary<string, string>? environment, params string[] args)
+    {
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Evsatix"))
         {
             RedirectStandardOutput = true,
@@ -31,12 +44,12 @@ public sealed class ProgramRunner : IDisposable
             startInfo.Environment[name] = value;
         }
 
-        using var process = Process.Start(startInfo)!;
-        process.StandardInput.Close();
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output + error.Result);
+        return Process.Start(startInfo)!;
+    }
+
+    public string ReadLog(string name)
+    {
+        return File.ReadAllText(Path.Combine(ConfigFolder, "Evsatix", "Logs", name + ".log"));
     }
 
     public void Dispose()

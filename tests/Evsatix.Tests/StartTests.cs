@@ -33,7 +33,7 @@ public class StartTests
         var (code, _) = runner.Run(null, "utility");
 
         Assert.Equal(255, code);
-        var log = File.ReadAllText(Path.Combine(runner.ConfigFolder, "Evsatix", "Logs", "utility.log"));
+        var log = runner.ReadLog("utility");
         Assert.Contains("No valid utility option found.", log);
     }
 

@@ -4,7 +4,6 @@ using Shared.Service.Interfaces;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Application.Utility;
 using Stratus.WindowsClient.Application.Service;
-using Stratus.WindowsClient.Contracts;
 using Stratus.WindowsClient.Updater;
 using Stratus.WindowsClient.Updater.Service;
 using Stratus.WindowsClient.WindowsUtils.Registry;

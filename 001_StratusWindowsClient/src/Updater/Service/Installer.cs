@@ -84,8 +84,19 @@ namespace Stratus.WindowsClient.Updater.Service
 
 				_installationInProgress = true;
 				// Copy and verification run under the lock, so a concurrent caller sees the
-				// in-progress flag.
-				if (!RunAndVerifyInstaller(path, temporaryInstallerPath))
+				// in-progress flag; a request that throws clears it again.
+				bool verified;
+				try
+				{
+					verified = RunAndVerifyInstaller(path, temporaryInstallerPath);
+				}
+				catch
+				{
+					_installationInProgress = false;
+					throw;
+				}
+
+				if (!verified)
 				{
 					Filesystem.RemoveFileIfExists(temporaryInstallerPath);
 					Log.Info("Auto-update failed.");

@@ -82,7 +82,7 @@ namespace Stratus.WindowsClient.Updater.Service
 			// authorizer.
 			return new PipeServerFactory(
 				pipeName,
-				PipeServerFactory.UserAccessRule,
+				[PipeServerFactory.UserAccessRule],
 				debugName,
 				null,
 				connectionAuthorizer).Create(null, false);

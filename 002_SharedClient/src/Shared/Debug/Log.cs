@@ -33,35 +33,35 @@ public static class Log
 
     public static bool IsTraceEnabled => _level <= LogLevel.Trace;
 
-    public static void Dump(string message, [CallerMemberName] string member = "",
-        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
-        Write(LogLevel.Dump, message, member, file, line);
+    public static void Dump(string message, [CallerFilePath] string file = "",
+        [CallerMemberName] string member = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Dump, message, file, member, line);
 
-    public static void Trace(string message, [CallerMemberName] string member = "",
-        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
-        Write(LogLevel.Trace, message, member, file, line);
+    public static void Trace(string message, [CallerFilePath] string file = "",
+        [CallerMemberName] string member = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Trace, message, file, member, line);
 
-    public static void Debug(string message, [CallerMemberName] string member = "",
-        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
-        Write(LogLevel.Debug, message, member, file, line);
+    public static void Debug(string message, [CallerFilePath] string file = "",
+        [CallerMemberName] string member = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Debug, message, file, member, line);
 
-    public static void Info(string message, [CallerMemberName] string member = "",
-        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
-        Write(LogLevel.Info, message, member, file, line);
+    public static void Info(string message, [CallerFilePath] string file = "",
+        [CallerMemberName] string member = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Info, message, file, member, line);
 
-    public static void Warn(string message, [CallerMemberName] string member = "",
-        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
-        Write(LogLevel.Warn, message, member, file, line);
+    public static void Warn(string message, [CallerFilePath] string file = "",
+        [CallerMemberName] string member = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Warn, message, file, member, line);
 
-    public static void Error(string message, [CallerMemberName] string member = "",
-        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
-        Write(LogLevel.Error, message, member, file, line);
+    public static void Error(string message, [CallerFilePath] string file = "",
+        [CallerMemberName] string member = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Error, message, file, member, line);
 
-    public static void Fatal(string message, [CallerMemberName] string member = "",
-        [CallerFilePath] string file = "", [CallerLineNumber] int line = 0) =>
-        Write(LogLevel.Fatal, message, member, file, line);
+    public static void Fatal(string message, [CallerFilePath] string file = "",
+        [CallerMemberName] string member = "", [CallerLineNumber] int line = 0) =>
+        Write(LogLevel.Fatal, message, file, member, line);
 
-    private static void Write(LogLevel level, string message, string member, string file, int line)
+    private static void Write(LogLevel level, string message, string file, string member, int line)
     {
         var logger = Logger;
         if (logger is null || level < _level || level == LogLevel.None)

@@ -9,4 +9,72 @@ public static class Filesystem
     {
         Directory.CreateDirectory(path);
     }
+
+    public static void RemoveFileIfExists(string? path)
+    {
+        if (!string.IsNullOrEmpty(path) && File.Exists(path))
+        {
+            File.Delete(path);
+        }
+    }
+
+    /// <summary>
+    /// Deletes the files and folders inside the folder and keeps the folder; a missing folder is
+    /// left alone.
+    /// </summary>
+    public static void RemoveFilesInFolder(string path)
+    {
+        var folder = new DirectoryInfo(path);
+        if (!folder.Exists)
+        {
+            return;
+        }
+
+        foreach (var file in folder.GetFiles())
+        {
+            file.Delete();
+        }
+
+        foreach (var subFolder in folder.GetDirectories())
+        {
+            subFolder.Delete(true);
+        }
+    }
+
+    /// <summary>
+    /// Deletes the folder and its content; true when it is gone. Errors are thrown only when
+    /// throwOnError is set.
+    /// </summary>
+    public static bool RemoveFolder(string path, bool throwOnError = false)
+    {
+        try
+        {
+            if (Directory.Exists(path))
+            {
+                Directory.Delete(path, true);
+            }
+
+            return true;
+        }
+        catch (Exception) when (!throwOnError)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Copies the file and checks that the copy has the expected size; false on any failure.
+    /// </summary>
+    public static bool CopyAndVerifySize(string source, string destination, long expectedSize)
+    {
+        try
+        {
+            File.Copy(source, destination, true);
+            return new FileInfo(destination).Length == expectedSize;
+        }
+        catch (Exception)
+        {
+            return false;
+        }
+    }
 }

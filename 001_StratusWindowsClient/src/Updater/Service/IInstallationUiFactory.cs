@@ -1,0 +1,7 @@
+namespace Stratus.WindowsClient.Updater.Service
+{
+	public interface IInstallationUiFactory
+	{
+		IInstallationUi Create();
+	}
+}

@@ -1,0 +1,10 @@
+namespace Stratus.WindowsClient.Updater.Service
+{
+	public interface IInstaller
+	{
+		/// <summary>
+		/// True when the installer at the path was accepted and its installation started.
+		/// </summary>
+		bool RunFromPath(string path);
+	}
+}
