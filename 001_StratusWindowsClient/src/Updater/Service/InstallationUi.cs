@@ -49,9 +49,8 @@ namespace Stratus.WindowsClient.Updater.Service
 
             try
             {
-                // WaitForExit takes milliseconds, so ExitTimeout of 5 waits only 5 ms before
-                // terminating.
-                if (!_process.GetProcess().WaitForExit(ExitTimeout))
+                // The UI gets ExitTimeout seconds to close after "exit" before it is terminated.
+                if (!_process.GetProcess().WaitForExit(TimeSpan.FromSeconds(ExitTimeout)))
                 {
                     Log.Debug("Terminate installer UI");
                     _process.TerminateProcess();
