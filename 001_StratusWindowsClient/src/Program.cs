@@ -19,7 +19,7 @@ namespace Stratus.WindowsClient
             // The configurator has a verb grammar of its own, which the main parse would reject.
             if (args.Length > 0 && args[0] == "configurator")
             {
-                throw new NotImplementedException("issue 4");
+                return await Configurator.Configurator.RunAsync(args[1..]).ConfigureAwait(false);
             }
 
             var parser = WindowsCommandLineParser.Parse<ClientOptions, HeadlessOptions, PlapOptions,
@@ -33,7 +33,7 @@ namespace Stratus.WindowsClient
                 (PlapBackwardCompatibilityOptions _) => throw new NotImplementedException("issue 11"),
                 (UpdaterOptions o) => RunAsync(new UpdaterApplication(), o.LogLevel),
                 (UtilityOptions o) => RunAsync(new UtilityApplication(o), o.LogLevel),
-                (ConfiguratorOptions _) => throw new NotImplementedException("issue 4"),
+                (ConfiguratorOptions _) => Configurator.Configurator.RunAsync([]),
                 errors => Task.FromResult(errors.IsHelp() || errors.IsVersion() ? 0 : -1)).ConfigureAwait(false);
         }
 

@@ -1,12 +1,9 @@
 using CommandLine;
 
 using Shared.Client.Service.Logging;
-using Shared.Configuration.Values;
 using Shared.Debug;
 using Shared.Extensions;
 using Shared.Service.Configurator.Contracts;
-using Shared.Service.Configurator.Print;
-using Shared.Service.Extensions;
 using Shared.Utility.Json;
 
 using Stratus.WindowsClient.Application.Utility;

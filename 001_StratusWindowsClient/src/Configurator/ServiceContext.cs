@@ -7,7 +7,6 @@ using Shared.Communication;
 using Shared.Communication.Rpc.Factory;
 using Shared.Debug;
 using Shared.Service.Configurator.Contracts;
-using Shared.Service.Extensions;
 using Shared.Service.Interfaces;
 using Shared.Utility.Json;
 

@@ -38,6 +38,11 @@ namespace Stratus.WindowsClient.Options.Parser
             return ParseArguments(args, output, typeof(T1), typeof(T2), typeof(T3));
         }
 
+        public static WindowsParser<T1, T2, T3> Parse<T1, T2, T3>(IEnumerable<string> args)
+        {
+            return new WindowsParser<T1, T2, T3>(Parse<T1, T2, T3>(args, Console.Out));
+        }
+
         public static WindowsParser<object> Parse<T1, T2, T3, T4>(IEnumerable<string> args, TextWriter output)
         {
             return ParseArguments(args, output, typeof(T1), typeof(T2), typeof(T3), typeof(T4));

@@ -37,6 +37,10 @@ namespace WindowsShared.CommandLine
                 parsedFunc4, parsedFunc5, parsedFunc6, parsedFunc7, notParsedFunc);
         }
 
+        internal string HelpText => _help;
+
+        internal TextWriter OutputWriter => _output;
+
         protected void WriteHelpIfNotParsed()
         {
             if (Result != WindowsParsedResult.Success)
