@@ -3,11 +3,8 @@ using System;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Debug;
-using Shared.Client.Logic.Components.Menu;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Gateway.Types;
-using Shared.Client.Logic.Components.Gateway.Contracts;
-using Shared.Client.Logic.Components.Applications.Contracts;
 using System.Collections.Generic;
 using Shared.Utility.Json;
 using Shared.Vpn;
@@ -107,6 +104,8 @@ public class ProxyVpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelC
     }
 
     public void SetLogLevel(LogLevel logLevel) {}
+
+    public void LogExtraInfo() {}
 
     public void GatewayDisconnected(List<DisconnectedGateway> disconnectedSites)
     {

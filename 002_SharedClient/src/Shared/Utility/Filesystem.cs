@@ -77,4 +77,43 @@ public static class Filesystem
             return false;
         }
     }
+
+    /// <summary>
+    /// The folder whose name is the highest version (as 6.8.1.0); null when no name is a version.
+    /// </summary>
+    public static DirectoryInfo? GetMaxVersionInDirs(DirectoryInfo[] directories)
+    {
+        DirectoryInfo? newest = null;
+        System.Version? newestVersion = null;
+        foreach (var directory in directories)
+        {
+            if (System.Version.TryParse(directory.Name, out var version) &&
+                (newestVersion == null || version > newestVersion))
+            {
+                newest = directory;
+                newestVersion = version;
+            }
+        }
+
+        return newest;
+    }
+
+    /// <summary>
+    /// Copies the folder's files and subfolders into the destination, which is created when
+    /// missing; files already there are overwritten.
+    /// </summary>
+    public static void CopyFiles(string source, string destination)
+    {
+        var sourceFolder = new DirectoryInfo(source);
+        Directory.CreateDirectory(destination);
+        foreach (var file in sourceFolder.GetFiles())
+        {
+            file.CopyTo(Path.Combine(destination, file.Name), true);
+        }
+
+        foreach (var subFolder in sourceFolder.GetDirectories())
+        {
+            CopyFiles(subFolder.FullName, Path.Combine(destination, subFolder.Name));
+        }
+    }
 }

@@ -13,7 +13,6 @@ using Shared.Debug;
 using Shared.Extensions;
 using Shared.Service.Interfaces;
 using Shared.Ssl;
-using Shared.Utility.Exceptions;
 using Shared.Utility.Json;
 using Shared.Vpn;
 

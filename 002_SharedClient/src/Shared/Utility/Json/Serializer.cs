@@ -13,4 +13,12 @@ public static class Serializer
     {
         return JsonSerializer.Serialize(value, value?.GetType() ?? typeof(object), options);
     }
+
+    /// <summary>
+    /// The object the JSON text describes; JsonException when the text is not JSON of that shape.
+    /// </summary>
+    public static T ToObject<T>(this string json, JsonSerializerOptions? options = null)
+    {
+        return JsonSerializer.Deserialize<T>(json, options)!;
+    }
 }
