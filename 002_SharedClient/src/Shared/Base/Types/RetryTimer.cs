@@ -22,12 +22,16 @@ public class RetryTimer
     /// <summary>
     /// The moment the timer times out while its behaviour is Normal.
     /// </summary>
-    private Time _expiresAt = Time.GetTimeInSecondsSinceStart();
+    private Time _expiresAt;
 
+    /// <summary>
+    /// A Normal timer first times out once the timeout has passed from now.
+    /// </summary>
     public RetryTimer(TimePassed timeout, Behavior behavior)
     {
         Timeout = timeout;
         TimeoutBehavior = behavior;
+        _expiresAt = Time.GetTimeInSecondsSinceStart() + timeout;
     }
 
     public Behavior TimeoutBehavior { get; set; }

@@ -10,7 +10,8 @@ namespace Shared.Communication.Rpc;
 /// JSON-RPC client of the VPN driver: opens a text channel from the factory on Connect, answers the
 /// driver's calls with the target's methods and sends the client's notifications and requests.
 /// Transport failures come out as IOException, AggregateException or TaskCanceledException;
-/// remote errors as RemoteInvocationException (inside an AggregateException for Request).
+/// remote errors as RemoteInvocationException (inside an AggregateException for Notification and
+/// Request).
 /// </summary>
 public class VpnRpc
 {
@@ -119,8 +120,15 @@ public class VpnRpc
     {
         var jsonRpc = GetConnection();
         using var tokenSource = CommunicationHelper.GetTimeoutTokenSource();
-        return jsonRpc.InvokeWithCancellationAsync<T>(method, parameters ?? Array.Empty<object?>(), tokenSource.Token)
-            .GetAwaiter().GetResult();
+        try
+        {
+            return jsonRpc.InvokeWithCancellationAsync<T>(method, parameters ?? Array.Empty<object?>(), tokenSource.Token)
+                .GetAwaiter().GetResult();
+        }
+        catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException)
+        {
+            throw new IOException(e.Message, e);
+        }
     }
 
     private JsonRpc GetConnection()
