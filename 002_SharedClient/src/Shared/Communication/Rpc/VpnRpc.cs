@@ -94,8 +94,15 @@ public class VpnRpc
     public void Notification(string method, object? parameter)
     {
         var jsonRpc = GetConnection();
-        var task = parameter == null ? jsonRpc.NotifyAsync(method) : jsonRpc.NotifyAsync(method, parameter);
-        task.Wait();
+        try
+        {
+            var task = parameter == null ? jsonRpc.NotifyAsync(method) : jsonRpc.NotifyAsync(method, parameter);
+            task.Wait();
+        }
+        catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException)
+        {
+            throw new IOException(e.Message, e);
+        }
     }
 
     /// <summary>
@@ -109,7 +116,14 @@ public class VpnRpc
             ? CommunicationHelper.GetTimeoutTokenSource(timeoutMilliseconds.Value)
             : new CancellationTokenSource();
         var arguments = parameter == null ? Array.Empty<object?>() : new[] { parameter };
-        jsonRpc.InvokeWithCancellationAsync(method, arguments, tokenSource.Token).Wait();
+        try
+        {
+            jsonRpc.InvokeWithCancellationAsync(method, arguments, tokenSource.Token).Wait();
+        }
+        catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException)
+        {
+            throw new IOException(e.Message, e);
+        }
     }
 
     /// <summary>
