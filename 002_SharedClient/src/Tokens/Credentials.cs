@@ -1,0 +1,14 @@
+namespace Shared.Client.Tokens;
+
+/// <summary>
+/// A user name and password for a credentials identity provider.
+/// </summary>
+public record Credentials(string Username, string Password)
+{
+    public bool IsNullOrEmpty() => string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Password);
+
+    /// <summary>
+    /// Leaves the password out, so credentials can be logged.
+    /// </summary>
+    public override string ToString() => $"[Credentials: Username '{Username}']";
+}
