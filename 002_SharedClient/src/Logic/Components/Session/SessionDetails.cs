@@ -1,0 +1,12 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Session;
+
+/// <summary>
+/// What the web UI shows about the current session.
+/// </summary>
+public class SessionDetails
+{
+    [JsonPropertyName("portalBannerShown")]
+    public bool PortalBannerShown { get; set; }
+}
