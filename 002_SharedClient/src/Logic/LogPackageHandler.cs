@@ -20,6 +20,14 @@ public class LogPackageHandler
     /// </summary>
     public event Func<string, AppShortcutStore>? OnSaveLogs;
 
+    /// <summary>
+    /// Packs the logs of the program's log folder (the user's application data, Evsatix/Logs).
+    /// </summary>
+    public LogPackageHandler()
+        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Evsatix", "Logs"))
+    {
+    }
+
     public LogPackageHandler(string logsDirectory)
     {
         _logsDirectory = logsDirectory;

@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Extensions;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Factory;
@@ -305,7 +306,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         /// Logs out every logged-in session in the current profile's group. The switch-finished
         /// event fires on every path, including when there is nothing to log out.
         /// </summary>
-        public void Logout(bool removeCredentials, ErrorMessage? errorMessage)
+        public void Logout(bool removeCredentials, ErrorMessage? errorMessage = null)
         {
             if (CurrentSessionLogic?.Profile == null)
             {

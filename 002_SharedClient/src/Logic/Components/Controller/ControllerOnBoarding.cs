@@ -1,3 +1,4 @@
+using Shared.Client.DeviceClaims.Types;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Cryptography;
 
@@ -19,7 +20,7 @@ public static class ControllerOnBoarding
     /// <summary>
     /// Null when the provider does not know its user yet, e.g. a web login before it has finished.
     /// </summary>
-    public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, IdentityProvider provider, object? deviceInfo)
+    public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, IdentityProvider provider, DeviceInfo? deviceInfo)
     {
         string? username = provider switch
         {
@@ -31,7 +32,7 @@ public static class ControllerOnBoarding
         return DistinguishedOnBoardingCookieKey(caCertificate, username, deviceInfo);
     }
 
-    public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, string? username, object? deviceInfo)
+    public static string? DistinguishedOnBoardingCookieKey(string? caCertificate, string? username, DeviceInfo? deviceInfo)
     {
         if (string.IsNullOrEmpty(username))
         {
@@ -39,6 +40,6 @@ public static class ControllerOnBoarding
         }
 
         // The device is part of the key: the same user on-boards each device on its own.
-        return GetOnBoardingPrefix(caCertificate) + username.ToLowerInvariant() + Separator + deviceInfo;
+        return GetOnBoardingPrefix(caCertificate) + username.ToLowerInvariant() + Separator + deviceInfo?.DeviceId;
     }
 }

@@ -1,13 +1,15 @@
+using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.IdentityProviders;
 
 namespace Shared.Client.Logic.Components.Profiles;
 
 /// <summary>
-/// A controller and identity provider the user can connect with.
+/// A controller and identity provider the user can connect with. Stored as JSON by the setup.
 /// </summary>
 public class Profile
 {
+    [JsonConstructor]
     public Profile(string name, ControllerUrl controllerUrl, string caFingerprint, IdentityProvider identityProvider)
     {
         Name = name;
@@ -34,7 +36,7 @@ public class Profile
     /// <summary>
     /// SHA-256 fingerprint of the controller CA, lowercase hex.
     /// </summary>
-    public string CaFingerprint { get; }
+    public string CaFingerprint { get; set; }
 
     public IdentityProvider IdentityProvider { get; }
 
@@ -49,6 +51,7 @@ public class Profile
     /// <summary>
     /// Identifies the profile by controller and identity provider.
     /// </summary>
+    [JsonIgnore]
     public string ExtractedId => $"{ControllerUrl.Url.Host}:{ControllerUrl.Url.Port}/{IdentityProvider.Name}".ToLowerInvariant();
 
     public string ToLogString() => $"profile '{Name}' ({ExtractedId})";

@@ -16,7 +16,7 @@ public interface ISessionLogic : IAsyncDisposable
     /// <summary>
     /// When the session last found all its sites unavailable; MinValue when it never did.
     /// </summary>
-    DateTimeOffset UnavailableAt { get; }
+    DateTimeOffset UnavailableAt { get; set; }
 
     ConnectionStatus ConnectionStatus { get; }
 

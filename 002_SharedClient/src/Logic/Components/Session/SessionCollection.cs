@@ -27,11 +27,14 @@ public class SessionCollection
     public List<ISessionLogic> SessionLogics { get; } = [];
 
     /// <summary>
-    /// The profiles of the setup, in order of priority.
+    /// The profiles that have a session.
     /// </summary>
-    public List<Profile> Profiles { get; set; } = [];
+    public IEnumerable<Profile> Profiles => SessionLogics.Select(sessionLogic => sessionLogic.Profile).ToList();
 
-    public Profile? SelectedProfile { get; set; }
+    /// <summary>
+    /// The profile of the current session.
+    /// </summary>
+    public Profile? SelectedProfile => CurrentSessionLogic?.Profile;
 
     public ISessionLogic? CurrentSessionLogic
     {
@@ -50,7 +53,16 @@ public class SessionCollection
 
     public void QueueSessionAddition(Profile profile) => _sessionAdditions.Enqueue(profile);
 
-    public void QueueSessionRemoval(ISessionLogic sessionLogic) => _sessionRemovals.Enqueue(sessionLogic);
+    /// <summary>
+    /// Queues the removal of the profile's session; a profile without a session queues nothing.
+    /// </summary>
+    public void QueueSessionRemoval(Profile profile)
+    {
+        if (TryGetSessionLogic(profile, out var sessionLogic))
+        {
+            _sessionRemovals.Enqueue(sessionLogic);
+        }
+    }
 
     /// <summary>
     /// A null profile queues nothing.
@@ -91,18 +103,15 @@ public class SessionCollection
     }
 
     /// <summary>
-    /// The selected profile, else the first profile, leaving out the excluded one.
+    /// The profile with the highest group weight, profiles without a group first and the fallback
+    /// (weight 0) last, leaving out the excluded one; null when none is left.
     /// </summary>
     public Profile? GetFirstPrioritizedProfile(Profile? exclude = null)
     {
-        bool IsExcluded(Profile profile) => exclude != null && profile.ExtractedId == exclude.ExtractedId;
-
-        if (SelectedProfile != null && !IsExcluded(SelectedProfile))
-        {
-            return SelectedProfile;
-        }
-
-        return Profiles.FirstOrDefault(profile => !IsExcluded(profile));
+        return Profiles
+            .Where(profile => exclude == null || profile.ExtractedId != exclude.ExtractedId)
+            .OrderByDescending(profile => profile.Grouping?.Weight ?? int.MaxValue)
+            .FirstOrDefault();
     }
 
     public async Task ClearSessionsAsync()

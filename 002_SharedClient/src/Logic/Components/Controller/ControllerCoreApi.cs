@@ -1,0 +1,408 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
+using Shared.Client.DeviceClaims.Types;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Tokens;
+using Shared.Debug;
+using Shared.Http.Exceptions;
+using Shared.Ssl.Exceptions;
+
+namespace Shared.Client.Logic.Components.Controller;
+
+/// <summary>
+/// The controller's REST interface over HTTPS. The connection is pinned to the controller's CA:
+/// a server certificate that does not chain to it fails with CertificateInvalidException
+/// (InvalidCa). Error answers come out as HTTP exceptions carrying the status and the body,
+/// network failures as IOException and unreadable answers as FormatException.
+/// </summary>
+public class ControllerCoreApi
+{
+    /// <summary>
+    /// The paths below the controller URL, and the headers. The controller stand-in uses the same.
+    /// </summary>
+    public const string CaCertificatePath = "api/ca-certificate";
+    public const string InfoPath = "api/info";
+    public const string IdentityProviderByNamePath = "api/identity-providers/by-name/";
+    public const string IdentityProviderByIdPath = "api/identity-providers/";
+    public const string ApiVersionHeader = "X-Evsatix-Api-Version";
+    public const string OverrideSrcIpHeader = "X-Evsatix-Override-Src-Ip";
+
+    /// <summary>
+    /// The API version asked for until an entitlement names the site's version.
+    /// </summary>
+    public const int DefaultApiVersion = 1;
+
+    private readonly OverrideSrcIpProvider _overrideSrcIpProvider;
+    private readonly TimeSpan _timeout;
+    private HttpClient? _httpClient;
+    private X509Certificate2? _caCertificate;
+    private int _apiVersion = DefaultApiVersion;
+
+    /// <summary>
+    /// Why the last server certificate was rejected: true when it does not chain to the CA, false
+    /// for any other reason, null when none was rejected since the last request began.
+    /// </summary>
+    private bool? _certificateFailure;
+
+    public ControllerCoreApi(OverrideSrcIpProvider overrideSrcIpProvider, int connectionTimeout)
+    {
+        _overrideSrcIpProvider = overrideSrcIpProvider;
+        _timeout = TimeSpan.FromSeconds(connectionTimeout > 0 ? connectionTimeout : 30);
+    }
+
+    public bool IsInitialized => _httpClient != null;
+
+    public ControllerUrl ControllerUrl { get; private set; }
+
+    /// <summary>
+    /// Pins the connection to the CA and asks the controller whether it speaks this client's API
+    /// version. Throws ApiVersionIncompatibleException when it does not; IsInitialized stays
+    /// false on any failure.
+    /// </summary>
+    public void Initialize(ControllerUrl controllerUrl, string caCertificate)
+    {
+        CleanUp();
+        ControllerUrl = controllerUrl;
+        _caCertificate = LoadCertificate(caCertificate);
+        var client = CreatePinnedClient(_caCertificate);
+        try
+        {
+            try
+            {
+                Send(client, HttpMethod.Get, InfoPath);
+            }
+            catch (HttpNotAcceptableException e)
+            {
+                throw new ApiVersionIncompatibleException(e.Message, e);
+            }
+        }
+        catch
+        {
+            client.Dispose();
+            throw;
+        }
+
+        _httpClient = client;
+    }
+
+    /// <summary>
+    /// Uses the API version of a site from now on, without contacting the controller.
+    /// </summary>
+    public void ReinitializeFetcher(ControllerUrl controllerUrl, int apiVersion, string? caCertificate)
+    {
+        CleanUp();
+        ControllerUrl = controllerUrl;
+        _apiVersion = apiVersion;
+        if (caCertificate == null)
+        {
+            return;
+        }
+
+        _caCertificate = LoadCertificate(caCertificate);
+        _httpClient = CreatePinnedClient(_caCertificate);
+    }
+
+    /// <summary>
+    /// Drops the open connections; the next call connects again.
+    /// </summary>
+    public void ResetConnection()
+    {
+        if (_httpClient == null || _caCertificate == null)
+        {
+            return;
+        }
+
+        _httpClient.Dispose();
+        _httpClient = CreatePinnedClient(_caCertificate);
+    }
+
+    public void CleanUp()
+    {
+        _httpClient?.Dispose();
+        _httpClient = null;
+        _caCertificate = null;
+    }
+
+    /// <summary>
+    /// Fetches the controller's CA certificate (PEM). Its server certificate cannot be checked
+    /// yet: the caller checks the returned CA against the fingerprint of the profile URL.
+    /// </summary>
+    public string GetCaCertificate(ControllerUrl controllerUrl)
+    {
+        using var handler = new SocketsHttpHandler
+        {
+            ConnectTimeout = _timeout,
+            SslOptions = new SslClientAuthenticationOptions { RemoteCertificateValidationCallback = (_, _, _, _) => true }
+        };
+        using var client = new HttpClient(handler, false) { BaseAddress = controllerUrl.Url, Timeout = _timeout };
+        var caCertificate = Send(client, HttpMethod.Get, CaCertificatePath);
+        if (string.IsNullOrWhiteSpace(caCertificate))
+        {
+            throw new FormatException("The controller sent an empty CA certificate.");
+        }
+
+        LoadCertificate(caCertificate);
+        return caCertificate;
+    }
+
+    /// <summary>
+    /// Null when the controller knows no identity provider of that name.
+    /// </summary>
+    public ProviderNameObject? GetIdentityProviderByName(string name)
+    {
+        return GetOrNull<ProviderNameObject>(IdentityProviderByNamePath + Uri.EscapeDataString(name));
+    }
+
+    public ProviderNameObject? GetIdentityProviderById(Guid id)
+    {
+        return GetOrNull<ProviderNameObject>(IdentityProviderByIdPath + id.ToString("D"));
+    }
+
+    public List<DeviceScriptFileContract> DownloadScripts(ClaimsToken? claimsToken, IEnumerable<string> scriptNames)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public AuthenticationData GetClaimsToken(IdentityProvider provider, DeviceInfo deviceInfo, ClaimsToken? claimsToken,
+        string? onBoardingCookie)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public AuthorizationData Authorize(ClaimsToken? claimsToken, string? deviceClaimsToken)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public string? SignVpnCertificate(ClaimsToken? claimsToken, string rsaPublicKey)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public IOtpSeed InitializeOnBoardingOtpSeed(IdentityProvider provider, DeviceInfo deviceInfo)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public AuthenticationData OnBoardWithOtp(IdentityProvider provider, ClaimsToken? claimsToken, DeviceInfo deviceInfo,
+        string otp, string? radiusState, int timeout)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public ClaimsToken RefreshClaimsToken(ClaimsToken? claimsToken)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public string GetNextCaCertificate(ClaimsToken? claimsToken)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public void Logout(ClaimsToken? claimsToken)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+
+    public IOtpSeed InitializeOtpSeed(ClaimsToken? claimsToken, Guid providerId, string? password)
+    {
+        throw new NotImplementedException("issue 8");
+    }
+
+    public ClaimsToken? GetOtpAuthenticationClaimsToken(ClaimsToken? claimsToken, OtpRequestInformation info)
+    {
+        throw new NotImplementedException("issue 8");
+    }
+
+    public ClaimsToken? GetEnterPasswordClaimsToken(ClaimsToken? claimsToken, EnterPasswordInfo info)
+    {
+        throw new NotImplementedException("issue 8");
+    }
+
+    public Task UploadLogsAsync(ClaimsToken? claimsToken, string zipPath, string id, string hostname)
+    {
+        throw new NotImplementedException("issue 8");
+    }
+
+    private T? GetOrNull<T>(string path) where T : class
+    {
+        try
+        {
+            return ReadJson<T>(Send(RequireClient(), HttpMethod.Get, path));
+        }
+        catch (HttpNotFoundException)
+        {
+            return null;
+        }
+    }
+
+    private HttpClient RequireClient()
+    {
+        return _httpClient ?? throw new InvalidOperationException("The controller API is not initialized.");
+    }
+
+    private static T ReadJson<T>(string body)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<T>(body) ?? throw new FormatException($"The controller sent no {typeof(T).Name}.");
+        }
+        catch (JsonException e)
+        {
+            throw new FormatException($"The controller sent an unreadable {typeof(T).Name}: {e.Message}", e);
+        }
+    }
+
+    /// <summary>
+    /// Sends one request and returns the body of a successful answer.
+    /// </summary>
+    private string Send(HttpClient client, HttpMethod method, string path, HttpContent? content = null)
+    {
+        using var request = new HttpRequestMessage(method, path) { Content = content };
+        request.Headers.Add(ApiVersionHeader, _apiVersion.ToString());
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+        if (!string.IsNullOrEmpty(_overrideSrcIpProvider.OverrideSrcIp))
+        {
+            request.Headers.Add(OverrideSrcIpHeader, _overrideSrcIpProvider.OverrideSrcIp);
+        }
+
+        HttpResponseMessage response;
+        _certificateFailure = null;
+        try
+        {
+            response = client.Send(request);
+        }
+        catch (HttpRequestException e)
+        {
+            if (_certificateFailure != null)
+            {
+                throw new CertificateInvalidException(_certificateFailure.Value, e.Message);
+            }
+
+            throw new IOException($"Connection to '{client.BaseAddress}' failed: {e.Message}", e);
+        }
+        catch (TaskCanceledException e)
+        {
+            throw new IOException($"Connection to '{client.BaseAddress}' timed out.", e);
+        }
+        using (response)
+        {
+            var body = ReadBody(response);
+            if (response.IsSuccessStatusCode)
+            {
+                return body;
+            }
+
+            Log.Debug($"Controller answered {method} '{path}' with HTTP {(int)response.StatusCode}.");
+            throw CreateHttpException((int)response.StatusCode, response.ReasonPhrase ?? response.StatusCode.ToString(), body);
+        }
+    }
+
+    private static string ReadBody(HttpResponseMessage response)
+    {
+        using var stream = response.Content.ReadAsStream();
+        using var reader = new StreamReader(stream, Encoding.UTF8);
+        return reader.ReadToEnd();
+    }
+
+    private static HttpException CreateHttpException(int statusCode, string message, string body)
+    {
+        return statusCode switch
+        {
+            (int)HttpStatusCode.SeeOther => new HttpSeeOtherException(message, body),
+            (int)HttpStatusCode.Unauthorized => new HttpUnauthorizedException(message, body),
+            (int)HttpStatusCode.PaymentRequired => new HttpLicenseException(message, body),
+            (int)HttpStatusCode.NotFound => new HttpNotFoundException(message, body),
+            (int)HttpStatusCode.NotAcceptable => new HttpNotAcceptableException(message, body),
+            (int)HttpStatusCode.PreconditionFailed => new HttpPreconditionFailedException(message, body),
+            (int)HttpStatusCode.InternalServerError => new HttpInternalServerError(message, body),
+            _ => new HttpException(statusCode, message, body)
+        };
+    }
+
+    /// <summary>
+    /// A client that does not follow redirects (303 means "log in on the web") and accepts only
+    /// server certificates issued by the CA, for the controller's host name.
+    /// </summary>
+    private HttpClient CreatePinnedClient(X509Certificate2 caCertificate)
+    {
+        var handler = new SocketsHttpHandler
+        {
+            AllowAutoRedirect = false,
+            ConnectTimeout = _timeout,
+            SslOptions = new SslClientAuthenticationOptions
+            {
+                RemoteCertificateValidationCallback = (_, certificate, chain, errors) =>
+                    ValidateServerCertificate(caCertificate, certificate, chain, errors)
+            }
+        };
+        return new HttpClient(handler, true) { BaseAddress = ControllerUrl.Url, Timeout = _timeout };
+    }
+
+    private bool ValidateServerCertificate(X509Certificate2 caCertificate, X509Certificate? certificate,
+        X509Chain? presentedChain, SslPolicyErrors errors)
+    {
+        if (certificate == null)
+        {
+            _certificateFailure = false;
+            return false;
+        }
+
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(caCertificate);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        if (presentedChain != null)
+        {
+            foreach (var element in presentedChain.ChainElements)
+            {
+                chain.ChainPolicy.ExtraStore.Add(element.Certificate);
+            }
+        }
+
+        using var serverCertificate = new X509Certificate2(certificate);
+        if (!chain.Build(serverCertificate))
+        {
+            Log.Warn($"Controller certificate '{serverCertificate.Subject}' does not chain to the profile's CA.");
+            _certificateFailure = true;
+            return false;
+        }
+
+        if (errors.HasFlag(SslPolicyErrors.RemoteCertificateNameMismatch))
+        {
+            Log.Warn($"Controller certificate '{serverCertificate.Subject}' is not issued for this host.");
+            _certificateFailure = false;
+            return false;
+        }
+
+        return true;
+    }
+
+    /// <summary>
+    /// Reads a CA certificate given as PEM or as base64 DER.
+    /// </summary>
+    private static X509Certificate2 LoadCertificate(string certificate)
+    {
+        try
+        {
+            return certificate.Contains("-----BEGIN", StringComparison.Ordinal)
+                ? X509Certificate2.CreateFromPem(certificate)
+                : X509CertificateLoader.LoadCertificate(Convert.FromBase64String(certificate.Trim()));
+        }
+        catch (Exception e) when (e is FormatException or System.Security.Cryptography.CryptographicException)
+        {
+            throw new CertificateInvalidException(true, $"The CA certificate cannot be read: {e.Message}");
+        }
+    }
+}
