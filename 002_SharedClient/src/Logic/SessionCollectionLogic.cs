@@ -1,4 +1,3 @@
-using Shared.Base.Abstractions;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Profiles;
