@@ -1,3 +1,6 @@
+using System.Text;
+using Shared.Cryptography;
+
 namespace Shared.Client.Tokens;
 
 /// <summary>
@@ -5,6 +8,11 @@ namespace Shared.Client.Tokens;
 /// </summary>
 public record Credentials(string Username, string Password)
 {
+    /// <summary>
+    /// The password as bytes that can be wiped, for the login action to keep its own copy.
+    /// </summary>
+    public SecureBytes SecurePassword => new(Encoding.UTF8.GetBytes(Password ?? ""));
+
     public bool IsNullOrEmpty() => string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Password);
 
     /// <summary>

@@ -23,7 +23,8 @@ public static class UrlFormatter
     public static Uri ValidateControllerUrl(string url, IEnumerable<string>? collectivesControlledByAdmin,
         out ParsedUrlConfigContract parsedUrlConfigContract)
     {
-        parsedUrlConfigContract = new ParsedUrlConfigContract();
+        var parsed = new ParsedUrlConfigContract();
+        parsedUrlConfigContract = parsed;
 
         if (string.IsNullOrWhiteSpace(url))
         {
@@ -54,9 +55,9 @@ public static class UrlFormatter
             throw new UrlException($"The controller URL '{url}' names no identity provider.", DisplayMessages.InvalidControllerUrl);
         }
 
-        if (parsedUrlConfigContract.CaFingerprint != null && collectivesControlledByAdmin != null &&
+        if (parsed.CaFingerprint != null && collectivesControlledByAdmin != null &&
             collectivesControlledByAdmin.Any(collective =>
-                string.Equals(collective, parsedUrlConfigContract.CaFingerprint, StringComparison.OrdinalIgnoreCase)))
+                string.Equals(collective, parsed.CaFingerprint, StringComparison.OrdinalIgnoreCase)))
         {
             throw new UrlException($"The profiles of the collective of '{uri.Host}' are controlled by its administrator.",
                 DisplayMessages.ProfilesControlledByAdmin);
