@@ -5,6 +5,7 @@ using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;

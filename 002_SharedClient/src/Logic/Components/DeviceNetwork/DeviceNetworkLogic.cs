@@ -82,7 +82,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
                     switch (unicastIpAddress.Address.AddressFamily)
                     {
                         case AddressFamily.InterNetwork when address.StartsWith("0.") || address.StartsWith("127.") || address.StartsWith("169.254.") || address == "255.255.255.255" || (byteArray[0] & 0xF0) == 0xE0:
-                        case AddressFamily.InterNetworkV6 when byteArray.All(x => x == 0) || address == "::1" || (byteArray[0] == 0xFE && (byteArray[1] & 0xC0) == 0x80) || address.StartsWith("2001::"): //'::', '::1', 'fe80::/10', '2001::/32'
+                        case AddressFamily.InterNetworkV6 when byteArray.All(x => x == 0) || address == "::1" || (byteArray[0] == 0xFE && (byteArray[1] & 0xC0) == 0x80) || (byteArray[0] == 0x20 && byteArray[1] == 0x01 && byteArray[2] == 0 && byteArray[3] == 0): //'::', '::1', 'fe80::/10', '2001::/32'
                         // Families other than IPv4 and IPv6 are skipped too; continue here moves
                         // to the next address.
                         case not (AddressFamily.InterNetwork or AddressFamily.InterNetworkV6):
