@@ -134,8 +134,9 @@ public class ControllerCoreApi
     }
 
     /// <summary>
-    /// Fetches the controller's CA certificate (PEM). Its server certificate cannot be checked
-    /// yet: the caller checks the returned CA against the fingerprint of the profile URL.
+    /// Fetches the controller's CA certificate, sent as PEM or base64 DER, and returns it as base64
+    /// DER, the form the secure storage keeps. The server certificate cannot be checked yet: the
+    /// caller checks the returned CA against the fingerprint of the profile URL.
     /// </summary>
     public string GetCaCertificate(ControllerUrl controllerUrl)
     {
@@ -151,8 +152,8 @@ public class ControllerCoreApi
             throw new FormatException("The controller sent an empty CA certificate.");
         }
 
-        LoadCertificate(caCertificate);
-        return caCertificate;
+        using var certificate = LoadCertificate(caCertificate);
+        return Convert.ToBase64String(certificate.RawData);
     }
 
     /// <summary>
@@ -390,7 +391,7 @@ public class ControllerCoreApi
     }
 
     /// <summary>
-    /// Reads a CA certificate given as PEM or as base64 DER.
+    /// Reads a CA certificate given as base64 DER (as stored) or as PEM.
     /// </summary>
     private static X509Certificate2 LoadCertificate(string certificate)
     {
