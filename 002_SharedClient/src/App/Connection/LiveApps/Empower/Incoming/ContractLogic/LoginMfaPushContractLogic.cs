@@ -1,0 +1,22 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// Starts the push verification of the second factor of the login.
+/// </summary>
+public class LoginMfaPushContractLogic : EmpowerContractLogic<EmptyContract>
+{
+    public LoginMfaPushContractLogic(EmptyContract contract) : base(contract)
+    {
+    }
+
+    protected override EmpowerJsonRpcResult Process(EmptyContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+}

@@ -1,0 +1,22 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// Answers a second-factor user action with its one-time code.
+/// </summary>
+public class RespondMfaContractLogic : EmpowerContractLogic<RespondMfaContract>
+{
+    public RespondMfaContractLogic(RespondMfaContract contract) : base(contract)
+    {
+    }
+
+    protected override EmpowerJsonRpcResult Process(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+}

@@ -1,0 +1,22 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// Starts the FIDO2 answer to a second-factor user action.
+/// </summary>
+public class RespondMfaFido2ContractLogic : EmpowerContractLogic<RespondGenericContract>
+{
+    public RespondMfaFido2ContractLogic(RespondGenericContract contract) : base(contract)
+    {
+    }
+
+    protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+}

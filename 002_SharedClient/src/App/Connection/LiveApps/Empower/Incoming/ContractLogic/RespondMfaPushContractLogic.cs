@@ -1,0 +1,22 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// Answers a second-factor user action with a push verification.
+/// </summary>
+public class RespondMfaPushContractLogic : EmpowerContractLogic<UserActionContract>
+{
+    public RespondMfaPushContractLogic(UserActionContract contract) : base(contract)
+    {
+    }
+
+    protected override EmpowerJsonRpcResult Process(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+}

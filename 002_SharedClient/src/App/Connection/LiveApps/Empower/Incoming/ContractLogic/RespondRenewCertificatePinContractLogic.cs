@@ -1,0 +1,22 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+/// <summary>
+/// Renews the session's login with its certificate and PIN.
+/// </summary>
+public class RespondRenewCertificatePinContractLogic : EmpowerContractLogic<RespondCertificatePinContract>
+{
+    public RespondRenewCertificatePinContractLogic(RespondCertificatePinContract contract) : base(contract)
+    {
+    }
+
+    protected override EmpowerJsonRpcResult Process(RespondCertificatePinContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+}
