@@ -1,8 +1,88 @@
+using Shared.Client.App;
+using Shared.Client.App.Configuration;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Proxy;
+using Shared.Service.Interfaces;
+
 namespace Shared.Client.Logic.Factory;
 
 /// <summary>
-/// Builds the client logic of one mode; the client issue fills in its members.
+/// Builds the client logic of one mode: the setup, the sessions and the status provider that
+/// joins them to the UI.
 /// </summary>
-public class LogicFactory
+public class LogicFactory : IAsyncDisposable
 {
+    /// <param name="vpnDriverCommunicationFactory">Opens a channel to the VPN driver service.</param>
+    public LogicFactory(AppConfiguration appConfiguration, ITextCommunicationFactory vpnDriverCommunicationFactory,
+        IVersionUpdateLogic versionUpdateLogic, ClientType clientType = default)
+        : this(appConfiguration, versionUpdateLogic, clientType,
+            new SessionLogicFactory(appConfiguration, clientType, vpnDriverCommunicationFactory, null))
+    {
+    }
+
+    private LogicFactory(AppConfiguration appConfiguration, IVersionUpdateLogic versionUpdateLogic, ClientType clientType,
+        SessionLogicFactory sessionLogicFactory)
+    {
+        var settingsManager = appConfiguration.SettingsManager;
+        var secureStorage = appConfiguration.SecureStorage;
+
+        var sessionCollection = new SessionCollection();
+        var setup = new Setup(secureStorage, sessionCollection);
+        var setupLogic = new SetupLogic(setup, settingsManager, CreateControllerLoginApi);
+
+        var appSettings = new AppSettings
+        {
+            ClientType = clientType,
+            Setup = setup,
+            AutoStart = settingsManager.AutoStart,
+            AutoSaml = settingsManager.AutoSaml,
+            PinCaching = settingsManager.PinCaching,
+            NoIntroMessage = settingsManager.NoIntroMessage,
+        };
+
+        StatusProvider = new StatusProvider(setupLogic, new LogPackageHandler(), settingsManager, secureStorage,
+            appConfiguration.SystemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
+
+        // The idle logic watches sessions, and only sessions made by the session factory (issue 7)
+        // reach it.
+        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, null!);
+        // Assigned once: the setter subscribes the status provider each time it runs.
+        StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
+
+        EmpowerLiveAppFactory = new EmpowerLiveAppFactory(StatusProvider, clientType == ClientType.Web);
+    }
+
+    /// <summary>
+    /// The proxy client: its sessions reach the gateways through the proxy driver the factory
+    /// makes, not through the VPN driver service.
+    /// </summary>
+    public static LogicFactory Proxy(AppConfiguration appConfiguration, Func<ProxyVpnDriver> proxyVpnDriverFactory,
+        IVersionUpdateLogic versionUpdateLogic)
+    {
+        return new LogicFactory(appConfiguration, versionUpdateLogic, default,
+            new SessionLogicFactory(appConfiguration, default, null, proxyVpnDriverFactory));
+    }
+
+    public StatusProvider StatusProvider { get; }
+
+    public SessionCollectionLogic SessionCollectionLogic { get; }
+
+    public EmpowerLiveAppFactory EmpowerLiveAppFactory { get; }
+
+    public async ValueTask DisposeAsync()
+    {
+        await SessionCollectionLogic.DisposeAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The controller's login API, for a profile made from a controller URL.
+    /// </summary>
+    private static IControllerLoginApi CreateControllerLoginApi()
+    {
+        throw new NotImplementedException("issue 6");
+    }
 }

@@ -1,0 +1,36 @@
+using Shared.Client.App;
+using Shared.Client.App.Configuration;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Proxy;
+using Shared.Service.Interfaces;
+
+namespace Shared.Client.Logic.Factory;
+
+/// <summary>
+/// Makes the session of a profile: its controller, gateways and VPN driver link.
+/// </summary>
+public class SessionLogicFactory
+{
+    private readonly AppConfiguration _appConfiguration;
+    private readonly ClientType _clientType;
+    private readonly ITextCommunicationFactory? _vpnDriverCommunicationFactory;
+    private readonly Func<ProxyVpnDriver>? _proxyVpnDriverFactory;
+
+    /// <param name="vpnDriverCommunicationFactory">Opens a channel to the VPN driver service; null for the proxy client.</param>
+    /// <param name="proxyVpnDriverFactory">Makes the proxy client's driver; null when the VPN driver service is used.</param>
+    public SessionLogicFactory(AppConfiguration appConfiguration, ClientType clientType,
+        ITextCommunicationFactory? vpnDriverCommunicationFactory, Func<ProxyVpnDriver>? proxyVpnDriverFactory)
+    {
+        _appConfiguration = appConfiguration;
+        _clientType = clientType;
+        _vpnDriverCommunicationFactory = vpnDriverCommunicationFactory;
+        _proxyVpnDriverFactory = proxyVpnDriverFactory;
+    }
+
+    public Task<ISessionLogic> CreateAsync(Profile profile)
+    {
+        throw new NotImplementedException("issue 7");
+    }
+}
