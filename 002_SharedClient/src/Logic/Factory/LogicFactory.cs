@@ -34,10 +34,8 @@ public class LogicFactory : IAsyncDisposable
         var setup = new Setup(secureStorage, sessionCollection);
         var setupLogic = new SetupLogic(setup, settingsManager, CreateControllerLoginApi);
 
-        var appSettings = new AppSettings
+        var appSettings = new AppSettings(clientType, setup)
         {
-            ClientType = clientType,
-            Setup = setup,
             AutoStart = settingsManager.AutoStart,
             AutoSaml = settingsManager.AutoSaml,
             PinCaching = settingsManager.PinCaching,

@@ -14,9 +14,9 @@ public class LoginCredentialsContractLogic : EmpowerContractLogic<LoginCredentia
     /// <summary>
     /// The app settings' key that the password is kept under once it leaves the contract.
     /// </summary>
-    private readonly object _cryptoKey;
+    private readonly byte[] _cryptoKey;
 
-    public LoginCredentialsContractLogic(LoginCredentialsContract contract, object cryptoKey) : base(contract)
+    public LoginCredentialsContractLogic(LoginCredentialsContract contract, byte[] cryptoKey) : base(contract)
     {
         _cryptoKey = cryptoKey;
     }
