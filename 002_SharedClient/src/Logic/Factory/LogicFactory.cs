@@ -5,7 +5,7 @@ using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Proxy;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Service.Interfaces;
 
 namespace Shared.Client.Logic.Factory;
@@ -58,11 +58,11 @@ public class LogicFactory : IAsyncDisposable
     /// The proxy client: its sessions reach the gateways through the proxy driver the factory
     /// makes, not through the VPN driver service.
     /// </summary>
-    public static LogicFactory Proxy(AppConfiguration appConfiguration, Func<ProxyVpnDriver> proxyVpnDriverFactory,
+    public static LogicFactory Proxy(AppConfiguration appConfiguration, Func<IVpnDriver> vpnDriverFactory,
         IVersionUpdateLogic versionUpdateLogic)
     {
         return new LogicFactory(appConfiguration, versionUpdateLogic, default,
-            new SessionLogicFactory(appConfiguration, default, null, proxyVpnDriverFactory));
+            new SessionLogicFactory(appConfiguration, default, null, vpnDriverFactory));
     }
 
     public StatusProvider StatusProvider { get; }

@@ -2,8 +2,7 @@ using Shared.Client.App;
 using Shared.Client.App.Configuration;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Ui;
-using Shared.Proxy;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Service.Interfaces;
 
 namespace Shared.Client.Logic.Factory;
@@ -16,17 +15,17 @@ public class SessionLogicFactory
     private readonly AppConfiguration _appConfiguration;
     private readonly ClientType _clientType;
     private readonly ITextCommunicationFactory? _vpnDriverCommunicationFactory;
-    private readonly Func<ProxyVpnDriver>? _proxyVpnDriverFactory;
+    private readonly Func<IVpnDriver>? _vpnDriverFactory;
 
     /// <param name="vpnDriverCommunicationFactory">Opens a channel to the VPN driver service; null for the proxy client.</param>
-    /// <param name="proxyVpnDriverFactory">Makes the proxy client's driver; null when the VPN driver service is used.</param>
+    /// <param name="vpnDriverFactory">Makes the proxy client's driver; null when the VPN driver service is used.</param>
     public SessionLogicFactory(AppConfiguration appConfiguration, ClientType clientType,
-        ITextCommunicationFactory? vpnDriverCommunicationFactory, Func<ProxyVpnDriver>? proxyVpnDriverFactory)
+        ITextCommunicationFactory? vpnDriverCommunicationFactory, Func<IVpnDriver>? vpnDriverFactory)
     {
         _appConfiguration = appConfiguration;
         _clientType = clientType;
         _vpnDriverCommunicationFactory = vpnDriverCommunicationFactory;
-        _proxyVpnDriverFactory = proxyVpnDriverFactory;
+        _vpnDriverFactory = vpnDriverFactory;
     }
 
     public Task<ISessionLogic> CreateAsync(Profile profile)
