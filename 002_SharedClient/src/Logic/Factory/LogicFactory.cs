@@ -1,10 +1,11 @@
-using Shared.Client.App;
 using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Service.Interfaces;
 
@@ -31,7 +32,7 @@ public class LogicFactory : IAsyncDisposable
         var secureStorage = appConfiguration.SecureStorage;
 
         var sessionCollection = new SessionCollection();
-        var setup = new Setup(secureStorage, sessionCollection);
+        var setup = new Setup(secureStorage, settingsManager, sessionCollection);
         var setupLogic = new SetupLogic(setup, settingsManager, CreateControllerLoginApi);
 
         var appSettings = new AppSettings(clientType, setup)

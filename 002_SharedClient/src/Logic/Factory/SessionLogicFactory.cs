@@ -1,5 +1,5 @@
-using Shared.Client.App;
 using Shared.Client.App.Configuration;
+using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;

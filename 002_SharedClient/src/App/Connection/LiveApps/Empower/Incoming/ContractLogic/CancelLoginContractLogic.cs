@@ -15,8 +15,14 @@ public class CancelLoginContractLogic : EmpowerContractLogic<EmptyContract>
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(EmptyContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(EmptyContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (loginAction == null)
+        {
+            return EmpowerJsonRpcResult.CreateError("No login is waiting for input.");
+        }
+
+        await loginAction.CancelAsync().ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -14,9 +14,9 @@ public class LoginCredentialsContractLogic : EmpowerContractLogic<LoginCredentia
     /// <summary>
     /// The app settings' key that the password is kept under once it leaves the contract.
     /// </summary>
-    private readonly byte[] _cryptoKey;
+    private readonly string _cryptoKey;
 
-    public LoginCredentialsContractLogic(LoginCredentialsContract contract, byte[] cryptoKey) : base(contract)
+    public LoginCredentialsContractLogic(LoginCredentialsContract contract, string cryptoKey) : base(contract)
     {
         _cryptoKey = cryptoKey;
     }
