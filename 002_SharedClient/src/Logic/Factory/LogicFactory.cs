@@ -17,17 +17,26 @@ namespace Shared.Client.Logic.Factory;
 /// </summary>
 public class LogicFactory : IAsyncDisposable
 {
+    /// <summary>
+    /// How the sessions (issue 7) reach the VPN driver: the driver service's channel, or for the
+    /// proxy client a driver of its own.
+    /// </summary>
+    private readonly ITextCommunicationFactory? _vpnDriverCommunicationFactory;
+    private readonly Func<IVpnDriver>? _vpnDriverFactory;
+
     /// <param name="vpnDriverCommunicationFactory">Opens a channel to the VPN driver service.</param>
     public LogicFactory(AppConfiguration appConfiguration, ITextCommunicationFactory vpnDriverCommunicationFactory,
         IVersionUpdateLogic versionUpdateLogic, ClientType clientType = default)
-        : this(appConfiguration, versionUpdateLogic, clientType,
-            new SessionLogicFactory(appConfiguration, clientType, vpnDriverCommunicationFactory, null))
+        : this(appConfiguration, versionUpdateLogic, clientType, vpnDriverCommunicationFactory, null)
     {
     }
 
     private LogicFactory(AppConfiguration appConfiguration, IVersionUpdateLogic versionUpdateLogic, ClientType clientType,
-        SessionLogicFactory sessionLogicFactory)
+        ITextCommunicationFactory? vpnDriverCommunicationFactory, Func<IVpnDriver>? vpnDriverFactory)
     {
+        _vpnDriverCommunicationFactory = vpnDriverCommunicationFactory;
+        _vpnDriverFactory = vpnDriverFactory;
+
         var settingsManager = appConfiguration.SettingsManager;
         var secureStorage = appConfiguration.SecureStorage;
 
@@ -43,12 +52,12 @@ public class LogicFactory : IAsyncDisposable
             NoIntroMessage = settingsManager.NoIntroMessage,
         };
 
-        StatusProvider = new StatusProvider(setupLogic, new LogPackageHandler(), settingsManager, secureStorage,
+        StatusProvider = new StatusProvider(setupLogic, new LogPackageHandler(LogsDirectory), settingsManager, secureStorage,
             appConfiguration.SystemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
 
         // The idle logic watches sessions, and only sessions made by the session factory (issue 7)
         // reach it.
-        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, null!);
+        SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(), sessionCollection, null!);
         // Assigned once: the setter subscribes the status provider each time it runs.
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
 
@@ -62,8 +71,7 @@ public class LogicFactory : IAsyncDisposable
     public static LogicFactory Proxy(AppConfiguration appConfiguration, Func<IVpnDriver> vpnDriverFactory,
         IVersionUpdateLogic versionUpdateLogic)
     {
-        return new LogicFactory(appConfiguration, versionUpdateLogic, default,
-            new SessionLogicFactory(appConfiguration, default, null, vpnDriverFactory));
+        return new LogicFactory(appConfiguration, versionUpdateLogic, default, null, vpnDriverFactory);
     }
 
     public StatusProvider StatusProvider { get; }
@@ -71,6 +79,12 @@ public class LogicFactory : IAsyncDisposable
     public SessionCollectionLogic SessionCollectionLogic { get; }
 
     public EmpowerLiveAppFactory EmpowerLiveAppFactory { get; }
+
+    /// <summary>
+    /// The folder the program's file logs are written to, which a log package is made from.
+    /// </summary>
+    private static string LogsDirectory =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Evsatix", "Logs");
 
     public async ValueTask DisposeAsync()
     {
