@@ -17,26 +17,17 @@ namespace Shared.Client.Logic.Factory;
 /// </summary>
 public class LogicFactory : IAsyncDisposable
 {
-    /// <summary>
-    /// How the sessions (issue 7) reach the VPN driver: the driver service's channel, or for the
-    /// proxy client a driver of its own.
-    /// </summary>
-    private readonly ITextCommunicationFactory? _vpnDriverCommunicationFactory;
-    private readonly Func<IVpnDriver>? _vpnDriverFactory;
-
     /// <param name="vpnDriverCommunicationFactory">Opens a channel to the VPN driver service.</param>
     public LogicFactory(AppConfiguration appConfiguration, ITextCommunicationFactory vpnDriverCommunicationFactory,
         IVersionUpdateLogic versionUpdateLogic, ClientType clientType = default)
-        : this(appConfiguration, versionUpdateLogic, clientType, vpnDriverCommunicationFactory, null)
+        : this(appConfiguration, versionUpdateLogic, clientType,
+            new SessionLogicFactory(appConfiguration, clientType, vpnDriverCommunicationFactory, null))
     {
     }
 
     private LogicFactory(AppConfiguration appConfiguration, IVersionUpdateLogic versionUpdateLogic, ClientType clientType,
-        ITextCommunicationFactory? vpnDriverCommunicationFactory, Func<IVpnDriver>? vpnDriverFactory)
+        SessionLogicFactory sessionLogicFactory)
     {
-        _vpnDriverCommunicationFactory = vpnDriverCommunicationFactory;
-        _vpnDriverFactory = vpnDriverFactory;
-
         var settingsManager = appConfiguration.SettingsManager;
         var secureStorage = appConfiguration.SecureStorage;
 
@@ -57,7 +48,7 @@ public class LogicFactory : IAsyncDisposable
 
         // The idle logic watches sessions, and only sessions made by the session factory (issue 7)
         // reach it.
-        SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(), sessionCollection, null!);
+        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, null!);
         // Assigned once: the setter subscribes the status provider each time it runs.
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
 
@@ -71,7 +62,8 @@ public class LogicFactory : IAsyncDisposable
     public static LogicFactory Proxy(AppConfiguration appConfiguration, Func<IVpnDriver> vpnDriverFactory,
         IVersionUpdateLogic versionUpdateLogic)
     {
-        return new LogicFactory(appConfiguration, versionUpdateLogic, default, null, vpnDriverFactory);
+        return new LogicFactory(appConfiguration, versionUpdateLogic, default,
+            new SessionLogicFactory(appConfiguration, default, null, vpnDriverFactory));
     }
 
     public StatusProvider StatusProvider { get; }
