@@ -56,11 +56,8 @@ public class CurrentStateView
     [JsonPropertyName("currentCollective")]
     public string? CurrentCollective { get; init; }
 
-    /// <summary>
-    /// Ids of the profiles of the setup.
-    /// </summary>
     [JsonPropertyName("profiles")]
-    public List<string?> Profiles { get; init; } = [];
+    public List<ProfileView> Profiles { get; init; } = [];
 
     [JsonPropertyName("updateClient")]
     public JsonElement? UpdateClient { get; init; }
@@ -83,35 +80,54 @@ public class CurrentStateView
     [JsonPropertyName("appShortcuts")]
     public JsonElement? AppShortcuts { get; init; }
 
+    /// <summary>
+    /// A part that cannot be read now (as a session member without a session) is sent empty
+    /// rather than holding back the rest.
+    /// </summary>
     public static CurrentStateView From(StatusProvider statusProvider)
     {
         var appSettings = statusProvider.AppSettings;
         return new CurrentStateView
         {
             ClientType = appSettings.ClientType.ToString(),
-            ConnectionStatus = statusProvider.ConnectionStatus.ToString(),
-            Suspended = statusProvider.Suspended,
+            ConnectionStatus = Read(() => statusProvider.ConnectionStatus.ToString(), null),
+            Suspended = Read(() => statusProvider.Suspended, false),
             AutoStart = appSettings.AutoStart,
             AutoSaml = appSettings.AutoSaml,
             PinCaching = appSettings.PinCaching,
             NoIntroMessage = appSettings.NoIntroMessage,
             ShouldAutoLogin = statusProvider.ShouldAutoLogin,
-            ProfileSelectionOngoing = statusProvider.ProfileSelectionOngoing,
-            HasPendingVersionUpdate = statusProvider.HasPendingVersionUpdate,
-            HelpUrl = statusProvider.HelpUrl,
-            CurrentCollective = statusProvider.CurrentCollective,
-            Profiles = statusProvider.SetupLogic.ListProfiles().Select(profile => (string?)profile.ExtractedId).ToList(),
+            ProfileSelectionOngoing = Read(() => statusProvider.ProfileSelectionOngoing, false),
+            HasPendingVersionUpdate = Read(() => statusProvider.HasPendingVersionUpdate, false),
+            HelpUrl = Read(() => statusProvider.HelpUrl, null),
+            CurrentCollective = Read(() => statusProvider.CurrentCollective, null),
+            Profiles = Read(() => statusProvider.SetupLogic.ListProfiles()
+                .Select(profile => new ProfileView { Id = profile.ExtractedId, Name = profile.Name })
+                .ToList(), []),
             UpdateClient = ToPart(appSettings.UpdateClientData),
             LastProfileSwitch = ToPart(appSettings.LastProfileSwitch),
-            PendingActions = statusProvider.GetPendingConsumerActions()
+            PendingActions = Read(() => statusProvider.GetPendingConsumerActions()
                 .Select(action => ToPart(action))
                 .Where(part => part != null)
                 .Select(part => part!.Value)
-                .ToList(),
-            SessionDetails = ToPart(statusProvider.SessionDetailsHandler.SessionDetails),
-            ClientSettings = ToPart(statusProvider.ClientSettings),
-            AppShortcuts = ToPart(statusProvider.AppShortcutStore),
+                .ToList(), []),
+            SessionDetails = Read(() => ToPart(statusProvider.SessionDetailsHandler.SessionDetails), null),
+            ClientSettings = Read(() => ToPart(statusProvider.ClientSettings), null),
+            AppShortcuts = Read(() => ToPart(statusProvider.AppShortcutStore), null),
         };
+    }
+
+    private static T Read<T>(Func<T> read, T fallback)
+    {
+        try
+        {
+            return read();
+        }
+        catch (Exception e)
+        {
+            Log.Debug($"Left a part out of the UI state: {e.Message}");
+            return fallback;
+        }
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Exceptions;
 using Shared.Client.Url;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
