@@ -17,9 +17,9 @@ public class RemoveLoginErrorContractLogic : EmpowerContractLogic<RespondGeneric
 
     protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        if (loginAction is UserAction userAction)
+        if (loginAction != null)
         {
-            userAction.ErrorMessage = null;
+            loginAction.ErrorMessage = null;
         }
 
         statusProvider.SendCurrentState();
