@@ -7,7 +7,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 /// <summary>
-/// Sends the UI the current state again, which carries the session's entitlements.
+/// Sends the UI the client's current state again, so that it shows what the session now holds.
 /// </summary>
 public class GetEntitlementsContractLogic : EmpowerContractLogic<EmptyContract>
 {
