@@ -13,6 +13,7 @@ public abstract class ApplicationContext : IAsyncDisposable
     private static readonly TimeSpan TickInterval = TimeSpan.FromMilliseconds(100);
 
     private readonly CancellationTokenSource _exit = new();
+    private readonly object _exitLock = new();
     private readonly bool _exitOnShutdownRequest;
     private Task? _businessLogic;
     private string? _lastTickError;
@@ -57,7 +58,7 @@ public abstract class ApplicationContext : IAsyncDisposable
 
     protected void RequestExit()
     {
-        lock (_exit)
+        lock (_exitLock)
         {
             if (_disposed || _exit.IsCancellationRequested)
             {
@@ -71,6 +72,14 @@ public abstract class ApplicationContext : IAsyncDisposable
 
     public virtual async ValueTask DisposeAsync()
     {
+        lock (_exitLock)
+        {
+            if (_disposed)
+            {
+                return;
+            }
+        }
+
         RequestExit();
         await WaitForBusinessLogicThreadAsync().ConfigureAwait(false);
 
@@ -81,13 +90,12 @@ public abstract class ApplicationContext : IAsyncDisposable
 
         await LogicFactory.DisposeAsync().ConfigureAwait(false);
 
-        lock (_exit)
+        lock (_exitLock)
         {
             _disposed = true;
         }
 
         _exit.Dispose();
-        GC.SuppressFinalize(this);
     }
 
     private async Task RunBusinessLogicAsync(TaskCompletionSource started)
