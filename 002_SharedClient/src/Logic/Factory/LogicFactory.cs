@@ -1,5 +1,6 @@
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Session;
