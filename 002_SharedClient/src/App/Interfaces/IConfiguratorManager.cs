@@ -1,3 +1,5 @@
+using Shared.Client.Tokens;
+
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
@@ -5,4 +7,9 @@ namespace Shared.Client.App.Interfaces;
 /// </summary>
 public interface IConfiguratorManager
 {
+    Credentials GetCredentials();
+
+    void StoreCredentials(Credentials credentials);
+
+    void RemoveCredentials();
 }

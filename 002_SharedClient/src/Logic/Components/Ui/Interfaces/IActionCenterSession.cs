@@ -1,0 +1,13 @@
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.Logic.Components.Ui.Interfaces;
+
+/// <summary>
+/// What an interface request may do with the actions of the current session.
+/// </summary>
+public interface IActionCenterSession
+{
+    List<IAction> GetPendingConsumerActions();
+
+    IUserAction GetUserActionFromId(string id);
+}
