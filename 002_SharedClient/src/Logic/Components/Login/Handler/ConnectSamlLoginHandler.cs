@@ -1,4 +1,6 @@
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Exceptions;
@@ -24,6 +26,14 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
     /// validation as a failed provider login rather than starting another web login.
     /// </summary>
     private bool _tryProviderLogin;
+
+    public ConnectSamlLoginHandler(IActionCenter actionCenter, AppSettings appSettings, IControllerLoginApi controllerLoginApi,
+        LoginData loginData, SamlProvider provider, ProviderHandlerFactory providerHandlerFactory)
+        : base(actionCenter, appSettings, controllerLoginApi, loginData)
+    {
+        _provider = provider;
+        _providerHandlerFactory = providerHandlerFactory;
+    }
 
     protected override async Task HandleCancelAsync(ExternalLoginAction action)
     {

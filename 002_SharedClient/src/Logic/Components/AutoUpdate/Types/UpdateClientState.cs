@@ -1,0 +1,11 @@
+namespace Shared.Client.Logic.Components.AutoUpdate.Types;
+
+/// <summary>
+/// Where a client update stands.
+/// </summary>
+public enum UpdateClientState
+{
+    Downloading,
+    Complete,
+    Error,
+}
