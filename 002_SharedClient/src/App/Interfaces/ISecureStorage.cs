@@ -12,9 +12,10 @@ public interface ISecureStorage
     event Action OnReload;
 
     /// <summary>
-    /// Replaces the stored data with a blob that an earlier run handed to the interface.
+    /// Replaces the stored data with a blob that an earlier run handed to the interface. Only the
+    /// storage of a web client keeps its data in the interface.
     /// </summary>
-    void SaveFromBlob(string blob);
+    void SaveFromBlob(string blob) => throw new NotSupportedException("This storage is not kept by the interface.");
 
     void StoreCaCertificate(string hostname, string base64EncodedCaCertificate);
 

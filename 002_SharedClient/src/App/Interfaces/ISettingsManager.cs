@@ -11,9 +11,10 @@ public interface ISettingsManager
     bool IsService { get; }
 
     /// <summary>
-    /// True when the client serves a web interface, whose profiles come from the browser.
+    /// True when the client serves a web interface, whose profiles come from the browser. Only
+    /// the settings of a web client say so.
     /// </summary>
-    bool IsWeb { get; }
+    bool IsWeb => false;
 
     /// <summary>
     /// Id of the profile selected last.
