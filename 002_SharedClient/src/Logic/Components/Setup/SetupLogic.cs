@@ -518,7 +518,11 @@ public class SetupLogic
                 // RunSynchronously stores a task's exception in the task instead of throwing it
                 // here. A failing step therefore does not stop the loop, and callers holding the
                 // task observe the failure.
-                processingTask.RunSynchronously();
+                // A task started elsewhere (the web reload) runs by itself and is not run again.
+                if (processingTask.Status == TaskStatus.Created)
+                {
+                    processingTask.RunSynchronously();
+                }
                 // Listeners are notified after every task, not once per drain.
                 OnSetupUpdated?.Invoke();
             }

@@ -195,7 +195,7 @@ namespace Shared.Client.Logic.Components.Ui
             // is no session.
             if (SessionDetailsHandler != null)
             {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
 
             // With no session, nothing new is subscribed and the interface stays unsubscribed
@@ -206,7 +206,7 @@ namespace Shared.Client.Logic.Components.Ui
                 return;
             }
 
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             // Pushes the new session's web status to the interface right away, without waiting for
             // its first change.
             OnWebStatusUpdated?.Invoke();
@@ -238,7 +238,7 @@ namespace Shared.Client.Logic.Components.Ui
         public void Logout(bool clearCredentials)
         {
             Log.Debug("Logging out");
-            _sessionCollectionLogic.Logout(clearCredentials);
+            _sessionCollectionLogic.Logout(clearCredentials, null);
             // Profile reloads asked for while connected are held back and run here, once the
             // session has logged out.
             if (_profilesNeedReload)
@@ -368,6 +368,18 @@ namespace Shared.Client.Logic.Components.Ui
             // Set after OnReady and the state push, so handlers of those still see the old
             // auto-login value.
             ShouldAutoLogin = readyParams.AutoLogin;
+        }
+
+        /// <summary>
+        /// Forgetting drops the stored credentials of the selected profile; keeping leaves them.
+        /// </summary>
+        public void SetKeepCredentials(bool keepCredentials)
+        {
+            var profileId = _sessionCollection.SelectedProfile?.ExtractedId;
+            if (!keepCredentials && profileId != null)
+            {
+                _secureStorage.RemoveCredentials(profileId);
+            }
         }
 
         public void SetAutoStart(bool autoStart)
@@ -553,6 +565,11 @@ namespace Shared.Client.Logic.Components.Ui
             }
             
             OnSendSamlLink?.Invoke(url, instance);
+        }
+
+        private void NotifyOnWebStatusUpdated()
+        {
+            OnWebStatusUpdated?.Invoke();
         }
 
         private void NotifyOnSendWeblink(string url)
