@@ -1,3 +1,5 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+
 namespace Shared.Client.Logic.Components.UserAction.Types;
 
 /// <summary>
