@@ -52,6 +52,11 @@ public interface ISettingsManager
     TimeoutSettings TimeoutSettings { get; }
 
     /// <summary>
+    /// True while a downloaded client version waits to be installed.
+    /// </summary>
+    bool HasPendingVersionUpdate { get; set; }
+
+    /// <summary>
     /// Removes the settings that a service side configuration replaces.
     /// </summary>
     void Wipe();
