@@ -156,7 +156,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
 
     protected Task FinishAsync(LoginState state)
     {
-        return FinishAsync(new(state));
+        return FinishAsync(new LoginHandlerResult(state));
     }
 
     protected async Task FinishAsync(LoginHandlerResult result)

@@ -1,4 +1,5 @@
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 
