@@ -1,5 +1,3 @@
-using Shared.Client.Logic.Components.Controller.Contracts;
-
 namespace Shared.Client.Logic.Components.UserAction.Types;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using Shared.Client.Logic.Components.Ui.Types;
 
-namespace Shared.Client.Logic.Components.Ui;
+namespace Shared.Client.Logic.Components.Ui.Interfaces;
 
 /// <summary>
 /// Signals a logout; removeCredentials tells whether stored credentials go too.
