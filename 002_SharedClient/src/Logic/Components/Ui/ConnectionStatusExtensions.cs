@@ -1,4 +1,4 @@
-namespace Shared.Client.Logic.Components.Ui.Extensions;
+namespace Shared.Client.Logic.Components.Ui;
 
 public static class ConnectionStatusExtensions
 {
