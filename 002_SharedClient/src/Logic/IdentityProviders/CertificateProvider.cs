@@ -20,5 +20,6 @@ public class CertificateProvider : IdentityProvider
     [JsonIgnore]
     public SecureCertificate SecureCertificate { get; set; }
 
+    [JsonIgnore]
     public override bool RequireUiAction => false;
 }

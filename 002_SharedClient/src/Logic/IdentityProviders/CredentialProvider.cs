@@ -20,6 +20,7 @@ public class CredentialProvider : IdentityProvider
     [JsonIgnore]
     public Credentials Credentials { get; set; }
 
+    [JsonIgnore]
     public override bool RequireUiAction => false;
 
     public override void DiscardToken(bool discardCredentials = false)

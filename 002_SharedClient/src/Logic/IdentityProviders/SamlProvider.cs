@@ -27,6 +27,7 @@ public class SamlProvider : IdentityProvider
 
     public string Username { get; set; }
 
+    [JsonIgnore]
     public override bool RequireUiAction => true;
 
     public override void DiscardToken(bool discardCredentials = false)
