@@ -16,6 +16,8 @@ namespace Stratus.WindowsClient.Application.Service
             _service = service;
             ServiceName = name;
             CanStop = true;
+            // Session logon and logoff reach OnSessionChange only when asked for.
+            CanHandleSessionChangeEvent = true;
         }
 
         /// <summary>
