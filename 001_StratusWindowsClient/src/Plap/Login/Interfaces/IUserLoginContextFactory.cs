@@ -1,0 +1,8 @@
+using Stratus.WindowsClient.WindowsUtils;
+
+namespace Stratus.WindowsClient.Plap.Login.Interfaces;
+
+public interface IUserLoginContextFactory
+{
+    UserLoginContext Create(WindowsUser windowsUser);
+}
