@@ -12,7 +12,6 @@ using Shared.Proxy;
 using Shared.Ssl;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Application.Utility;
-using Stratus.WindowsClient.Contracts;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Proxy;
 using Stratus.WindowsClient.Resources;

@@ -11,7 +11,6 @@ using Shared.FIDO2;
 using Shared.Ssl;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Application.Utility;
-using Stratus.WindowsClient.Contracts;
 using Stratus.WindowsClient.Migration;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Resources;

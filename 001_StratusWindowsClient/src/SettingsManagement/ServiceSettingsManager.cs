@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Shared.Cryptography.X509Certificates;
 using Shared.Client;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Stratus.WindowsClient.Resources;
-using Stratus.WindowsClient.WindowsUtils.API.DPAPI;
-using Stratus.WindowsClient.WindowsUtils.API.WinStation;
 
 namespace Stratus.WindowsClient.SettingsManagement;
 

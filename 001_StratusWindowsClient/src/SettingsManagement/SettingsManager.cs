@@ -8,7 +8,6 @@ using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.WindowsUtils.Registry;
 using Microsoft.Win32;
 using Shared.Client;
-using Stratus.WindowsClient.Configuration;
 using Stratus.WindowsClient.WindowsUtils;
 using ApplicationSettings = Torlavio.Stratus.WindowsClient.Properties.Application;
 
@@ -103,7 +102,8 @@ public class SettingsManager : ISettingsManager
             var logLevel = LogLevel.Info;
             try
             {
-                Enum.TryParse(ApplicationSettings.Default.LogLevel, true, out logLevel);
+                if (!Enum.TryParse(ApplicationSettings.Default.LogLevel, true, out logLevel))
+                    logLevel = LogLevel.Info;
             }
             catch (Exception)
             {
@@ -165,6 +165,25 @@ public class SettingsManager : ISettingsManager
         set
         {
             ApplicationSettings.Default.AutoSaml = value;
+            SaveApplicationSetting();
+        }
+    }
+
+    /// <summary>
+    /// The desktop client is not the web client.
+    /// </summary>
+    public bool IsWeb => false;
+
+    public bool NoIntroMessage
+    {
+        get
+        {
+            SetApplicationKey();
+            return ApplicationSettings.Default.NoIntroMessage;
+        }
+        set
+        {
+            ApplicationSettings.Default.NoIntroMessage = value;
             SaveApplicationSetting();
         }
     }

@@ -4,7 +4,6 @@ using Shared.Client.App.Interfaces;
 using Shared.Debug;
 using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.WindowsUtils;
-using Stratus.WindowsClient.WindowsUtils.API.WinStation;
 using Stratus.WindowsClient.WindowsUtils.Registry;
 using Microsoft.Win32;
 

@@ -18,6 +18,12 @@ namespace Stratus.WindowsClient.Updater
     {
         private SettingsManager _settingsManager;
 
+        public WindowsVersionUpdateLogic(SettingsManager settingsManager, string installerDownloadTempPath)
+            : base(settingsManager, installerDownloadTempPath)
+        {
+            _settingsManager = settingsManager;
+        }
+
         protected override bool OnTriggerUpdate(string url)
         {
             if (!Directory.Exists(InstallerDownloadTempPath))

@@ -1,10 +1,8 @@
 using Microsoft.Win32;
 using Optional;
-using Stratus.WindowsClient.CommonHelpers;
 using Stratus.WindowsClient.Resources;
 using Stratus.WindowsClient.SystemInformation.DeviceId.Interfaces;
 using Stratus.WindowsClient.WindowsUtils.Registry;
-using static Stratus.WindowsClient.SystemInformation.DeviceId.Tools.DeviceIdTools;
 
 namespace Stratus.WindowsClient.SystemInformation.DeviceId;
 
