@@ -293,6 +293,15 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         remove { }
     }
 
+    /// <summary>
+    /// The desktop client keeps its secrets itself; a storage blob, which only a browser-based
+    /// client keeps with its UI, is not taken.
+    /// </summary>
+    public void SaveFromBlob(string blob)
+    {
+        Log.Info("Ignoring the storage blob from the UI.");
+    }
+
     /// <summary> Clears secure storage of all content. </summary>
     public void Wipe()
     {
