@@ -6,7 +6,11 @@
  * GetNamedPipeClientProcessId: a pipe is a Unix socket here; the peer's process id comes from
  * SO_PEERCRED.
  * OpenProcess / QueryFullProcessImageNameW / CloseHandle: a process handle holds a process id
- * that /proc knows; its image is the target of /proc/<pid>/exe, returned as UTF-16. */
+ * that /proc knows; its image is the target of /proc/<pid>/exe, returned as UTF-16. CloseHandle
+ * releases any handle the stand-ins hand out (handles.h).
+ * TerminateProcess kills the process; WaitForSingleObject waits for a process to end, reaping it
+ * when it is this process's child.
+ * WTSGetActiveConsoleSessionId: the session that is active on seat0, or 0xFFFFFFFF. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <limits.h>
@@ -16,11 +20,21 @@
 #include <sys/socket.h>
 #include <sys/stat.h>
 #include <unistd.h>
+#include <signal.h>
+#include <time.h>
+#include <sys/wait.h>
+#include "handles.h"
 
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
 
-typedef struct { uint32_t pid; } process_handle;
+#define WAIT_OBJECT_0 0u
+#define WAIT_TIMEOUT 0x102u
+#define WAIT_FAILED 0xFFFFFFFFu
+#define INFINITE 0xFFFFFFFFu
+#define INVALID_SESSION 0xFFFFFFFFu
+
+typedef stub_handle process_handle;
 
 void *GetConsoleWindow(void)
 {
@@ -50,16 +64,14 @@ void *OpenProcess(uint32_t desiredAccess, int inheritHandle, uint32_t processId)
         errno = ERROR_INVALID_PARAMETER;
         return 0;
     }
-    process_handle *handle = malloc(sizeof *handle);
-    handle->pid = processId;
-    return handle;
+    return stub_handle_new(HANDLE_PROCESS, processId, 0);
 }
 
 int QueryFullProcessImageNameW(process_handle *process, uint32_t flags, uint16_t *exeName, int *size)
 {
     (void)flags;
     char link[64], target[PATH_MAX];
-    snprintf(link, sizeof link, "/proc/%u/exe", process->pid);
+    snprintf(link, sizeof link, "/proc/%u/exe", process->id);
     ssize_t length = readlink(link, target, sizeof target - 1);
     if (length < 0)
         return 0;
@@ -95,4 +107,48 @@ int CloseHandle(void *handle)
 {
     free(handle);
     return 1;
+}
+
+int TerminateProcess(process_handle *process, uint32_t exitCode)
+{
+    (void)exitCode;
+    if (!process || process->kind != HANDLE_PROCESS) {
+        errno = ERROR_INVALID_PARAMETER;
+        return 0;
+    }
+    return kill((pid_t)process->id, SIGKILL) == 0;
+}
+
+uint32_t WaitForSingleObject(process_handle *process, uint32_t milliseconds)
+{
+    if (!process || process->kind != HANDLE_PROCESS) {
+        errno = ERROR_INVALID_PARAMETER;
+        return WAIT_FAILED;
+    }
+    struct timespec start, now, pause = {0, 10 * 1000 * 1000};
+    clock_gettime(CLOCK_MONOTONIC, &start);
+    for (;;) {
+        int status;
+        pid_t reaped = waitpid((pid_t)process->id, &status, WNOHANG);
+        if (reaped == (pid_t)process->id)
+            return WAIT_OBJECT_0;
+        if (reaped < 0 && kill((pid_t)process->id, 0) != 0 && errno == ESRCH)
+            return WAIT_OBJECT_0;
+        clock_gettime(CLOCK_MONOTONIC, &now);
+        long elapsed = (now.tv_sec - start.tv_sec) * 1000 + (now.tv_nsec - start.tv_nsec) / 1000000;
+        if (milliseconds != INFINITE && elapsed >= (long)milliseconds)
+            return WAIT_TIMEOUT;
+        nanosleep(&pause, 0);
+    }
+}
+
+uint32_t WTSGetActiveConsoleSessionId(void)
+{
+    char path[512], value[64];
+    snprintf(path, sizeof path, "%s/seat0", stub_folder("EVSATIX_SEATS_DIR", "/run/systemd/seats"));
+    if (!stub_read_key(path, "ACTIVE", value, sizeof value))
+        return INVALID_SESSION;
+    char *end;
+    unsigned long id = strtoul(value, &end, 10);
+    return *value && !*end ? (uint32_t)id : INVALID_SESSION;
 }
