@@ -25,6 +25,15 @@ public static class CertificateExtensions
         return certificate.GetCertHashString(HashAlgorithmName.SHA256);
     }
 
+    /// <summary>
+    /// The lower-case SHA-256 fingerprint of a Base64 DER certificate.
+    /// </summary>
+    public static string GetSha256ThumbprintLower(this string base64Certificate)
+    {
+        using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(base64Certificate));
+        return certificate.GetSha256Thumbprint().ToLowerInvariant();
+    }
+
     public static string GetSimpleName(this X509Certificate2 certificate)
     {
         return certificate.GetNameInfo(X509NameType.SimpleName, false);
