@@ -38,7 +38,7 @@ public class PlapShortcutLauncher: IShortcutHandler
         }
         catch (Exception e)
         {
-            Log.Error($"Failed to launch application as user ${e.Message}");
+            Log.Error($"Failed to launch application as user {e.Message}");
             
             return false;
         }

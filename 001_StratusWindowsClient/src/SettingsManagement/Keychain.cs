@@ -163,7 +163,7 @@ public class Keychain
         foreach (Credential credential in credentialSet)
         {
             string target = credential.Target.Replace(oldPrefix, newPrefix);
-            Log.Info($"Renaming credential '${credential.Target}' to '${target}'.");
+            Log.Info($"Renaming credential '{credential.Target}' to '{target}'.");
             // The entry must be deleted under its old target before the target is changed,
             // otherwise the old entry would remain alongside the new one.
             credential.Delete();

@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
+using Stratus.WindowsClient.WindowsUtils.Installer;
 
 namespace Stratus.WindowsClient.Updater
 {
@@ -42,7 +43,7 @@ namespace Stratus.WindowsClient.Updater
 
         private Task OnDownloadErrorAsync(Exception exception)
         {
-            Log.Error($"Client update download error: ${_downloadUrl} , ${exception.Message}");
+            Log.Error($"Client update download error: {_downloadUrl} , {exception.Message}");
             Log.Debug(exception.ToString());
             OnUpdateError();
             return Task.CompletedTask;

@@ -87,7 +87,7 @@ namespace Stratus.WindowsClient.Updater
             {
                 // The pending flag is cleared before sending, so it stays false even if the
                 // request fails.
-                SettingsManager.HasPendingVersionUpdate = false;
+                _settingsManager.HasPendingVersionUpdate = false;
                 if (await updaterClientConnection.TryUpdateAsync(updateFilePath).ConfigureAwait(false))
                 {
                     return (true, null);

@@ -112,8 +112,8 @@ public class DpApiStorage<T>
                 }
                 catch (CryptographicException ex)
                 {
-                    Log.Error("Failed to decrypt using DPAPI. Deleting the encrypted file to recreate it later. " + ex.Message);
-                    File.Delete(_filePath);
+                    Log.Error("Failed to decrypt using DPAPI. Emptying the encrypted file so it is written anew. " + ex.Message);
+                    File.WriteAllBytes(_filePath, Array.Empty<byte>());
                     return Option.None<T>();
                 }
             }
