@@ -73,7 +73,7 @@ public class SystemInformationProvider : ISystemInformationProvider
     /// <summary>
     /// The DNS suffixes of those adapters, each once.
     /// </summary>
-    public List<string> GetFilteredDnsSuffixes()
+    public IEnumerable<string> GetFilteredDnsSuffixes()
     {
         return GetFilteredNetworkInterfaces()
             .Select(adapter => adapter.GetIPProperties().DnsSuffix)
