@@ -18,6 +18,12 @@ namespace Stratus.WindowsClient.Updater
     {
         private SettingsManager _settingsManager;
 
+        public WindowsVersionUpdateLogic(SettingsManager settingsManager, string installerDownloadTempPath)
+            : base(settingsManager, installerDownloadTempPath)
+        {
+            _settingsManager = settingsManager;
+        }
+
         protected override bool OnTriggerUpdate(string url)
         {
             if (!Directory.Exists(InstallerDownloadTempPath))
@@ -81,7 +87,7 @@ namespace Stratus.WindowsClient.Updater
             {
                 // The pending flag is cleared before sending, so it stays false even if the
                 // request fails.
-                SettingsManager.HasPendingVersionUpdate = false;
+                _settingsManager.HasPendingVersionUpdate = false;
                 if (await updaterClientConnection.TryUpdateAsync(updateFilePath).ConfigureAwait(false))
                 {
                     return (true, null);
