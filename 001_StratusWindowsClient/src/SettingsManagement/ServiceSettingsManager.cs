@@ -150,7 +150,7 @@ public class ServiceSettingsManager : SettingsManager, IConfiguratorSettingsMana
 
     public List<SecureCertificate> GetLocalComputerCertificates()
     {
-        return _storage.FetchAuthenticationCertificates(localComputerStore: true);
+        return _storage.FetchAuthenticationCertificates(useLocalComputerCertificateStore: true);
     }
 
     public void ReloadConfiguration()

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.DeviceClaims.Types;
 using Shared.Debug;
 using Shared.Utility.Version;
 using Stratus.WindowsClient.Plap;
@@ -36,6 +37,16 @@ public class SystemInformationProvider : ISystemInformationProvider
     /// The device id, or null when none can be found.
     /// </summary>
     public string? DeviceId => _deviceIdRetriever.RetrieveDeviceId().Match(id => id, () => (string?)null);
+
+    /// <summary>
+    /// This machine's device id, operating system and UI language.
+    /// </summary>
+    public DeviceInfo DeviceInfo => new()
+    {
+        DeviceId = DeviceId!,
+        Os = System.Runtime.InteropServices.RuntimeInformation.OSDescription,
+        Locale = System.Globalization.CultureInfo.CurrentUICulture.Name
+    };
 
     /// <summary>
     /// Installed to run as an always-on service.
@@ -73,7 +84,7 @@ public class SystemInformationProvider : ISystemInformationProvider
     /// <summary>
     /// The DNS suffixes of those adapters, each once.
     /// </summary>
-    public IEnumerable<string> GetFilteredDnsSuffixes()
+    public List<string> GetFilteredDnsSuffixes()
     {
         return GetFilteredNetworkInterfaces()
             .Select(adapter => adapter.GetIPProperties().DnsSuffix)

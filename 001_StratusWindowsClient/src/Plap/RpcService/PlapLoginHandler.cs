@@ -5,6 +5,7 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Extensions;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Service;
 using Shared.Client.Tokens;

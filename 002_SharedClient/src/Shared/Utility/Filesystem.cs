@@ -116,4 +116,21 @@ public static class Filesystem
             CopyFiles(subFolder.FullName, Path.Combine(destination, subFolder.Name));
         }
     }
+
+    /// <summary>
+    /// True when the path is a symbolic link or junction; with includeParents, also when one of
+    /// the folders above it is.
+    /// </summary>
+    public static bool IsLink(this string path, bool includeParents)
+    {
+        for (var info = new DirectoryInfo(path); info != null; info = includeParents ? info.Parent : null)
+        {
+            if (info.Exists && (info.LinkTarget != null || info.Attributes.HasFlag(FileAttributes.ReparsePoint)))
+            {
+                return true;
+            }
+        }
+
+        return false;
+    }
 }
