@@ -27,7 +27,7 @@ namespace Stratus.WindowsClient
             // PlapBackwardCompatibilityOptions derives from PlapOptions, so the PlapOptions branch
             // takes both forms.
             return await parser.MapResultAsync(
-                (ClientOptions _) => throw new NotImplementedException("issue 5"),
+                (ClientOptions o) => RunAsync(new WindowsApplication(o), o.LogLevel),
                 (HeadlessOptions _) => throw new NotImplementedException("issue 10"),
                 (PlapOptions _) => throw new NotImplementedException("issue 11"),
                 (PlapBackwardCompatibilityOptions _) => throw new NotImplementedException("issue 11"),
@@ -38,6 +38,20 @@ namespace Stratus.WindowsClient
         }
 
         private static async Task<int> RunAsync(IWindowsApplication application, string? logLevel)
+        {
+            try
+            {
+                return await RunLifecycleAsync(application, logLevel).ConfigureAwait(false);
+            }
+            catch (ApplicationException e)
+            {
+                // A mode refuses to run, e.g. a second client instance; it has logged why.
+                Log.Info($"Ending: {e.Message}");
+                return -1;
+            }
+        }
+
+        private static async Task<int> RunLifecycleAsync(IWindowsApplication application, string? logLevel)
         {
             application.SetupLog(logLevel?.ToLogLevel() ?? LogLevel.Info);
             // Migration runs before the configuration reads the settings and before the update

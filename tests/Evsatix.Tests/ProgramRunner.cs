@@ -37,6 +37,7 @@ public sealed class ProgramRunner : IDisposable
         }
 
         startInfo.Environment["XDG_CONFIG_HOME"] = ConfigFolder;
+        startInfo.Environment["XDG_DATA_HOME"] = Path.Combine(ConfigFolder, "data");
         startInfo.Environment.Remove("DISPLAY");
         startInfo.Environment.Remove("WAYLAND_DISPLAY");
         foreach (var (name, value) in environment ?? new Dictionary<string, string>())

@@ -6,8 +6,10 @@ using System.Runtime.CompilerServices;
 namespace Torlavio.Stratus.WindowsClient.Properties
 {
     /// <summary>
-    /// The client's user-scoped settings, kept in the user's user.config.
+    /// The client's user-scoped settings, kept in the user's roaming user.config, where the
+    /// migration looks for them.
     /// </summary>
+    [SettingsManageability(SettingsManageability.Roaming)]
     [CompilerGenerated]
     [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "17.0.0.0")]
     internal sealed class Application : ApplicationSettingsBase

@@ -1,0 +1,103 @@
+// Stand-in for the Evsatix UI program: connects to the client's UI pipe, sends the JSON-RPC calls
+// given on the command line one after the other, and prints every line the client sends (replies
+// and notifications) until the last reply has come and the client has been quiet for a while.
+//
+//   EvsatixUi [--plap] [--quiet-ms N] <pipe name suffix> "<method> [json params]" ...
+//
+// The pipe is evsatix.ui.<suffix> (evsatix.plap.ui.<suffix> with --plap); params are a JSON
+// array or object. Exit code: 0 when every call got a result, 1 when one got an error, 2 when the
+// connection could not be made or was lost.
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+var arguments = args.ToList();
+var plap = arguments.Remove("--plap");
+var quietMs = 1000;
+var quietIndex = arguments.IndexOf("--quiet-ms");
+if (quietIndex >= 0)
+{
+    quietMs = int.Parse(arguments[quietIndex + 1]);
+    arguments.RemoveRange(quietIndex, 2);
+}
+
+if (arguments.Count < 1)
+{
+    Console.Error.WriteLine("usage: EvsatixUi [--plap] [--quiet-ms N] <pipe name suffix> \"<method> [json params]\" ...");
+    return 2;
+}
+
+var pipeName = (plap ? "evsatix.plap.ui." : "evsatix.ui.") + arguments[0];
+using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+try
+{
+    pipe.Connect(10000);
+}
+catch (Exception e)
+{
+    Console.Error.WriteLine($"Could not connect to '{pipeName}': {e.Message}");
+    return 2;
+}
+
+var reader = new StreamReader(pipe, new UTF8Encoding(false));
+var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+var failed = false;
+var id = 0;
+Task<string?>? pendingRead = null;
+
+foreach (var call in arguments.Skip(1))
+{
+    var space = call.IndexOf(' ');
+    var method = space < 0 ? call : call[..space];
+    var request = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++id, ["method"] = method };
+    if (space >= 0)
+    {
+        request["params"] = JsonNode.Parse(call[(space + 1)..]);
+    }
+
+    Console.WriteLine("> " + request.ToJsonString());
+    await writer.WriteLineAsync(request.ToJsonString());
+
+    // Lines are printed as they come until the reply to this call arrives.
+    while (true)
+    {
+        var line = await (pendingRead ?? reader.ReadLineAsync());
+        pendingRead = null;
+        if (line is null)
+        {
+            Console.Error.WriteLine("The client closed the connection.");
+            return 2;
+        }
+
+        Console.WriteLine("< " + line);
+        var message = JsonNode.Parse(line);
+        if (message?["id"]?.GetValueKind() == JsonValueKind.Number && message["id"]!.GetValue<int>() == id &&
+            message["method"] is null)
+        {
+            failed |= message["error"] is not null;
+            break;
+        }
+    }
+}
+
+// Notifications that follow the last reply are printed until the client is quiet.
+while (true)
+{
+    pendingRead ??= reader.ReadLineAsync();
+    if (await Task.WhenAny(pendingRead, Task.Delay(quietMs)) != pendingRead)
+    {
+        break;
+    }
+
+    var line = await pendingRead;
+    pendingRead = null;
+    if (line is null)
+    {
+        break;
+    }
+
+    Console.WriteLine("< " + line);
+}
+
+return failed ? 1 : 0;

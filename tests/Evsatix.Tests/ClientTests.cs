@@ -1,0 +1,128 @@
+using System.Diagnostics;
+
+namespace Evsatix.Tests;
+
+/// <summary>
+/// The client verb, driven through its UI pipe as the UI does.
+/// </summary>
+public class ClientTests
+{
+    private const string SettingsSection = "Torlavio.Stratus.WindowsClient.Properties.Application";
+
+    private static (string Output, int ExitCode) RunUntilQuit(ProgramRunner runner, Action<UiConnection> session,
+        params string[] args)
+    {
+        var name = Guid.NewGuid().ToString("N");
+        using var client = runner.Start(null, ["client", "-u", name, .. args]);
+        var output = client.StandardOutput.ReadToEndAsync();
+        try
+        {
+            using var ui = new UiConnection("evsatix.ui." + name);
+            session(ui);
+            ui.Send("quit");
+            Assert.True(client.WaitForExit(20000));
+        }
+        finally
+        {
+            if (!client.HasExited)
+            {
+                client.Kill(true);
+            }
+        }
+
+        return (output.Result, client.ExitCode);
+    }
+
+    private static string UserConfig(params (string Name, string Value)[] settings) =>
+        $"""
+         <?xml version="1.0" encoding="utf-8"?>
+         <configuration>
+           <configSections>
+             <sectionGroup name="userSettings" type="System.Configuration.UserSettingsGroup, System.Configuration.ConfigurationManager">
+               <section name="{SettingsSection}" type="System.Configuration.ClientSettingsSection, System.Configuration.ConfigurationManager" allowExeDefinition="MachineToLocalUser" requirePermission="false" />
+             </sectionGroup>
+           </configSections>
+           <userSettings>
+             <{SettingsSection}>
+               {string.Join(Environment.NewLine, settings.Select(s => $"<setting name=\"{s.Name}\" serializeAs=\"String\">{Environment.NewLine}<value>{s.Value}</value>{Environment.NewLine}</setting>"))}
+             </{SettingsSection}>
+           </userSettings>
+         </configuration>
+         """;
+
+    [Fact]
+    public void ReadyPushesTheStateAndQuitEndsTheProgram()
+    {
+        using var runner = new ProgramRunner();
+        var (_, code) = RunUntilQuit(runner, ui =>
+        {
+            ui.Call("ready");
+            var state = ui.LastNotification("currentState")!["params"]!;
+            Assert.Equal("Idle", state["connectionStatus"]!.GetValue<string>());
+            Assert.False(state["autoSaml"]!.GetValue<bool>());
+
+            ui.Call("setAutoSaml", [true]);
+            Assert.True(ui.LastNotification("currentState")!["params"]!["autoSaml"]!.GetValue<bool>());
+        });
+
+        Assert.Equal(0, code);
+        // The setting is kept for the next start.
+        RunUntilQuit(runner, ui =>
+        {
+            ui.Call("ready");
+            Assert.True(ui.LastNotification("currentState")!["params"]!["autoSaml"]!.GetValue<bool>());
+        });
+    }
+
+    [Fact]
+    public void FirstStartMigratesTheOldConfigFolderAndUpgradesItsSettings()
+    {
+        using var runner = new ProgramRunner();
+        var oldFolder = Path.Combine(runner.ConfigFolder, "Evsatix", "Evsatix_SDP_Service_Url_old");
+        Directory.CreateDirectory(Path.Combine(oldFolder, "0.9.0.0"));
+        File.WriteAllText(Path.Combine(oldFolder, "0.9.0.0", "user.config"), UserConfig(("AutoSaml", "True"), ("PinCaching", "True")));
+
+        RunUntilQuit(runner, ui =>
+        {
+            ui.Call("ready");
+            var state = ui.LastNotification("currentState")!["params"]!;
+            Assert.True(state["autoSaml"]!.GetValue<bool>());
+            Assert.True(state["pinCaching"]!.GetValue<bool>());
+        });
+
+        Assert.False(Directory.Exists(oldFolder));
+        Assert.Contains("Apply migration file '1'", runner.ReadLog("log"));
+    }
+
+    [Fact]
+    public void LogLevelIsTheMoreVerboseOfSavedAndGivenUnlessTheRegistrySetsIt()
+    {
+        using var runner = new ProgramRunner();
+        // A first start writes the settings file of this version; its saved level is then raised.
+        RunUntilQuit(runner, _ => { });
+        var configFile = Directory.GetFiles(Path.Combine(runner.ConfigFolder, "Evsatix"), "user.config", SearchOption.AllDirectories).Single();
+        File.WriteAllText(configFile, UserConfig(("UpgradeRequired", "False"), ("LastMigration", "1"), ("LogLevel", "Debug")));
+
+        var (output, _) = RunUntilQuit(runner, ui => ui.Call("ready"), "-c", "-l", "info");
+        Assert.Contains("[Debug]", output);
+
+        var registry = Path.Combine(runner.ConfigFolder, "EvsatixHost", "registry");
+        Directory.CreateDirectory(registry);
+        File.WriteAllText(Path.Combine(registry, "LocalMachine.json"),
+            """{ "": { "HKLM\\Software\\\\EvsaTix\\\\\\LogLevel": "Warn" } }""");
+        (output, _) = RunUntilQuit(runner, ui => ui.Call("ready"), "-c", "-l", "debug");
+        Assert.DoesNotContain("[Debug]", output);
+        Assert.DoesNotContain("[Info]", output);
+    }
+
+    [Fact]
+    public void ASecondClientEndsWhileTheFirstRuns()
+    {
+        using var runner = new ProgramRunner();
+        RunUntilQuit(runner, ui =>
+        {
+            ui.Call("ready");
+            Assert.Equal(255, runner.Run(null, "client", "-u", "second").ExitCode);
+        });
+    }
+}
