@@ -28,7 +28,7 @@ namespace Stratus.WindowsClient
             // takes both forms.
             return await parser.MapResultAsync(
                 (ClientOptions o) => RunAsync(new WindowsApplication(o), o.LogLevel),
-                (HeadlessOptions _) => throw new NotImplementedException("issue 10"),
+                (HeadlessOptions o) => RunAsync(new HeadlessApplication(), o.LogLevel),
                 (PlapOptions _) => throw new NotImplementedException("issue 11"),
                 (PlapBackwardCompatibilityOptions _) => throw new NotImplementedException("issue 11"),
                 (UpdaterOptions o) => RunAsync(new UpdaterApplication(), o.LogLevel),

@@ -1,8 +1,12 @@
+using System.Configuration;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Debug;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Application.Utility;
+using Stratus.WindowsClient.Migration;
 using Stratus.WindowsClient.Resources;
+using Stratus.WindowsClient.SettingsManagement;
+using Settings = Torlavio.Stratus.WindowsClient.Properties.Application;
 
 namespace Stratus.WindowsClient.Application
 {
@@ -25,31 +29,68 @@ namespace Stratus.WindowsClient.Application
             }
         }
 
+        /// <summary>
+        /// The more verbose of the saved level (the configurator's "set -l") and the command-line
+        /// one, as the desktop client does.
+        /// </summary>
         public void SetupLog(LogLevel parsedLogLevel)
         {
-            throw new NotImplementedException("issue 10");
+            var savedLogLevel = new SettingsManager().LogLevel;
+            SetupServiceLog(savedLogLevel < parsedLogLevel ? savedLogLevel : parsedLogLevel, "service");
         }
 
         public bool UpgradeRequired()
-        {
-            throw new NotImplementedException("issue 10");
-        }
+            => Settings.Default.UpgradeRequired;
 
-        public Task MigrateAsync()
+        /// <summary>
+        /// Runs the system migrations, then takes the settings of the earlier version over.
+        /// </summary>
+        public async Task MigrateAsync()
         {
-            throw new NotImplementedException("issue 10");
+            await MigrationShared.RunMigrationAsync(MigrateType.System).ConfigureAwait(false);
+
+            Settings.Default.Reload();
+            try
+            {
+                Settings.Default.Upgrade();
+            }
+            catch (ConfigurationErrorsException ex)
+            {
+                Log.Warn($"Failed to upgrade the service configuration because: {ex.Message}. Skipping upgrade.");
+                Shared.Utility.Filesystem.RemoveFileIfExists(ex.Filename);
+            }
+
+            Settings.Default.UpgradeRequired = false;
+            Settings.Default.HasPendingVersionUpdate = false;
+            Settings.Default.Save();
+            Log.Debug("Migration finished");
         }
 
         public abstract WindowsLogicConfiguration CreateConfiguration();
 
+        /// <summary>
+        /// The services leave the device id retriever unset: then nothing is required.
+        /// </summary>
         public int CheckRequirements(WindowsLogicConfiguration configuration)
         {
-            throw new NotImplementedException("issue 10");
+            return configuration.DeviceIdRetriever is null
+                ? 0
+                : WindowsApplication.CheckRegularApplicationRequirements(configuration.DeviceIdRetriever);
         }
 
-        public Task<bool> CheckUpdateAvailableAsync(IVersionUpdateLogic versionLogic)
+        /// <summary>
+        /// The services update through their client logic, so they leave the configuration's
+        /// update logic unset: then no update is started here.
+        /// </summary>
+        public async Task<bool> CheckUpdateAvailableAsync(IVersionUpdateLogic versionLogic)
         {
-            throw new NotImplementedException("issue 10");
+            if (versionLogic is null || !versionLogic.HasPendingVersionUpdate())
+            {
+                return false;
+            }
+
+            var (isUpdating, _) = await versionLogic.StartUpdatingAsync().ConfigureAwait(false);
+            return isUpdating;
         }
 
         public abstract Task<int> Start(WindowsLogicConfiguration windowsConfig);

@@ -1,4 +1,5 @@
 using Shared.Client.Tokens;
+using Shared.Debug;
 
 namespace Shared.Client.App.Interfaces;
 
@@ -12,4 +13,36 @@ public interface IConfiguratorManager
     void StoreCredentials(Credentials credentials);
 
     void RemoveCredentials();
+
+    /// <summary>
+    /// The profile link the configurator set, or null.
+    /// </summary>
+    Uri? ControllerUrl { get; set; }
+
+    void RemoveControllerUrl();
+
+    void RemoveProfilesControlledByAdminCollectives();
+
+    /// <summary>
+    /// Removes the stored CA certificate of the controller host.
+    /// </summary>
+    void RemoveCaCert(string controllerUrl);
+
+    LogLevel LogLevel { get; set; }
+
+    /// <summary>
+    /// The simple name of the certificate to sign in with, or null or empty.
+    /// </summary>
+    string PreferredAuthenticationCertificateName { get; set; }
+
+    bool UseLocalComputerCertificateStore { get; set; }
+
+    /// <summary>
+    /// Imports a p12/pfx file; returns the name of the certificate stored, or null.
+    /// </summary>
+    string? StoreAuthenticationCert(string authenticationCertificatePath, string authenticationCertificatePassword);
+
+    void RemoveAuthenticationCertificateName();
+
+    List<SecureCertificate> GetLocalComputerCertificates();
 }

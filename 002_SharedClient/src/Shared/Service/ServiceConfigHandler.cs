@@ -1,4 +1,5 @@
 using Shared.Client.Logic.Components.Ui;
+using Shared.Debug;
 using Shared.Service.Configurator.Contracts;
 
 namespace Shared.Service;
@@ -22,7 +23,13 @@ public abstract class ServiceConfigHandler
     /// </summary>
     public virtual Task ReloadAsync()
     {
-        throw new NotImplementedException("issue 10");
+        Log.Info("Reloading the configuration.");
+        // Signed out with the credentials kept; the setup then makes and selects the profile
+        // from the stored configuration again, and its session signs in anew.
+        _statusProvider.Logout(false);
+        _statusProvider.CleanState();
+        _statusProvider.SetupLogic.RetrieveSetupAsync();
+        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -31,15 +38,15 @@ public abstract class ServiceConfigHandler
     public StatusResponseContract GetStatus(bool showDetails)
     {
         var error = GetError();
-        if (showDetails)
-        {
-            throw new NotImplementedException("issue 10");
-        }
-
         return new StatusResponseContract
         {
             Status = Suspended ? "Suspended" : GetConnectionStatus(),
             Errors = string.IsNullOrEmpty(error) ? new List<string>() : new List<string> { error },
+            // The sites of every session of the selected profile's group.
+            SiteDetails = showDetails
+                ? _statusProvider.AppSettings.Setup.GetSessionsForCurrentProfile()
+                    .SelectMany(sessionLogic => sessionLogic.SiteDetails).ToList()
+                : null,
         };
     }
 

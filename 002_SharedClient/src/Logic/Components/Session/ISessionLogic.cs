@@ -1,5 +1,6 @@
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -49,6 +50,12 @@ public interface ISessionLogic : IAsyncDisposable
     Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration);
 
     Task AbortPendingUserActionsAsync(Type actionType);
+
+    /// <summary>
+    /// The session's sites as a service's status report shows them: each site of its
+    /// configuration with the driver's state and gateway, and its entitlements.
+    /// </summary>
+    IReadOnlyList<SiteDetails> SiteDetails => throw new NotImplementedException("issue 8");
 
     /// <summary>
     /// Writes what the session knows into the folder of a log package.

@@ -194,7 +194,8 @@ public class Setup
     public IEnumerable<(ConfiguringCollectiveIdentifier, List<ProfileConfigurationContract>)> GetAndDeleteProfileConfigurations()
     {
         var configurations = new List<(ConfiguringCollectiveIdentifier, List<ProfileConfigurationContract>)>();
-        foreach (var (identifier, data) in _secureStorage.GetAndDeleteProfileConfigurations().ToList())
+        // A service's storage keeps none and answers null.
+        foreach (var (identifier, data) in _secureStorage.GetAndDeleteProfileConfigurations()?.ToList() ?? [])
         {
             try
             {
@@ -217,7 +218,7 @@ public class Setup
 
     public void DeleteProfileConfigurations()
     {
-        _ = _secureStorage.GetAndDeleteProfileConfigurations().ToList();
+        _ = _secureStorage.GetAndDeleteProfileConfigurations()?.ToList();
     }
 
     /// <summary>
