@@ -30,11 +30,21 @@ internal class HeadlessConfigHandler : ServiceConfigHandler
         statusProvider.OnPendingConsumerActionsUpdatedAsync += ConsumerActionsUpdatedAsync;
     }
 
-    public override Task ReloadAsync()
+    /// <summary>
+    /// A sign-in waiting for an answer, as after a wrong password, is answered again with the
+    /// configuration as it is now.
+    /// </summary>
+    public override async Task ReloadAsync()
     {
         _setupError = null;
         _loginError = null;
-        return base.ReloadAsync();
+        await base.ReloadAsync().ConfigureAwait(false);
+
+        var loginAction = PendingLoginAction;
+        if (loginAction is { Authenticating: false })
+        {
+            await RespondAsync(loginAction).ConfigureAwait(false);
+        }
     }
 
     protected override string GetError()
@@ -42,15 +52,18 @@ internal class HeadlessConfigHandler : ServiceConfigHandler
         return _loginError ?? _setupError ?? "";
     }
 
+    private ILoginAction? PendingLoginAction => _statusProvider.GetPendingConsumerActions().FindFirstLoginAction();
+
     private async Task ConsumerActionsUpdatedAsync()
     {
-        var loginAction = _statusProvider.GetPendingConsumerActions().FindFirstLoginAction();
+        var loginAction = PendingLoginAction;
         if (loginAction == null || loginAction.Authenticating)
         {
             return;
         }
 
-        // A failed sign-in comes back as the next login action, carrying the error.
+        // A failed sign-in comes back as the next login action, carrying the error; it is
+        // answered again when the configuration is reloaded.
         if (loginAction.ErrorMessage.HasError())
         {
             Log.Warn($"Sign-in failed: {loginAction.ErrorMessage.Message}");
@@ -58,6 +71,11 @@ internal class HeadlessConfigHandler : ServiceConfigHandler
             return;
         }
 
+        await RespondAsync(loginAction).ConfigureAwait(false);
+    }
+
+    private async Task RespondAsync(ILoginAction loginAction)
+    {
         if (_configuratorManager == null)
         {
             Log.Warn("No configuration to sign in with.");
@@ -66,7 +84,7 @@ internal class HeadlessConfigHandler : ServiceConfigHandler
 
         try
         {
-            Log.Info("Signing in with the configured credentials.");
+            Log.Info("Signing in with the configuration.");
             _loginError = null;
             await loginAction.PlapResponseAsync(_configuratorManager).ConfigureAwait(false);
             return;

@@ -172,6 +172,7 @@ public class ConfigureParser
 
         _configuratorManager.LogLevel = logLevel.Value;
         Log.Level = logLevel.Value;
+        Log.Info($"Log level set to {logLevel.Value}.");
         return Success($"Log level set to {logLevel.Value}");
     }
 
