@@ -93,6 +93,9 @@ public sealed class HeadlessTests : IDisposable
             Assert.Equal((0, Sections("[  SUCCESS  ]", "- Operation completed successfully.")), Configurator("reset", "-c"));
             Assert.Equal((0, Sections("[  CURRENT CONFIG  ]", "- No profile link is configured.",
                 "- No credentials or certificate are configured.")), Configurator("get", "-c"));
+            // Only details list the sites, here of no session.
+            Assert.Contains("\"siteDetails\": []", Configurator("get", "-d", "--json").Output);
+            Assert.Contains("\"siteDetails\": null", Configurator("get", "-s", "--json").Output);
             Assert.False(UpdaterPipeExists);
         });
 
