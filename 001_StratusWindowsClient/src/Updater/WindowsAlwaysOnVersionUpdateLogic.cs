@@ -37,13 +37,25 @@ namespace Stratus.WindowsClient.Updater
                 return false;
             }
 
-            // Nothing in this class sets the flag back after a pipe install, so later pipe
-            // requests and auto-updates are refused until an update callback resets it.
+            // A refused or failed pipe request sets the flag back; an accepted one keeps it until
+            // the service is replaced.
             _installReady = false;
 
-            // Pipe installs add " /A" to the silent arguments, giving "/S /O /X /A".
-            _installer = new Service.Installer(InstallerArgs + InstallerAutoStartArg);
-            return _installer.RunFromPath(filePath);
+            var accepted = false;
+            try
+            {
+                // Pipe installs add " /A" to the silent arguments, giving "/S /O /X /A".
+                _installer = new Service.Installer(InstallerArgs + InstallerAutoStartArg);
+                accepted = _installer.RunFromPath(filePath);
+                return accepted;
+            }
+            finally
+            {
+                if (!accepted)
+                {
+                    _installReady = true;
+                }
+            }
         }
 
         protected override bool CanTriggerUpdate()

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Resources;
 using Shared.Debug;
 using Stratus.WindowsClient.WindowsUtils.Installer;
 
@@ -59,10 +60,8 @@ namespace Stratus.WindowsClient.Updater
                 return Task.FromResult(false);
             }
 
-            _fileDownloader.Download(url, forceUpdate);
-            // The URL is recorded after Download is called, so a download error raised
-            // synchronously would log the previous URL.
             _downloadUrl = url;
+            _fileDownloader.Download(url, forceUpdate);
             return Task.FromResult(true);
         }
 
@@ -74,7 +73,7 @@ namespace Stratus.WindowsClient.Updater
         public virtual async Task<(bool, ErrorMessage?)> StartUpdatingAsync()
         {
             var result = await StartUpdatingAsync(_filePath).ConfigureAwait(false);
-            return (result, null);
+            return (result, result ? null : new ErrorMessage(DisplayMessages.ClientUpdateStartError));
         }
 
         /// <summary>

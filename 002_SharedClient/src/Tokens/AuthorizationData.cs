@@ -41,6 +41,12 @@ public class AuthorizationData
     public string? MessageOfTheDay { get; set; }
 
     /// <summary>
+    /// The client version the controller offers, when it offers one.
+    /// </summary>
+    [JsonPropertyName("clientUpdate")]
+    public ClientUpdateContract? ClientUpdate { get; set; }
+
+    /// <summary>
     /// A new claims token, when the controller renewed it with the authorization.
     /// </summary>
     [JsonPropertyName("claimsToken")]

@@ -1,11 +1,12 @@
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Resources;
 
 namespace Shared.Client.Logic.Components.AutoUpdate;
 
 /// <summary>
 /// The update logic of a client without an update service: never has an update and never starts
-/// one.
+/// one, for the update service is not there.
 /// </summary>
 public class NullVersionUpdateLogic : IVersionUpdateLogic
 {
@@ -22,7 +23,7 @@ public class NullVersionUpdateLogic : IVersionUpdateLogic
 
     public Task<(bool, ErrorMessage?)> StartUpdatingAsync()
     {
-        return Task.FromResult<(bool, ErrorMessage?)>((false, null));
+        return Task.FromResult<(bool, ErrorMessage?)>((false, new ErrorMessage(DisplayMessages.ClientUpdateServiceError)));
     }
 
     public Task<bool> TriggerVersionUpdateAsync(string updateLink, bool forceUpdate)

@@ -54,6 +54,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public bool IsInitialized => _coreApi.IsInitialized;
         public event Func<ProfileSettingsContract, Task> OnForceProfileSettingsAsync;
+        public event Func<ClientUpdateContract, Task> OnClientUpdateOfferedAsync;
 
         /// <summary>
         /// Clears both the core connection state and the device claims handler.
@@ -198,6 +199,12 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 Log.Info($"Received profile configuration with authorization failure, usually triggered by a Stop Policy: {authorizationData.ProfileSettings}");
                 await AsyncEvent.InvokeAsync(OnForceProfileSettingsAsync, authorizationData.ProfileSettings).ConfigureAwait(false);
+            }
+
+            if (authorizationData.ClientUpdate != null)
+            {
+                Log.Info($"Client update offered: {authorizationData.ClientUpdate}");
+                await AsyncEvent.InvokeAsync(OnClientUpdateOfferedAsync, authorizationData.ClientUpdate).ConfigureAwait(false);
             }
 
             // A claims token returned by authorize replaces the current one whether or not

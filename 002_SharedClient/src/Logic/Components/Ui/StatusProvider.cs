@@ -9,6 +9,8 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.AutoUpdate.Types;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.IdentityProviders;
@@ -32,6 +34,11 @@ namespace Shared.Client.Logic.Components.Ui
         public readonly AppSettings AppSettings;
         public SetupLogic SetupLogic { get; }
         private readonly IVersionUpdateLogic _versionUpdateLogic;
+
+        /// <summary>
+        /// The client update action, which belongs to the client rather than to a session.
+        /// </summary>
+        private readonly UserActionLifeCycleLogic _updateUserActions = new();
 
         private SessionCollectionLogic _sessionCollectionLogic;
 
@@ -80,6 +87,9 @@ namespace Shared.Client.Logic.Components.Ui
         {
             SetupLogic = setupLogic;
             _versionUpdateLogic = versionUpdateLogic;
+            _updateUserActions.AddHandler(new UpdateClientHandler(_updateUserActions));
+            _updateUserActions.OnPendingUserActionsUpdatedAsync += NotifyOnPendingConsumerActionsUpdatedAsync;
+            _versionUpdateLogic.UpdateStateChangedAsync += result => _updateUserActions.ConsumeAsync(new UpdateClientConsumable(result));
             SetupLogic.OnSetupUpdated += SendCurrentState;
 
             _logPackageHandler = logPackageHandler;
@@ -100,12 +110,12 @@ namespace Shared.Client.Logic.Components.Ui
 
         public List<IAction> GetPendingConsumerActions()
         {
-            return ActionCenter?.GetPendingConsumerActions() ?? [];
+            return [.. ActionCenter?.GetPendingConsumerActions() ?? [], .. _updateUserActions.GetPendingUserActions()];
         }
 
         public IUserAction GetUserActionFromId(string id)
         {
-            return ActionCenter?.GetUserActionFromId(id);
+            return ActionCenter?.GetUserActionFromId(id) ?? _updateUserActions.GetUserActionFromId(id);
         }
 
         public void HandleIsClientUpdatingState(bool isUpdating)
@@ -506,6 +516,23 @@ namespace Shared.Client.Logic.Components.Ui
         }
 
         public bool HasPendingVersionUpdate => _versionUpdateLogic.HasPendingVersionUpdate();
+
+        /// <summary>
+        /// A controller offered a client version: a version newer than this one is downloaded.
+        /// </summary>
+        public async Task OfferClientUpdateAsync(ClientUpdateContract clientUpdate)
+        {
+            var currentVersion = _systemInformationProvider.GetClientVersion();
+            if (!System.Version.TryParse(clientUpdate.Version, out var offered) ||
+                !System.Version.TryParse(currentVersion, out var current) || offered <= current)
+            {
+                Log.Debug($"Client version '{clientUpdate.Version}' offered, running '{currentVersion}': no update.");
+                return;
+            }
+
+            Log.Info($"Client version '{clientUpdate.Version}' offered, running '{currentVersion}': updating from '{clientUpdate.DownloadUrl}'.");
+            await _versionUpdateLogic.TriggerVersionUpdateAsync(clientUpdate.DownloadUrl, false).ConfigureAwait(false);
+        }
 
         public async Task NotifyOnProfileConfigurationsUpdatedAsync(ProfileSettingsContract profileSettings, ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, bool applyProfilesDirectly)
         {
