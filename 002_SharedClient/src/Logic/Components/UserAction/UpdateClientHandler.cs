@@ -79,7 +79,7 @@ public class UpdateClientHandler : UserActionLifeCycleHandler
 
     public override Task ProcessAsync(IUserAction action)
     {
-        if (action is not NewClientUpdateAction updateAction)
+        if (action is not NewClientUpdateAction updateAction || updateAction != _updateClientAction)
         {
             return Task.CompletedTask;
         }
