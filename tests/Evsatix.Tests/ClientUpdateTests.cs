@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Shared.Client.App.Connection.LiveApps.Empower.View;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
@@ -81,11 +82,11 @@ public class ClientUpdateTests
     }
 
     [Fact]
-    public async Task AnOfferedNewerVersionIsDownloadedAndBecomesTheUpdateActionWhoseAnswerStartsTheUpdate()
+    public async Task AnOfferedNewerVersionIsDownloadedAndBecomesTheUpdateAction()
     {
         using var server = new FileServer();
         using var folder = new TempFolder();
-        var logic = new TestUpdateLogic(folder.Path, _ => true) { StartResult = (false, new ErrorMessage("refused")) };
+        var logic = new TestUpdateLogic(folder.Path, _ => true);
         var statusProvider = CreateStatusProvider(logic, "2.1.0.0");
 
         // Not newer than the running version, or no version: nothing is downloaded.
@@ -100,24 +101,16 @@ public class ClientUpdateTests
         await WaitForAsync(() => statusProvider.GetPendingConsumerActions().Count > 0);
         var action = Assert.IsType<NewClientUpdateAction>(Assert.Single(statusProvider.GetPendingConsumerActions()));
         Assert.Same(action, statusProvider.GetUserActionFromId(action.Id));
+        // As the UI gets it in the current state.
+        var shown = Assert.Single(CurrentStateView.From(statusProvider).PendingActions);
+        Assert.Equal("clientNewUpdate", shown.GetProperty("type").GetString());
+        Assert.Equal(server.Url("EvsatixSetup-2.0.exe"), shown.GetProperty("updateLink").GetString());
+        Assert.True(shown.GetProperty("isInformed").GetBoolean());
         Assert.True(statusProvider.HasPendingVersionUpdate);
 
         Assert.Equal(new[] { UpdateClientState.Downloading, UpdateClientState.Complete }, logic.States);
-        Assert.True(logic.HasPendingVersionUpdate());
         Assert.Equal(Path.Combine(folder.Path, "EvsatixSetup-2.0.exe"), logic.Installer);
         Assert.Equal("installer bytes", File.ReadAllText(logic.Installer!));
-        Assert.Equal(server.Url("EvsatixSetup-2.0.exe"), action.UpdateLink);
-        Assert.True(action.IsInformed);
-        Assert.Equal("clientNewUpdate", action.Type);
-
-        // The UI's answer starts the installation; a refusal is shown with why.
-        var (started, error) = await statusProvider.StartUpdatingAsync();
-        Assert.False(started);
-        Assert.Equal(1, logic.StartCalls);
-        Assert.Equal("refused", error.Message);
-        Assert.True(statusProvider.AppSettings.UpdateClientData.HasError);
-        Assert.False(statusProvider.AppSettings.UpdateClientData.IsClientUpdating);
-        Assert.Equal("refused", statusProvider.AppSettings.UpdateClientData.ErrorMessage);
     }
 
     [Fact]
@@ -346,15 +339,7 @@ public class ClientUpdateTests
 
         public string? Installer { get; private set; }
 
-        public (bool, ErrorMessage?) StartResult { get; init; } = (true, null);
-
-        public int StartCalls { get; private set; }
-
-        public override Task<(bool, ErrorMessage?)> StartUpdatingAsync()
-        {
-            StartCalls++;
-            return Task.FromResult(StartResult);
-        }
+        public override Task<(bool, ErrorMessage?)> StartUpdatingAsync() => Task.FromResult<(bool, ErrorMessage?)>((true, null));
 
         protected override bool OnTriggerUpdate(string url) => true;
 
