@@ -167,8 +167,7 @@ namespace Stratus.WindowsClient.Application
                     new PlapDeviceClaimsHandler(setup, config, _plapImpersonator)
             };
 
-            // Pre-logon mode never performs version updates.
-            var updateLogic = new NullVersionUpdateLogic();
+            var updateLogic = new WindowsPlapVersionUpdateLogic();
             return new WindowsLogicConfiguration
             {
                 AppConfiguration = appConfiguration,
