@@ -6,7 +6,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 
 /// <summary>
 /// The update logic of a client without an update service: never has an update and never starts
-/// one, for the update service is not there.
+/// one.
 /// </summary>
 public class NullVersionUpdateLogic : IVersionUpdateLogic
 {
