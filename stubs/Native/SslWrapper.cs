@@ -1,7 +1,17 @@
 // Stand-in for the product's native SslWrapper library (TLS/DTLS/QUIC tunnels to the gateways,
 // zlib packing of control messages, the device log and the TAP multi-user filter). Managed, with
-// only the members the client calls. The tunnel members are issue 9's job.
+// only the members the client calls. A tunnel is a TLS connection (SslStream) to the gateway,
+// authenticated with the client's PKCS#12 and trusting only the given CA; DTLS and QUIC are not
+// available here. Packets on the TLS stream delimit themselves: a control packet (first byte 0xFA)
+// is its 4-byte header plus the header's big-endian length, an IP packet is as long as its IPv4
+// total length or its IPv6 header plus payload length.
+using System.Collections.Concurrent;
 using System.IO.Compression;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Debug;
 using Shared.Vpn;
 
@@ -56,6 +66,12 @@ public static class SslWrapper
         Log.Info($"[device] {message}");
     }
 
+    private const byte ControlPacketType = 0xFA;
+    private const int ControlHeaderSize = 4;
+
+    private static readonly ConcurrentDictionary<uint, Tunnel> Tunnels = new();
+    private static int _lastTunnel;
+
     /// <summary>
     /// Opens a tunnel to a gateway; returns its handle, 0 on failure with the reason in error.
     /// </summary>
@@ -63,17 +79,86 @@ public static class SslWrapper
         bool verifyServer, bool dtls, bool quic, string p12, string ca, string? spaMode, string? spaName,
         string? spaKey, string? sourceIp, string clientVersion, string? connectionBrokers, out VpnDriverError error)
     {
-        throw new NotImplementedException("issue 9");
+        if (dtls || quic)
+        {
+            error = new VpnDriverError(VpnErrorCode.ConnectionFailed, $"{(dtls ? "DTLS" : "QUIC")} is not available");
+            return 0;
+        }
+
+        if (!string.IsNullOrEmpty(spaMode))
+        {
+            Log.Debug($"[device] {siteName}: single packet authorization '{spaMode}' is not sent by this host");
+        }
+
+        X509Certificate2 clientCertificate;
+        X509Certificate2 caCertificate;
+        try
+        {
+            clientCertificate = X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(p12), null);
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException)
+        {
+            error = new VpnDriverError(VpnErrorCode.BadClientCertificate, e.Message);
+            return 0;
+        }
+
+        try
+        {
+            caCertificate = LoadCertificate(ca);
+        }
+        catch (Exception e) when (e is FormatException or CryptographicException)
+        {
+            error = new VpnDriverError(VpnErrorCode.BadCACertificate, e.Message);
+            return 0;
+        }
+
+        var serverError = VpnErrorCode.None;
+        var client = new TcpClient();
+        try
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
+            client.ConnectAsync(System.Net.IPAddress.Parse(ip), port, timeout.Token).AsTask().GetAwaiter().GetResult();
+            var stream = new SslStream(client.GetStream(), false, (_, certificate, _, errors) =>
+            {
+                serverError = CheckServer(certificate, errors, caCertificate, verifyServer, host);
+                return serverError == VpnErrorCode.None;
+            });
+            stream.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
+            {
+                TargetHost = string.IsNullOrEmpty(host) ? ip : host,
+                ClientCertificates = new X509CertificateCollection { clientCertificate },
+                CertificateRevocationCheckMode = X509RevocationMode.NoCheck
+            }, timeout.Token).GetAwaiter().GetResult();
+
+            var handle = (uint)Interlocked.Increment(ref _lastTunnel);
+            Tunnels[handle] = new Tunnel(client, stream, siteName);
+            error = new VpnDriverError(VpnErrorCode.None, null);
+            return handle;
+        }
+        catch (Exception e) when (e is SocketException or IOException or AuthenticationException
+                                      or OperationCanceledException or FormatException)
+        {
+            client.Dispose();
+            error = new VpnDriverError(serverError != VpnErrorCode.None ? serverError : VpnErrorCode.ConnectionFailed,
+                e.Message);
+            return 0;
+        }
     }
 
     public static void shim_disconnect(uint tunnel)
     {
-        throw new NotImplementedException("issue 9");
+        if (Tunnels.TryRemove(tunnel, out var open))
+        {
+            open.Close();
+        }
     }
 
+    /// <summary>
+    /// How the tunnel's traffic leaves this host: "none", as no address translation is made here.
+    /// </summary>
     public static string shim_get_nat_mode(uint tunnel)
     {
-        throw new NotImplementedException("issue 9");
+        return Tunnels.ContainsKey(tunnel) ? "none" : "";
     }
 
     /// <summary>
@@ -81,7 +166,135 @@ public static class SslWrapper
     /// </summary>
     public static int shim_write(uint tunnel, byte[] buffer, int length, int flags)
     {
-        throw new NotImplementedException("issue 9");
+        if (!Tunnels.TryGetValue(tunnel, out var open))
+        {
+            return -1;
+        }
+
+        try
+        {
+            lock (open)
+            {
+                open.Stream.Write(buffer, 0, length);
+                open.Stream.Flush();
+            }
+
+            return length;
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or NotSupportedException)
+        {
+            return -1;
+        }
+    }
+
+    /// <summary>
+    /// The next packet the gateway sent through the tunnel; null when the tunnel is closed. Read by
+    /// the local proxy (SdpProxyWrapper) that serves the tunnel.
+    /// </summary>
+    internal static byte[]? ReadPacket(uint tunnel)
+    {
+        if (!Tunnels.TryGetValue(tunnel, out var open))
+        {
+            return null;
+        }
+
+        try
+        {
+            var start = new byte[ControlHeaderSize];
+            if (!ReadExactly(open.Stream, start, 0, start.Length))
+            {
+                return null;
+            }
+
+            int length = start[0] == ControlPacketType ? ControlHeaderSize + (start[2] << 8 | start[3])
+                : (start[0] >> 4) == 4 ? start[2] << 8 | start[3]
+                : (start[0] >> 4) == 6 ? -1
+                : 0;
+            if (length == -1)
+            {
+                // IPv6: the payload length follows the first four bytes of the 40-byte header.
+                var head = new byte[2];
+                if (!ReadExactly(open.Stream, head, 0, 2))
+                {
+                    return null;
+                }
+
+                var packet6 = new byte[40 + (head[0] << 8 | head[1])];
+                start.CopyTo(packet6, 0);
+                head.CopyTo(packet6, 4);
+                return ReadExactly(open.Stream, packet6, 6, packet6.Length - 6) ? packet6 : null;
+            }
+
+            if (length < ControlHeaderSize)
+            {
+                Log.Warn($"[device] {open.SiteName}: unknown packet type 0x{start[0]:x2}, closing the tunnel");
+                return null;
+            }
+
+            var packet = new byte[length];
+            start.CopyTo(packet, 0);
+            return ReadExactly(open.Stream, packet, ControlHeaderSize, length - ControlHeaderSize) ? packet : null;
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    private static bool ReadExactly(Stream stream, byte[] buffer, int offset, int count)
+    {
+        return stream.ReadAtLeast(buffer.AsSpan(offset, count), count, false) == count;
+    }
+
+    private static VpnErrorCode CheckServer(X509Certificate? certificate, SslPolicyErrors errors,
+        X509Certificate2 caCertificate, bool verifyServer, string host)
+    {
+        if (!verifyServer)
+        {
+            return VpnErrorCode.None;
+        }
+
+        if (certificate == null)
+        {
+            return VpnErrorCode.BadServerCertificate;
+        }
+
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(caCertificate);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        if (!chain.Build(new X509Certificate2(certificate)))
+        {
+            return VpnErrorCode.BadServerCertificate;
+        }
+
+        // A gateway reached by a literal address (host "") is not checked by name.
+        return !string.IsNullOrEmpty(host) && (errors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0
+            ? VpnErrorCode.ServerNameError
+            : VpnErrorCode.None;
+    }
+
+    /// <summary>
+    /// A certificate in PEM, or as base64 DER.
+    /// </summary>
+    private static X509Certificate2 LoadCertificate(string certificate)
+    {
+        return certificate.Contains("-----BEGIN", StringComparison.Ordinal)
+            ? X509Certificate2.CreateFromPem(certificate)
+            : X509CertificateLoader.LoadCertificate(Convert.FromBase64String(certificate));
+    }
+
+    private sealed class Tunnel(TcpClient client, SslStream stream, string siteName)
+    {
+        public SslStream Stream { get; } = stream;
+
+        public string SiteName { get; } = siteName;
+
+        public void Close()
+        {
+            stream.Dispose();
+            client.Dispose();
+        }
     }
 
     /// <summary>

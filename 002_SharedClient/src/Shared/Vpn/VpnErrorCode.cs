@@ -12,5 +12,10 @@ public enum VpnErrorCode
     BadCACertificate = 3,
     ServerNameError = 4,
     CrlMissing = 5,
-    CrlCertRevoked = 6
+    CrlCertRevoked = 6,
+    /// <summary>
+    /// The tunnel could not be opened for another reason (unreachable, timed out, protocol not
+    /// available); retried without a new certificate.
+    /// </summary>
+    ConnectionFailed = 7
 }
