@@ -5,6 +5,11 @@ using Stratus.WindowsClient.Application;
 using Stratus.WindowsClient.Application.Interfaces;
 using Stratus.WindowsClient.Options;
 using Stratus.WindowsClient.Options.Parser;
+#if PROXY_CLIENT
+using ClientVerbOptions = Stratus.WindowsClient.Options.ProxyOptions;
+#else
+using ClientVerbOptions = Stratus.WindowsClient.Options.ClientOptions;
+#endif
 
 namespace Stratus.WindowsClient
 {
@@ -22,12 +27,14 @@ namespace Stratus.WindowsClient
                 return await Configurator.Configurator.RunAsync(args[1..]).ConfigureAwait(false);
             }
 
-            var parser = WindowsCommandLineParser.Parse<ClientOptions, HeadlessOptions, PlapOptions,
+            // ClientOptions and ProxyOptions share the verb "client"; the build picks one of them
+            // (-p:ProxyClient=true builds the proxy client).
+            var parser = WindowsCommandLineParser.Parse<ClientVerbOptions, HeadlessOptions, PlapOptions,
                 PlapBackwardCompatibilityOptions, UpdaterOptions, UtilityOptions, ConfiguratorOptions>(args, Console.Out);
             // PlapBackwardCompatibilityOptions derives from PlapOptions, so the PlapOptions branch
             // takes both forms.
             return await parser.MapResultAsync(
-                (ClientOptions o) => RunAsync(new WindowsApplication(o), o.LogLevel),
+                (ClientVerbOptions o) => RunAsync(CreateClient(o), o.LogLevel),
                 (HeadlessOptions _) => throw new NotImplementedException("issue 10"),
                 (PlapOptions _) => throw new NotImplementedException("issue 11"),
                 (PlapBackwardCompatibilityOptions _) => throw new NotImplementedException("issue 11"),
@@ -36,6 +43,12 @@ namespace Stratus.WindowsClient
                 (ConfiguratorOptions _) => Configurator.Configurator.RunAsync([]),
                 errors => Task.FromResult(errors.IsHelp() || errors.IsVersion() ? 0 : -1)).ConfigureAwait(false);
         }
+
+#if PROXY_CLIENT
+        private static IWindowsApplication CreateClient(ProxyOptions options) => new ProxyApplication(options);
+#else
+        private static IWindowsApplication CreateClient(ClientOptions options) => new WindowsApplication(options);
+#endif
 
         private static async Task<int> RunAsync(IWindowsApplication application, string? logLevel)
         {

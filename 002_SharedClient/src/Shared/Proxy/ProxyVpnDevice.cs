@@ -120,6 +120,15 @@ namespace Shared.Proxy
 
         ~ProxyVpnDevice()
         {
+            Stop();
+        }
+
+        /// <summary>
+        /// Stops and frees the native proxy; the loop thread keeps the device reachable, so the
+        /// finalizer alone never gets to run.
+        /// </summary>
+        public void Stop()
+        {
             // Only stops and frees the native proxy if the loop thread reported it was running.
             // Join waits for sdp_proxy_run to return before freeing.
             if (_proxyRunning && _proxyPtr != IntPtr.Zero)
@@ -129,6 +138,7 @@ namespace Shared.Proxy
                 Log.Info("Waiting for SdpProxy loop thread to stop.");
                 _sdpProxyThread.Join();
                 SdpProxyWrapper.sdp_proxy_free(_proxyPtr);
+                _proxyPtr = IntPtr.Zero;
                 Log.Info("SdpProxy loop thread stopped.");
             }
         }
@@ -282,13 +292,13 @@ namespace Shared.Proxy
             }
             // An identical JSON string and identical credentials skip the redeploy entirely. The
             // Equals check below also skips JSON that differs only in text but deserializes to an
-            // equal deployment.
+            // equal deployment, unless the credentials changed.
             if (_vpnDeployment != null && deploymentJson == _jsonDeployment && p12 == _p12 && ca == _ca)
             {
                 return; // do not need to redeploy
             }
             var newDeployment = Serializer.ToObject<VpnDeployment>(deploymentJson);
-            if (newDeployment.Equals(_vpnDeployment))
+            if (newDeployment.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
             {
                 return;
             }
@@ -321,10 +331,15 @@ namespace Shared.Proxy
             var messageSanitized = Regex.Replace(Serializer.ToJson(contract), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
             bool sendError = false;
 
-            lock (_vpnDeployment.Sites)
+            // A site not registered (still connecting, or logged out) cannot be sent to.
+            VpnProxySite? proxySite;
+            lock (_vpnProxySites)
             {
-                Log.Debug($"SendToServer / {_vpnProxySites[contract.SiteId].Name} : {messageSanitized}");
-                sendError = !_vpnProxySites[contract.SiteId].SendTo(Serializer.ToJson(contract.Message));
+                _vpnProxySites.TryGetValue(contract.SiteId, out proxySite);
+            }
+            {
+                Log.Debug($"SendToServer / {contract.SiteId} : {messageSanitized}");
+                sendError = proxySite == null || !proxySite.SendTo(Serializer.ToJson(contract.Message));
             }
             if (sendError)
             {
@@ -569,11 +584,20 @@ namespace Shared.Proxy
                             {
                                 ++level;
                             }
+                            if (idx == -1)
+                            {
+                                // An IPv4 server with no domain after it: nothing to route.
+                                rawSearchDomain = String.Empty;
+                                Log.Warn("Invalid DNS Search Domain: " + searchDomain);
+                            }
+                            else
+                            {
                             rawSearchDomain = searchDomain.Substring(idx + 1);
                             upstreamDnsServer = searchDomain.Substring(prefixLength, idx - prefixLength);
                             // dnsDomains keeps the whole "dns.server.…" entry, not the parsed
                             // domain. It is later joined into the rewriter configuration as given.
                             dnsDomains.Add(searchDomain);
+                            }
                         }
                         else
                         {

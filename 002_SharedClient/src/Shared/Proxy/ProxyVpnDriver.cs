@@ -69,6 +69,7 @@ public class ProxyVpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelC
     {
         Log.Info("Disposing ProxyVpnDriver");
         Close();
+        _proxyVpnDevice.Stop();
     }
 
     public void Close()

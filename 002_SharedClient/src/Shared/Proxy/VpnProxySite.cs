@@ -546,7 +546,7 @@ namespace Shared.Proxy
                     UpdateDynamicRoutes(dynamicRoutes, packet[1] == VpnSubTypeExcludedRoutes); // 0x05 == Routes, 0x0a == ExcludedRoutes
                     break;
                 case VpnSubTypeFragment:
-                    if (payloadLen <= CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE)
+                    if (payloadLen <= CTRL_FRAGMENT_HDR_SIZE)
                     {
                         Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
                         fragmentPacketPos = 0;
@@ -558,7 +558,7 @@ namespace Shared.Proxy
                     // count of the bytes still to come after this fragment. Fragment data is
                     // copied from offset 10.
                     uint length = GetUInt32(packet, 6);
-                    uint len2 = (uint)(payloadLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    uint len2 = (uint)(payloadLen - CTRL_FRAGMENT_HDR_SIZE);
                     // The reassembly buffer keeps room for a 4-byte control header and a
                     // compression byte in front of the data, so the total is capped at
                     // Array.MaxLength minus 5. A larger message is dropped and any partial
@@ -809,7 +809,7 @@ namespace Shared.Proxy
                     buf2[2] = (byte)((payloadLen + CTRL_FRAGMENT_HDR_SIZE) >> 8);
                     buf2[3] = (byte)((payloadLen + CTRL_FRAGMENT_HDR_SIZE) & 0xFF);
                     buf2[4] = VpnSubTypeJsonRpc;
-                    buf2[5] = ZlibCompression;
+                    buf2[5] = buf[4];
                     // The bytes left after this fragment are written big-endian, matching what the
                     // receiver compares against. For a 150,000-byte body the fragments carry
                     // 65,529, 65,529 and 18,942 bytes, with remaining counts of 84,471, 18,942 and
