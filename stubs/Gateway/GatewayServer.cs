@@ -1,0 +1,274 @@
+// Stand-in for an SDP gateway as the proxy client reaches it: a TLS server on 127.0.0.1 with a
+// server certificate it issues from the controller's CA for its host name, requiring a client
+// certificate issued by that CA. After the handshake it sends READY and the routes it was given,
+// answers PING with PONG and each JSON-RPC request of the control channel (0x07, also when
+// fragmented or zlib-packed) with ControlChannelAnswers; it can send ROUTES, APP_HEALTH and
+// JSON-RPC messages of its own to every connected client.
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+namespace Evsatix.Stubs.Gateway;
+
+public sealed class GatewayServer : IDisposable
+{
+    private readonly X509Certificate2 _ca;
+    private readonly X509Certificate2 _certificate;
+    private readonly TcpListener _listener;
+    private readonly IReadOnlyList<string> _routes;
+    private readonly Func<string, string?> _answer;
+    private readonly ConcurrentDictionary<SslStream, TcpClient> _clients = new();
+    private readonly CancellationTokenSource _stop = new();
+
+    /// <param name="ca">The controller's CA with its private key.</param>
+    /// <param name="hostName">The name the server certificate is issued for (also 127.0.0.1).</param>
+    /// <param name="port">0 picks a free port.</param>
+    /// <param name="routes">Routes ("10.1.0.0/16") sent after READY; none when empty.</param>
+    public GatewayServer(X509Certificate2 ca, string hostName, int port, IReadOnlyList<string> routes,
+        Func<string, string?>? answer = null)
+    {
+        _ca = ca;
+        _routes = routes;
+        _answer = answer ?? ControlChannelAnswers.Answer;
+        _certificate = Issue(ca, hostName);
+        _listener = new TcpListener(IPAddress.Loopback, port);
+    }
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    /// <summary>
+    /// Common names of the client certificates of the connected clients.
+    /// </summary>
+    public IReadOnlyList<string> Clients => _clients.Keys
+        .Select(stream => stream.RemoteCertificate?.Subject ?? "").ToList();
+
+    /// <summary>
+    /// Each JSON-RPC message a client sent, in order.
+    /// </summary>
+    public ConcurrentQueue<string> Received { get; } = new();
+
+    public Action<string>? Log { get; set; }
+
+    public void Start()
+    {
+        _listener.Start();
+        _ = Task.Run(AcceptAsync);
+    }
+
+    public void SendRoutes(IEnumerable<string> routes, bool excluded = false) =>
+        SendToAll(ControlPacket.Make(excluded ? ControlPacket.ExcludedRoutes : ControlPacket.Routes,
+            ControlPacket.RoutesPayload(routes)));
+
+    public void SendAppHealth(uint total, uint unhealthy) =>
+        SendToAll(ControlPacket.Make(ControlPacket.AppHealth, ControlPacket.AppHealthPayload(total, unhealthy)));
+
+    public void SendJsonRpc(string json) =>
+        SendToAll(ControlPacket.Make(ControlPacket.JsonRpc, [ControlPacket.Uncompressed, .. Encoding.UTF8.GetBytes(json)]));
+
+    public void Dispose()
+    {
+        _stop.Cancel();
+        _listener.Stop();
+        foreach (var (stream, client) in _clients)
+        {
+            stream.Dispose();
+            client.Dispose();
+        }
+
+        _clients.Clear();
+    }
+
+    private void SendToAll(byte[] packet)
+    {
+        foreach (var stream in _clients.Keys)
+        {
+            Send(stream, packet);
+        }
+    }
+
+    private static void Send(SslStream stream, byte[] packet)
+    {
+        try
+        {
+            lock (stream)
+            {
+                stream.Write(packet);
+                stream.Flush();
+            }
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException)
+        {
+        }
+    }
+
+    private async Task AcceptAsync()
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            TcpClient client;
+            try
+            {
+                client = await _listener.AcceptTcpClientAsync(_stop.Token);
+            }
+            catch (Exception e) when (e is OperationCanceledException or SocketException or ObjectDisposedException)
+            {
+                return;
+            }
+
+            _ = Task.Run(() => ServeAsync(client));
+        }
+    }
+
+    private async Task ServeAsync(TcpClient client)
+    {
+        var stream = new SslStream(client.GetStream(), false, (_, certificate, _, _) => IssuedByCa(certificate));
+        try
+        {
+            await stream.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
+            {
+                ServerCertificate = _certificate,
+                ClientCertificateRequired = true,
+                CertificateRevocationCheckMode = X509RevocationMode.NoCheck
+            }, _stop.Token);
+        }
+        catch (Exception e) when (e is IOException or System.Security.Authentication.AuthenticationException
+                                      or OperationCanceledException)
+        {
+            Log?.Invoke("handshake failed: " + e.Message);
+            stream.Dispose();
+            client.Dispose();
+            return;
+        }
+
+        _clients[stream] = client;
+        Log?.Invoke($"client {stream.RemoteCertificate?.Subject} connected");
+        Send(stream, ControlPacket.Make(ControlPacket.Ready, []));
+        if (_routes.Count > 0)
+        {
+            Send(stream, ControlPacket.Make(ControlPacket.Routes, ControlPacket.RoutesPayload(_routes)));
+        }
+
+        var fragments = new MemoryStream();
+        try
+        {
+            var header = new byte[ControlPacket.HeaderSize];
+            while (await stream.ReadAtLeastAsync(header, header.Length, false, _stop.Token) == header.Length)
+            {
+                if (header[0] != ControlPacket.Type)
+                {
+                    Log?.Invoke($"not a control packet: 0x{header[0]:x2}; closing");
+                    break;
+                }
+
+                var payload = new byte[header[2] << 8 | header[3]];
+                if (await stream.ReadAtLeastAsync(payload, payload.Length, false, _stop.Token) != payload.Length)
+                {
+                    break;
+                }
+
+                switch (header[1])
+                {
+                    case ControlPacket.Ping:
+                        Send(stream, ControlPacket.Make(ControlPacket.Pong, payload));
+                        break;
+                    case ControlPacket.JsonRpc when payload.Length >= 2:
+                        Handle(stream, payload[0], payload.AsSpan(1));
+                        break;
+                    case ControlPacket.Fragment when payload.Length > 6:
+                        // [inner subtype][compression][bytes still to come, u32 BE][data]
+                        fragments.Write(payload, 6, payload.Length - 6);
+                        if (System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(payload.AsSpan(2)) == 0)
+                        {
+                            if (payload[0] == ControlPacket.JsonRpc)
+                            {
+                                Handle(stream, payload[1], fragments.ToArray());
+                            }
+
+                            fragments.SetLength(0);
+                        }
+
+                        break;
+                }
+            }
+        }
+        catch (Exception e) when (e is IOException or ObjectDisposedException or OperationCanceledException)
+        {
+        }
+        finally
+        {
+            _clients.TryRemove(stream, out _);
+            stream.Dispose();
+            client.Dispose();
+        }
+    }
+
+    private void Handle(SslStream stream, byte compression, ReadOnlySpan<byte> data)
+    {
+        string message;
+        if (compression == ControlPacket.Zlib)
+        {
+            using var zlib = new ZLibStream(new MemoryStream(data.ToArray()), CompressionMode.Decompress);
+            using var plain = new MemoryStream();
+            zlib.CopyTo(plain);
+            message = Encoding.UTF8.GetString(plain.ToArray());
+        }
+        else
+        {
+            message = Encoding.UTF8.GetString(data);
+        }
+
+        Received.Enqueue(message);
+        Log?.Invoke("< " + message);
+        var answer = _answer(message);
+        if (answer != null)
+        {
+            Log?.Invoke("> " + answer);
+            Send(stream, ControlPacket.Make(ControlPacket.JsonRpc, [ControlPacket.Uncompressed, .. Encoding.UTF8.GetBytes(answer)]));
+        }
+    }
+
+    private bool IssuedByCa(X509Certificate? certificate)
+    {
+        if (certificate == null)
+        {
+            return false;
+        }
+
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(_ca);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return chain.Build(new X509Certificate2(certificate));
+    }
+
+    /// <summary>
+    /// A server certificate for the host name and 127.0.0.1, signed by the CA.
+    /// </summary>
+    private static X509Certificate2 Issue(X509Certificate2 ca, string hostName)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={hostName}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddDnsName(hostName);
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
+            new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
+        var serial = RandomNumberGenerator.GetBytes(16);
+        serial[0] &= 0x7F;
+        var notAfter = DateTimeOffset.UtcNow.AddYears(1);
+        if (notAfter > ca.NotAfter)
+        {
+            notAfter = ca.NotAfter;
+        }
+
+        using var issued = request.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-5), notAfter, serial);
+        using var withKey = issued.CopyWithPrivateKey(key);
+        return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
+    }
+}
