@@ -68,7 +68,7 @@ public static class SdpProxyWrapper
     public static void sdp_proxy_stop(nint proxy) => Get(proxy).Stop();
 
     /// <summary>
-    /// Drops every gateway, route and DNS setting.
+    /// Drops every gateway (closing its tunnel), route and DNS setting.
     /// </summary>
     public static void sdp_proxy_reset(nint proxy) => Get(proxy).Reset();
 
@@ -277,7 +277,12 @@ public static class SdpProxyWrapper
                 DnsRewriter = null;
             }
 
-            gateways.ForEach(gateway => gateway.Deleted = true);
+            // The tunnels of the gateways dropped are closed with them.
+            gateways.ForEach(gateway =>
+            {
+                gateway.Deleted = true;
+                SslWrapper.shim_disconnect(gateway.Tunnel);
+            });
         }
 
         public void Change(Action<LocalProxy> change)

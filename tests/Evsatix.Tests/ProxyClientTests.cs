@@ -49,11 +49,7 @@ public class ProxyClientTests
             driver.Connect();
             driver.SynchronizeSiteConfig(new SiteConfig
             {
-                Sites =
-                [
-                    new Site("site-a", "100.64.0.2", null, [new Gateway("gw-a", $"127.0.0.1:{port}", "tls", 1)], [],
-                        true, ["10.77.0.0/16"], [], null!)
-                ],
+                Sites = [Site(port)],
                 ClientCertificateP12 = Certificates.ClientP12(ca, "user-a"),
                 CaCert = ca.ExportCertificatePem()
             });
@@ -91,6 +87,16 @@ public class ProxyClientTests
             gateway.Start();
             WaitFor(statuses, s => s["site-a"].Status == "connected", 20000);
 
+            // A renewed client certificate in an otherwise equal config reaches the gateway.
+            var renewed = Certificates.ClientP12(ca, "user-b");
+            driver.SynchronizeSiteConfig(new SiteConfig
+            {
+                Sites = [Site(port)], ClientCertificateP12 = renewed, CaCert = ca.ExportCertificatePem()
+            });
+            WaitFor(statuses, s => s["site-a"].Status == "connected");
+            var gatewayNow = gateway;
+            Assert.True(SpinWait.SpinUntil(() => gatewayNow.Clients is [var only] && only.Contains("CN=user-b"), 5000));
+
             // Logout restores the proxy settings found at the start: no PAC URL, PAC flag off.
             driver.Dispose();
             Assert.Null(RegistryValue(registry, InternetSettings, "AutoConfigURL"));
@@ -106,6 +112,10 @@ public class ProxyClientTests
             Directory.Delete(registry, true);
         }
     }
+
+    private static Site Site(int port) =>
+        new("site-a", "100.64.0.2", null, [new Gateway("gw-a", $"127.0.0.1:{port}", "tls", 1)], [], true,
+            ["10.77.0.0/16"], [], null!);
 
     private static Dictionary<string, SiteStatus> WaitFor(BlockingCollection<Dictionary<string, SiteStatus>> statuses,
         Func<Dictionary<string, SiteStatus>, bool> condition, int timeoutMs = 10000)

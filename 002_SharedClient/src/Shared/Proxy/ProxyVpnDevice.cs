@@ -58,6 +58,7 @@ namespace Shared.Proxy
         private static bool _proxyPacUpdateDisabled = false;
         private string _enforcePacScript = String.Empty;
         private volatile bool _keepConnecting = true;
+        private int _sitesGivenUp;
 
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
         {
@@ -502,6 +503,7 @@ namespace Shared.Proxy
                 string? prevIp4 = null;
                 string? prevIp6 = null;
                 _keepConnecting = true;
+                _sitesGivenUp = 0;
                 // The native proxy is reset before any earlier gateways are replaced. This is done
                 // only when sites from a previous run are still registered.
                 if (_vpnProxySites.Count > 0)
@@ -533,16 +535,24 @@ namespace Shared.Proxy
                 // Wait until sites are up and routes registered
                 _proxyPacUpdateDisabled = true;
                 // This waits until at least one site has registered in the proxy, not until all
-                // have. It polls every 500 ms.
+                // have, or until no site is left connecting (all gave up, or logout stopped them).
+                // It polls every 500 ms.
                 bool waiting;
+                int siteCount = _vpnDeployment.Sites.Count;
                 do
                 {
                     lock (_vpnProxySites)
                     {
-                        waiting = _vpnProxySites.Count == 0;
+                        waiting = _vpnProxySites.Count == 0 && _keepConnecting && _sitesGivenUp < siteCount;
                     }
                     Thread.Sleep(500);
                 } while (waiting);
+                if (_vpnProxySites.Count == 0 || _vpnDeployment == null)
+                {
+                    Log.Warn("No site connected");
+                    _proxyPacUpdateDisabled = false;
+                    return;
+                }
 
                 // Setup Site's Ips, but do not generate PAC URL yet:
 
@@ -832,6 +842,7 @@ namespace Shared.Proxy
                     else
                     {
                         Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
+                        Interlocked.Increment(ref _sitesGivenUp);
                         SetSiteStatus(site.Name, null, null, null, VpnSiteStatus.Down, vpnErrorCode);
                         return; // Break while loop because it's connecting the same site regardless of the IPv
                     }
