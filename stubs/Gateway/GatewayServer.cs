@@ -267,7 +267,13 @@ public sealed class GatewayServer : IDisposable
             notAfter = ca.NotAfter;
         }
 
-        using var issued = request.Create(ca, DateTimeOffset.UtcNow.AddMinutes(-5), notAfter, serial);
+        var notBefore = DateTimeOffset.UtcNow.AddMinutes(-5);
+        if (notBefore < ca.NotBefore)
+        {
+            notBefore = ca.NotBefore;
+        }
+
+        using var issued = request.Create(ca, notBefore, notAfter, serial);
         using var withKey = issued.CopyWithPrivateKey(key);
         return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
     }
