@@ -266,7 +266,7 @@ public class ProxyDeviceRuleTests
         {
             Name = "site-h", Ip4 = "100.64.0.10", Gateways = [Gateway("h1", port, weight: 1), Gateway("h2", port, weight: 0)]
         }, device.Device);
-        health.Connect(Certificates.ClientP12(Certificates.CreateCa(), "u"), "");
+        health.Connect(Credentials.Value.P12, "");
         var current = health.Gateways.Single(g => g.DeadAt != DateTime.MinValue);
         var other = health.Gateways.Single(g => g != current);
         other.DeadAt = DateTime.Now.AddSeconds(-10);
@@ -314,11 +314,16 @@ public class ProxyDeviceRuleTests
         device.Device.Logout();
     }
 
+    private static readonly Lazy<(string P12, string Ca)> Credentials = new(() =>
+    {
+        var ca = Certificates.CreateCa();
+        return (Certificates.ClientP12(ca, "u"), ca.ExportCertificatePem());
+    });
+
     private static void Connect(ProxyDevice device, params VpnGateway[] gateways)
     {
         var site = new VpnProxySite(new VpnSite { Name = "site-g", Ip4 = "100.64.0.4", Gateways = [.. gateways] }, device.Device);
-        Assert.Equal(VpnErrorCode.ConnectionFailed, site.Connect(Certificates.ClientP12(Certificates.CreateCa(), "u"),
-            Certificates.CreateCa().ExportCertificatePem()));
+        Assert.Equal(VpnErrorCode.ConnectionFailed, site.Connect(Credentials.Value.P12, Credentials.Value.Ca));
     }
 
     private static VpnGateway Gateway(string id, int port, int weight = 1, uint unhealthyApps = 0,

@@ -821,6 +821,17 @@ namespace Shared.Proxy
                         }
                         // Otherwise: there's no route to Ipv6
                     }
+
+                    foreach (var route in site.DynamicExcludedRoutes)
+                    {
+                        var shortIp = route.Split('/');
+                        if ((shortIp[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                            (shortIp[0].IndexOf(':') != -1 && site.Ip6 != null))
+                        {
+                            AddSiteExcludedRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Dynamic excluded route: " + route);
+                        }
+                    }
                     break;
                 }
                 else if (vpnErrorCode == VpnErrorCode.BadClientCertificate ||
