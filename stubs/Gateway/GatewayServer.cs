@@ -3,7 +3,9 @@
 // certificate issued by that CA. After the handshake it sends READY and the routes it was given,
 // answers PING with PONG and each JSON-RPC request of the control channel (0x07, also when
 // fragmented or zlib-packed) with ControlChannelAnswers; it can send ROUTES, APP_HEALTH and
-// JSON-RPC messages of its own to every connected client.
+// JSON-RPC messages of its own to every connected client. The TCP connections a client carries in
+// IPv4 packets (TunnelTcp) it opens to their destination from this host, as the network behind
+// the gateway.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -12,6 +14,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Evsatix.Stubs.Tunnel;
 
 namespace Evsatix.Stubs.Gateway;
 
@@ -51,6 +54,11 @@ public sealed class GatewayServer : IDisposable
     /// Each JSON-RPC message a client sent, in order.
     /// </summary>
     public ConcurrentQueue<string> Received { get; } = new();
+
+    /// <summary>
+    /// Each destination ("address:port") a client opened a connection to through the tunnel.
+    /// </summary>
+    public ConcurrentQueue<string> Carried { get; } = new();
 
     public Action<string>? Log { get; set; }
 
@@ -154,11 +162,27 @@ public sealed class GatewayServer : IDisposable
         }
 
         var fragments = new MemoryStream();
+        var connections = new ConcurrentDictionary<string, TunnelTcpConnection>();
         try
         {
             var header = new byte[ControlPacket.HeaderSize];
             while (await stream.ReadAtLeastAsync(header, header.Length, false, _stop.Token) == header.Length)
             {
+                if (header[0] >> 4 == 4)
+                {
+                    // An IPv4 packet, as long as its total length says.
+                    var packet = new byte[Math.Max(header[2] << 8 | header[3], header.Length)];
+                    header.CopyTo(packet, 0);
+                    if (await stream.ReadAtLeastAsync(packet.AsMemory(header.Length), packet.Length - header.Length, false,
+                            _stop.Token) != packet.Length - header.Length)
+                    {
+                        break;
+                    }
+
+                    Carry(stream, packet, connections);
+                    continue;
+                }
+
                 if (header[0] != ControlPacket.Type)
                 {
                     Log?.Invoke($"not a control packet: 0x{header[0]:x2}; closing");
@@ -205,6 +229,85 @@ public sealed class GatewayServer : IDisposable
             stream.Dispose();
             client.Dispose();
         }
+    }
+
+    /// <summary>
+    /// Hands a TCP segment to its connection; a SYN opens a connection to its destination.
+    /// </summary>
+    private void Carry(SslStream stream, byte[] packet, ConcurrentDictionary<string, TunnelTcpConnection> connections)
+    {
+        var segment = TcpSegment.Parse(packet);
+        if (segment == null)
+        {
+            return;
+        }
+
+        var key = $"{segment.Source}:{segment.SourcePort}>{segment.Destination}:{segment.DestinationPort}";
+        if (connections.TryGetValue(key, out var known))
+        {
+            known.Receive(segment);
+            return;
+        }
+
+        if (!segment.Has(TcpSegment.Syn) || segment.Has(TcpSegment.Ack))
+        {
+            return;
+        }
+
+        var connection = new TunnelTcpConnection(segment.Destination, segment.DestinationPort, segment.Source,
+            segment.SourcePort, reply => Send(stream, reply));
+        connections[key] = connection;
+        _ = Task.Run(async () =>
+        {
+            using var target = new TcpClient();
+            try
+            {
+                await target.ConnectAsync(segment.Destination, segment.DestinationPort);
+            }
+            catch (SocketException e)
+            {
+                Log?.Invoke($"{segment.Destination}:{segment.DestinationPort} refused: {e.Message}");
+                connection.Refuse(segment);
+                connections.TryRemove(key, out _);
+                return;
+            }
+
+            Carried.Enqueue($"{segment.Destination}:{segment.DestinationPort}");
+            var targetStream = target.GetStream();
+            connection.OnData = data =>
+            {
+                try
+                {
+                    if (data == null)
+                    {
+                        target.Client.Shutdown(SocketShutdown.Send);
+                    }
+                    else
+                    {
+                        targetStream.Write(data);
+                    }
+                }
+                catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException)
+                {
+                }
+            };
+            connection.Accept(segment);
+            var buffer = new byte[16384];
+            int read;
+            try
+            {
+                while ((read = await targetStream.ReadAsync(buffer)) > 0)
+                {
+                    connection.Send(buffer.AsSpan(0, read));
+                }
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException)
+            {
+            }
+
+            connection.Close();
+            connections.TryRemove(key, out _);
+        });
     }
 
     private void Handle(SslStream stream, byte compression, ReadOnlySpan<byte> data)

@@ -4,14 +4,16 @@
 // port ranges, serves a PAC script that sends the gateways' routes and DNS domains to the proxy
 // (and everything else to the system's own PAC script, the default proxy or DIRECT), reads each
 // gateway's tunnel and hands its control packets to the device's callback, and reports a closed
-// tunnel. This host has no user-space TCP/IP stack to carry a connection inside a tunnel's IP
-// packets: a request for a routed host is answered 502; other hosts are reached directly.
+// tunnel. A request for a host the routes (or DNS domains) give to a gateway is carried inside
+// that gateway's tunnel as a TCP connection in IPv4 packets from the site's address (TunnelTcp);
+// other hosts are reached directly.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using Evsatix.Stubs.Tunnel;
 using Shared.Debug;
 using Shared.Ssl;
 
@@ -202,6 +204,11 @@ public static class SdpProxyWrapper
         public long Id { get; set; }
 
         public volatile bool Deleted;
+
+        /// <summary>
+        /// The connections carried in the tunnel, by remote address, remote port and local port.
+        /// </summary>
+        public ConcurrentDictionary<(string, ushort, ushort), TunnelTcpConnection> Connections { get; } = new();
     }
 
     private sealed class LocalProxy
@@ -213,6 +220,7 @@ public static class SdpProxyWrapper
         private int _pacVersion;
         private int _pacPort;
         private int _proxyPort;
+        private int _lastLocalPort;
 
         public string ListenHost { get; set; } = "localhost";
         public string PacListenHost { get; set; } = "localhost";
@@ -345,7 +353,17 @@ public static class SdpProxyWrapper
 
                 if (packet[0] != 0xFA)
                 {
-                    Write(Debug.LogLevel.Trace, $"{gateway.Name}: IP packet of {packet.Length} bytes not carried");
+                    var segment = TcpSegment.Parse(packet);
+                    if (segment != null && gateway.Connections.TryGetValue(
+                            (segment.Source.ToString(), segment.SourcePort, segment.DestinationPort), out var connection))
+                    {
+                        connection.Receive(segment);
+                    }
+                    else
+                    {
+                        Write(Debug.LogLevel.Trace, $"{gateway.Name}: IP packet of {packet.Length} bytes for no connection");
+                    }
+
                     continue;
                 }
 
@@ -526,11 +544,10 @@ public static class SdpProxyWrapper
                 port = url.Port;
             }
 
-            var gateway = GatewayFor(host);
+            var (gateway, address) = GatewayFor(host);
             if (gateway != null)
             {
-                await Answer(stream, "502 Bad Gateway", "text/plain",
-                    $"{host} is served by gateway '{gateway}'; this host cannot carry connections inside the tunnel\n").ConfigureAwait(false);
+                await CarryAsync(stream, gateway, address, port, connect ? null : Request(parts, head)).ConfigureAwait(false);
                 return;
             }
 
@@ -543,18 +560,114 @@ public static class SdpProxyWrapper
             }
             else
             {
-                var origin = new Uri(parts[1]).PathAndQuery;
-                var rest = head[(head.IndexOf("\r\n", StringComparison.Ordinal) + 2)..];
-                await upstreamStream.WriteAsync(Encoding.ASCII.GetBytes($"{parts[0]} {origin} {parts[2]}\r\n{rest}")).ConfigureAwait(false);
+                await upstreamStream.WriteAsync(Request(parts, head)).ConfigureAwait(false);
             }
 
             await Task.WhenAny(stream.CopyToAsync(upstreamStream), upstreamStream.CopyToAsync(stream)).ConfigureAwait(false);
         }
 
         /// <summary>
-        /// The name of the gateway whose route holds the host's address, if any.
+        /// A proxy request as the origin server takes it: the path instead of the whole URL.
         /// </summary>
-        private string? GatewayFor(string host)
+        private static byte[] Request(string[] parts, string head)
+        {
+            var origin = new Uri(parts[1]).PathAndQuery;
+            var rest = head[(head.IndexOf("\r\n", StringComparison.Ordinal) + 2)..];
+            return Encoding.ASCII.GetBytes($"{parts[0]} {origin} {parts[2]}\r\n{rest}");
+        }
+
+        /// <summary>
+        /// Carries the client's connection to the address inside the gateway's tunnel, from the
+        /// site's IPv4 address; request is the head to send first (null for CONNECT).
+        /// </summary>
+        private async Task CarryAsync(NetworkStream stream, GatewayEntry gateway, IPAddress? address, int port, byte[]? request)
+        {
+            if (address is not { AddressFamily: AddressFamily.InterNetwork } || !IPAddress.TryParse(gateway.Ip4, out var siteAddress))
+            {
+                await Answer(stream, "502 Bad Gateway", "text/plain",
+                    $"No IPv4 address to reach through gateway '{gateway.Name}'\n").ConfigureAwait(false);
+                return;
+            }
+
+            var localPort = (ushort)(40000 + Interlocked.Increment(ref _lastLocalPort) % 20000);
+            var key = (address.ToString(), (ushort)port, localPort);
+            var connection = new TunnelTcpConnection(siteAddress, localPort, address, (ushort)port,
+                packet => SslWrapper.shim_write(gateway.Tunnel, packet, packet.Length, 0));
+            var ended = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            connection.OnData = data =>
+            {
+                try
+                {
+                    if (data == null)
+                    {
+                        ended.TrySetResult();
+                    }
+                    else
+                    {
+                        stream.Write(data);
+                    }
+                }
+                catch (Exception e) when (e is IOException or ObjectDisposedException)
+                {
+                    ended.TrySetResult();
+                }
+            };
+            gateway.Connections[key] = connection;
+            try
+            {
+                connection.Connect();
+                var opened = await Task.WhenAny(connection.Connected, Task.Delay(TimeSpan.FromSeconds(10))).ConfigureAwait(false) ==
+                             connection.Connected && connection.Connected.Result;
+                if (!opened)
+                {
+                    await Answer(stream, "502 Bad Gateway", "text/plain",
+                        $"{address}:{port} could not be reached through gateway '{gateway.Name}'\n").ConfigureAwait(false);
+                    return;
+                }
+
+                if (request == null)
+                {
+                    await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n")).ConfigureAwait(false);
+                }
+                else
+                {
+                    connection.Send(request);
+                }
+
+                var sending = Task.Run(async () =>
+                {
+                    var buffer = new byte[16384];
+                    int read;
+                    try
+                    {
+                        while ((read = await stream.ReadAsync(buffer).ConfigureAwait(false)) > 0)
+                        {
+                            connection.Send(buffer.AsSpan(0, read));
+                        }
+                    }
+                    catch (Exception e) when (e is IOException or ObjectDisposedException)
+                    {
+                    }
+
+                    connection.Close();
+                });
+                // The other end closing ends the connection; the client closing leaves it some time
+                // to answer.
+                await Task.WhenAny(ended.Task, sending.ContinueWith(_ => Task.Delay(TimeSpan.FromSeconds(30))).Unwrap())
+                    .ConfigureAwait(false);
+                connection.Close();
+            }
+            finally
+            {
+                gateway.Connections.TryRemove(key, out _);
+            }
+        }
+
+        /// <summary>
+        /// The gateway whose route holds the host's address, or whose DNS domain holds the host,
+        /// with the address to reach; no gateway when none serves the host.
+        /// </summary>
+        private (GatewayEntry?, IPAddress?) GatewayFor(string host)
         {
             IPAddress[] addresses;
             try
@@ -570,7 +683,7 @@ public static class SdpProxyWrapper
             {
                 if (SearchDomains.Any(domain => host.EndsWith("." + domain.TrimStart('.'), StringComparison.OrdinalIgnoreCase)))
                 {
-                    return _gateways.Values.FirstOrDefault()?.Name;
+                    return (_gateways.Values.FirstOrDefault(), addresses.FirstOrDefault());
                 }
 
                 foreach (var address in addresses)
@@ -583,12 +696,12 @@ public static class SdpProxyWrapper
                     var route = Routes.FirstOrDefault(r => r.Contains(address));
                     if (route != null && _gateways.TryGetValue(route.GatewayId, out var gateway))
                     {
-                        return gateway.Name;
+                        return (gateway, address);
                     }
                 }
             }
 
-            return null;
+            return (null, null);
         }
 
         /// <summary>

@@ -36,6 +36,7 @@ public class ProxyClientTests
         var gateway = new GatewayServer(ca, "localhost", 0, ["10.88.0.0/16"]);
         gateway.Start();
         var port = gateway.Port;
+        using var web = new WebServer();
         var driver = new ProxyVpnDriver(new WindowsProxyAutoConfig());
         try
         {
@@ -68,6 +69,14 @@ public class ProxyClientTests
             Assert.Contains("isInNet(ip, \"10.77.0.0\", \"255.255.0.0\")", script);
             Assert.Contains("isInNet(ip, \"10.88.0.0\", \"255.255.0.0\")", script);
 
+            // A request through the local proxy for an address the site routes reaches the HTTP
+            // server behind the gateway inside the tunnel.
+            var proxyPort = int.Parse(System.Text.RegularExpressions.Regex.Match(script, @"PROXY localhost:(\d+)").Groups[1].Value);
+            var answer = Get(proxyPort, $"http://{WebServer.Address}:{web.Port}/through-the-tunnel");
+            Assert.StartsWith("HTTP/1.1 200", answer);
+            Assert.EndsWith("GET /through-the-tunnel", answer);
+            Assert.Contains($"{WebServer.Address}:{web.Port}", gateway.Carried);
+
             // The session's control channel reaches the gateway in 0x07 packets and gets its answer.
             driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract
             {
@@ -75,10 +84,10 @@ public class ProxyClientTests
                 SiteId = "site-a",
                 Message = JsonDocument.Parse("""{"jsonrpc":"2.0","id":7,"method":"probe","params":{"claimsToken":"x"}}""")
             });
-            Assert.True(messages.TryTake(out var answer, 10000));
-            Assert.Equal("site-a", answer.Site);
-            Assert.Equal(7, JsonNode.Parse(answer.Message)!["id"]!.GetValue<int>());
-            Assert.Equal("probe", JsonNode.Parse(answer.Message)!["result"]!["method"]!.GetValue<string>());
+            Assert.True(messages.TryTake(out var reply, 10000));
+            Assert.Equal("site-a", reply.Site);
+            Assert.Equal(7, JsonNode.Parse(reply.Message)!["id"]!.GetValue<int>());
+            Assert.Equal("probe", JsonNode.Parse(reply.Message)!["result"]!["method"]!.GetValue<string>());
 
             // A gateway restart takes the site down and the device connects it again.
             gateway.Dispose();
@@ -115,7 +124,7 @@ public class ProxyClientTests
 
     private static Site Site(int port) =>
         new("site-a", "100.64.0.2", null, [new Gateway("gw-a", $"127.0.0.1:{port}", "tls", 1)], [], true,
-            ["10.77.0.0/16"], [], null!);
+            ["10.77.0.0/16", WebServer.Address + "/32"], [], null!);
 
     private static Dictionary<string, SiteStatus> WaitFor(BlockingCollection<Dictionary<string, SiteStatus>> statuses,
         Func<Dictionary<string, SiteStatus>, bool> condition, int timeoutMs = 10000)
@@ -130,6 +139,19 @@ public class ProxyClientTests
         }
 
         throw new TimeoutException("The site status did not come.");
+    }
+
+    /// <summary>
+    /// A GET through the HTTP proxy on this host's port; the whole answer.
+    /// </summary>
+    private static string Get(int proxyPort, string url)
+    {
+        using var client = new TcpClient("127.0.0.1", proxyPort);
+        var stream = client.GetStream();
+        stream.Write(Encoding.ASCII.GetBytes($"GET {url} HTTP/1.1\r\nHost: {new Uri(url).Authority}\r\nConnection: close\r\n\r\n"));
+        stream.ReadTimeout = 10000;
+        using var reader = new StreamReader(stream, Encoding.ASCII);
+        return reader.ReadToEnd();
     }
 
     private static JsonNode? RegistryValue(string registry, string key, string name)
@@ -398,6 +420,37 @@ internal sealed class RecordingProxyAutoConfig : IProxyAutoConfig
 
         throw new TimeoutException("No PAC URL was written.");
     }
+}
+
+/// <summary>
+/// An HTTP server on an address of its own that answers each request with its request line.
+/// </summary>
+internal sealed class WebServer : IDisposable
+{
+    public const string Address = "127.0.0.2";
+
+    private readonly TcpListener _listener = new(IPAddress.Parse(Address), 0);
+
+    public WebServer()
+    {
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await _listener.AcceptTcpClientAsync();
+                var stream = client.GetStream();
+                var line = new StreamReader(stream, Encoding.ASCII).ReadLine() ?? "";
+                var body = Encoding.ASCII.GetBytes(string.Join(' ', line.Split(' ').Take(2)));
+                stream.Write(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                stream.Write(body);
+            }
+        });
+    }
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public void Dispose() => _listener.Stop();
 }
 
 internal static class Certificates
