@@ -27,6 +27,47 @@ public class ProxyClientTests
     private const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
 
     [Fact]
+    public void TheProxyClientBuildRunsTheClientVerbAsTheProxyApplication()
+    {
+        var program = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+            "001_StratusWindowsClient", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))) + "-proxy",
+            "net10.0", "Evsatix"));
+        using var runner = new ProgramRunner();
+        var name = Guid.NewGuid().ToString("N");
+        var startInfo = new System.Diagnostics.ProcessStartInfo(program, ["client", "-u", name])
+        {
+            RedirectStandardOutput = true,
+            Environment =
+            {
+                ["XDG_CONFIG_HOME"] = runner.ConfigFolder, ["XDG_DATA_HOME"] = Path.Combine(runner.ConfigFolder, "data"),
+                ["EVSATIX_REGISTRY_DIR"] = Path.Combine(runner.ConfigFolder, "registry")
+            }
+        };
+        using var client = System.Diagnostics.Process.Start(startInfo)!;
+        try
+        {
+            using (var ui = new UiConnection("evsatix.ui." + name))
+            {
+                ui.Call("ready");
+                Assert.NotNull(ui.LastNotification("currentState"));
+                ui.Send("quit");
+            }
+
+            Assert.True(client.WaitForExit(20000));
+            Assert.Equal(0, client.ExitCode);
+            Assert.Contains("Business logic started", runner.ReadLog("lite"));
+            Assert.False(File.Exists(Path.Combine(runner.ConfigFolder, "Evsatix", "Logs", "log.log")));
+        }
+        finally
+        {
+            if (!client.HasExited)
+            {
+                client.Kill(true);
+            }
+        }
+    }
+
+    [Fact]
     public void DeployedSitesComeUpThroughTheirGatewayAndLogoutRestoresTheProxySettings()
     {
         var registry = Directory.CreateTempSubdirectory("evsatix-proxy-registry").FullName;
