@@ -431,7 +431,7 @@ public static class SdpProxyWrapper
                     script.AppendLine($"  if (dnsDomainIs(host, \".{domain.TrimStart('.')}\")) return \"{proxy}\";");
                 }
 
-                script.AppendLine("  var ip = isValidIpv4Addr(host) ? host : dnsResolve(host);");
+                script.AppendLine("  var ip = dnsResolve(host);");
                 script.AppendLine("  if (!ip) return " + fallback + ";");
                 foreach (var condition in ExcludedRoutes.Select(route => route.PacCondition()).OfType<string>())
                 {
