@@ -422,8 +422,17 @@ public class ProxyDeviceRuleTests
 }
 
 /// <summary>
-/// A proxy device on ports of its own, with proxy settings that only record what is written; the
-/// device keeps those settings in a static field, so the tests using it run one at a time.
+/// The proxy device keeps the system's proxy settings in static fields, and the driver's test
+/// points the registry stand-in of this process at a folder of its own: the tests using them run
+/// alone, after the others.
+/// </summary>
+[CollectionDefinition(ProxyDevice.Collection, DisableParallelization = true)]
+public class ProxyDeviceCollection
+{
+}
+
+/// <summary>
+/// A proxy device on ports of its own, with proxy settings that only record what is written.
 /// </summary>
 internal sealed class ProxyDevice : IDisposable
 {
