@@ -134,7 +134,8 @@ public sealed class GatewayServer : IDisposable
 
     private async Task ServeAsync(TcpClient client)
     {
-        var stream = new SslStream(client.GetStream(), false, (_, certificate, _, _) => IssuedByCa(certificate));
+        var stream = new SslStream(client.GetStream(), false, (_, certificate, _, _) =>
+            certificate != null && TunnelStream.IssuedBy(certificate, _ca));
         try
         {
             await stream.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
@@ -165,37 +166,22 @@ public sealed class GatewayServer : IDisposable
         var connections = new ConcurrentDictionary<string, TunnelTcpConnection>();
         try
         {
-            var header = new byte[ControlPacket.HeaderSize];
-            while (await stream.ReadAtLeastAsync(header, header.Length, false, _stop.Token) == header.Length)
+            // Read on this thread until the client or Dispose closes the stream.
+            while (TunnelStream.ReadPacket(stream) is { } packet)
             {
-                if (header[0] >> 4 == 4)
+                if (packet[0] >> 4 == 4)
                 {
-                    // An IPv4 packet, as long as its total length says.
-                    var packet = new byte[Math.Max(header[2] << 8 | header[3], header.Length)];
-                    header.CopyTo(packet, 0);
-                    if (await stream.ReadAtLeastAsync(packet.AsMemory(header.Length), packet.Length - header.Length, false,
-                            _stop.Token) != packet.Length - header.Length)
-                    {
-                        break;
-                    }
-
                     Carry(stream, packet, connections);
                     continue;
                 }
 
-                if (header[0] != ControlPacket.Type)
+                if (packet[0] != ControlPacket.Type)
                 {
-                    Log?.Invoke($"not a control packet: 0x{header[0]:x2}; closing");
-                    break;
+                    continue;
                 }
 
-                var payload = new byte[header[2] << 8 | header[3]];
-                if (await stream.ReadAtLeastAsync(payload, payload.Length, false, _stop.Token) != payload.Length)
-                {
-                    break;
-                }
-
-                switch (header[1])
+                var payload = packet[ControlPacket.HeaderSize..];
+                switch (packet[1])
                 {
                     case ControlPacket.Ping:
                         Send(stream, ControlPacket.Make(ControlPacket.Pong, payload));
@@ -333,20 +319,6 @@ public sealed class GatewayServer : IDisposable
             Log?.Invoke("> " + answer);
             Send(stream, ControlPacket.Make(ControlPacket.JsonRpc, [ControlPacket.Uncompressed, .. Encoding.UTF8.GetBytes(answer)]));
         }
-    }
-
-    private bool IssuedByCa(X509Certificate? certificate)
-    {
-        if (certificate == null)
-        {
-            return false;
-        }
-
-        using var chain = new X509Chain();
-        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        chain.ChainPolicy.CustomTrustStore.Add(_ca);
-        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        return chain.Build(new X509Certificate2(certificate));
     }
 
     /// <summary>

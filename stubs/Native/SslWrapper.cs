@@ -2,10 +2,9 @@
 // zlib packing of control messages, the device log and the TAP multi-user filter). Managed, with
 // only the members the client calls. A tunnel is a TLS connection (SslStream) to the gateway,
 // authenticated with the client's PKCS#12 and trusting only the given CA; DTLS and QUIC are not
-// available here. Packets on the TLS stream delimit themselves: a control packet (first byte 0xFA)
-// is its 4-byte header plus the header's big-endian length, an IP packet is as long as its IPv4
-// total length or its IPv6 header plus payload length.
+// available here. Packets on the TLS stream delimit themselves (TunnelStream).
 using System.Collections.Concurrent;
+using Evsatix.Stubs.Tunnel;
 using System.IO.Compression;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -65,9 +64,6 @@ public static class SslWrapper
     {
         Log.Info($"[device] {message}");
     }
-
-    private const byte ControlPacketType = 0xFA;
-    private const int ControlHeaderSize = 4;
 
     private static readonly ConcurrentDictionary<uint, Tunnel> Tunnels = new();
     private static int _lastTunnel;
@@ -131,7 +127,7 @@ public static class SslWrapper
             }, timeout.Token).GetAwaiter().GetResult();
 
             var handle = (uint)Interlocked.Increment(ref _lastTunnel);
-            Tunnels[handle] = new Tunnel(client, stream, siteName);
+            Tunnels[handle] = new Tunnel(client, stream);
             error = new VpnDriverError(VpnErrorCode.None, null);
             return handle;
         }
@@ -193,57 +189,14 @@ public static class SslWrapper
     /// </summary>
     internal static byte[]? ReadPacket(uint tunnel)
     {
-        if (!Tunnels.TryGetValue(tunnel, out var open))
-        {
-            return null;
-        }
-
         try
         {
-            var start = new byte[ControlHeaderSize];
-            if (!ReadExactly(open.Stream, start, 0, start.Length))
-            {
-                return null;
-            }
-
-            int length = start[0] == ControlPacketType ? ControlHeaderSize + (start[2] << 8 | start[3])
-                : (start[0] >> 4) == 4 ? start[2] << 8 | start[3]
-                : (start[0] >> 4) == 6 ? -1
-                : 0;
-            if (length == -1)
-            {
-                // IPv6: the payload length follows the first four bytes of the 40-byte header.
-                var head = new byte[2];
-                if (!ReadExactly(open.Stream, head, 0, 2))
-                {
-                    return null;
-                }
-
-                var packet6 = new byte[40 + (head[0] << 8 | head[1])];
-                start.CopyTo(packet6, 0);
-                head.CopyTo(packet6, 4);
-                return ReadExactly(open.Stream, packet6, 6, packet6.Length - 6) ? packet6 : null;
-            }
-
-            if (length < ControlHeaderSize)
-            {
-                Log.Warn($"[device] {open.SiteName}: unknown packet type 0x{start[0]:x2}, closing the tunnel");
-                return null;
-            }
-
-            var packet = new byte[length];
-            start.CopyTo(packet, 0);
-            return ReadExactly(open.Stream, packet, ControlHeaderSize, length - ControlHeaderSize) ? packet : null;
+            return Tunnels.TryGetValue(tunnel, out var open) ? TunnelStream.ReadPacket(open.Stream) : null;
         }
         catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException)
         {
             return null;
         }
-    }
-
-    private static bool ReadExactly(Stream stream, byte[] buffer, int offset, int count)
-    {
-        return stream.ReadAtLeast(buffer.AsSpan(offset, count), count, false) == count;
     }
 
     private static VpnErrorCode CheckServer(X509Certificate? certificate, SslPolicyErrors errors,
@@ -259,11 +212,7 @@ public static class SslWrapper
             return VpnErrorCode.BadServerCertificate;
         }
 
-        using var chain = new X509Chain();
-        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        chain.ChainPolicy.CustomTrustStore.Add(caCertificate);
-        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        if (!chain.Build(new X509Certificate2(certificate)))
+        if (!TunnelStream.IssuedBy(certificate, caCertificate))
         {
             return VpnErrorCode.BadServerCertificate;
         }
@@ -284,11 +233,9 @@ public static class SslWrapper
             : X509CertificateLoader.LoadCertificate(Convert.FromBase64String(certificate));
     }
 
-    private sealed class Tunnel(TcpClient client, SslStream stream, string siteName)
+    private sealed class Tunnel(TcpClient client, SslStream stream)
     {
         public SslStream Stream { get; } = stream;
-
-        public string SiteName { get; } = siteName;
 
         public void Close()
         {

@@ -1,12 +1,79 @@
-// Part of the stand-ins for the product's native libraries, shared with stubs/Gateway: TCP
-// connections carried as IPv4 packets inside a gateway tunnel, as the local proxy (SdpProxyWrapper)
-// and the gateway exchange them. The tunnel is a TLS stream that neither loses nor reorders
-// packets, so an end needs no retransmission or reordering: it numbers what it sends, acknowledges
-// what it receives in order, and opens and closes with SYN and FIN as TCP does.
+// Part of the stand-ins for the product's native libraries, shared with stubs/Gateway: the
+// packets of a gateway tunnel on its TLS stream, and TCP connections carried as IPv4 packets inside
+// it, as the local proxy (SdpProxyWrapper) and the gateway exchange them. The tunnel neither loses
+// nor reorders packets, so a TCP end needs no retransmission or reordering: it numbers what it
+// sends, acknowledges what it receives in order, and opens and closes with SYN and FIN as TCP does.
 using System.Buffers.Binary;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 
 namespace Evsatix.Stubs.Tunnel;
+
+internal static class TunnelStream
+{
+    private const byte ControlPacketType = 0xFA;
+    private const int ControlHeaderSize = 4;
+    private const int Ip6HeaderSize = 40;
+
+    /// <summary>
+    /// The next packet on the tunnel's stream; null at its end or at a packet of no known kind.
+    /// Packets delimit themselves: a control packet (0xFA) is its 4-byte header plus the header's
+    /// big-endian length, an IP packet as long as its IPv4 total length or IPv6 header and payload.
+    /// </summary>
+    public static byte[]? ReadPacket(Stream stream)
+    {
+        var start = new byte[ControlHeaderSize + 2];
+        if (!ReadExactly(stream, start, 0, ControlHeaderSize))
+        {
+            return null;
+        }
+
+        int length;
+        if (start[0] == ControlPacketType)
+        {
+            length = ControlHeaderSize + (start[2] << 8 | start[3]);
+        }
+        else if (start[0] >> 4 == 4)
+        {
+            length = start[2] << 8 | start[3];
+        }
+        else if (start[0] >> 4 == 6 && ReadExactly(stream, start, ControlHeaderSize, 2))
+        {
+            length = Ip6HeaderSize + (start[4] << 8 | start[5]);
+        }
+        else
+        {
+            return null;
+        }
+
+        var read = start[0] >> 4 == 6 ? start.Length : ControlHeaderSize;
+        if (length < read)
+        {
+            return null;
+        }
+
+        var packet = new byte[length];
+        Array.Copy(start, packet, read);
+        return ReadExactly(stream, packet, read, length - read) ? packet : null;
+    }
+
+    /// <summary>
+    /// Whether the certificate chains to the CA, trusting nothing else.
+    /// </summary>
+    public static bool IssuedBy(X509Certificate certificate, X509Certificate2 ca)
+    {
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(ca);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        return chain.Build(new X509Certificate2(certificate));
+    }
+
+    private static bool ReadExactly(Stream stream, byte[] buffer, int offset, int count)
+    {
+        return stream.ReadAtLeast(buffer.AsSpan(offset, count), count, false) == count;
+    }
+}
 
 /// <summary>
 /// One TCP segment in an IPv4 packet.
