@@ -58,6 +58,7 @@ namespace Shared.Proxy
         private static bool _proxyPacUpdateDisabled = false;
         private string _enforcePacScript = String.Empty;
         private volatile bool _keepConnecting = true;
+        private int _sitesGivenUp;
 
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
         {
@@ -120,6 +121,15 @@ namespace Shared.Proxy
 
         ~ProxyVpnDevice()
         {
+            Stop();
+        }
+
+        /// <summary>
+        /// Stops and frees the native proxy; the loop thread keeps the device reachable, so the
+        /// finalizer alone never gets to run.
+        /// </summary>
+        public void Stop()
+        {
             // Only stops and frees the native proxy if the loop thread reported it was running.
             // Join waits for sdp_proxy_run to return before freeing.
             if (_proxyRunning && _proxyPtr != IntPtr.Zero)
@@ -129,6 +139,7 @@ namespace Shared.Proxy
                 Log.Info("Waiting for SdpProxy loop thread to stop.");
                 _sdpProxyThread.Join();
                 SdpProxyWrapper.sdp_proxy_free(_proxyPtr);
+                _proxyPtr = IntPtr.Zero;
                 Log.Info("SdpProxy loop thread stopped.");
             }
         }
@@ -282,13 +293,13 @@ namespace Shared.Proxy
             }
             // An identical JSON string and identical credentials skip the redeploy entirely. The
             // Equals check below also skips JSON that differs only in text but deserializes to an
-            // equal deployment.
+            // equal deployment, unless the credentials changed.
             if (_vpnDeployment != null && deploymentJson == _jsonDeployment && p12 == _p12 && ca == _ca)
             {
                 return; // do not need to redeploy
             }
             var newDeployment = Serializer.ToObject<VpnDeployment>(deploymentJson);
-            if (newDeployment.Equals(_vpnDeployment))
+            if (newDeployment.Equals(_vpnDeployment) && p12 == _p12 && ca == _ca)
             {
                 return;
             }
@@ -321,10 +332,15 @@ namespace Shared.Proxy
             var messageSanitized = Regex.Replace(Serializer.ToJson(contract), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
             bool sendError = false;
 
-            lock (_vpnDeployment.Sites)
+            // A site not registered (still connecting, or logged out) cannot be sent to.
+            VpnProxySite? proxySite;
+            lock (_vpnProxySites)
             {
-                Log.Debug($"SendToServer / {_vpnProxySites[contract.SiteId].Name} : {messageSanitized}");
-                sendError = !_vpnProxySites[contract.SiteId].SendTo(Serializer.ToJson(contract.Message));
+                _vpnProxySites.TryGetValue(contract.SiteId, out proxySite);
+            }
+            {
+                Log.Debug($"SendToServer / {contract.SiteId} : {messageSanitized}");
+                sendError = proxySite == null || !proxySite.SendTo(Serializer.ToJson(contract.Message));
             }
             if (sendError)
             {
@@ -487,6 +503,7 @@ namespace Shared.Proxy
                 string? prevIp4 = null;
                 string? prevIp6 = null;
                 _keepConnecting = true;
+                _sitesGivenUp = 0;
                 // The native proxy is reset before any earlier gateways are replaced. This is done
                 // only when sites from a previous run are still registered.
                 if (_vpnProxySites.Count > 0)
@@ -518,16 +535,24 @@ namespace Shared.Proxy
                 // Wait until sites are up and routes registered
                 _proxyPacUpdateDisabled = true;
                 // This waits until at least one site has registered in the proxy, not until all
-                // have. It polls every 500 ms.
+                // have, or until no site is left connecting (all gave up, or logout stopped them).
+                // It polls every 500 ms.
                 bool waiting;
+                int siteCount = _vpnDeployment.Sites.Count;
                 do
                 {
                     lock (_vpnProxySites)
                     {
-                        waiting = _vpnProxySites.Count == 0;
+                        waiting = _vpnProxySites.Count == 0 && _keepConnecting && _sitesGivenUp < siteCount;
                     }
                     Thread.Sleep(500);
                 } while (waiting);
+                if (_vpnProxySites.Count == 0 || _vpnDeployment == null)
+                {
+                    Log.Warn("No site connected");
+                    _proxyPacUpdateDisabled = false;
+                    return;
+                }
 
                 // Setup Site's Ips, but do not generate PAC URL yet:
 
@@ -569,11 +594,20 @@ namespace Shared.Proxy
                             {
                                 ++level;
                             }
+                            if (idx == -1)
+                            {
+                                // An IPv4 server with no domain after it: nothing to route.
+                                rawSearchDomain = String.Empty;
+                                Log.Warn("Invalid DNS Search Domain: " + searchDomain);
+                            }
+                            else
+                            {
                             rawSearchDomain = searchDomain.Substring(idx + 1);
                             upstreamDnsServer = searchDomain.Substring(prefixLength, idx - prefixLength);
                             // dnsDomains keeps the whole "dns.server.…" entry, not the parsed
                             // domain. It is later joined into the rewriter configuration as given.
                             dnsDomains.Add(searchDomain);
+                            }
                         }
                         else
                         {
@@ -787,6 +821,17 @@ namespace Shared.Proxy
                         }
                         // Otherwise: there's no route to Ipv6
                     }
+
+                    foreach (var route in site.DynamicExcludedRoutes)
+                    {
+                        var shortIp = route.Split('/');
+                        if ((shortIp[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                            (shortIp[0].IndexOf(':') != -1 && site.Ip6 != null))
+                        {
+                            AddSiteExcludedRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Dynamic excluded route: " + route);
+                        }
+                    }
                     break;
                 }
                 else if (vpnErrorCode == VpnErrorCode.BadClientCertificate ||
@@ -808,6 +853,7 @@ namespace Shared.Proxy
                     else
                     {
                         Log.Warn("Unrecoverable SSL Error while connecting with site. Aborting site connection");
+                        Interlocked.Increment(ref _sitesGivenUp);
                         SetSiteStatus(site.Name, null, null, null, VpnSiteStatus.Down, vpnErrorCode);
                         return; // Break while loop because it's connecting the same site regardless of the IPv
                     }
