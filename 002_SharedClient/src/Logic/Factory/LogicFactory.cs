@@ -2,12 +2,14 @@ using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.Provider;
 using Shared.Service.Interfaces;
 
 namespace Shared.Client.Logic.Factory;
@@ -34,7 +36,8 @@ public class LogicFactory : IAsyncDisposable
 
         var sessionCollection = new SessionCollection();
         var setup = new Setup(secureStorage, settingsManager, sessionCollection);
-        var setupLogic = new SetupLogic(setup, settingsManager, CreateControllerLoginApi);
+        var setupLogic = new SetupLogic(setup, settingsManager,
+            () => CreateControllerLoginApi(appConfiguration, setup, clientType));
 
         var appSettings = new AppSettings(clientType, setup)
         {
@@ -87,8 +90,16 @@ public class LogicFactory : IAsyncDisposable
     /// <summary>
     /// The controller's login API, for a profile made from a controller URL.
     /// </summary>
-    private static IControllerLoginApi CreateControllerLoginApi()
+    private static IControllerLoginApi CreateControllerLoginApi(AppConfiguration appConfiguration, Setup setup,
+        ClientType clientType)
     {
-        throw new NotImplementedException("issue 6");
+        var secureStorage = appConfiguration.SecureStorage;
+        var tokenProvider = new TokenProvider();
+        var certificateProvider = new CertificateProvider(secureStorage, tokenProvider);
+        var controllerApi = new ControllerApi(secureStorage, appConfiguration.SystemInformationProvider,
+            certificateProvider, tokenProvider, setup,
+            appConfiguration.CreateDeviceClaimsHandler(setup, appConfiguration, clientType), new OverrideSrcIpProvider(),
+            appConfiguration.SettingsManager.TimeoutSettings.ConnectionTimeout);
+        return new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
     }
 }

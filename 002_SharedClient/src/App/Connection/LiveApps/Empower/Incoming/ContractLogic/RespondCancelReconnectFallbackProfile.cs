@@ -15,8 +15,12 @@ public class RespondCancelReconnectFallbackProfile : EmpowerContractLogic<Respon
     {
     }
 
+    /// <summary>
+    /// The completed failover is taken note of, so it is not offered again.
+    /// </summary>
     protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        statusProvider.ClearCollectiveFailoverJustCompleted();
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

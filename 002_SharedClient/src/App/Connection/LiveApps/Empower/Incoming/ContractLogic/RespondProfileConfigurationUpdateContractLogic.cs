@@ -15,8 +15,17 @@ public class RespondProfileConfigurationUpdateContractLogic : EmpowerContractLog
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// Completes once the setup logic has applied the stored configuration on its next tick.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 6");
+        if (statusProvider.GetUserActionFromId(contract.Id) is not ProfileConfigurationUpdateAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError($"No profile configuration update '{contract.Id}'.");
+        }
+
+        await action.ApplyProfileConfiguration().ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -15,8 +15,20 @@ public class RespondReconnectFallbackProfile : EmpowerContractLogic<RespondGener
     {
     }
 
+    /// <summary>
+    /// The sessions of the group count as available again, and the group is selected anew, so the
+    /// selection prefers the weighted profiles over the fallback.
+    /// </summary>
     protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (!statusProvider.IsSessionFallback())
+        {
+            return EmpowerJsonRpcResult.CreateError("The current profile is not the fallback profile.");
+        }
+
+        statusProvider.ClearCollectiveFailoverJustCompleted();
+        statusProvider.SetupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
+        statusProvider.SetupLogic.RefreshSelectedProfile();
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
