@@ -1,6 +1,7 @@
 // Part of the controller stand-in (stubs/Controller): the SDP controller's HTTPS REST interface on
 // 127.0.0.1, with the paths and headers of the client's ControllerCoreApi.
 using System.Net;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -11,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Tokens;
 using Shared.Client.Url;
 
 namespace Evsatix.Stubs.Controller;
@@ -19,6 +21,10 @@ public sealed class ControllerServer : IAsyncDisposable
 {
     private readonly ControllerData _data;
     private readonly ControllerCertificates _certificates;
+    private readonly object _lock = new();
+    private readonly Dictionary<string, LoginSession> _sessions = new();
+    private readonly Dictionary<string, UserEntry> _samlTokens = new();
+    private readonly Dictionary<string, string> _onBoardingCookies = new();
     private WebApplication? _app;
 
     public ControllerServer(ControllerData data, ControllerCertificates certificates)
@@ -66,10 +72,11 @@ public sealed class ControllerServer : IAsyncDisposable
     {
         // Every request names the API version it speaks; one the controller does not speak is
         // refused with 406 before anything else. The CA certificate is served to any version, as
-        // the client fetches it before it knows whom it talks to.
+        // the client fetches it before it knows whom it talks to, and so are the identity
+        // provider's pages, which the browser asks for.
         app.Use(async (context, next) =>
         {
-            if (context.Request.Path == "/" + ControllerCoreApi.CaCertificatePath)
+            if (context.Request.Path == "/" + ControllerCoreApi.CaCertificatePath || !context.Request.Path.StartsWithSegments("/api"))
             {
                 await next(context);
                 return;
@@ -94,7 +101,291 @@ public sealed class ControllerServer : IAsyncDisposable
 
         app.MapGet("/" + ControllerCoreApi.IdentityProviderByIdPath + "{id:guid}", (Guid id) =>
             ProviderResult(_data.FindProvider(id)));
+
+        app.MapPost("/" + ControllerCoreApi.ClaimsTokenPath, (ClaimsTokenRequestContract request, HttpContext context) =>
+            ClaimsToken(request, context));
+        app.MapPost("/" + ControllerCoreApi.OnBoardingOtpSeedPath, (ClaimsTokenRequestContract request) => OtpSeed(request));
+        app.MapPost("/" + ControllerCoreApi.OnBoardingOtpPath, (ClaimsTokenRequestContract request) => OnBoard(request));
+        app.MapPost("/" + ControllerCoreApi.RefreshClaimsTokenPath, (HttpContext context) =>
+            WithSession(context, session => Results.Json(Issue(session.User).ClaimsToken, statusCode: 200)));
+        app.MapPost("/" + ControllerCoreApi.AuthorizePath, (HttpContext context) =>
+            WithSession(context, session => Results.Json(Authorize(session))));
+        app.MapPost("/" + ControllerCoreApi.VpnCertificatePath, (VpnCertificateContract request, HttpContext context) =>
+            WithSession(context, session => Results.Json(new VpnCertificateContract
+            {
+                Certificate = _certificates.SignClientCertificate(request.PublicKey ?? "", DistinguishedName(session.User)),
+            })));
+        app.MapGet("/" + ControllerCoreApi.NextCaCertificatePath, (HttpContext context) =>
+            WithSession(context, _ => Error(StatusCodes.Status404NotFound, "No next CA certificate.")));
+        app.MapPost("/" + ControllerCoreApi.LogoutPath, (HttpContext context) => WithSession(context, session =>
+        {
+            lock (_lock)
+            {
+                _sessions.Remove(session.Token);
+            }
+
+            Console.WriteLine($"Logged out '{session.User.Username}'.");
+            return Results.Ok();
+        }));
+        app.MapPost("/" + ControllerCoreApi.DeviceScriptsPath, (DeviceScriptsRequestContract request, HttpContext context) =>
+            WithSession(context, _ => Results.Json(new List<DeviceScriptFileContract>())));
+
+        // The identity provider's login page of a SAML provider: a form for the user name, whose
+        // answer sends the browser to the client's callback with a SAML token.
+        app.MapGet("/saml/{provider}/login", (string provider, string? relayState) => Results.Content(
+            $"<html><body><form method=\"post\"><input type=\"hidden\" name=\"relayState\" value=\"{WebUtility.HtmlEncode(relayState)}\"/>" +
+            "<label>User <input name=\"username\"/></label><button type=\"submit\">Log in</button></form></body></html>", "text/html"));
+        app.MapPost("/saml/{provider}/login", async (string provider, HttpContext context) =>
+        {
+            var form = await context.Request.ReadFormAsync();
+            var user = _data.FindUser(provider, form["username"]);
+            var relayState = form["relayState"].ToString();
+            if (user == null || !Uri.TryCreate(relayState, UriKind.Absolute, out _))
+            {
+                return Results.Content("<html><body>Login failed.</body></html>", "text/html", statusCode: StatusCodes.Status401Unauthorized);
+            }
+
+            var token = NewToken();
+            lock (_lock)
+            {
+                _samlTokens[token] = user;
+            }
+
+            return Results.Redirect(relayState + (relayState.Contains('?') ? "&" : "?") + "token=" + Uri.EscapeDataString(token));
+        });
     }
+
+    private sealed record LoginSession(string Token, UserEntry User, string TokenId);
+
+    private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+
+    private static string DistinguishedName(UserEntry user) => $"CN={user.Username}";
+
+    private static IResult Error(int statusCode, string message, object? body = null) =>
+        Results.Json(body ?? new { message }, statusCode: statusCode);
+
+    private IResult WithSession(HttpContext context, Func<LoginSession, IResult> answer)
+    {
+        var header = context.Request.Headers.Authorization.ToString();
+        var prefix = ControllerCoreApi.AuthorizationScheme + " ";
+        LoginSession? session = null;
+        if (header.StartsWith(prefix, StringComparison.Ordinal))
+        {
+            lock (_lock)
+            {
+                _sessions.TryGetValue(header[prefix.Length..], out session);
+            }
+        }
+
+        return session == null ? Error(StatusCodes.Status401Unauthorized, "The claims token is not valid.") : answer(session);
+    }
+
+    /// <summary>
+    /// The user the request proves to be, or the error answer.
+    /// </summary>
+    private (UserEntry? User, IResult? Error) Authenticate(ClaimsTokenRequestContract request)
+    {
+        var provider = _data.FindProvider(request.ProviderName);
+        if (provider == null)
+        {
+            return (null, Error(StatusCodes.Status404NotFound, $"No identity provider '{request.ProviderName}'."));
+        }
+
+        UserEntry? user;
+        switch (provider.Type)
+        {
+            case "saml":
+                if (string.IsNullOrEmpty(request.SamlToken))
+                {
+                    return (null, Results.Json(new { message = "Log in on the web." }, statusCode: StatusCodes.Status303SeeOther));
+                }
+
+                lock (_lock)
+                {
+                    _samlTokens.TryGetValue(request.SamlToken, out user);
+                }
+
+                break;
+            case "certificate":
+                user = _data.Users.Find(u => string.Equals(u.Provider, provider.Name, StringComparison.OrdinalIgnoreCase) &&
+                                             string.Equals(u.Certificate, request.Certificate, StringComparison.OrdinalIgnoreCase) &&
+                                             !string.IsNullOrEmpty(u.Certificate));
+                break;
+            default:
+                user = _data.FindUser(provider.Name, request.Username);
+                if (user != null && user.Password != request.Password)
+                {
+                    user = null;
+                }
+
+                break;
+        }
+
+        return user == null
+            ? (null, Error(StatusCodes.Status401Unauthorized, "The user could not be authenticated."))
+            : (user, null);
+    }
+
+    private IResult ClaimsToken(ClaimsTokenRequestContract request, HttpContext context)
+    {
+        var (user, error) = Authenticate(request);
+        if (error != null)
+        {
+            if (error is IStatusCodeHttpResult { StatusCode: StatusCodes.Status303SeeOther })
+            {
+                context.Response.Headers.Location = RedirectUrl(request.ProviderName);
+            }
+
+            return error;
+        }
+
+        if (!string.IsNullOrEmpty(user!.OnBoarding) && user.OnBoarding != "none")
+        {
+            bool onBoarded;
+            lock (_lock)
+            {
+                onBoarded = request.OnBoardingCookie != null && _onBoardingCookies.TryGetValue(request.OnBoardingCookie, out var owner) &&
+                            owner == user.Username;
+            }
+
+            if (!onBoarded)
+            {
+                return Error(StatusCodes.Status412PreconditionFailed, "A second factor is required.", new
+                {
+                    message = "A second factor is required.",
+                    otpRequired = true,
+                    otpMessage = user.OnBoarding == "push" ? "Approve the login on your device." : "Enter the code of your authenticator.",
+                    username = user.Username,
+                });
+            }
+        }
+
+        return Results.Json(Issue(user));
+    }
+
+    private IResult OtpSeed(ClaimsTokenRequestContract request)
+    {
+        var (user, error) = Authenticate(request);
+        if (error != null)
+        {
+            return error;
+        }
+
+        return user!.OnBoarding == "push"
+            ? Results.Json(new OtpInitializationResponseContract { Type = "Push", Timeout = 10 })
+            : Results.Json(new OtpInitializationResponseContract
+            {
+                Type = "Secret",
+                Secret = user.OtpSecret,
+                OtpAuthUrl = $"otpauth://totp/Evsatix:{Uri.EscapeDataString(user.Username)}?secret={user.OtpSecret}&issuer=Evsatix",
+            });
+    }
+
+    private async Task<IResult> OnBoard(ClaimsTokenRequestContract request)
+    {
+        var (user, error) = Authenticate(request);
+        if (error != null)
+        {
+            return Error(StatusCodes.Status401Unauthorized, "The first authentication is not valid.",
+                new { failureType = "Login", message = "The first authentication is not valid." });
+        }
+
+        bool passed;
+        if (user!.OnBoarding == "push")
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1));
+            passed = user.PushApproves;
+        }
+        else
+        {
+            passed = user.OtpSecret != null && Totp.Verify(user.OtpSecret, request.Otp, DateTimeOffset.UtcNow);
+        }
+
+        if (!passed)
+        {
+            return Error(StatusCodes.Status401Unauthorized, "The second factor failed.",
+                new { failureType = "Otp", message = "The second factor failed." });
+        }
+
+        var cookie = NewToken();
+        lock (_lock)
+        {
+            _onBoardingCookies[cookie] = user.Username;
+        }
+
+        var authentication = Issue(user);
+        authentication.OnBoardingCookie = cookie;
+        return Results.Json(authentication);
+    }
+
+    private AuthenticationData Issue(UserEntry user)
+    {
+        var session = new LoginSession(NewToken(), user, Guid.NewGuid().ToString());
+        lock (_lock)
+        {
+            _sessions[session.Token] = session;
+        }
+
+        Console.WriteLine($"Logged in '{user.Username}' ({user.Provider}).");
+        return new AuthenticationData
+        {
+            ClaimsToken = new ClaimsToken
+            {
+                Token = session.Token,
+                Info = new ClaimsTokenInfo
+                {
+                    TokenId = session.TokenId,
+                    Username = user.Username,
+                    DistinguishedName = DistinguishedName(user),
+                    Expires = DateTimeOffset.UtcNow.AddHours(8),
+                },
+            },
+            PasswordWarning = user.PasswordWarning == null
+                ? null
+                : new PasswordWarningContract { Message = user.PasswordWarning, Expires = DateTimeOffset.UtcNow.AddDays(3) },
+        };
+    }
+
+    /// <summary>
+    /// One entitlement token per site of the user, with its gateways and routes from the data
+    /// file and an address out of 100.64.0.0/10 for the device.
+    /// </summary>
+    private AuthorizationData Authorize(LoginSession session)
+    {
+        var sites = _data.Sites.Where(site => session.User.Sites.Contains(site.Name, StringComparer.OrdinalIgnoreCase)).ToList();
+        var index = Math.Abs(session.User.Username.GetHashCode()) % 250 + 1;
+        return new AuthorizationData
+        {
+            Tokens = sites.Select((site, i) => new EntitlementToken
+            {
+                Token = NewToken(),
+                SiteInfo = new SiteInfo
+                {
+                    Id = site.Id,
+                    Name = site.Name,
+                    ApiVersion = _data.ApiVersions.Max(),
+                    Gateways = site.Gateways.Select(gateway => new GatewayInfo
+                    {
+                        Name = gateway.Name,
+                        Host = gateway.Host,
+                        VpnProtocol = Enum.Parse<ConnectionHandshake>(gateway.VpnProtocol, true),
+                        Weight = gateway.Weight,
+                    }).ToList(),
+                    Routes = site.Routes,
+                    ExcludedRoutes = site.ExcludedRoutes,
+                },
+                TokenInfo = new TokenInfo { TokenId = Guid.NewGuid().ToString(), AllocatedIpv4 = $"100.64.{i}.{index}" },
+            }).ToList(),
+            SiteEntitlements = sites.Select(site => new SiteEntitlements
+            {
+                SiteName = site.Name,
+                Entitlements = [new Entitlement { Name = site.Name, PolicyNames = [$"{site.Name}-access"] }],
+            }).ToArray(),
+            MessageOfTheDay = session.User.MessageOfTheDay,
+        };
+    }
+
+    private string RedirectUrl(string provider) => $"https://127.0.0.1:{Port}/saml/{Uri.EscapeDataString(provider)}/login";
 
     private IResult ProviderResult(IdentityProviderEntry? provider)
     {
@@ -109,6 +400,7 @@ public sealed class ControllerServer : IAsyncDisposable
             Name = provider.Name,
             Type = provider.Type,
             DisplayName = provider.DisplayName ?? provider.Name,
+            RedirectUrl = provider.Type == "saml" ? RedirectUrl(provider.Name) : null,
         });
     }
 

@@ -50,12 +50,46 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler
         DeviceClaimsToken = null;
     }
 
+    /// <summary>
+    /// The device claims token is the device's description with the scripts it holds, as base64
+    /// JSON. Scripts whose checksum changed since the last update are downloaded again (when
+    /// scripts may run here); the on-demand claims the controller asks for are named in it.
+    /// </summary>
     protected Task UpdateDeviceClaimsAsync(string deviceClaimsToken, List<OnDemandClaimContract> onDemandClaims,
         List<DeviceScriptChecksumContract> deviceScriptChecksums,
         Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction)
     {
-        throw new NotImplementedException("issue 7");
+        var checksums = deviceScriptChecksums ?? new List<DeviceScriptChecksumContract>();
+        if (CanRunDeviceScripts() && downloadFunction != null)
+        {
+            var outdated = checksums.Where(script => !_scripts.TryGetValue(script.Name, out var held) || held.Checksum != script.Checksum)
+                .Select(script => script.Name).ToList();
+            if (outdated.Count > 0)
+            {
+                Log.Info($"Downloading {outdated.Count} device script(s).");
+                foreach (var script in downloadFunction(outdated) ?? new List<DeviceScriptFileContract>())
+                {
+                    _scripts[script.Name] = script;
+                }
+            }
+        }
+
+        var deviceInfo = Configuration.SystemInformationProvider?.DeviceInfo;
+        var claims = new
+        {
+            deviceId = deviceInfo?.DeviceId,
+            os = deviceInfo?.Os,
+            clientType = ClientType.ToString(),
+            onDemandClaims = (onDemandClaims ?? new List<OnDemandClaimContract>()).Select(claim => claim.Name).ToList(),
+            deviceScripts = _scripts.Values.Where(script => checksums.Any(c => c.Name == script.Name))
+                .ToDictionary(script => script.Name, script => script.Checksum),
+        };
+        DeviceClaimsToken = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(claims)));
+        Log.Debug(deviceClaimsToken == DeviceClaimsToken ? "Device claims unchanged." : "Device claims updated.");
+        return Task.CompletedTask;
     }
+
+    private readonly Dictionary<string, DeviceScriptFileContract> _scripts = new();
 
     /// <summary>
     /// Device scripts may run unless a subclass says otherwise.

@@ -1,3 +1,4 @@
+using Shared.Client.Tokens;
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
@@ -54,6 +55,13 @@ public interface ISecureStorage
     IEnumerable<(string, string)> GetAndDeleteProfileConfigurations();
 
     void StoreProfileConfiguration(string configuringCollectiveIdentifier, string data);
+
+    /// <summary>
+    /// The user name and password remembered for the profile; an empty password when none is.
+    /// </summary>
+    Credentials FetchCredentials(string profileId);
+
+    void StoreCredentials(Credentials credentials, string profileId);
 
     void RemoveCredentials(string profileId);
 

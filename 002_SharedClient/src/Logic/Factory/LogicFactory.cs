@@ -2,6 +2,7 @@ using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Session;
@@ -50,9 +51,8 @@ public class LogicFactory : IAsyncDisposable
         StatusProvider = new StatusProvider(setupLogic, new LogPackageHandler(LogsDirectory), settingsManager, secureStorage,
             appConfiguration.SystemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
 
-        // The idle logic watches sessions, and only sessions made by the session factory (issue 7)
-        // reach it.
-        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, null!);
+        sessionLogicFactory.Attach(setup, StatusProvider);
+        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new NullClientIdleLogic());
         // Assigned once: the setter subscribes the status provider each time it runs.
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
 

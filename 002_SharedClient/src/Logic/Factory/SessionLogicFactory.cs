@@ -1,8 +1,20 @@
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Login;
+using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Provider;
+using Shared.Debug;
 using Shared.Service.Interfaces;
 
 namespace Shared.Client.Logic.Factory;
@@ -16,6 +28,8 @@ public class SessionLogicFactory
     private readonly ClientType _clientType;
     private readonly ITextCommunicationFactory? _vpnDriverCommunicationFactory;
     private readonly Func<IVpnDriver>? _vpnDriverFactory;
+    private Setup? _setup;
+    private StatusProvider? _statusProvider;
 
     /// <param name="vpnDriverCommunicationFactory">Opens a channel to the VPN driver service; null for the proxy client.</param>
     /// <param name="vpnDriverFactory">Makes the proxy client's driver; null when the VPN driver service is used.</param>
@@ -28,8 +42,74 @@ public class SessionLogicFactory
         _vpnDriverFactory = vpnDriverFactory;
     }
 
+    /// <summary>
+    /// The setup and the status provider the sessions report to; the logic factory makes them
+    /// after this factory and hands them on once.
+    /// </summary>
+    public void Attach(Setup setup, StatusProvider statusProvider)
+    {
+        _setup = setup;
+        _statusProvider = statusProvider;
+    }
+
     public Task<ISessionLogic> CreateAsync(Profile profile)
     {
-        throw new NotImplementedException("issue 7");
+        var setup = _setup ?? throw new InvalidOperationException("The session factory has no setup yet.");
+        var statusProvider = _statusProvider ?? throw new InvalidOperationException("The session factory has no status provider yet.");
+        var secureStorage = _appConfiguration.SecureStorage;
+        var timeouts = _appConfiguration.SettingsManager.TimeoutSettings;
+
+        var tokenProvider = new TokenProvider();
+        var certificateProvider = new Provider.CertificateProvider(secureStorage, tokenProvider);
+        var controllerApi = new ControllerApi(secureStorage, _appConfiguration.SystemInformationProvider, certificateProvider,
+            tokenProvider, setup, _appConfiguration.CreateDeviceClaimsHandler(setup, _appConfiguration, _clientType),
+            new OverrideSrcIpProvider(), timeouts.ConnectionTimeout);
+        // An administrator's profile configuration that comes with a refused authorization is
+        // handed to the setup at once, as the collective of this profile's CA.
+        controllerApi.OnForceProfileSettingsAsync += profileSettings => statusProvider.NotifyOnProfileConfigurationsUpdatedAsync(
+            profileSettings, new ConfiguringCollectiveIdentifier { CaFingerprint = profile.CaFingerprint }, true);
+        var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
+        var userActionLifeCycleLogic = new UserActionLifeCycleLogic();
+        var actionCenter = new ActionCenter(userActionLifeCycleLogic);
+        var providerHandlerFactory = new ProviderHandlerFactory(_appConfiguration.ExternalAuthenticationHandler, actionCenter);
+        userActionLifeCycleLogic.ProviderHandlerFactory = providerHandlerFactory;
+        userActionLifeCycleLogic.AddHandler(new LoginNoticeHandler(userActionLifeCycleLogic));
+        var appSettings = statusProvider.AppSettings;
+
+        var parts = new SessionParts
+        {
+            TokenProvider = tokenProvider,
+            CertificateProvider = certificateProvider,
+            ControllerLoginApi = controllerLoginApi,
+            UserActionLifeCycleLogic = userActionLifeCycleLogic,
+            ActionCenter = actionCenter,
+            ShouldAutoLogin = () => statusProvider.ShouldAutoLogin,
+            SendCurrentState = statusProvider.SendCurrentState,
+            CreateControllerLogic = (sessionProfile, logout) =>
+            {
+                var controllerLogic = new ControllerLogic(sessionProfile.ControllerUrl, sessionProfile.IdentityProvider, controllerApi,
+                    userActionLifeCycleLogic, tokenProvider, certificateProvider, new SiteStatusProvider(),
+                    timeouts.DeviceClaimsUpdateInterval);
+                controllerLogic.OnLogout += logout;
+                return controllerLogic;
+            },
+            CreateOnBoardingHandler = loginData =>
+                new ConnectOnBoardingOtpLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData),
+        };
+
+        ILoginHandler CreateLoginHandler(LoginData loginData)
+        {
+            return profile.IdentityProvider switch
+            {
+                CredentialProvider credentialProvider => new ConnectCredentialsLoginHandler(actionCenter, appSettings,
+                    controllerLoginApi, loginData, credentialProvider, secureStorage, profile.ExtractedId),
+                SamlProvider samlProvider => new ConnectSamlLoginHandler(actionCenter, appSettings, controllerLoginApi,
+                    loginData, samlProvider, providerHandlerFactory),
+                _ => throw new NotSupportedException($"No login for {profile.IdentityProvider}."),
+            };
+        }
+
+        Log.Debug($"Session parts made for {profile.ToLogString()}.");
+        return Task.FromResult<ISessionLogic>(new SessionLogic(profile, parts, secureStorage, CreateLoginHandler));
     }
 }

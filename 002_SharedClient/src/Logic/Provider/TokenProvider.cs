@@ -14,7 +14,23 @@ public class TokenProvider : ITokenProvider
 
     public ClaimsToken? ClaimsToken { get; set; }
 
-    public AuthenticationData? AuthenticationData { get; set; }
+    /// <summary>
+    /// New authentication data bring their claims token with them.
+    /// </summary>
+    public AuthenticationData? AuthenticationData
+    {
+        get => _authenticationData;
+        set
+        {
+            _authenticationData = value;
+            if (value?.ClaimsToken != null)
+            {
+                ClaimsToken = value.ClaimsToken;
+            }
+        }
+    }
+
+    private AuthenticationData? _authenticationData;
 
     public AuthorizationData? AuthorizationData { get; set; }
 

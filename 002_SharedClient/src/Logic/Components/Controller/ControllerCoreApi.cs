@@ -34,7 +34,20 @@ public class ControllerCoreApi
     public const string InfoPath = "api/info";
     public const string IdentityProviderByNamePath = "api/identity-providers/by-name/";
     public const string IdentityProviderByIdPath = "api/identity-providers/";
+    public const string ClaimsTokenPath = "api/claims-token";
+    public const string RefreshClaimsTokenPath = "api/claims-token/refresh";
+    public const string AuthorizePath = "api/authorize";
+    public const string VpnCertificatePath = "api/vpn-certificate";
+    public const string NextCaCertificatePath = "api/next-ca-certificate";
+    public const string LogoutPath = "api/logout";
+    public const string DeviceScriptsPath = "api/device-scripts";
+    public const string OnBoardingOtpSeedPath = "api/on-boarding/otp-seed";
+    public const string OnBoardingOtpPath = "api/on-boarding/otp";
     public const string ApiVersionHeader = "X-Evsatix-Api-Version";
+    /// <summary>
+    /// Calls made for a logged-in user carry the claims token as "Bearer token".
+    /// </summary>
+    public const string AuthorizationScheme = "Bearer";
     public const string OverrideSrcIpHeader = "X-Evsatix-Override-Src-Ip";
 
     /// <summary>
@@ -171,49 +184,80 @@ public class ControllerCoreApi
 
     public List<DeviceScriptFileContract> DownloadScripts(ClaimsToken? claimsToken, IEnumerable<string> scriptNames)
     {
-        throw new NotImplementedException("issue 7");
+        var request = new DeviceScriptsRequestContract { Names = scriptNames.ToList() };
+        return ReadJson<List<DeviceScriptFileContract>>(Send(RequireClient(), HttpMethod.Post, DeviceScriptsPath, Json(request), claimsToken));
     }
 
+    /// <summary>
+    /// Authenticates with what the identity provider holds. 303 asks for a web login, 401 means
+    /// the proof was refused, 412 that the device must pass a second factor first.
+    /// </summary>
     public AuthenticationData GetClaimsToken(IdentityProvider provider, DeviceInfo deviceInfo, ClaimsToken? claimsToken,
         string? onBoardingCookie)
     {
-        throw new NotImplementedException("issue 7");
+        var request = CreateClaimsTokenRequest(provider, deviceInfo);
+        request.OnBoardingCookie = onBoardingCookie;
+        return ReadJson<AuthenticationData>(Send(RequireClient(), HttpMethod.Post, ClaimsTokenPath, Json(request), claimsToken));
     }
 
+    /// <summary>
+    /// The entitlements of the logged-in user; 402 when the controller's licence allows no more
+    /// users.
+    /// </summary>
     public AuthorizationData Authorize(ClaimsToken? claimsToken, string? deviceClaimsToken)
     {
-        throw new NotImplementedException("issue 7");
+        var request = new AuthorizeRequestContract { DeviceClaimsToken = deviceClaimsToken };
+        return ReadJson<AuthorizationData>(Send(RequireClient(), HttpMethod.Post, AuthorizePath, Json(request), claimsToken));
     }
 
+    /// <summary>
+    /// The certificate the controller's CA issued for the key; null when it issued none.
+    /// </summary>
     public string? SignVpnCertificate(ClaimsToken? claimsToken, string rsaPublicKey)
     {
-        throw new NotImplementedException("issue 7");
+        var request = new VpnCertificateContract { PublicKey = rsaPublicKey };
+        var answer = ReadJson<VpnCertificateContract>(Send(RequireClient(), HttpMethod.Post, VpnCertificatePath, Json(request), claimsToken));
+        return string.IsNullOrEmpty(answer.Certificate) ? null : answer.Certificate;
     }
 
     public IOtpSeed InitializeOnBoardingOtpSeed(IdentityProvider provider, DeviceInfo deviceInfo)
     {
-        throw new NotImplementedException("issue 7");
+        var request = CreateClaimsTokenRequest(provider, deviceInfo);
+        return ReadJson<OtpInitializationResponseContract>(Send(RequireClient(), HttpMethod.Post, OnBoardingOtpSeedPath, Json(request))).ToSeed();
     }
 
+    /// <summary>
+    /// Passes the second factor of a new device; the answer carries the on-boarding cookie that
+    /// spares the device the next time. The request waits up to the seed's timeout (a push).
+    /// </summary>
     public AuthenticationData OnBoardWithOtp(IdentityProvider provider, ClaimsToken? claimsToken, DeviceInfo deviceInfo,
         string otp, string? radiusState, int timeout)
     {
-        throw new NotImplementedException("issue 7");
+        var request = CreateClaimsTokenRequest(provider, deviceInfo);
+        request.Otp = otp;
+        request.RadiusState = radiusState;
+        var waitFor = TimeSpan.FromSeconds(Math.Max(timeout, 0)) + _timeout;
+        return ReadJson<AuthenticationData>(Send(RequireClient(), HttpMethod.Post, OnBoardingOtpPath, Json(request), claimsToken, waitFor));
     }
 
     public ClaimsToken RefreshClaimsToken(ClaimsToken? claimsToken)
     {
-        throw new NotImplementedException("issue 7");
+        return ReadJson<ClaimsToken>(Send(RequireClient(), HttpMethod.Post, RefreshClaimsTokenPath, null, claimsToken));
     }
 
+    /// <summary>
+    /// The CA the controller moves to, as base64 DER; 404 when it announced none.
+    /// </summary>
     public string GetNextCaCertificate(ClaimsToken? claimsToken)
     {
-        throw new NotImplementedException("issue 7");
+        var caCertificate = Send(RequireClient(), HttpMethod.Get, NextCaCertificatePath, null, claimsToken);
+        using var certificate = LoadCertificate(caCertificate);
+        return Convert.ToBase64String(certificate.RawData);
     }
 
     public void Logout(ClaimsToken? claimsToken)
     {
-        throw new NotImplementedException("issue 7");
+        Send(RequireClient(), HttpMethod.Post, LogoutPath, null, claimsToken);
     }
 
     public IOtpSeed InitializeOtpSeed(ClaimsToken? claimsToken, Guid providerId, string? password)
@@ -234,6 +278,40 @@ public class ControllerCoreApi
     public Task UploadLogsAsync(ClaimsToken? claimsToken, string zipPath, string id, string hostname)
     {
         throw new NotImplementedException("issue 8");
+    }
+
+    private static ClaimsTokenRequestContract CreateClaimsTokenRequest(IdentityProvider provider, DeviceInfo deviceInfo)
+    {
+        var request = new ClaimsTokenRequestContract
+        {
+            ProviderName = provider.Name,
+            DeviceId = deviceInfo?.DeviceId,
+            Os = deviceInfo?.Os,
+        };
+        switch (provider)
+        {
+            case CredentialProvider credentialProvider:
+                request.ProviderType = CredentialProvider.TypeName;
+                request.Username = credentialProvider.Credentials?.Username;
+                request.Password = credentialProvider.Credentials?.Password;
+                break;
+            case SamlProvider samlProvider:
+                request.ProviderType = SamlProvider.TypeName;
+                request.Username = samlProvider.Username;
+                request.SamlToken = samlProvider.Token;
+                break;
+            case IdentityProviders.CertificateProvider certificateProvider:
+                request.ProviderType = IdentityProviders.CertificateProvider.TypeName;
+                request.Certificate = certificateProvider.SecureCertificate?.Id;
+                break;
+        }
+
+        return request;
+    }
+
+    private static StringContent Json<T>(T body)
+    {
+        return new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
     }
 
     private T? GetOrNull<T>(string path) where T : class
@@ -268,9 +346,16 @@ public class ControllerCoreApi
     /// <summary>
     /// Sends one request and returns the body of a successful answer.
     /// </summary>
-    private string Send(HttpClient client, HttpMethod method, string path, HttpContent? content = null)
+    private string Send(HttpClient client, HttpMethod method, string path, HttpContent? content = null,
+        ClaimsToken? claimsToken = null, TimeSpan? timeout = null)
     {
         using var request = new HttpRequestMessage(method, path) { Content = content };
+        if (!string.IsNullOrEmpty(claimsToken?.Token))
+        {
+            request.Headers.Authorization = new AuthenticationHeaderValue(AuthorizationScheme, claimsToken.Token);
+        }
+
+        using var cancellation = new CancellationTokenSource(timeout ?? _timeout);
         request.Headers.Add(ApiVersionHeader, _apiVersion.ToString());
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         if (!string.IsNullOrEmpty(_overrideSrcIpProvider.OverrideSrcIp))
@@ -282,7 +367,7 @@ public class ControllerCoreApi
         _certificateFailure = null;
         try
         {
-            response = client.Send(request);
+            response = client.Send(request, cancellation.Token);
         }
         catch (HttpRequestException e)
         {
@@ -348,7 +433,7 @@ public class ControllerCoreApi
                     ValidateServerCertificate(caCertificate, certificate, chain, errors)
             }
         };
-        return new HttpClient(handler, true) { BaseAddress = ControllerUrl.Url, Timeout = _timeout };
+        return new HttpClient(handler, true) { BaseAddress = ControllerUrl.Url, Timeout = System.Threading.Timeout.InfiniteTimeSpan };
     }
 
     private bool ValidateServerCertificate(X509Certificate2 caCertificate, X509Certificate? certificate,

@@ -9,4 +9,10 @@ public class SessionDetails
 {
     [JsonPropertyName("portalBannerShown")]
     public bool PortalBannerShown { get; set; }
+
+    /// <summary>
+    /// The sites the logged-in user is entitled to; empty while logged out.
+    /// </summary>
+    [JsonPropertyName("sites")]
+    public List<string> Sites { get; set; } = [];
 }

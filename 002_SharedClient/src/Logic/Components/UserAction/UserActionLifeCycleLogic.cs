@@ -119,14 +119,30 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         }
     }
 
+    /// <summary>
+    /// Makes the provider handlers of renewals; set by the session that owns this logic.
+    /// </summary>
+    public ProviderHandlerFactory? ProviderHandlerFactory { get; set; }
+
+    /// <summary>
+    /// The error of the last token renewal, null when it succeeded or none ran.
+    /// </summary>
+    public ErrorMessage? TokenRenewalError { get; private set; }
+
+    /// <summary>
+    /// A token renewal ended (or gave way to a second factor); its error is kept for the
+    /// interface, which is told.
+    /// </summary>
     public Task TokenRenewalResultAsync(ErrorMessage? errorMessage)
     {
-        throw new NotImplementedException("issue 7");
+        TokenRenewalError = errorMessage;
+        return NotifyAsync();
     }
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider)
     {
-        throw new NotImplementedException("issue 7");
+        return (ProviderHandlerFactory ?? throw new InvalidOperationException("No provider handler factory is set."))
+            .CreateProviderHandler(identityProvider, false);
     }
 
     private Task NotifyAsync()

@@ -43,6 +43,14 @@ public abstract class ConnectLoginHandler<T> : LoginHandler<T> where T : class, 
         return _controllerLoginApi.GetProviderDetailsAsync(LoginData.IdentityProvider.Name);
     }
 
+    /// <summary>
+    /// Passes the second factor the controller asked this device for, then fetches the tokens.
+    /// </summary>
+    protected Task LoginWithOnBoardingOtpAsync(string otp, Func<bool> isCanceled)
+    {
+        return _controllerLoginApi.LoginWithOnBoardingOtpAsync(LoginData, otp, isCanceled);
+    }
+
     protected IOtpSeed InitializeOnBoardingOtpSeed()
     {
         return _controllerLoginApi.InitializeOnBoardingOtpSeed();

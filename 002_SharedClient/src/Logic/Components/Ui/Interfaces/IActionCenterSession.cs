@@ -10,4 +10,9 @@ public interface IActionCenterSession
     List<IAction> GetPendingConsumerActions();
 
     IUserAction GetUserActionFromId(string id);
+
+    /// <summary>
+    /// Hands the user's answer to a user action to the handlers of the session.
+    /// </summary>
+    Task ProcessUserActionAsync(IUserAction action);
 }

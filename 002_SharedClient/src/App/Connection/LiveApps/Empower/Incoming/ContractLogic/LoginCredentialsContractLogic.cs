@@ -1,3 +1,4 @@
+using Shared.Cryptography;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
 using Shared.Client.Logic.Components.Ui;
@@ -21,8 +22,22 @@ public class LoginCredentialsContractLogic : EmpowerContractLogic<LoginCredentia
         _cryptoKey = cryptoKey;
     }
 
-    protected override EmpowerJsonRpcResult Process(LoginCredentialsContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// Fills the waiting password login and submits it; the login itself goes on in the session,
+    /// and its outcome reaches the UI with the state.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(LoginCredentialsContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (loginAction is not CredentialsLoginAction credentialsLoginAction)
+        {
+            return EmpowerJsonRpcResult.CreateError("No password login is waiting.");
+        }
+
+        credentialsLoginAction.Username = contract.Username;
+        credentialsLoginAction.Password = new SecureBytes(contract.Password ?? "");
+        credentialsLoginAction.RememberMe = contract.RememberMe;
+        credentialsLoginAction.UseStoredCredentials = contract.UseStoredCredentials;
+        await credentialsLoginAction.SubmitWithLinksAsync().ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

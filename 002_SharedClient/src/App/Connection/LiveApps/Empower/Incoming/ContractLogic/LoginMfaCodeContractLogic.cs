@@ -15,8 +15,18 @@ public class LoginMfaCodeContractLogic : EmpowerContractLogic<LoginMfaCodeContra
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(LoginMfaCodeContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// Gives the waiting second factor the code the user typed.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(LoginMfaCodeContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (loginAction is not OnBoardingOtpAction otpAction)
+        {
+            return EmpowerJsonRpcResult.CreateError("No second factor is waiting for a code.");
+        }
+
+        otpAction.Otp = contract.Pin;
+        await otpAction.SubmitWithLinksAsync().ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

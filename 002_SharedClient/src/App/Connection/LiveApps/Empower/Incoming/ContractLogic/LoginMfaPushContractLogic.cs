@@ -15,8 +15,18 @@ public class LoginMfaPushContractLogic : EmpowerContractLogic<EmptyContract>
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(EmptyContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// Starts the push of the waiting second factor; the login goes on once it is approved.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(EmptyContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (loginAction is not OnBoardingOtpAction { Push: true } otpAction)
+        {
+            return EmpowerJsonRpcResult.CreateError("No second factor is waiting for a push.");
+        }
+
+        _ = otpAction.SubmitWithLinksAsync();
+        await Task.CompletedTask.ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -15,8 +15,17 @@ public class RespondMessageContractLogic : EmpowerContractLogic<RespondGenericCo
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// The user read the message: it is answered, which takes it away.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (actionCenter?.GetUserActionFromId(contract.Id) is not DisplayMessageAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError($"No message '{contract.Id}'.");
+        }
+
+        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -15,8 +15,17 @@ public class RespondMotdContractLogic : EmpowerContractLogic<MessageOfTheDayCont
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(MessageOfTheDayContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// The user read the message of the day: it is answered, which takes it away.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(MessageOfTheDayContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (actionCenter?.GetUserActionFromId(contract.Id) is not MessageOfTheDayAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError($"No message of the day '{contract.Id}'.");
+        }
+
+        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

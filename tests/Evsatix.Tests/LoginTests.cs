@@ -1,0 +1,213 @@
+using System.Net;
+using System.Text.Json.Nodes;
+using Evsatix.Stubs.Controller;
+using Shared.Client.Resources;
+
+namespace Evsatix.Tests;
+
+/// <summary>
+/// Login, sessions and logout: the client driven through the UI calls against the controller
+/// stand-in, one login kind at a time.
+/// </summary>
+public class LoginTests
+{
+    private const string OtpSecret = "JBSWY3DPEHPK3PXP";
+
+    private static object Data => new
+    {
+        apiVersions = new[] { 1 },
+        identityProviders = new object[]
+        {
+            new { id = "11111111-1111-1111-1111-111111111111", name = "local", type = "credentials" },
+            new { id = "22222222-2222-2222-2222-222222222222", name = "web", type = "saml" },
+        },
+        users = new object[]
+        {
+            new { username = "alice", password = "alice-password", provider = "local", sites = new[] { "office" } },
+            new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office", "lab" }, messageOfTheDay = "Maintenance on Sunday." },
+            new { username = "carol", password = "carol-password", provider = "local", sites = new[] { "office" }, onBoarding = "secret", otpSecret = OtpSecret },
+            new { username = "dave", password = "dave-password", provider = "local", sites = new[] { "lab" }, onBoarding = "push" },
+            new { username = "erin", provider = "web", sites = new[] { "office" } },
+        },
+        sites = new object[]
+        {
+            new { name = "office", id = "44444444-4444-4444-4444-444444444444", gateways = new[] { new { name = "office-gw1", host = "127.0.0.1", vpnProtocol = "dtls", weight = 100 } } },
+            new { name = "lab", id = "55555555-5555-5555-5555-555555555555", gateways = new[] { new { name = "lab-gw1", host = "127.0.0.1", vpnProtocol = "quic", weight = 100 } } },
+        },
+    };
+
+    private static void RunClient(ProgramRunner runner, Action<UiConnection> session)
+    {
+        var name = "i67-" + Guid.NewGuid().ToString("N");
+        using var client = runner.Start(null, "client", "-u", name);
+        try
+        {
+            using var ui = new UiConnection("evsatix.ui." + name);
+            ui.Call("ready");
+            session(ui);
+            ui.Send("quit");
+            Assert.True(client.WaitForExit(20000));
+        }
+        finally
+        {
+            if (!client.HasExited)
+            {
+                client.Kill(true);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The state once it satisfies the condition; the UI asks for it again until then.
+    /// </summary>
+    private static JsonNode WaitForState(UiConnection ui, Func<JsonNode, bool> condition, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (true)
+        {
+            ui.Call("getEntitlements", [""]);
+            var state = ui.LastNotification("currentState")!["params"]!;
+            if (condition(state))
+            {
+                return state;
+            }
+
+            if (DateTime.UtcNow > deadline)
+            {
+                Assert.Fail($"The state never showed {what}: {state.ToJsonString()}");
+            }
+
+            Thread.Sleep(100);
+        }
+    }
+
+    private static JsonNode? Action(JsonNode state, string type) =>
+        state["pendingActions"]!.AsArray().FirstOrDefault(action => action!["type"]?.GetValue<string>() == type);
+
+    private static string? ActionError(JsonNode state, string type) => Action(state, type)?["errorMessage"]?["message"]?.GetValue<string>();
+
+    private static bool LoggedIn(JsonNode state) => state["connectionStatus"]!.GetValue<string>() != "Idle";
+
+    private static List<string> Sites(JsonNode state) =>
+        state["sessionDetails"]!["sites"]!.AsArray().Select(site => site!.GetValue<string>()).ToList();
+
+    private static async Task<ControllerStandIn> StartControllerAsync(ProgramRunner runner) =>
+        await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
+
+    private static void AddProfile(UiConnection ui, ControllerStandIn controller, string provider)
+    {
+        Assert.Null(ui.Call("setProvidedUrl", [controller.ProfileUrl(provider)])["result"]!["error"]);
+    }
+
+    [Fact]
+    public async Task APasswordLoginFailsWithTheCodesErrorsThenLogsInIsRememberedAndLogsOut()
+    {
+        using var runner = new ProgramRunner();
+        await using var controller = await StartControllerAsync(runner);
+
+        RunClient(runner, ui =>
+        {
+            AddProfile(ui, controller, "local");
+            WaitForState(ui, s => Action(s, "credentialsLogin") != null, "the password login");
+
+            ui.Call("loginCredentials", ["alice", "wrong-password"]);
+            WaitForState(ui, s => ActionError(s, "credentialsLogin") == DisplayMessages.LoginFailed, "the refused password");
+            ui.Call("loginCredentials", ["alice", ""]);
+            WaitForState(ui, s => ActionError(s, "credentialsLogin") == DisplayMessages.InvalidPassword, "the empty password");
+
+            ui.Call("loginCredentials", ["bob", "bob-password", true]);
+            var state = WaitForState(ui, LoggedIn, "the login");
+            Assert.Equal(["office", "lab"], Sites(state));
+            // The message of the day waits for its answer, which takes it away.
+            var motd = Action(state, "messageOfTheDay") ?? Action(WaitForState(ui, s => Action(s, "messageOfTheDay") != null, "the message of the day"), "messageOfTheDay")!;
+            Assert.Equal("Maintenance on Sunday.", motd["message"]!.GetValue<string>());
+            Assert.Null(ui.Call("respondMotd", [motd["id"]!.GetValue<string>()])["result"]!["error"]);
+            WaitForState(ui, s => Action(s, "messageOfTheDay") == null, "the answered message of the day gone");
+        });
+
+        // Remembered: the next start logs in by itself, and a logout goes back to the login.
+        RunClient(runner, ui =>
+        {
+            WaitForState(ui, LoggedIn, "the login with the stored credentials");
+            ui.Call("logout", [""]);
+            var state = WaitForState(ui, s => !LoggedIn(s) && Action(s, "credentialsLogin") != null, "the logout");
+            Assert.Empty(Sites(state));
+        });
+    }
+
+    [Fact]
+    public async Task ANewDeviceLogsInAfterItsSecondFactorAWrongCodeFirstAndAPushToo()
+    {
+        using var runner = new ProgramRunner();
+        await using var controller = await StartControllerAsync(runner);
+
+        RunClient(runner, ui =>
+        {
+            AddProfile(ui, controller, "local");
+            WaitForState(ui, s => Action(s, "credentialsLogin") != null, "the password login");
+            ui.Call("loginCredentials", ["carol", "carol-password"]);
+            var state = WaitForState(ui, s => Action(s, "onBoardingOtp") != null, "the second factor");
+            Assert.Equal(OtpSecret, Action(state, "onBoardingOtp")!["secret"]!.GetValue<string>());
+
+            ui.Call("loginMfaCode", ["000000"]);
+            WaitForState(ui, s => ActionError(s, "onBoardingOtp") != null, "the refused code");
+            ui.Call("loginMfaCode", [Totp.Code(OtpSecret, DateTimeOffset.UtcNow)]);
+            WaitForState(ui, LoggedIn, "the login after the code");
+
+            ui.Call("logout", [""]);
+            WaitForState(ui, s => Action(s, "credentialsLogin") != null, "the login after the logout");
+            ui.Call("loginCredentials", ["dave", "dave-password"]);
+            WaitForState(ui, s => Action(s, "onBoardingOtp")?["push"]?.GetValue<bool>() == true, "the push");
+            ui.Call("loginMfaPush", [""]);
+            Assert.Equal(["lab"], Sites(WaitForState(ui, LoggedIn, "the login after the push")));
+        });
+    }
+
+    [Fact]
+    public async Task AWebLoginGoesThroughTheIdentityProvidersPageAndTheCallback()
+    {
+        using var runner = new ProgramRunner();
+        await using var controller = await StartControllerAsync(runner);
+
+        RunClient(runner, ui =>
+        {
+            AddProfile(ui, controller, "web");
+            WaitForState(ui, s => Action(s, "externalLogin") != null, "the web login");
+            ui.Call("loginSaml", [""]);
+            var link = WaitForNotification(ui, "samlLink");
+            var url = link["params"]!["url"]!.GetValue<string>();
+
+            // The browser: the identity provider's form, then its redirect to the callback.
+            using var handler = new HttpClientHandler
+            {
+                ServerCertificateCustomValidationCallback = (_, _, _, _) => true,
+                AllowAutoRedirect = false,
+            };
+            using var browser = new HttpClient(handler);
+            var relayState = System.Web.HttpUtility.ParseQueryString(new Uri(url).Query)["relayState"]!;
+            var answer = browser.PostAsync(url.Split('?')[0], new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["username"] = "erin", ["relayState"] = relayState,
+            })).GetAwaiter().GetResult();
+            Assert.Equal(HttpStatusCode.Redirect, answer.StatusCode);
+            Assert.StartsWith(relayState, answer.Headers.Location!.ToString());
+            var callback = browser.GetAsync(answer.Headers.Location).GetAwaiter().GetResult();
+            Assert.True(callback.IsSuccessStatusCode, $"{callback.StatusCode} {answer.Headers.Location}");
+
+            Assert.Equal(["office"], Sites(WaitForState(ui, LoggedIn, "the web login")));
+        });
+    }
+
+    private static JsonNode WaitForNotification(UiConnection ui, string method)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (ui.LastNotification(method) == null)
+        {
+            Assert.True(DateTime.UtcNow < deadline, $"No {method} notification came.");
+            Thread.Sleep(100);
+            ui.Call("getEntitlements", [""]);
+        }
+
+        return ui.LastNotification(method)!;
+    }
+}
