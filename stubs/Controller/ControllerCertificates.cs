@@ -93,6 +93,55 @@ public sealed class ControllerCertificates
         return Convert.ToBase64String(certificate.RawData);
     }
 
+    /// <summary>
+    /// A client certificate with its key for a user who logs in with a certificate: issued by the
+    /// CA for CN=user, as PKCS#12 without a password.
+    /// </summary>
+    public byte[] IssueUserCertificate(string username)
+    {
+        using var key = RSA.Create(2048);
+        var signed = SignClientCertificate(key.ExportSubjectPublicKeyInfoPem(), $"CN={username}");
+        using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(signed));
+        using var withKey = certificate.CopyWithPrivateKey(key);
+        return withKey.Export(X509ContentType.Pkcs12);
+    }
+
+    /// <summary>
+    /// True for a certificate (base64 DER) this CA issued, whose key signed it when a signature
+    /// (base64, SHA-512 RSA) is given; the common name is the user it names.
+    /// </summary>
+    public bool IsIssuedByCa(string? certificateDer, string? signature, out string? commonName)
+    {
+        commonName = null;
+        if (string.IsNullOrEmpty(certificateDer))
+        {
+            return false;
+        }
+
+        using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(certificateDer));
+        using var chain = new X509Chain();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(Ca);
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        if (!chain.Build(certificate))
+        {
+            return false;
+        }
+
+        if (!string.IsNullOrEmpty(signature))
+        {
+            using var key = certificate.GetRSAPublicKey();
+            if (key == null || !key.VerifyData(certificate.RawData, Convert.FromBase64String(signature), HashAlgorithmName.SHA512,
+                    RSASignaturePadding.Pkcs1))
+            {
+                return false;
+            }
+        }
+
+        commonName = certificate.GetNameInfo(X509NameType.SimpleName, false);
+        return true;
+    }
+
     private static X509Certificate2 IssueServerCertificate(X509Certificate2 ca)
     {
         using var key = RSA.Create(2048);

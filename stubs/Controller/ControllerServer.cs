@@ -207,9 +207,9 @@ public sealed class ControllerServer : IAsyncDisposable
 
                 break;
             case "certificate":
-                user = _data.Users.Find(u => string.Equals(u.Provider, provider.Name, StringComparison.OrdinalIgnoreCase) &&
-                                             string.Equals(u.Certificate, request.Certificate, StringComparison.OrdinalIgnoreCase) &&
-                                             !string.IsNullOrEmpty(u.Certificate));
+                user = _certificates.IsIssuedByCa(request.CertificateDer, request.Signature, out var commonName)
+                    ? _data.FindUser(provider.Name, commonName)
+                    : null;
                 break;
             default:
                 user = _data.FindUser(provider.Name, request.Username);

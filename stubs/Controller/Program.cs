@@ -36,13 +36,22 @@ for (var i = 0; i < args.Length; i++)
 }
 
 var data = ControllerData.Load(dataFile);
-await using var server = new ControllerServer(data, ControllerCertificates.LoadOrCreate(stateFolder));
+var certificates = ControllerCertificates.LoadOrCreate(stateFolder);
+await using var server = new ControllerServer(data, certificates);
 await server.StartAsync(port);
 
 Console.WriteLine($"Controller on https://127.0.0.1:{server.Port}/, CA fingerprint {server.CaFingerprint}");
 foreach (var provider in data.IdentityProviders)
 {
     Console.WriteLine($"Profile URL ({provider.Type}): {server.ProfileUrl(provider.Name)}");
+}
+
+// The certificates of the users who log in with one, to import into the user's personal store.
+foreach (var user in data.Users.Where(u => data.FindProvider(u.Provider)?.Type == "certificate"))
+{
+    var file = Path.Combine(stateFolder, $"{user.Username}.pfx");
+    File.WriteAllBytes(file, certificates.IssueUserCertificate(user.Username));
+    Console.WriteLine($"Certificate of '{user.Username}': {file}");
 }
 
 var stop = new TaskCompletionSource();

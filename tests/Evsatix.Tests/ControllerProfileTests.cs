@@ -17,7 +17,8 @@ public class ControllerProfileTests
     private static void RunClient(ProgramRunner runner, Action<UiConnection> session)
     {
         var name = "i67-" + Guid.NewGuid().ToString("N");
-        using var client = runner.Start(null, "client", "-u", name);
+        // The user's certificate stores live under HOME: the test's own.
+        using var client = runner.Start(new Dictionary<string, string> { ["HOME"] = runner.ConfigFolder }, "client", "-u", name);
         try
         {
             using var ui = new UiConnection("evsatix.ui." + name);

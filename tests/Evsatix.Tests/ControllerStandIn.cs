@@ -10,11 +10,18 @@ namespace Evsatix.Tests;
 public sealed class ControllerStandIn : IAsyncDisposable
 {
     private readonly ControllerServer _server;
+    private readonly ControllerCertificates _certificates;
 
-    private ControllerStandIn(ControllerServer server)
+    private ControllerStandIn(ControllerServer server, ControllerCertificates certificates)
     {
         _server = server;
+        _certificates = certificates;
     }
+
+    /// <summary>
+    /// A certificate of the stand-in's CA for the user, with its key, as PKCS#12.
+    /// </summary>
+    public byte[] IssueUserCertificate(string username) => _certificates.IssueUserCertificate(username);
 
     public int Port => _server.Port;
 
@@ -27,9 +34,10 @@ public sealed class ControllerStandIn : IAsyncDisposable
         Directory.CreateDirectory(stateFolder);
         var dataFile = Path.Combine(stateFolder, "controller.json");
         File.WriteAllText(dataFile, JsonSerializer.Serialize(data ?? DefaultData));
-        var server = new ControllerServer(ControllerData.Load(dataFile), ControllerCertificates.LoadOrCreate(stateFolder));
+        var certificates = ControllerCertificates.LoadOrCreate(stateFolder);
+        var server = new ControllerServer(ControllerData.Load(dataFile), certificates);
         await server.StartAsync(0);
-        return new ControllerStandIn(server);
+        return new ControllerStandIn(server, certificates);
     }
 
     public static object DefaultData => new

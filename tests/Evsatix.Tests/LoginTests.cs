@@ -20,6 +20,7 @@ public class LoginTests
         {
             new { id = "11111111-1111-1111-1111-111111111111", name = "local", type = "credentials" },
             new { id = "22222222-2222-2222-2222-222222222222", name = "web", type = "saml" },
+            new { id = "33333333-3333-3333-3333-333333333333", name = "smartcard", type = "certificate" },
         },
         users = new object[]
         {
@@ -28,6 +29,7 @@ public class LoginTests
             new { username = "carol", password = "carol-password", provider = "local", sites = new[] { "office" }, onBoarding = "secret", otpSecret = OtpSecret },
             new { username = "dave", password = "dave-password", provider = "local", sites = new[] { "lab" }, onBoarding = "push" },
             new { username = "erin", provider = "web", sites = new[] { "office" } },
+            new { username = "frank", provider = "smartcard", sites = new[] { "lab" } },
         },
         sites = new object[]
         {
@@ -39,7 +41,8 @@ public class LoginTests
     private static void RunClient(ProgramRunner runner, Action<UiConnection> session)
     {
         var name = "i67-" + Guid.NewGuid().ToString("N");
-        using var client = runner.Start(null, "client", "-u", name);
+        // The user's certificate stores live under HOME: the test's own.
+        using var client = runner.Start(new Dictionary<string, string> { ["HOME"] = runner.ConfigFolder }, "client", "-u", name);
         try
         {
             using var ui = new UiConnection("evsatix.ui." + name);
@@ -195,6 +198,31 @@ public class LoginTests
             Assert.True(callback.IsSuccessStatusCode, $"{callback.StatusCode} {answer.Headers.Location}");
 
             Assert.Equal(["office"], Sites(WaitForState(ui, LoggedIn, "the web login")));
+        });
+    }
+
+    [Fact]
+    public async Task ACertificateOfTheUsersStoreLogsIn()
+    {
+        using var runner = new ProgramRunner();
+        await using var controller = await StartControllerAsync(runner);
+        // The user's personal store as .NET keeps it on Linux, under the HOME the client gets.
+        var pkcs12 = controller.IssueUserCertificate("frank");
+        using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(pkcs12, null);
+        var store = Path.Combine(runner.ConfigFolder, ".dotnet", "corefx", "cryptography", "x509stores", "my");
+        Directory.CreateDirectory(store);
+        File.WriteAllBytes(Path.Combine(store, certificate.Thumbprint + ".pfx"), pkcs12);
+
+        RunClient(runner, ui =>
+        {
+            AddProfile(ui, controller, "smartcard");
+            var state = WaitForState(ui, s => Action(s, "certificateLogin")?["certificates"]?.AsArray().Count > 0, "the certificate login");
+            var thumbprint = Action(state, "certificateLogin")!["certificates"]![0]!["id"]!.GetValue<string>();
+            Assert.Equal(certificate.Thumbprint, thumbprint);
+
+            Assert.NotNull(ui.Call("loginCertificate", ["no-such-thumbprint"])["result"]!["error"]);
+            ui.Call("loginCertificate", [thumbprint]);
+            Assert.Equal(["lab"], Sites(WaitForState(ui, LoggedIn, "the certificate login")));
         });
     }
 

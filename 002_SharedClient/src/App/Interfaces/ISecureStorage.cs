@@ -61,6 +61,11 @@ public interface ISecureStorage
     /// </summary>
     Credentials FetchCredentials(string profileId);
 
+    /// <summary>
+    /// The user's certificates that may log in (client authentication, with a private key).
+    /// </summary>
+    List<SecureCertificate> FetchAuthenticationCertificates();
+
     void StoreCredentials(Credentials credentials, string profileId);
 
     void RemoveCredentials(string profileId);

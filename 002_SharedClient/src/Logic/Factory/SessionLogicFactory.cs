@@ -105,6 +105,8 @@ public class SessionLogicFactory
                     controllerLoginApi, loginData, credentialProvider, secureStorage, profile.ExtractedId),
                 SamlProvider samlProvider => new ConnectSamlLoginHandler(actionCenter, appSettings, controllerLoginApi,
                     loginData, samlProvider, providerHandlerFactory),
+                IdentityProviders.CertificateProvider certificateIdentityProvider => new ConnectCertificateLoginHandler(actionCenter,
+                    appSettings, controllerLoginApi, loginData, certificateIdentityProvider, secureStorage),
                 _ => throw new NotSupportedException($"No login for {profile.IdentityProvider}."),
             };
         }

@@ -20,6 +20,13 @@ public class CertificateProvider : IdentityProvider
     [JsonIgnore]
     public SecureCertificate SecureCertificate { get; set; }
 
+    /// <summary>
+    /// The certificate's signature of the login request, when its key could sign; null when it
+    /// could not.
+    /// </summary>
+    [JsonIgnore]
+    public byte[]? Signature { get; set; }
+
     [JsonIgnore]
     public override bool RequireUiAction => false;
 }

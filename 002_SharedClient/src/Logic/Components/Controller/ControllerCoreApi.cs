@@ -303,6 +303,9 @@ public class ControllerCoreApi
             case IdentityProviders.CertificateProvider certificateProvider:
                 request.ProviderType = IdentityProviders.CertificateProvider.TypeName;
                 request.Certificate = certificateProvider.SecureCertificate?.Id;
+                var der = certificateProvider.SecureCertificate?.Signer.FetchSecureCertificateDer(certificateProvider.SecureCertificate);
+                request.CertificateDer = der == null ? null : Convert.ToBase64String(der);
+                request.Signature = certificateProvider.Signature == null ? null : Convert.ToBase64String(certificateProvider.Signature);
                 break;
         }
 

@@ -30,6 +30,19 @@ public class ClaimsTokenRequestContract
     [JsonPropertyName("certificate")]
     public string? Certificate { get; set; }
 
+    /// <summary>
+    /// The user's certificate, base64 DER.
+    /// </summary>
+    [JsonPropertyName("certificateDer")]
+    public string? CertificateDer { get; set; }
+
+    /// <summary>
+    /// The certificate key's SHA-512 RSA signature of the certificate, base64; null when the key
+    /// could not sign.
+    /// </summary>
+    [JsonPropertyName("signature")]
+    public string? Signature { get; set; }
+
     [JsonPropertyName("deviceId")]
     public string? DeviceId { get; set; }
 
