@@ -152,13 +152,25 @@ public class LoginTests
             var state = WaitForState(ui, s => Action(s, "onBoardingOtp") != null, "the second factor");
             Assert.Equal(OtpSecret, Action(state, "onBoardingOtp")!["secret"]!.GetValue<string>());
 
+            // Cancelled, the login starts again.
+            ui.Call("cancelLogin", [""]);
+            WaitForState(ui, s => Action(s, "credentialsLogin") != null && Action(s, "onBoardingOtp") == null, "the login after the cancel");
+            ui.Call("loginCredentials", ["carol", "carol-password"]);
+            WaitForState(ui, s => Action(s, "onBoardingOtp") != null, "the second factor again");
+
             ui.Call("loginMfaCode", ["000000"]);
             WaitForState(ui, s => ActionError(s, "onBoardingOtp") != null, "the refused code");
             ui.Call("loginMfaCode", [Totp.Code(OtpSecret, DateTimeOffset.UtcNow)]);
             WaitForState(ui, LoggedIn, "the login after the code");
 
+            // The device is on-boarded now: the next login needs no second factor.
             ui.Call("logout", [""]);
             WaitForState(ui, s => Action(s, "credentialsLogin") != null, "the login after the logout");
+            ui.Call("loginCredentials", ["carol", "carol-password"]);
+            WaitForState(ui, LoggedIn, "the login of the on-boarded device");
+
+            ui.Call("logout", [""]);
+            WaitForState(ui, s => Action(s, "credentialsLogin") != null, "the login after the second logout");
             ui.Call("loginCredentials", ["dave", "dave-password"]);
             WaitForState(ui, s => Action(s, "onBoardingOtp")?["push"]?.GetValue<bool>() == true, "the push");
             ui.Call("loginMfaPush", [""]);

@@ -94,7 +94,8 @@ public class SessionLogicFactory
                 return controllerLogic;
             },
             CreateOnBoardingHandler = loginData =>
-                new ConnectOnBoardingOtpLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData),
+                new ConnectOnBoardingOtpLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData,
+                    _appConfiguration.Fido2Handler),
         };
 
         ILoginHandler CreateLoginHandler(LoginData loginData)

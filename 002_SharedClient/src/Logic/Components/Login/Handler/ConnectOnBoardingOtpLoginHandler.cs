@@ -1,3 +1,4 @@
+using Shared.FIDO2;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -16,12 +17,15 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 /// </summary>
 public class ConnectOnBoardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOtpAction>
 {
+    private readonly Fido2Handler? _fido2Handler;
     private bool _cancelled;
 
+    /// <param name="fido2Handler">Null in modes that cannot use a security key.</param>
     public ConnectOnBoardingOtpLoginHandler(IActionCenter actionCenter, AppSettings appSettings, IControllerLoginApi controllerLoginApi,
-        LoginData loginData)
+        LoginData loginData, Fido2Handler? fido2Handler)
         : base(actionCenter, appSettings, controllerLoginApi, loginData)
     {
+        _fido2Handler = fido2Handler;
     }
 
     protected override bool CanAutoLogin(bool allowAutoLogin) => false;
@@ -61,7 +65,14 @@ public class ConnectOnBoardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOt
 
     protected override async Task HandleInputAsync(OnBoardingOtpAction action)
     {
-        if (!action.Push && string.IsNullOrWhiteSpace(action.Otp))
+        if (LoginData.OnBoardingOtpSeed is FIDO2Otp && _fido2Handler?.IsAuthenticatorPresent() != true)
+        {
+            action.ErrorMessage = new ErrorMessage(Resources.DisplayMessages.Fido2NoAuthenticator);
+            await RequestNewInputAsync(action).ConfigureAwait(false);
+            return;
+        }
+
+        if (!action.Push && LoginData.OnBoardingOtpSeed is not FIDO2Otp && string.IsNullOrWhiteSpace(action.Otp))
         {
             action.ErrorMessage = new ErrorMessage(Resources.DisplayMessages.InvalidOtp);
             await RequestNewInputAsync(action).ConfigureAwait(false);
@@ -71,7 +82,7 @@ public class ConnectOnBoardingOtpLoginHandler : ConnectLoginHandler<OnBoardingOt
         action.WaitingPush = action.Push;
         try
         {
-            await LoginWithOnBoardingOtpAsync(action.Push ? "" : action.Otp.Trim(), () => _cancelled).ConfigureAwait(false);
+            await LoginWithOnBoardingOtpAsync(action.Push ? "" : action.Otp?.Trim() ?? "", () => _cancelled).ConfigureAwait(false);
         }
         catch (OnBoardingLoginException)
         {

@@ -15,8 +15,24 @@ public class ActivateActionContractLogic : EmpowerContractLogic<UserActionContra
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// The user chose the action: one that waits for an answer gets it, others go to the handlers.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        var action = actionCenter?.GetUserActionFromId(contract.Id);
+        switch (action)
+        {
+            case null:
+                return EmpowerJsonRpcResult.CreateError($"No user action '{contract.Id}'.");
+            case ProcessingAction processingAction:
+                await processingAction.SubmitWithProcessingAsync().ConfigureAwait(false);
+                break;
+            default:
+                await actionCenter!.ProcessUserActionAsync(action).ConfigureAwait(false);
+                break;
+        }
+
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -17,6 +17,6 @@ public class AppCancelledContractLogic : EmpowerContractLogic<AppCancelledContra
 
     protected override EmpowerJsonRpcResult Process(AppCancelledContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

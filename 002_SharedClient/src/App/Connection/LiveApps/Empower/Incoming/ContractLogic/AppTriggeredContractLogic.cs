@@ -17,6 +17,6 @@ public class AppTriggeredContractLogic : EmpowerContractLogic<AppTriggeredContra
 
     protected override EmpowerJsonRpcResult Process(AppTriggeredContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

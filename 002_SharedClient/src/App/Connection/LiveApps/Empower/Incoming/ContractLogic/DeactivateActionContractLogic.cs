@@ -15,8 +15,17 @@ public class DeactivateActionContractLogic : EmpowerContractLogic<UserActionCont
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// The user turned the action down; only an action that waits for an answer can be.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (actionCenter?.GetUserActionFromId(contract.Id) is not ProcessingAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError($"No user action '{contract.Id}' to deactivate.");
+        }
+
+        await action.CancelAsync().ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -15,8 +15,18 @@ public class LoginMfaFido2ContractLogic : EmpowerContractLogic<EmptyContract>
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(EmptyContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// Answers the waiting second factor with the security key.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(EmptyContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (loginAction is not OnBoardingOtpAction otpAction)
+        {
+            return EmpowerJsonRpcResult.CreateError("No second factor is waiting for a security key.");
+        }
+
+        otpAction.Otp = null;
+        await otpAction.SubmitWithLinksAsync().ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

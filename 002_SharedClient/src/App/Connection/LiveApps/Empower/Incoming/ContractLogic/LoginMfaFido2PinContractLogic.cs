@@ -15,8 +15,18 @@ public class LoginMfaFido2PinContractLogic : EmpowerContractLogic<LoginMfaCodeCo
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(LoginMfaCodeContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// Answers the waiting second factor with the security key.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(LoginMfaCodeContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (loginAction is not OnBoardingOtpAction otpAction)
+        {
+            return EmpowerJsonRpcResult.CreateError("No second factor is waiting for a security key.");
+        }
+
+        otpAction.Otp = contract.Pin;
+        await otpAction.SubmitWithLinksAsync().ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -17,6 +17,6 @@ public class RespondEnterPasswordCertificatePinContractLogic : EmpowerContractLo
 
     protected override EmpowerJsonRpcResult Process(RespondCertificatePinContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

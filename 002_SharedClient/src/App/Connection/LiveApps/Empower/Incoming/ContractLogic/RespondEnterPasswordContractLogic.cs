@@ -17,6 +17,6 @@ public class RespondEnterPasswordContractLogic : EmpowerContractLogic<RespondCre
 
     protected override EmpowerJsonRpcResult Process(RespondCredentialsContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

@@ -17,6 +17,6 @@ public class RespondMfaContractLogic : EmpowerContractLogic<RespondMfaContract>
 
     protected override EmpowerJsonRpcResult Process(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

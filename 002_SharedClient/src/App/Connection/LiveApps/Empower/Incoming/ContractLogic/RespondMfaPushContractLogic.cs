@@ -17,6 +17,6 @@ public class RespondMfaPushContractLogic : EmpowerContractLogic<UserActionContra
 
     protected override EmpowerJsonRpcResult Process(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

@@ -17,6 +17,6 @@ public class RespondReasonContractLogic : EmpowerContractLogic<RespondReasonCont
 
     protected override EmpowerJsonRpcResult Process(RespondReasonContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

@@ -17,6 +17,6 @@ public class RespondRenewCertificatePinContractLogic : EmpowerContractLogic<Resp
 
     protected override EmpowerJsonRpcResult Process(RespondCertificatePinContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

@@ -17,6 +17,6 @@ public class RespondRenewExternalContractLogic : EmpowerContractLogic<RespondGen
 
     protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        throw new NotImplementedException("issue 8");
     }
 }

@@ -15,8 +15,18 @@ public class RespondUnsupportedShortcutContractLogic : EmpowerContractLogic<Resp
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    /// <summary>
+    /// The user saw that the shortcut cannot be opened here; the handlers take the notice away.
+    /// </summary>
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        var action = actionCenter?.GetUserActionFromId(contract.Id);
+        if (action == null)
+        {
+            return EmpowerJsonRpcResult.CreateError($"No user action '{contract.Id}'.");
+        }
+
+        await actionCenter!.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
