@@ -38,6 +38,7 @@ public class SessionRulesTests
             TokenProvider = tokenProvider,
             CertificateProvider = new Shared.Client.Logic.Provider.CertificateProvider(null!, tokenProvider),
             ControllerLoginApi = new ControllerLoginApi(null!, null!, null!, tokenProvider, false),
+            SiteStatusProvider = new SiteStatusProvider(),
             UserActionLifeCycleLogic = userActions,
             ActionCenter = new ActionCenter(userActions),
             ShouldAutoLogin = () => false,

@@ -76,8 +76,10 @@ public class SessionLogicFactory
         userActionLifeCycleLogic.AddHandler(new LoginNoticeHandler(userActionLifeCycleLogic));
         var appSettings = statusProvider.AppSettings;
 
+        var siteStatusProvider = new SiteStatusProvider();
         var parts = new SessionParts
         {
+            SiteStatusProvider = siteStatusProvider,
             TokenProvider = tokenProvider,
             CertificateProvider = certificateProvider,
             ControllerLoginApi = controllerLoginApi,
@@ -88,7 +90,7 @@ public class SessionLogicFactory
             CreateControllerLogic = (sessionProfile, logout) =>
             {
                 var controllerLogic = new ControllerLogic(sessionProfile.ControllerUrl, sessionProfile.IdentityProvider, controllerApi,
-                    userActionLifeCycleLogic, tokenProvider, certificateProvider, new SiteStatusProvider(),
+                    userActionLifeCycleLogic, tokenProvider, certificateProvider, siteStatusProvider,
                     timeouts.DeviceClaimsUpdateInterval);
                 controllerLogic.OnLogout += logout;
                 return controllerLogic;

@@ -108,12 +108,14 @@ public class SessionLogic : ISessionLogic
         }
 
         IsSuspended = true;
+        _parts.SiteStatusProvider.Suspended = true;
         return Task.CompletedTask;
     }
 
     public void Resume()
     {
         IsSuspended = false;
+        _parts.SiteStatusProvider.Suspended = false;
     }
 
     /// <summary>

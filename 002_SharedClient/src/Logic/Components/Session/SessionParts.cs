@@ -20,6 +20,11 @@ public class SessionParts
 
     public required ControllerLoginApi ControllerLoginApi { get; init; }
 
+    /// <summary>
+    /// The status of the session's sites, shared by its controller logic and its VPN driver link.
+    /// </summary>
+    public required SiteStatusProvider SiteStatusProvider { get; init; }
+
     public required UserActionLifeCycleLogic UserActionLifeCycleLogic { get; init; }
 
     public required ActionCenter ActionCenter { get; init; }

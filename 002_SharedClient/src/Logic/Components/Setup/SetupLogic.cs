@@ -553,7 +553,6 @@ public class SetupLogic
         {
             return;
         }
-        _taskProcessingQueue.Clear();
         OnSetupWillBeUpdated?.Invoke();
         // Task.Run starts the reload at once on the thread pool. RetrieveSetupAsync then queues
         // the normal selection pass to run after the profiles are reloaded.
