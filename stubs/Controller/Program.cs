@@ -37,6 +37,17 @@ for (var i = 0; i < args.Length; i++)
 
 var data = ControllerData.Load(dataFile);
 var certificates = ControllerCertificates.LoadOrCreate(stateFolder);
+
+// The certificates of the users who log in with one, to import into the user's personal store;
+// written before the controller announces itself.
+var certificateFiles = new List<string>();
+foreach (var user in data.Users.Where(u => data.FindProvider(u.Provider)?.Type == "certificate"))
+{
+    var file = Path.Combine(stateFolder, $"{user.Username}.pfx");
+    File.WriteAllBytes(file, certificates.IssueUserCertificate(user.Username));
+    certificateFiles.Add($"Certificate of '{user.Username}': {file}");
+}
+
 await using var server = new ControllerServer(data, certificates);
 await server.StartAsync(port);
 
@@ -46,13 +57,7 @@ foreach (var provider in data.IdentityProviders)
     Console.WriteLine($"Profile URL ({provider.Type}): {server.ProfileUrl(provider.Name)}");
 }
 
-// The certificates of the users who log in with one, to import into the user's personal store.
-foreach (var user in data.Users.Where(u => data.FindProvider(u.Provider)?.Type == "certificate"))
-{
-    var file = Path.Combine(stateFolder, $"{user.Username}.pfx");
-    File.WriteAllBytes(file, certificates.IssueUserCertificate(user.Username));
-    Console.WriteLine($"Certificate of '{user.Username}': {file}");
-}
+certificateFiles.ForEach(Console.WriteLine);
 
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) =>

@@ -1,43 +1,69 @@
+using System.Diagnostics;
+using System.Reflection;
 using System.Text.Json;
-using Evsatix.Stubs.Controller;
+using System.Text.RegularExpressions;
 
 namespace Evsatix.Tests;
 
 /// <summary>
-/// The controller stand-in run inside the test on a port the system picks, with its data written
-/// by the test and its CA kept in a folder of the test's own.
+/// The controller stand-in (stubs/Controller) as a child process on a port the system picks, with
+/// its data written by the test and its CA kept in a folder of the test's own.
 /// </summary>
-public sealed class ControllerStandIn : IAsyncDisposable
+public sealed partial class ControllerStandIn : IAsyncDisposable
 {
-    private readonly ControllerServer _server;
-    private readonly ControllerCertificates _certificates;
+    private readonly Process _process;
 
-    private ControllerStandIn(ControllerServer server, ControllerCertificates certificates)
+    private ControllerStandIn(Process process, int port, string caFingerprint, string stateFolder)
     {
-        _server = server;
-        _certificates = certificates;
+        _process = process;
+        Port = port;
+        CaFingerprint = caFingerprint;
+        StateFolder = stateFolder;
     }
 
+    public int Port { get; }
+
+    public string CaFingerprint { get; }
+
     /// <summary>
-    /// A certificate of the stand-in's CA for the user, with its key, as PKCS#12.
+    /// Where the stand-in keeps its CA and the certificates of its certificate users.
     /// </summary>
-    public byte[] IssueUserCertificate(string username) => _certificates.IssueUserCertificate(username);
+    public string StateFolder { get; }
 
-    public int Port => _server.Port;
+    public string ProfileUrl(string provider) =>
+        $"https://127.0.0.1:{Port}/?fingerprint={CaFingerprint}&provider={Uri.EscapeDataString(provider)}";
 
-    public string CaFingerprint => _server.CaFingerprint;
-
-    public string ProfileUrl(string provider) => _server.ProfileUrl(provider);
-
-    public static async Task<ControllerStandIn> StartAsync(string stateFolder, object? data = null)
+    public static Task<ControllerStandIn> StartAsync(string stateFolder, object? data = null)
     {
         Directory.CreateDirectory(stateFolder);
         var dataFile = Path.Combine(stateFolder, "controller.json");
         File.WriteAllText(dataFile, JsonSerializer.Serialize(data ?? DefaultData));
-        var certificates = ControllerCertificates.LoadOrCreate(stateFolder);
-        var server = new ControllerServer(ControllerData.Load(dataFile), certificates);
-        await server.StartAsync(0);
-        return new ControllerStandIn(server, certificates);
+        var path = typeof(ControllerStandIn).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .Single(attribute => attribute.Key == "ControllerStandIn").Value!;
+        var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { path, "--data", dataFile, "--state", stateFolder })
+        {
+            startInfo.ArgumentList.Add(argument);
+        }
+
+        var process = Process.Start(startInfo)!;
+        try
+        {
+            // The first line names the port and the CA fingerprint.
+            var line = process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)).GetAwaiter().GetResult()
+                       ?? throw new InvalidOperationException("The controller stand-in ended: " + process.StandardError.ReadToEnd());
+            var match = FirstLine().Match(line);
+            Assert.True(match.Success, line);
+            _ = process.StandardOutput.ReadToEndAsync();
+            _ = process.StandardError.ReadToEndAsync();
+            return Task.FromResult(new ControllerStandIn(process, int.Parse(match.Groups[1].Value), match.Groups[2].Value, stateFolder));
+        }
+        catch
+        {
+            process.Kill(true);
+            process.Dispose();
+            throw;
+        }
     }
 
     public static object DefaultData => new
@@ -64,5 +90,17 @@ public sealed class ControllerStandIn : IAsyncDisposable
         },
     };
 
-    public ValueTask DisposeAsync() => _server.DisposeAsync();
+    public async ValueTask DisposeAsync()
+    {
+        if (!_process.HasExited)
+        {
+            _process.Kill(true);
+            await _process.WaitForExitAsync();
+        }
+
+        _process.Dispose();
+    }
+
+    [GeneratedRegex(@"^Controller on https://127\.0\.0\.1:(\d+)/, CA fingerprint ([0-9a-f]+)$")]
+    private static partial Regex FirstLine();
 }

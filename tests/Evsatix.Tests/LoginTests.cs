@@ -1,6 +1,6 @@
+using Evsatix.Stubs.Controller;
 using System.Net;
 using System.Text.Json.Nodes;
-using Evsatix.Stubs.Controller;
 using Shared.Client.Resources;
 
 namespace Evsatix.Tests;
@@ -218,8 +218,9 @@ public class LoginTests
     {
         using var runner = new ProgramRunner();
         await using var controller = await StartControllerAsync(runner);
-        // The user's personal store as .NET keeps it on Linux, under the HOME the client gets.
-        var pkcs12 = controller.IssueUserCertificate("frank");
+        // The stand-in wrote the user's certificate; it goes into the user's personal store as
+        // .NET keeps it on Linux, under the HOME the client gets.
+        var pkcs12 = File.ReadAllBytes(Path.Combine(controller.StateFolder, "frank.pfx"));
         using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(pkcs12, null);
         var store = Path.Combine(runner.ConfigFolder, ".dotnet", "corefx", "cryptography", "x509stores", "my");
         Directory.CreateDirectory(store);
