@@ -77,6 +77,7 @@ public class SessionLogicFactory
         var appSettings = statusProvider.AppSettings;
 
         var siteStatusProvider = new SiteStatusProvider();
+        SessionLogic? sessionLogic = null;
         var parts = new SessionParts
         {
             SiteStatusProvider = siteStatusProvider,
@@ -93,6 +94,7 @@ public class SessionLogicFactory
                     userActionLifeCycleLogic, tokenProvider, certificateProvider, siteStatusProvider,
                     timeouts.DeviceClaimsUpdateInterval);
                 controllerLogic.OnLogout += logout;
+                controllerLogic.OnCollectiveFailoverTriggeredAsync += () => FailoverAsync();
                 return controllerLogic;
             },
             CreateOnBoardingHandler = loginData =>
@@ -115,6 +117,25 @@ public class SessionLogicFactory
         }
 
         Log.Debug($"Session parts made for {profile.ToLogString()}.");
-        return Task.FromResult<ISessionLogic>(new SessionLogic(profile, parts, secureStorage, CreateLoginHandler));
+        sessionLogic = new SessionLogic(profile, parts, secureStorage, CreateLoginHandler);
+
+        // A controller of a profile group that cannot be reached hands over to the group's other
+        // profiles: this session counts as unavailable from now, and the group is selected anew.
+        Task<bool> FailoverAsync()
+        {
+            if (profile.Grouping == null || sessionLogic == null)
+            {
+                return Task.FromResult(false);
+            }
+
+            Log.Info($"Collective failover from {profile.ToLogString()}.");
+            sessionLogic.UnavailableAt = DateTimeOffset.Now;
+            statusProvider.MarkCollectiveFailoverPending();
+            statusProvider.SetupLogic.RefreshSelectedProfile();
+            return Task.FromResult(true);
+        }
+
+        controllerLoginApi.OnCollectiveFailoverTriggeredAsync += FailoverAsync;
+        return Task.FromResult<ISessionLogic>(sessionLogic);
     }
 }
