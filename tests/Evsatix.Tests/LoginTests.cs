@@ -25,7 +25,7 @@ public class LoginTests
         users = new object[]
         {
             new { username = "alice", password = "alice-password", provider = "local", sites = new[] { "office" } },
-            new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office", "lab" }, messageOfTheDay = "Maintenance on Sunday." },
+            new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office", "lab" }, messageOfTheDay = "Maintenance on Sunday.", passwordWarning = "Your password expires soon." },
             new { username = "carol", password = "carol-password", provider = "local", sites = new[] { "office" }, onBoarding = "secret", otpSecret = OtpSecret },
             new { username = "dave", password = "dave-password", provider = "local", sites = new[] { "lab" }, onBoarding = "push" },
             new { username = "erin", provider = "web", sites = new[] { "office" } },
@@ -122,7 +122,10 @@ public class LoginTests
             var state = WaitForState(ui, LoggedIn, "the login");
             Assert.Equal(["office", "lab"], Sites(state));
             // The message of the day waits for its answer, which takes it away.
-            var motd = Action(state, "messageOfTheDay") ?? Action(WaitForState(ui, s => Action(s, "messageOfTheDay") != null, "the message of the day"), "messageOfTheDay")!;
+            state = WaitForState(ui, s => Action(s, "messageOfTheDay") != null && Action(s, "passwordExpiration") != null,
+                "the message of the day and the password warning");
+            Assert.Equal("Your password expires soon.", Action(state, "passwordExpiration")!["message"]!.GetValue<string>());
+            var motd = Action(state, "messageOfTheDay")!;
             Assert.Equal("Maintenance on Sunday.", motd["message"]!.GetValue<string>());
             Assert.Null(ui.Call("respondMotd", [motd["id"]!.GetValue<string>()])["result"]!["error"]);
             WaitForState(ui, s => Action(s, "messageOfTheDay") == null, "the answered message of the day gone");
