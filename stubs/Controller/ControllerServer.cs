@@ -59,6 +59,11 @@ public sealed class ControllerServer : IAsyncDisposable
         Port = new Uri(address).Port;
     }
 
+    /// <summary>
+    /// Completes when the process is asked to stop (SIGINT, SIGTERM).
+    /// </summary>
+    public Task WaitForShutdownAsync() => _app?.WaitForShutdownAsync() ?? Task.CompletedTask;
+
     public async ValueTask DisposeAsync()
     {
         if (_app != null)
