@@ -1,3 +1,4 @@
+using Shared.Client.Tokens;
 namespace Shared.Client.App.Interfaces;
 
 /// <summary>
@@ -54,6 +55,18 @@ public interface ISecureStorage
     IEnumerable<(string, string)> GetAndDeleteProfileConfigurations();
 
     void StoreProfileConfiguration(string configuringCollectiveIdentifier, string data);
+
+    /// <summary>
+    /// The user name and password remembered for the profile; an empty password when none is.
+    /// </summary>
+    Credentials FetchCredentials(string profileId);
+
+    /// <summary>
+    /// The user's certificates that may log in (client authentication, with a private key).
+    /// </summary>
+    List<SecureCertificate> FetchAuthenticationCertificates();
+
+    void StoreCredentials(Credentials credentials, string profileId);
 
     void RemoveCredentials(string profileId);
 

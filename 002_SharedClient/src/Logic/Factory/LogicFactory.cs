@@ -2,12 +2,15 @@ using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.ClientIdle;
+using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.Provider;
 using Shared.Service.Interfaces;
 
 namespace Shared.Client.Logic.Factory;
@@ -34,7 +37,8 @@ public class LogicFactory : IAsyncDisposable
 
         var sessionCollection = new SessionCollection();
         var setup = new Setup(secureStorage, settingsManager, sessionCollection);
-        var setupLogic = new SetupLogic(setup, settingsManager, CreateControllerLoginApi);
+        var setupLogic = new SetupLogic(setup, settingsManager,
+            () => CreateControllerLoginApi(appConfiguration, setup, clientType));
 
         var appSettings = new AppSettings(clientType, setup)
         {
@@ -47,9 +51,8 @@ public class LogicFactory : IAsyncDisposable
         StatusProvider = new StatusProvider(setupLogic, new LogPackageHandler(LogsDirectory), settingsManager, secureStorage,
             appConfiguration.SystemInformationProvider, versionUpdateLogic, appSettings, sessionCollection);
 
-        // The idle logic watches sessions, and only sessions made by the session factory (issue 7)
-        // reach it.
-        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, null!);
+        sessionLogicFactory.Attach(setup, StatusProvider);
+        SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new NullClientIdleLogic());
         // Assigned once: the setter subscribes the status provider each time it runs.
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
 
@@ -87,8 +90,16 @@ public class LogicFactory : IAsyncDisposable
     /// <summary>
     /// The controller's login API, for a profile made from a controller URL.
     /// </summary>
-    private static IControllerLoginApi CreateControllerLoginApi()
+    private static IControllerLoginApi CreateControllerLoginApi(AppConfiguration appConfiguration, Setup setup,
+        ClientType clientType)
     {
-        throw new NotImplementedException("issue 6");
+        var secureStorage = appConfiguration.SecureStorage;
+        var tokenProvider = new TokenProvider();
+        var certificateProvider = new CertificateProvider(secureStorage, tokenProvider);
+        var controllerApi = new ControllerApi(secureStorage, appConfiguration.SystemInformationProvider,
+            certificateProvider, tokenProvider, setup,
+            appConfiguration.CreateDeviceClaimsHandler(setup, appConfiguration, clientType), new OverrideSrcIpProvider(),
+            appConfiguration.SettingsManager.TimeoutSettings.ConnectionTimeout);
+        return new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
     }
 }
