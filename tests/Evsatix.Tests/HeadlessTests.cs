@@ -9,7 +9,7 @@ namespace Evsatix.Tests;
 /// </summary>
 public sealed class HeadlessTests : IDisposable
 {
-    private const string ProfileLink = "https://controller.example.com/?provider=corp";
+    private const string ProfileLink = "https://127.0.0.1:9/?provider=corp";
 
     private readonly ProgramRunner _runner = new();
     private readonly Dictionary<string, string> _environment;
@@ -86,8 +86,11 @@ public sealed class HeadlessTests : IDisposable
                 Configurator("set", "-o", ProfileLink, "-u", "bob", "-p", "secret"));
             Assert.Equal((0, Sections("[  CURRENT CONFIG  ]", $"- Profile link: {ProfileLink}", "- Username: bob")),
                 Configurator("get", "-c"));
-            // The new configuration was reloaded: the setup's old error is gone.
-            Assert.Equal((0, Sections("[  STATUS  ]", "Idle")), Configurator("get", "-s"));
+            // The new configuration was reloaded: the setup's old error gave way to the controller's,
+            // which listens nowhere.
+            var status = Eventually(() => Configurator("get", "-s"), result => result.Output.Contains("Connection to"));
+            Assert.Equal(78, status.ExitCode);
+            Assert.DoesNotContain("No profiles configured.", status.Output);
 
             Assert.Equal((0, Sections("[  SUCCESS  ]", "- Operation completed successfully.")), Configurator("reset", "-s"));
             Assert.Equal((0, Sections("[  SUCCESS  ]", "- Operation completed successfully.")), Configurator("reset", "-c"));
@@ -121,14 +124,14 @@ public sealed class HeadlessTests : IDisposable
                 "- Certificate 'device' is not in the Local Computer store. Available certificates: none"), output);
 
             // The certificate file is tried when no Local Computer certificate is named.
-            (code, output) = Configurator("set", "-o", "controller.example.com/?provider=corp", "-l", "debug",
+            (code, output) = Configurator("set", "-o", "127.0.0.1:9/?provider=corp", "-l", "debug",
                 "-a", Path.Combine(_runner.ConfigFolder, "missing.p12"), "-b", "pin");
             Assert.Equal(0, code);
-            Assert.StartsWith(string.Join(Environment.NewLine, "", "[  SUCCESS  ]", "- Profile link set to controller.example.com/?provider=corp",
+            Assert.StartsWith(string.Join(Environment.NewLine, "", "[  SUCCESS  ]", "- Profile link set to 127.0.0.1:9/?provider=corp",
                 "- Log level set to Debug", "", "[  FAILURE  ]", "- Authentication certificate not set: Could not find file"), output);
 
             // A bare host is kept as https.
-            Assert.Equal((0, Sections("[  CURRENT CONFIG  ]", "- Profile link: https://controller.example.com/?provider=corp",
+            Assert.Equal((0, Sections("[  CURRENT CONFIG  ]", "- Profile link: https://127.0.0.1:9/?provider=corp",
                 "- No credentials or certificate are configured.")), Configurator("get", "-c"));
             Assert.Equal((0, Sections("[  FAILURE  ]", "- No valid configuration option provided.")), Configurator("set", "-b", "pin"));
         });

@@ -68,6 +68,8 @@ public class SessionLogicFactory
         // handed to the setup at once, as the collective of this profile's CA.
         controllerApi.OnForceProfileSettingsAsync += profileSettings => statusProvider.NotifyOnProfileConfigurationsUpdatedAsync(
             profileSettings, new ConfiguringCollectiveIdentifier { CaFingerprint = profile.CaFingerprint }, true);
+        // A newer client version offered in the controller's answer goes to the client's update logic.
+        controllerApi.OnClientUpdateOfferedAsync += statusProvider.OfferClientUpdateAsync;
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
         var userActionLifeCycleLogic = new UserActionLifeCycleLogic();
         var actionCenter = new ActionCenter(userActionLifeCycleLogic);
