@@ -29,8 +29,8 @@ namespace Stratus.WindowsClient
             return await parser.MapResultAsync(
                 (ClientOptions o) => RunAsync(new WindowsApplication(o), o.LogLevel),
                 (HeadlessOptions o) => RunAsync(new HeadlessApplication(), o.LogLevel),
-                (PlapOptions _) => throw new NotImplementedException("issue 11"),
-                (PlapBackwardCompatibilityOptions _) => throw new NotImplementedException("issue 11"),
+                (PlapOptions o) => RunAsync(new PlapApplication(), o.LogLevel),
+                (PlapBackwardCompatibilityOptions o) => RunAsync(new PlapApplication(), o.LogLevel),
                 (UpdaterOptions o) => RunAsync(new UpdaterApplication(), o.LogLevel),
                 (UtilityOptions o) => RunAsync(new UtilityApplication(o), o.LogLevel),
                 (ConfiguratorOptions _) => Configurator.Configurator.RunAsync([]),

@@ -3,8 +3,10 @@
 // and notifications) until the last reply has come and the client has been quiet for a while.
 //
 //   EvsatixUi [--plap] [--quiet-ms N] <pipe name suffix> "<method> [json params]" ...
+//   EvsatixUi --plap --pipeArgs=<pipe name suffix> ["<method> [json params]" ...]
 //
-// The pipe is evsatix.ui.<suffix> (evsatix.plap.ui.<suffix> with --plap); params are a JSON
+// The pipe is evsatix.ui.<suffix> (evsatix.plap.ui.<suffix> with --plap); the pre-logon service
+// starts the UI with the suffix in --pipeArgs, as the UI takes it. Params are a JSON
 // array or object. Exit code: 0 when every call got a result, 1 when one got an error, 2 when the
 // connection could not be made or was lost.
 using System.IO.Pipes;
@@ -22,9 +24,19 @@ if (quietIndex >= 0)
     arguments.RemoveRange(quietIndex, 2);
 }
 
+// The suffix as the pre-logon service hands it on.
+var pipeArgs = arguments.FindIndex(argument => argument.StartsWith("--pipeArgs=", StringComparison.OrdinalIgnoreCase));
+if (pipeArgs >= 0)
+{
+    var suffix = arguments[pipeArgs]["--pipeArgs=".Length..];
+    arguments.RemoveAt(pipeArgs);
+    arguments.Insert(0, suffix);
+}
+
 if (arguments.Count < 1)
 {
     Console.Error.WriteLine("usage: EvsatixUi [--plap] [--quiet-ms N] <pipe name suffix> \"<method> [json params]\" ...");
+    Console.Error.WriteLine("       EvsatixUi --plap --pipeArgs=<pipe name suffix> [\"<method> [json params]\" ...]");
     return 2;
 }
 
