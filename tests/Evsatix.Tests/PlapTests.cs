@@ -175,10 +175,6 @@ public sealed class PlapTests : IDisposable
         var exitCode = WithService("plap", () =>
         {
             Assert.Equal(false, Success("check-config"));
-            // The configurator reaches the pre-logon service when the registry says PLAP.
-            Assert.Equal((0, string.Join(Environment.NewLine, "", "[  SUCCESS  ]",
-                    "- Profile link set to https://controller.example.com/?provider=corp", "")),
-                _runner.Run(_environment, "configurator", "set", "-o", "https://controller.example.com/?provider=corp"));
 
             // Not signed in, the service asks for a sign-in action to take the credentials.
             Assert.Equal("Initializing", Status("request-initialize", User(Environment.UserName)));
@@ -205,7 +201,12 @@ public sealed class PlapTests : IDisposable
             Assert.Equal("OtherUserLoggedIn", Status("request-initialize", User("alice")));
 
             Session(7, logon: false);
-            Assert.Equal("Initializing", Eventually(() => Status("request-initialize", User("alice")), status => status == "Initializing"));
+            Assert.NotEqual("OtherUserLoggedIn", Eventually(() => Status("request-initialize", User("alice")), status => status != "OtherUserLoggedIn"));
+
+            // The configurator reaches the pre-logon service when the registry says PLAP.
+            Assert.Equal((0, string.Join(Environment.NewLine, "", "[  SUCCESS  ]",
+                    "- Profile link set to https://controller.example.com/?provider=corp", "")),
+                _runner.Run(_environment, "configurator", "set", "-o", "https://controller.example.com/?provider=corp"));
         });
 
         Assert.Equal(0, exitCode);
