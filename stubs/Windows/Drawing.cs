@@ -67,8 +67,6 @@ namespace System.Drawing.Imaging
 
         public static ImageFormat Bmp { get; } = new("Bmp");
 
-        public static ImageFormat Jpeg { get; } = new("Jpeg");
-
         public override string ToString() => _name;
     }
 }
