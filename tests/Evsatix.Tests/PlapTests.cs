@@ -1,7 +1,11 @@
 using System.Diagnostics;
+using System.IO.Pipes;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using Stratus.WindowsClient.Plap;
+using Stratus.WindowsClient.WindowsUtils.Pipe;
+using Stratus.WindowsClient.WindowsUtils.Pipe.Interfaces;
 
 namespace Evsatix.Tests;
 
@@ -182,7 +186,8 @@ public sealed class PlapTests : IDisposable
             // Nothing to sign in with yet, but the user is now the one whose session gets the UI.
             Assert.Equal(false, Success("request-login", Login(Environment.UserName)));
             Assert.Equal(false, Success("request-onboarding", new JsonObject { ["pin"] = "123456" }));
-            Assert.NotNull(Status("get-login-status"));
+            // The sign-in stopped at the setup's error.
+            Assert.Equal("Error", Eventually(() => Status("get-login-status"), status => status == "Error"));
 
             // Another user's session starts nothing.
             Session(8, user: "nobody", userId: "65534");
@@ -236,5 +241,66 @@ public sealed class PlapTests : IDisposable
             Thread.Sleep(500);
             Assert.Equal(false, Success("check-ldap-connection", new JsonObject { ["forceKill"] = true }));
         });
+    }
+
+    private sealed class Transceiver : IPipeStreamTransceiver
+    {
+        public event PipeStreamOpenDelegate? OnPipeStreamOpen;
+
+        public void Open(PipeCommunication communication) => OnPipeStreamOpen?.Invoke(communication);
+    }
+
+    /// <summary>
+    /// The program's current identity (the Windows stand-in's), as the impersonated work sees it.
+    /// </summary>
+    private static string CurrentIdentity()
+    {
+        var identity = Type.GetType("System.Security.Principal.WindowsIdentity, Evsatix")!.GetMethod("GetCurrent")!.Invoke(null, null)!;
+        return (string)identity.GetType().GetProperty("Name")!.GetValue(identity)!;
+    }
+
+    [Fact]
+    public async Task WorkIsImpersonatedAsTheUserOnTheLatestUiPipeUntilItCloses()
+    {
+        // The peer is another user when the test may start one.
+        var peer = UserId == "0" ? "nobody" : Environment.UserName;
+        var name = $"evsatix.plap.ui.test{Guid.NewGuid():N}";
+        var path = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + name);
+        using var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        File.SetUnixFileMode(path, (UnixFileMode)0b111_111_111);
+        var connected = server.WaitForConnectionAsync();
+        using var client = Process.Start(new ProcessStartInfo("runuser", ["-u", peer, "--", UiStandIn, "--plap", name["evsatix.plap.ui.".Length..], "ready"])
+        {
+            Environment = { ["TMPDIR"] = Path.GetTempPath() },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        try
+        {
+            await connected.WaitAsync(TimeSpan.FromSeconds(15));
+            var impersonator = new PlapImpersonator();
+            var transceiver = new Transceiver();
+            impersonator.AddStreamListener(transceiver);
+            var communication = new PipeCommunication(new PipeServerCommunication(server));
+            transceiver.Open(communication);
+
+            var identity = await impersonator.ImpersonateAsync(async () =>
+            {
+                await Task.Yield();
+                return CurrentIdentity();
+            });
+            Assert.Equal($@"{Environment.MachineName}\{peer}", identity);
+            Assert.Equal($@"{Environment.MachineName}\{Environment.UserName}", CurrentIdentity());
+
+            // Without the pipe the work runs as the service, or not at all.
+            communication.Dispose();
+            Assert.Equal($@"{Environment.MachineName}\{Environment.UserName}", impersonator.ImpersonateOrRun(CurrentIdentity));
+            await Assert.ThrowsAsync<InvalidOperationException>(() => impersonator.ImpersonateAsync(() => Task.FromResult(CurrentIdentity())));
+        }
+        finally
+        {
+            client.Kill(true);
+            File.Delete(path);
+        }
     }
 }
