@@ -212,6 +212,8 @@ public sealed class PlapTests : IDisposable
             Assert.Equal((0, string.Join(Environment.NewLine, "", "[  SUCCESS  ]",
                     "- Profile link set to https://controller.example.com/?provider=corp", "")),
                 _runner.Run(_environment, "configurator", "set", "-o", "https://controller.example.com/?provider=corp"));
+            // Its output option is kept when the PLAP options become the ordinary ones.
+            Assert.Contains("\"results\": [", _runner.Run(_environment, "configurator", "set", "-o", "https://controller.example.com/?provider=corp", "--json").Output);
         });
 
         Assert.Equal(0, exitCode);

@@ -64,7 +64,7 @@ internal static class Configurator
                 // ordinary set options.
                 return await parsed.MapResultAsync(
                     opts => RunGetOptionsAsync(opts),
-                    opts => RunSetOptionsAsync(new SetOptions {Profile = opts.Profile, LogLevel = opts.LogLevel}),
+                    opts => RunSetOptionsAsync(new SetOptions {Profile = opts.Profile, LogLevel = opts.LogLevel, Json = opts.Json}),
                     opts => RunResetOptionsAsync(opts),
                     _ => Task.FromResult(-1)).ConfigureAwait(false);
             }
