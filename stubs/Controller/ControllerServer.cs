@@ -26,6 +26,7 @@ public sealed class ControllerServer : IAsyncDisposable
     private readonly Dictionary<string, UserEntry> _samlTokens = new();
     private readonly Dictionary<string, string> _onBoardingCookies = new();
     private WebApplication? _app;
+    private int _downloadPort;
 
     public ControllerServer(ControllerData data, ControllerCertificates certificates)
     {
@@ -51,12 +52,21 @@ public sealed class ControllerServer : IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(options =>
-            options.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(_certificates.Server)));
+        {
+            options.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(_certificates.Server));
+            // The client downloads an offered installer with a plain HTTP client.
+            if (_data.ClientUpdate != null)
+            {
+                options.Listen(IPAddress.Loopback, 0);
+            }
+        });
         _app = builder.Build();
         MapRoutes(_app);
         await _app.StartAsync().ConfigureAwait(false);
-        var address = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        Port = new Uri(address).Port;
+        var addresses = _app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses
+            .Select(address => new Uri(address)).ToList();
+        Port = addresses.First(address => address.Scheme == Uri.UriSchemeHttps).Port;
+        _downloadPort = addresses.FirstOrDefault(address => address.Scheme == Uri.UriSchemeHttp)?.Port ?? 0;
     }
 
     /// <summary>
@@ -96,6 +106,12 @@ public sealed class ControllerServer : IAsyncDisposable
 
             await next(context);
         });
+
+        if (_data.ClientUpdate is { } clientUpdate)
+        {
+            app.MapGet("/downloads/" + Path.GetFileName(clientUpdate.Installer),
+                () => Results.File(clientUpdate.Installer, "application/octet-stream"));
+        }
 
         app.MapGet("/" + ControllerCoreApi.CaCertificatePath, () => Results.Text(_certificates.CaPem, "application/x-pem-file"));
 
@@ -387,6 +403,13 @@ public sealed class ControllerServer : IAsyncDisposable
                 Entitlements = [new Entitlement { Name = site.Name, PolicyNames = [$"{site.Name}-access"] }],
             }).ToArray(),
             MessageOfTheDay = session.User.MessageOfTheDay,
+            ClientUpdate = _data.ClientUpdate == null
+                ? null
+                : new ClientUpdateContract
+                {
+                    Version = _data.ClientUpdate.Version,
+                    DownloadUrl = $"http://127.0.0.1:{_downloadPort}/downloads/{Path.GetFileName(_data.ClientUpdate.Installer)}",
+                },
         };
     }
 

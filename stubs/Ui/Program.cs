@@ -7,7 +7,8 @@
 //
 // The pipe is evsatix.ui.<suffix> (evsatix.plap.ui.<suffix> with --plap); the pre-logon service
 // starts the UI with the suffix in --pipeArgs, as the UI takes it. Params are a JSON
-// array or object. Exit code: 0 when every call got a result, 1 when one got an error, 2 when the
+// array or object; "wait <ms>" in place of a call prints what arrives for that long (the UI waiting
+// for the user). Exit code: 0 when every call got a result, 1 when one got an error, 2 when the
 // connection could not be made or was lost.
 using System.IO.Pipes;
 using System.Text;
@@ -62,6 +63,31 @@ foreach (var call in arguments.Skip(1))
 {
     var space = call.IndexOf(' ');
     var method = space < 0 ? call : call[..space];
+    if (method == "wait")
+    {
+        var until = DateTime.UtcNow.AddMilliseconds(int.Parse(call[(space + 1)..]));
+        while (DateTime.UtcNow < until)
+        {
+            pendingRead ??= reader.ReadLineAsync();
+            if (await Task.WhenAny(pendingRead, Task.Delay(until - DateTime.UtcNow)) != pendingRead)
+            {
+                break;
+            }
+
+            var waited = await pendingRead;
+            pendingRead = null;
+            if (waited is null)
+            {
+                Console.Error.WriteLine("The client closed the connection.");
+                return 2;
+            }
+
+            Console.WriteLine("< " + waited);
+        }
+
+        continue;
+    }
+
     var request = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++id, ["method"] = method };
     if (space >= 0)
     {
