@@ -1,5 +1,7 @@
 using Shared.Base.Stream.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Communication.Rpc.Factory;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 
@@ -37,5 +39,20 @@ public class ControlChannelFactory
         _tokenProvider = tokenProvider;
         _clientAppSource = clientAppSource;
         _logPackageHandler = logPackageHandler;
+    }
+
+    /// <summary>
+    /// Opens the site's control channel for the gateway logic and starts listening to the gateway.
+    /// </summary>
+    public ControlChannelConnection Create(IGatewayLogic gatewayLogic)
+    {
+        ITextMessageCommunication communication = _communicationFactory.Create(_siteId);
+        var receiver = new ControlChannelReceiver(_siteId, _debugName, _remedyConsumer, _tokenProvider, _clientAppSource, _logPackageHandler);
+        var jsonRpc = JsonRpcFactory.CreateJsonRpc(communication, _debugName, new ControlChannelClientRpcService(receiver));
+        var connection = new ControlChannelConnection(communication, jsonRpc, receiver,
+            new ControlChannelGatewayClient(jsonRpc, _debugName), new ControlChannelRequestHandler(_debugName),
+            new ControlChannelStatusProvider(_siteId, _debugName, gatewayLogic, _siteStatusProvider));
+        jsonRpc.StartListening();
+        return connection;
     }
 }

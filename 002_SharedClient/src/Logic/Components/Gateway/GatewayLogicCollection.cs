@@ -1,0 +1,78 @@
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Components.Gateway;
+
+/// <summary>
+/// The gateway logics of a session: one for each site the VPN driver reports connected, with the
+/// gateway it is connected on; a site that moves to another gateway gets a new one.
+/// </summary>
+public class GatewayLogicCollection : IDisposable
+{
+    private readonly IGatewayLogicFactory _gatewayLogicFactory;
+    private readonly ISiteStatusProvider _siteStatusProvider;
+    private readonly ClientAppSource _clientAppSource;
+    private readonly string _debugName;
+    private readonly Dictionary<string, (string Gateway, IGatewayLogic Logic)> _gatewayLogics = new();
+
+    public GatewayLogicCollection(IGatewayLogicFactory gatewayLogicFactory, ISiteStatusProvider siteStatusProvider,
+        ClientAppSource clientAppSource, string debugName)
+    {
+        _gatewayLogicFactory = gatewayLogicFactory;
+        _siteStatusProvider = siteStatusProvider;
+        _clientAppSource = clientAppSource;
+        _debugName = debugName;
+    }
+
+    public IGatewayLogic? GetGatewayLogic(string siteId) =>
+        _gatewayLogics.TryGetValue(siteId, out var entry) ? entry.Logic : null;
+
+    public void Process(Time currentTime)
+    {
+        var statuses = _siteStatusProvider.Sites?.Statuses ?? new Dictionary<string, SiteStatus>();
+        foreach (var (siteId, entry) in _gatewayLogics.ToList())
+        {
+            if (!statuses.TryGetValue(siteId, out var status) || status.SiteState != SiteState.Connected || status.Gateway != entry.Gateway)
+            {
+                entry.Logic.Dispose();
+                _gatewayLogics.Remove(siteId);
+            }
+        }
+
+        foreach (var (siteId, status) in statuses)
+        {
+            if (status.SiteState != SiteState.Connected || status.Gateway == null || _gatewayLogics.ContainsKey(siteId))
+            {
+                continue;
+            }
+
+            var gatewayLogic = _gatewayLogicFactory.CreateGatewayLogic(siteId, status.Gateway, $"{_debugName}/{siteId}/{status.Gateway}", _clientAppSource);
+            if (gatewayLogic == null)
+            {
+                Log.Warn($"'{_debugName}': no entitlement for site '{siteId}' on gateway '{status.Gateway}'.");
+                continue;
+            }
+
+            _gatewayLogics[siteId] = (status.Gateway, gatewayLogic);
+        }
+
+        foreach (var (_, entry) in _gatewayLogics)
+        {
+            entry.Logic.Process(currentTime);
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (var (_, entry) in _gatewayLogics)
+        {
+            entry.Logic.Dispose();
+        }
+
+        _gatewayLogics.Clear();
+    }
+}
