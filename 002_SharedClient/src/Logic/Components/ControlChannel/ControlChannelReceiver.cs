@@ -42,8 +42,9 @@ namespace Shared.Client.Logic.Components.ControlChannel
             _clientAppSource = clientAppSource;
             _logPackageHandler = logPackageHandler;
 
-            // One property bag is shared by every remedy passed on from this receiver.
-            _remedyProps = new ConsumableProperties();
+            // One property bag is shared by every remedy passed on from this receiver; its source
+            // is the site, whose gateway a reason goes back to.
+            _remedyProps = new ConsumableProperties { Source = siteId };
         }
 
         public void HandleGatewayConfigRelay(Types.GatewayConfigRelay gatewayConfigRelay)

@@ -55,6 +55,11 @@ public class ActionCenter : IActionCenter, IActionCenterSession
         return _userActionLifeCycleLogic.GetUserActionFromId(id);
     }
 
+    public Task ProcessUserActionAsync(IUserAction action)
+    {
+        return _userActionLifeCycleLogic.ProcessAsync(action);
+    }
+
     public Task RequestNewInputAsync(ILoginAction action)
     {
         lock (_lock)

@@ -10,4 +10,9 @@ public interface IActionCenterSession
     List<IAction> GetPendingConsumerActions();
 
     IUserAction GetUserActionFromId(string id);
+
+    /// <summary>
+    /// Hands the user's answer to the action to the session's user action handlers.
+    /// </summary>
+    Task ProcessUserActionAsync(IUserAction action);
 }

@@ -15,8 +15,16 @@ public class RespondMfaContractLogic : EmpowerContractLogic<RespondMfaContract>
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (actionCenter?.GetUserActionFromId(contract.Id!) is not RemedyOtpAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError("No second factor is waiting for an answer.");
+        }
+
+        action.Pin = contract.Pin ?? "";
+        action.Processing = true;
+        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

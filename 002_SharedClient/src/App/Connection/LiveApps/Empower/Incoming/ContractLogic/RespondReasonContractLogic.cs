@@ -15,8 +15,16 @@ public class RespondReasonContractLogic : EmpowerContractLogic<RespondReasonCont
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondReasonContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondReasonContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (actionCenter?.GetUserActionFromId(contract.Id!) is not ReasonAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError("No reason request is waiting for an answer.");
+        }
+
+        action.Reason = contract.Reason ?? "";
+        action.Processing = true;
+        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -1,0 +1,150 @@
+using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Resources;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Components.UserAction;
+
+/// <summary>
+/// Turns the remedies gateways ask for into actions for the user and hands the answers on: a
+/// second factor and a password to the controller (whose new claims token the gateways then get),
+/// a reason back to the gateway of the site that asked. A message is only acknowledged.
+/// </summary>
+public class RemedyHandler : UserActionLifeCycleHandler
+{
+    private readonly IRemedyActionHandler _remedyActionHandler;
+    private readonly Func<IdentityProvider?> _identityProvider;
+    private readonly Func<string, ControlChannelGatewayClient?> _gatewayOfSite;
+
+    /// <param name="identityProvider">The session's identity provider.</param>
+    /// <param name="gatewayOfSite">The control channel of a site's gateway, null while it has none.</param>
+    public RemedyHandler(UserActionLifeCycleLogic logic, IRemedyActionHandler remedyActionHandler,
+        Func<IdentityProvider?> identityProvider, Func<string, ControlChannelGatewayClient?> gatewayOfSite) : base(logic)
+    {
+        _remedyActionHandler = remedyActionHandler;
+        _identityProvider = identityProvider;
+        _gatewayOfSite = gatewayOfSite;
+    }
+
+    public override Task ConsumeAsync(IConsumable action, ConsumableProperties props)
+    {
+        switch (action)
+        {
+            case RemedyDisplayMessage displayMessage:
+                RequestAction(new DisplayMessageAction(displayMessage.ActionId, displayMessage.Message, displayMessage.GroupId), props);
+                break;
+            case RemedyReason reason:
+                RequestAction(new ReasonAction(reason.ActionId, reason.Message, reason.RemedyProperties, props?.Source, reason.GroupId), props);
+                break;
+            case RemedyEnterPassword enterPassword:
+                RequestAction(new EnterPasswordCredentialsAction(enterPassword.ActionId, enterPassword.Message, enterPassword.RemedyProperties, enterPassword.GroupId), props);
+                break;
+            case RemedyOtp otp:
+                var identityProvider = _identityProvider();
+                if (identityProvider == null || !Guid.TryParse(otp.RemedyProperties.ProviderId, out var providerId)
+                    || !_remedyActionHandler.InitializeOtpSeed(identityProvider, providerId, out IOtpSeed otpSeed))
+                {
+                    Log.Warn($"No second factor could be set up for '{otp.ActionId}'.");
+                    break;
+                }
+
+                RequestAction(new RemedyOtpAction(otp.ActionId, otp.Message, otp.RemedyProperties, otpSeed, otp.GroupId), props);
+                break;
+        }
+
+        return Task.CompletedTask;
+    }
+
+    public override async Task ProcessAsync(IUserAction action)
+    {
+        switch (action)
+        {
+            case DisplayMessageAction:
+                await Logic.RemoveRequestAsync(action).ConfigureAwait(false);
+                break;
+            case ReasonAction reason:
+                await AnswerReasonAsync(reason).ConfigureAwait(false);
+                break;
+            case RemedyOtpAction otp:
+                await AnswerOtpAsync(otp).ConfigureAwait(false);
+                break;
+            case EnterPasswordCredentialsAction enterPassword:
+                var info = new EnterPasswordInfo { RemedyProperties = enterPassword.RemedyProperties, Password = enterPassword.Password };
+                await AnswerAsync(action, _remedyActionHandler.ValidateEnterPassword(info, out var errorMessage) ? null : errorMessage).ConfigureAwait(false);
+                break;
+        }
+    }
+
+    private async Task AnswerReasonAsync(ReasonAction reason)
+    {
+        var gateway = reason.Source == null ? null : _gatewayOfSite(reason.Source);
+        if (gateway == null)
+        {
+            await AnswerAsync(reason, new ErrorMessage(DisplayMessages.InternalError)).ConfigureAwait(false);
+            return;
+        }
+
+        try
+        {
+            await gateway.SendReasonAsync(reason.Id, reason.Reason).ConfigureAwait(false);
+            await AnswerAsync(reason, null).ConfigureAwait(false);
+        }
+        catch (Exception e)
+        {
+            Log.Warn($"The reason for '{reason.Id}' was not taken: {e.Message}");
+            await AnswerAsync(reason, new ErrorMessage(e.Message)).ConfigureAwait(false);
+        }
+    }
+
+    private async Task AnswerOtpAsync(RemedyOtpAction otp)
+    {
+        var info = new OtpRequestInformation
+        {
+            RemedyProperties = otp.RemedyProperties,
+            Otp = otp.Pin,
+            Push = otp.Push,
+            SendPassword = otp.OtpSeed is PushOtp { SendPassword: true },
+            State = (otp.OtpSeed as RadiusChallenge)?.State,
+        };
+        ErrorMessage? errorMessage = null;
+        try
+        {
+            var identityProvider = _identityProvider() ?? throw new ErrorMessageException(DisplayMessages.InternalError);
+            await _remedyActionHandler.ValidateOtpAsync(identityProvider, info, () => Logic.GetUserActionFromId(otp.Id) == null).ConfigureAwait(false);
+        }
+        catch (ErrorMessageException e)
+        {
+            errorMessage = e.ErrorMessage;
+        }
+        catch (Exception e)
+        {
+            Log.Warn($"The second factor for '{otp.Id}' was not taken: {e.Message}");
+            errorMessage = new ErrorMessage(e.Message);
+        }
+
+        await AnswerAsync(otp, errorMessage).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// An answer taken removes the action; a refused one shows it again with the error.
+    /// </summary>
+    private async Task AnswerAsync(IUserAction action, ErrorMessage? errorMessage)
+    {
+        action.Processing = false;
+        if (errorMessage == null)
+        {
+            await Logic.RemoveRequestAsync(action).ConfigureAwait(false);
+            return;
+        }
+
+        action.ErrorMessage = errorMessage;
+        Logic.RequestNewInput(action);
+    }
+}
