@@ -23,7 +23,7 @@ using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Vpn;
-using StreamJsonRpc;
+using System.Text;
 
 var pipeIndex = Array.IndexOf(args, "--pipe");
 var pipeName = pipeIndex >= 0 && pipeIndex + 1 < args.Length ? args[pipeIndex + 1] : "evsatixdriver";
@@ -47,26 +47,34 @@ internal class Driver
     private readonly object _lock = new();
     private readonly Dictionary<string, JsonElement> _sites = new();
     private readonly Dictionary<string, string> _connectedGateway = new();
-    private JsonRpc? _client;
+    private StreamWriter? _client;
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
     private int _nextId;
 
+    /// <summary>
+    /// Serves one client: each line is a JSON-RPC message, handled in the order it came.
+    /// </summary>
     public async Task ServeAsync(NamedPipeServerStream pipe)
     {
-        var handler = new NewLineDelimitedMessageHandler(pipe, pipe, new SystemTextJsonFormatter());
-        var rpc = new JsonRpc(handler);
-        rpc.AddLocalRpcTarget(new DriverRpcTarget(this), new JsonRpcTargetOptions { AllowNonPublicInvocation = false });
+        var reader = new StreamReader(pipe, new UTF8Encoding(false));
+        var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
         lock (_lock)
         {
-            _client = rpc;
+            _client = writer;
         }
 
-        rpc.StartListening();
         Print("client connected");
         try
         {
-            await rpc.Completion;
+            while (await reader.ReadLineAsync() is { } line)
+            {
+                if (line.Length > 0)
+                {
+                    await HandleAsync(JsonNode.Parse(line)!.AsObject());
+                }
+            }
         }
-        catch (Exception)
+        catch (Exception e) when (e is IOException or JsonException or ObjectDisposedException)
         {
             // A broken connection ends the session like a closed one.
         }
@@ -82,6 +90,72 @@ internal class Driver
         await pipe.DisposeAsync();
     }
 
+    /// <summary>
+    /// The client's calls, by the names VpnDriverCommunication sends; requests get an answer.
+    /// </summary>
+    private async Task HandleAsync(JsonObject message)
+    {
+        var method = message["method"]?.GetValue<string>();
+        if (method == null)
+        {
+            return;
+        }
+
+        var parameters = message["params"] is JsonArray array ? array : new JsonArray();
+        JsonElement Parameter(int index) => JsonSerializer.SerializeToElement(parameters[index]);
+        JsonNode? result = null;
+        JsonObject? error = null;
+        try
+        {
+            switch (method)
+            {
+                case VpnDriverRpcService.HelloMethod:
+                    break;
+                case "setloglevel":
+                    result = SetLogLevel(parameters[0]!.GetValue<string>());
+                    break;
+                case "deploy":
+                    result = Deploy(Parameter(0));
+                    break;
+                case "undeploy":
+                    UnDeploy();
+                    break;
+                case "disconnect":
+                    Disconnect(Parameter(0));
+                    break;
+                case "log-extra-info":
+                    LogExtraInfo();
+                    result = 0;
+                    break;
+                case "send-to":
+                    SendTo(Parameter(0));
+                    break;
+                default:
+                    error = new JsonObject { ["code"] = -32601, ["message"] = $"Unknown method '{method}'." };
+                    break;
+            }
+        }
+        catch (DriverException e)
+        {
+            error = new JsonObject { ["code"] = (int)e.Code, ["message"] = e.Message };
+        }
+
+        if (message["id"] is { } id)
+        {
+            var answer = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id.DeepClone() };
+            if (error != null)
+            {
+                answer["error"] = error;
+            }
+            else
+            {
+                answer["result"] = result;
+            }
+
+            await WriteAsync(answer);
+        }
+    }
+
     public int SetLogLevel(string level)
     {
         var known = Enum.TryParse<Shared.Debug.LogLevel>(level, out _);
@@ -95,7 +169,7 @@ internal class Driver
         if (problem != null)
         {
             Print($"deploy refused: {problem}");
-            throw new LocalRpcException(problem) { ErrorCode = (int)VpnErrorCode.BadClientCertificate };
+            throw new DriverException(VpnErrorCode.BadClientCertificate, problem);
         }
 
         lock (_lock)
@@ -307,9 +381,19 @@ internal class Driver
         await NotifyClientAsync(VpnDriverRpcService.StatusMethod, statuses, ip4, ip6);
     }
 
-    private async Task NotifyClientAsync(string method, params object?[] arguments)
+    private Task NotifyClientAsync(string method, params object?[] arguments)
     {
-        JsonRpc? client;
+        return WriteAsync(new JsonObject
+        {
+            ["jsonrpc"] = "2.0",
+            ["method"] = method,
+            ["params"] = JsonSerializer.SerializeToNode(arguments),
+        });
+    }
+
+    private async Task WriteAsync(JsonObject message)
+    {
+        StreamWriter? client;
         lock (_lock)
         {
             client = _client;
@@ -317,17 +401,26 @@ internal class Driver
 
         if (client == null)
         {
-            Print($"{method}: no client");
+            Print($"{message["method"]}: no client");
             return;
         }
 
         try
         {
-            await client.NotifyAsync(method, arguments);
+            var text = message.ToJsonString();
+            await _writeLock.WaitAsync();
+            try
+            {
+                await client.WriteLineAsync(text);
+            }
+            finally
+            {
+                _writeLock.Release();
+            }
         }
-        catch (Exception e) when (e is ConnectionLostException or ObjectDisposedException or IOException)
+        catch (Exception e) when (e is IOException or ObjectDisposedException)
         {
-            Print($"{method}: {e.Message}");
+            Print($"{message["method"]}: {e.Message}");
         }
     }
 
@@ -365,34 +458,9 @@ internal class Driver
 }
 
 /// <summary>
-/// The calls the client makes, by the names VpnDriverCommunication sends.
+/// A driver error, sent to the client as the JSON-RPC error code.
 /// </summary>
-internal class DriverRpcTarget(Driver driver)
+internal class DriverException(VpnErrorCode code, string message) : Exception(message)
 {
-    [JsonRpcMethod(VpnDriverRpcService.HelloMethod)]
-    public void Hello()
-    {
-    }
-
-    [JsonRpcMethod("setloglevel")]
-    public int SetLogLevel(string level) => driver.SetLogLevel(level);
-
-    [JsonRpcMethod("deploy")]
-    public int Deploy(JsonElement siteConfig) => driver.Deploy(siteConfig);
-
-    [JsonRpcMethod("undeploy")]
-    public void UnDeploy() => driver.UnDeploy();
-
-    [JsonRpcMethod("disconnect")]
-    public void Disconnect(JsonElement disconnectedGateway) => driver.Disconnect(disconnectedGateway);
-
-    [JsonRpcMethod("log-extra-info")]
-    public int LogExtraInfo()
-    {
-        driver.LogExtraInfo();
-        return 0;
-    }
-
-    [JsonRpcMethod("send-to")]
-    public void SendTo(JsonElement contract) => driver.SendTo(contract);
+    public VpnErrorCode Code { get; } = code;
 }

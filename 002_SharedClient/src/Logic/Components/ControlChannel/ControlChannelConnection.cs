@@ -1,4 +1,3 @@
-using Shared.Base.Stream.Interfaces;
 using StreamJsonRpc;
 
 namespace Shared.Client.Logic.Components.ControlChannel
@@ -10,15 +9,13 @@ namespace Shared.Client.Logic.Components.ControlChannel
     /// </summary>
     public class ControlChannelConnection : IDisposable
     {
-        private readonly ITextMessageCommunication _communication;
         private readonly JsonRpc _jsonRpc;
         private readonly ControlChannelStatusProvider _statusProvider;
 
-        public ControlChannelConnection(ITextMessageCommunication communication, JsonRpc jsonRpc,
+        public ControlChannelConnection(JsonRpc jsonRpc,
             ControlChannelReceiver receiver, ControlChannelGatewayClient gateway,
             ControlChannelRequestHandler requestHandler, ControlChannelStatusProvider statusProvider)
         {
-            _communication = communication;
             _jsonRpc = jsonRpc;
             Receiver = receiver;
             Gateway = gateway;
@@ -41,8 +38,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
         public void Dispose()
         {
             _statusProvider.Dispose();
+            // Closes the text channel as well.
             _jsonRpc.Dispose();
-            _communication.Dispose();
         }
     }
 }

@@ -49,7 +49,7 @@ public class ControlChannelFactory
         ITextMessageCommunication communication = _communicationFactory.Create(_siteId);
         var receiver = new ControlChannelReceiver(_siteId, _debugName, _remedyConsumer, _tokenProvider, _clientAppSource, _logPackageHandler);
         var jsonRpc = JsonRpcFactory.CreateJsonRpc(communication, _debugName, new ControlChannelClientRpcService(receiver));
-        var connection = new ControlChannelConnection(communication, jsonRpc, receiver,
+        var connection = new ControlChannelConnection(jsonRpc, receiver,
             new ControlChannelGatewayClient(jsonRpc, _debugName), new ControlChannelRequestHandler(_debugName),
             new ControlChannelStatusProvider(_siteId, _debugName, gatewayLogic, _siteStatusProvider));
         jsonRpc.StartListening();

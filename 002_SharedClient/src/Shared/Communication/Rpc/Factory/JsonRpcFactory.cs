@@ -1,3 +1,4 @@
+using System.IO.Pipelines;
 using Shared.Base.Stream.Interfaces;
 using Shared.Debug;
 using StreamJsonRpc;
@@ -13,7 +14,9 @@ public static class JsonRpcFactory
     public static JsonRpc CreateJsonRpc(ITextMessageCommunication communication, string serviceName, object? target = null)
     {
         var stream = new TextMessageStream(communication);
-        var handler = new NewLineDelimitedMessageHandler(stream, stream, new SystemTextJsonFormatter());
+        // Pipes written straight through to the stream, so a message sent is on its way when the
+        // send returns, even when the connection is closed right after.
+        var handler = new NewLineDelimitedMessageHandler(PipeWriter.Create(stream), PipeReader.Create(stream), new SystemTextJsonFormatter());
         var jsonRpc = new JsonRpc(handler);
         if (target != null)
         {

@@ -1,0 +1,269 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Shared.Base.Types;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Gateway.Factory;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.IdentityProviders;
+using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Vpn;
+using Stratus.WindowsClient.WindowsUtils.Pipe;
+
+namespace Evsatix.Tests;
+
+/// <summary>
+/// The sites of a session deployed through the VPN driver stand-in and kept up, the control
+/// channels of their gateways, and the remedies the gateways ask for.
+/// </summary>
+public class VpnDriverTests
+{
+    /// <summary>
+    /// The stand-in driver as a child process; its output lines are the events it saw.
+    /// </summary>
+    private sealed class DriverProcess : IDisposable
+    {
+        private readonly Process _process;
+        private readonly BlockingCollection<string> _lines = new();
+
+        public DriverProcess(string pipeName)
+        {
+            var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            startInfo.ArgumentList.Add("--pipe");
+            startInfo.ArgumentList.Add(pipeName);
+            _process = Process.Start(startInfo)!;
+            _process.OutputDataReceived += (_, e) =>
+            {
+                if (e.Data != null) _lines.Add(e.Data);
+            };
+            _process.BeginOutputReadLine();
+            WaitFor("listening");
+        }
+
+        public void Send(string command) => _process.StandardInput.WriteLine(command);
+
+        /// <summary>
+        /// The next line starting so, while the client logic keeps running.
+        /// </summary>
+        public string WaitFor(string start, Action? pump = null)
+        {
+            var stopwatch = Stopwatch.StartNew();
+            var seen = new List<string>();
+            while (stopwatch.ElapsedMilliseconds < 15000)
+            {
+                pump?.Invoke();
+                if (_lines.TryTake(out var line, 50))
+                {
+                    if (line.StartsWith(start, StringComparison.Ordinal)) return line;
+                    seen.Add(line);
+                }
+            }
+
+            throw new TimeoutException($"The driver never printed '{start}', only: {string.Join(" | ", seen)}");
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill(true);
+                _process.WaitForExit();
+            }
+
+            _process.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Secure storage that holds only the VPN certificate.
+    /// </summary>
+    public class CertificateStorage : DispatchProxy
+    {
+        public string? Pkcs12;
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+            targetMethod?.Name == nameof(ISecureStorage.FetchClientCertificate) ? Pkcs12 : null;
+    }
+
+    /// <summary>
+    /// The controller's answer to a second factor: a new claims token for the right code.
+    /// </summary>
+    private sealed class Controller(ITokenProvider tokenProvider, string code) : IRemedyActionHandler
+    {
+        public bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed)
+        {
+            otpSeed = new NoSeed("code");
+            return true;
+        }
+
+        public Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled)
+        {
+            if (info.Otp != code)
+            {
+                throw new Shared.Client.Logic.Exceptions.ErrorMessageException("Invalid code.");
+            }
+
+            tokenProvider.ClaimsToken = new ClaimsToken { Token = "claims-" + info.RemedyProperties.ClaimSuffix, Info = new ClaimsTokenInfo { TokenId = "claims-2" } };
+            return Task.CompletedTask;
+        }
+
+        public bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage)
+        {
+            errorMessage = new ErrorMessage("No password here.");
+            return false;
+        }
+    }
+
+    private static string CreateClientCertificate(DateTimeOffset notAfter)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=client", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(notAfter.AddDays(-30), notAfter);
+        return Convert.ToBase64String(certificate.Export(X509ContentType.Pkcs12));
+    }
+
+    private static EntitlementToken Entitlement(string site, string ipv4, params (string Name, int Weight)[] gateways) => new()
+    {
+        Token = "entitlement-" + site,
+        SiteInfo = new SiteInfo
+        {
+            Id = site + "-id",
+            Name = site,
+            ApiVersion = 1,
+            Gateways = gateways.Select(g => new GatewayInfo { Name = g.Name, Host = g.Name + ".example", VpnProtocol = ConnectionHandshake.Tls, Weight = g.Weight }).ToList(),
+        },
+        TokenInfo = new TokenInfo { TokenId = "entitlement-id-" + site, AllocatedIpv4 = ipv4 },
+    };
+
+    private static CertificateProvider Certificates(TokenProvider tokens, string pkcs12)
+    {
+        var storage = DispatchProxy.Create<ISecureStorage, CertificateStorage>();
+        ((CertificateStorage)(object)storage).Pkcs12 = pkcs12;
+        var certificates = new CertificateProvider(storage, tokens);
+        Assert.True(certificates.RetrieveVpnCertificate(null!, storage, "vpn"));
+        return certificates;
+    }
+
+    [Fact]
+    public void LoggedInSitesConnectThroughTheDriverAndTheirGatewaysAskForRemedies()
+    {
+        var pipeName = "evsatix.test.driver." + Guid.NewGuid().ToString("N");
+        var tokens = new TokenProvider
+        {
+            ClaimsToken = new ClaimsToken { Token = "claims-1", Info = new ClaimsTokenInfo { TokenId = "claims-1" } },
+            AuthorizationData = new AuthorizationData
+            {
+                Tokens = [Entitlement("site-a", "10.0.0.2", ("gw-a1", 1), ("gw-a2", 5)), Entitlement("site-b", "10.1.0.2", ("gw-b1", 1))],
+            },
+        };
+        var certificates = Certificates(tokens, CreateClientCertificate(DateTimeOffset.Now.AddDays(30)));
+        var sites = new SiteStatusProvider { SiteConfig = SiteConfigFactory.Create(tokens.AuthorizationData, certificates) };
+        var userActions = new UserActionLifeCycleLogic();
+        var actionCenter = new ActionCenter(userActions);
+
+        var driver = new DriverProcess(pipeName);
+        var vpnDriver = new PipeVpnDriver(new PipeClientFactory(pipeName, 1));
+        var vpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer((TimePassed)1, RetryTimer.Behavior.Inactive), sites, certificates);
+        var gatewayFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory(vpnDriver), tokens, null!, sites,
+            userActions, new LogPackageHandler(Path.GetTempPath()));
+        var gateways = new GatewayLogicCollection(gatewayFactory, sites, new ClientAppSource(), "test");
+        userActions.AddHandler(new RemedyHandler(userActions, new Controller(tokens, "123456"), () => new CredentialProvider("idp"),
+            site => (gateways.GetGatewayLogic(site) as GatewayLogic)?.Connection?.Gateway));
+        void Pump()
+        {
+            var now = Time.GetTimeInSecondsSinceStart();
+            vpnDriverLogic.Process(now);
+            gateways.Process(now);
+        }
+
+        try
+        {
+            // Both sites deployed and connected, site-a on its gateway of highest weight.
+            Assert.Equal("deploy site-a,site-b", driver.WaitFor("deploy", Pump));
+            driver.WaitFor("session site-a granted for claims-1", Pump);
+            driver.WaitFor("session site-b granted for claims-1", Pump);
+            Assert.Equal("connected", sites.Sites!.Statuses["site-a"].Status);
+            Assert.Equal("gw-a2", sites.Sites.Statuses["site-a"].Gateway);
+            Assert.Equal("10.1.0.2", sites.Sites.Statuses["site-b"].Ip);
+
+            // A message shown and acknowledged.
+            driver.Send("send site-a display-message {\"message\":\"Read this\",\"actionIdentifier\":\"msg-1\"}");
+            driver.WaitFor("answer site-a", Pump);
+            var message = Assert.IsType<DisplayMessageAction>(actionCenter.GetUserActionFromId("msg-1"));
+            Assert.Equal("Read this", message.Message);
+            actionCenter.ProcessUserActionAsync(message).Wait();
+            Assert.Null(actionCenter.GetUserActionFromId("msg-1"));
+
+            // A second factor: a wrong code keeps it shown with the error, the right one brings a
+            // new claims token that the gateways are asked with again.
+            driver.Send("send site-b otp-authentication {\"message\":\"Code?\",\"actionIdentifier\":\"otp-1\",\"claimSuffix\":\"mfa\",\"providerId\":\"" + Guid.NewGuid() + "\",\"name\":\"Authenticator\"}");
+            driver.WaitFor("answer site-b", Pump);
+            var otp = Assert.IsType<RemedyOtpAction>(actionCenter.GetUserActionFromId("otp-1"));
+            otp.Pin = "000000";
+            actionCenter.ProcessUserActionAsync(otp).Wait();
+            Assert.Equal("Invalid code.", actionCenter.GetUserActionFromId("otp-1").ErrorMessage.Message);
+            otp.Pin = "123456";
+            actionCenter.ProcessUserActionAsync(otp).Wait();
+            Assert.Null(actionCenter.GetUserActionFromId("otp-1"));
+            driver.WaitFor("session site-b granted for claims-mfa", Pump);
+
+            // A reason goes back to the gateway that asked.
+            driver.Send("send site-a reason {\"message\":\"Why?\",\"actionIdentifier\":\"why-1\",\"claimSuffix\":\"reason\",\"providerId\":\"\"}");
+            driver.WaitFor("answer site-a", Pump);
+            var reason = Assert.IsType<ReasonAction>(actionCenter.GetUserActionFromId("why-1"));
+            reason.Reason = "Maintenance";
+            actionCenter.ProcessUserActionAsync(reason).Wait();
+            Assert.Equal("reason site-a why-1 Maintenance", driver.WaitFor("reason", Pump));
+            Assert.Null(actionCenter.GetUserActionFromId("why-1"));
+
+            // A token revocation reaches the session's token provider.
+            (string Id, int TimeLeft)? revoked = null;
+            tokens.OnTokenIdUpdated += (id, timeLeft) => revoked = (id, timeLeft);
+            driver.Send("notify site-a token-revocation {\"id\":\"claims-2\",\"reason\":\"admin\",\"timeLeft\":0}");
+            driver.WaitFor("notify site-a", () =>
+            {
+                Pump();
+            });
+            var stopwatch = Stopwatch.StartNew();
+            while (revoked == null && stopwatch.ElapsedMilliseconds < 5000) Pump();
+            Assert.Equal(("claims-2", 0), revoked);
+
+            // The driver stopped and started again gets the sites again.
+            driver.Dispose();
+            driver = new DriverProcess(pipeName);
+            Assert.Equal("deploy site-a,site-b", driver.WaitFor("deploy", Pump));
+            driver.WaitFor("session site-a granted", Pump);
+
+            // Without a configuration (logout) the sites are taken down.
+            sites.SiteConfig = null;
+            driver.WaitFor("undeploy", Pump);
+        }
+        finally
+        {
+            gateways.Dispose();
+            vpnDriverLogic.Dispose();
+            driver.Dispose();
+        }
+    }
+}
