@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using Shared.Base.Types;
-using Shared.Client.App.Interfaces;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components;
 using Shared.Client.Logic.Components.ClientApps;
@@ -96,17 +92,6 @@ public class VpnDriverTests
     }
 
     /// <summary>
-    /// Secure storage that holds only the VPN certificate.
-    /// </summary>
-    public class CertificateStorage : DispatchProxy
-    {
-        public string? Pkcs12;
-
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            targetMethod?.Name == nameof(ISecureStorage.FetchClientCertificate) ? Pkcs12 : null;
-    }
-
-    /// <summary>
     /// The controller's answer to a second factor: a new claims token for the right code.
     /// </summary>
     private sealed class Controller(ITokenProvider tokenProvider, string code) : IRemedyActionHandler
@@ -135,14 +120,6 @@ public class VpnDriverTests
         }
     }
 
-    private static string CreateClientCertificate(DateTimeOffset notAfter)
-    {
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=client", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var certificate = request.CreateSelfSigned(notAfter.AddDays(-30), notAfter);
-        return Convert.ToBase64String(certificate.Export(X509ContentType.Pkcs12));
-    }
-
     private static EntitlementToken Entitlement(string site, string ipv4, params (string Name, int Weight)[] gateways) => new()
     {
         Token = "entitlement-" + site,
@@ -156,15 +133,6 @@ public class VpnDriverTests
         TokenInfo = new TokenInfo { TokenId = "entitlement-id-" + site, AllocatedIpv4 = ipv4 },
     };
 
-    private static CertificateProvider Certificates(TokenProvider tokens, string pkcs12)
-    {
-        var storage = DispatchProxy.Create<ISecureStorage, CertificateStorage>();
-        ((CertificateStorage)(object)storage).Pkcs12 = pkcs12;
-        var certificates = new CertificateProvider(storage, tokens);
-        Assert.True(certificates.RetrieveVpnCertificate(null!, storage, "vpn"));
-        return certificates;
-    }
-
     [Fact]
     public void LoggedInSitesConnectThroughTheDriverAndTheirGatewaysAskForRemedies()
     {
@@ -177,7 +145,7 @@ public class VpnDriverTests
                 Tokens = [Entitlement("site-a", "10.0.0.2", ("gw-a1", 1), ("gw-a2", 5)), Entitlement("site-b", "10.1.0.2", ("gw-b1", 1))],
             },
         };
-        var certificates = Certificates(tokens, CreateClientCertificate(DateTimeOffset.Now.AddDays(30)));
+        var certificates = SiteRulesTests.Certificates(tokens, SiteRulesTests.ClientCertificate(DateTimeOffset.Now.AddDays(30)));
         var sites = new SiteStatusProvider { SiteConfig = SiteConfigFactory.Create(tokens.AuthorizationData, certificates) };
         var userActions = new UserActionLifeCycleLogic();
         var actionCenter = new ActionCenter(userActions);

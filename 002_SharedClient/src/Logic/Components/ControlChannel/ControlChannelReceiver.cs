@@ -137,6 +137,13 @@ namespace Shared.Client.Logic.Components.ControlChannel
         /// </summary>
         public void HandleSessionRemoved(SessionRemoved reason)
         {
+            // After a logout the tokens are gone and there is nothing left to remove.
+            if (_tokenProvider.ClaimsToken is null)
+            {
+                Log.Info($"Session removed is received by '{_debugName}' without a claims token; ignored.");
+                return;
+            }
+
             var tokenId = _tokenProvider.ClaimsToken.Info.TokenId;
 
             Log.Info($"Session removed for [{tokenId}] is received by '{_debugName}'. Will update the token if not logging out.");

@@ -1,0 +1,317 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using Shared.Base.Stream.Interfaces;
+using Shared.Base.Types;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Gateway.Factory;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Stratus.WindowsClient.WindowsUtils.Pipe;
+using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
+
+namespace Evsatix.Tests;
+
+/// <summary>
+/// The rules under the sites of a session: what is deployed, how the driver's statuses are read,
+/// and how a gateway's control channel messages and answers are handled.
+/// </summary>
+public class SiteRulesTests
+{
+    public class CertificateStorage : DispatchProxy
+    {
+        public string? Pkcs12;
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+            targetMethod?.Name == nameof(ISecureStorage.FetchClientCertificate) ? Pkcs12 : null;
+    }
+
+    /// <summary>
+    /// A gateway's end of a control channel in memory: answers each request as the function says.
+    /// </summary>
+    private sealed class GatewayChannel(Func<JsonObject, JsonObject> answer) : ITextMessageCommunication
+    {
+        private readonly Channel<string> _incoming = Channel.CreateUnbounded<string>();
+        private string _buffer = "";
+
+        public async Task<string> ReadMessageAsync()
+        {
+            try
+            {
+                return await _incoming.Reader.ReadAsync();
+            }
+            catch (ChannelClosedException)
+            {
+                throw new IOException("closed");
+            }
+        }
+
+        public void SendMessage(string message)
+        {
+            lock (this)
+            {
+                _buffer += message;
+                int end;
+                while ((end = _buffer.IndexOf('\n')) >= 0)
+                {
+                    var request = JsonNode.Parse(_buffer[..end])!.AsObject();
+                    _buffer = _buffer[(end + 1)..];
+                    var reply = answer(request);
+                    reply["jsonrpc"] = "2.0";
+                    reply["id"] = request["id"]!.DeepClone();
+                    _incoming.Writer.TryWrite(reply.ToJsonString());
+                }
+            }
+        }
+
+        public Task SendMessageAsync(string message)
+        {
+            SendMessage(message);
+            return Task.CompletedTask;
+        }
+
+        public void Dispose() => _incoming.Writer.TryComplete();
+    }
+
+    private sealed class GatewayChannels(Func<JsonObject, JsonObject> answer) : ITextMessageCommunicationFactory
+    {
+        public int Opened;
+
+        public ITextMessageCommunication Create(string siteId)
+        {
+            Opened++;
+            return new GatewayChannel(answer);
+        }
+    }
+
+    private static EntitlementToken Entitlement(string site, params (string Name, ConnectionHandshake Protocol)[] gateways) => new()
+    {
+        Token = "entitlement-" + site,
+        SiteInfo = new SiteInfo
+        {
+            Id = site + "-id",
+            Name = site,
+            Gateways = gateways.Select(g => new GatewayInfo { Name = g.Name, Host = g.Name + ".example", VpnProtocol = g.Protocol, Weight = 1 }).ToList(),
+        },
+        TokenInfo = new TokenInfo { AllocatedIpv4 = "10.0.0.2", AllocatedIpv6 = "fd00::2" },
+    };
+
+    internal static string ClientCertificate(DateTimeOffset notAfter)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=client", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var certificate = request.CreateSelfSigned(notAfter.AddDays(-30), notAfter);
+        return Convert.ToBase64String(certificate.Export(X509ContentType.Pkcs12));
+    }
+
+    internal static CertificateProvider Certificates(TokenProvider tokens, string? pkcs12)
+    {
+        var storage = DispatchProxy.Create<ISecureStorage, CertificateStorage>();
+        ((CertificateStorage)(object)storage).Pkcs12 = pkcs12;
+        var certificates = new CertificateProvider(storage, tokens);
+        tokens.ClaimsToken ??= new ClaimsToken();
+        if (pkcs12 != null)
+        {
+            Assert.True(certificates.RetrieveVpnCertificate(null!, storage, "vpn"));
+        }
+
+        return certificates;
+    }
+
+    private static void Until(Func<bool> done, Action pump)
+    {
+        var stopwatch = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(stopwatch.ElapsedMilliseconds < 10000, "timed out");
+            pump();
+            Thread.Sleep(20);
+        }
+    }
+
+    [Fact]
+    public void TheSiteConfigHasASiteForEachEntitlementOnceTheVpnCertificateIsThere()
+    {
+        var tokens = new TokenProvider();
+        var site = Entitlement("site-a", ("gw-1", ConnectionHandshake.Dtls), ("gw-2", ConnectionHandshake.Quic));
+        site.SiteInfo.SpaKey = "key";
+        site.SiteInfo.ExcludedRoutes = ["10.9.0.0/16"];
+        var authorization = new AuthorizationData { Tokens = [site, Entitlement("site-b", ("gw-3", ConnectionHandshake.Tls))] };
+
+        Assert.Null(SiteConfigFactory.Create(authorization, Certificates(tokens, null)));
+        var certificates = Certificates(tokens, ClientCertificate(DateTimeOffset.Now.AddDays(1)));
+        Assert.Null(SiteConfigFactory.Create(new AuthorizationData(), certificates));
+        certificates.CaCertificate = "ca";
+
+        var config = SiteConfigFactory.Create(authorization, certificates)!;
+        Assert.Equal(["site-a", "site-b"], config.Sites.Select(s => s.Name));
+        Assert.Equal(certificates.VpnCertificate, config.ClientCertificateP12);
+        Assert.Equal("ca", config.CaCert);
+        var first = config.Sites[0];
+        Assert.Equal(["dtls", "quic"], first.Gateways.Select(g => g.Protocol));
+        Assert.Equal(("10.0.0.2", "fd00::2"), (first.AllocatedIpv4, first.AllocatedIpv6));
+        Assert.Empty(first.Routes);
+        Assert.Equal(["10.9.0.0/16"], first.ExcludedRoutes);
+        // The SPA key's name falls back to the site id; a site without a key has neither.
+        Assert.Equal(("site-a-id", "key"), (first.SpaConfigWithMode.Name, first.SpaConfigWithMode.Key));
+        Assert.Null(config.Sites[1].SpaConfigWithMode.Key);
+    }
+
+    [Fact]
+    public void DriverStatusesMapToSiteStatesAndLostSitesAreReported()
+    {
+        Assert.Equal(SiteState.Connected, new SiteStatus { Status = "connected" }.SiteState);
+        Assert.Equal(SiteState.Connecting, new SiteStatus { Status = "connecting" }.SiteState);
+        Assert.Equal(SiteState.Disconnected, new SiteStatus { Status = "up" }.SiteState);
+        Assert.Equal(SiteState.Disconnected, new SiteStatus().SiteState);
+
+        var sites = new SiteStatusProvider();
+        var lost = new List<string>();
+        sites.OnVpndDisconnected += lost.Add;
+        sites.Sites = new Sites(new() { ["a"] = new SiteStatus { Status = "connected" }, ["b"] = new SiteStatus { Status = "connected" } });
+        sites.Sites = new Sites(new() { ["a"] = new SiteStatus { Status = "connected" }, ["b"] = new SiteStatus { Status = "connecting" } });
+        Assert.Equal(["b"], lost);
+        sites.SetAllSitesDisconnected();
+        Assert.Equal(["b", "a"], lost);
+        Assert.All(sites.Sites.Statuses.Values, status => Assert.Equal(SiteState.Disconnected, status.SiteState));
+    }
+
+    [Fact]
+    public void ARefusedClientCertificateIsRenewedUnlessANewCaIsPending()
+    {
+        var pipeName = "evsatix.test.driver." + Guid.NewGuid().ToString("N");
+        var tokens = new TokenProvider { AuthorizationData = new AuthorizationData { Tokens = [Entitlement("site-a", ("gw-1", ConnectionHandshake.Tls))] } };
+        var certificates = Certificates(tokens, ClientCertificate(DateTimeOffset.Now.AddDays(-1)));
+        var sites = new SiteStatusProvider { SiteConfig = SiteConfigFactory.Create(tokens.AuthorizationData, certificates) };
+        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"), ["--pipe", pipeName])
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        using var driver = Process.Start(startInfo)!;
+        var vpnDriverLogic = new VpnDriverLogic(new PipeVpnDriver(new PipeClientFactory(pipeName, 1)),
+            new RetryTimer((TimePassed)1, RetryTimer.Behavior.Inactive), sites, certificates);
+        try
+        {
+            Assert.StartsWith("listening", driver.StandardOutput.ReadLine());
+            void Refused()
+            {
+                string? line;
+                while ((line = driver.StandardOutput.ReadLine()) != null && !line.StartsWith("deploy refused: the client certificate has expired"))
+                {
+                }
+            }
+
+            var refused = Task.Run(Refused);
+            Until(() => refused.IsCompleted, () => vpnDriverLogic.Process(Time.GetTimeInSecondsSinceStart()));
+            Until(() => certificates.CertificationForceUpdate == CertificationForceUpdate.VpnCert, () => vpnDriverLogic.Process(Time.GetTimeInSecondsSinceStart()));
+
+            certificates.CertificationForceUpdate = CertificationForceUpdate.NextCaCert;
+            refused = Task.Run(Refused);
+            Until(() => refused.IsCompleted, () => vpnDriverLogic.Process(Time.GetTimeInSecondsSinceStart()));
+            Thread.Sleep(200);
+            Assert.Equal(CertificationForceUpdate.NextCaCert, certificates.CertificationForceUpdate);
+            Assert.Null(sites.Sites);
+        }
+        finally
+        {
+            vpnDriverLogic.Dispose();
+            driver.Kill(true);
+        }
+    }
+
+    [Fact]
+    public void AGatewaysRefusalSaysWhichTokenToRenewAndNewTokensAreOfferedAtOnce()
+    {
+        var tokens = new TokenProvider
+        {
+            ClaimsToken = new ClaimsToken { Token = "claims-1", Info = new ClaimsTokenInfo { TokenId = "claims-id-1" } },
+            AuthorizationData = new AuthorizationData { Tokens = [Entitlement("site-a", ("gw-1", ConnectionHandshake.Tls))] },
+        };
+        var asked = new List<string>();
+        var channels = new GatewayChannels(request =>
+        {
+            Assert.Equal(ControlChannelGatewayClient.SessionRequestMethod, request["method"]!.GetValue<string>());
+            var claims = request["params"]![ControlChannelGatewayClient.ClaimsTokenParameter]!.GetValue<string>();
+            lock (asked) asked.Add(claims);
+            return claims switch
+            {
+                "claims-1" => new JsonObject { ["error"] = new JsonObject { ["code"] = ControlChannelGatewayClient.ClaimsTokenInvalidCode, ["message"] = "expired", ["data"] = "claims-id-1" } },
+                "claims-2" => new JsonObject { ["error"] = new JsonObject { ["code"] = ControlChannelGatewayClient.NewEntitlementTokenRequiredCode, ["message"] = "old entitlement" } },
+                _ => new JsonObject { ["result"] = true },
+            };
+        });
+        var sites = new SiteStatusProvider();
+        var factory = new GatewayLogicFactory(channels, tokens, null!, sites, new UserActionLifeCycleLogic(), new LogPackageHandler(Path.GetTempPath()));
+        Assert.Null(factory.CreateGatewayLogic("site-a", "gw-other", "test", new ClientAppSource()));
+        using var gateway = (GatewayLogic)factory.CreateGatewayLogic("site-a", "gw-1", "test", new ClientAppSource())!;
+        void Pump() => gateway.Process(Time.GetTimeInSecondsSinceStart());
+
+        Until(() => tokens.ClaimsTokenValidity == TokenValidity.Expired, Pump);
+        Assert.False(gateway.SessionGranted);
+
+        tokens.ClaimsToken = new ClaimsToken { Token = "claims-2" };
+        Until(() => tokens.EntitlementTokensValidity == TokenValidity.Renew, Pump);
+
+        tokens.ClaimsToken = new ClaimsToken { Token = "claims-3" };
+        Until(() => gateway.SessionGranted, Pump);
+        Assert.Equal(["claims-1", "claims-2", "claims-3"], asked);
+
+        // The site's VPN link lost: the control channel is opened again and the session asked for.
+        sites.Sites = new Sites(new() { ["site-a"] = new SiteStatus { Status = "connected" } });
+        sites.Sites = new Sites(new() { ["site-a"] = new SiteStatus { Status = "connecting" } });
+        Until(() => channels.Opened == 2 && gateway.SessionGranted, () => gateway.Process(Time.GetTimeInSecondsSinceStart() + (TimePassed)10));
+        Assert.Equal(4, asked.Count);
+    }
+
+    [Fact]
+    public void GatewayMessagesUpdateTheSitesGatewaysAppsAndSession()
+    {
+        var site = Entitlement("site-a", ("gw-1", ConnectionHandshake.Dtls));
+        var tokens = new TokenProvider { AuthorizationData = new AuthorizationData { Tokens = [site] } };
+        var apps = new ClientAppSource();
+        var userActions = new UserActionLifeCycleLogic();
+        userActions.AddHandler(new RemedyHandler(userActions, null!, () => null, _ => null));
+        var receiver = new ControlChannelReceiver("site-a", "test", userActions, tokens, apps, new LogPackageHandler(Path.GetTempPath()));
+        var service = new ControlChannelClientRpcService(receiver);
+        var updated = 0;
+        tokens.OnGatewaysUpdated += () => updated++;
+        var tokenIds = new List<(string, int)>();
+        tokens.OnTokenIdUpdated += (id, timeLeft) => tokenIds.Add((id, timeLeft));
+
+        service.GatewayConfigRelay(JsonNode.Parse("""{"gateways":[{"name":"gw-7","hostname":"gw-7.example","weight":3},{"name":"gw-8","hostname":"gw-8.example","weight":1}]}""")!);
+        Assert.Equal(1, updated);
+        Assert.Equal(["gw-7", "gw-8"], site.SiteInfo.Gateways.Select(g => g.Name));
+        Assert.All(site.SiteInfo.Gateways, g => Assert.Equal(ConnectionHandshake.Dtls, g.VpnProtocol));
+
+        service.AppUpdate(new() { ["wiki"] = new(), ["mail"] = new() });
+        Assert.Equal(["site-a/wiki", "site-a/mail"], apps.ClientApps.Select(a => a.Site + "/" + a.Name));
+
+        // Alternatives of one group come in order; a type this client does not know is skipped.
+        service.RemedyActionsOneOfAsync(JsonNode.Parse("""{"groupId":"g1","displayName":"Access","actions":[{"type":"reason","message":"Why?","actionIdentifier":"r1","claimSuffix":"x","providerId":""},{"type":"teleport","actionIdentifier":"t1"},{"type":"display-message","message":"Hi","actionIdentifier":"m1"}]}""")!).Wait();
+        Assert.Equal([("r1", "reason", "g1"), ("m1", "displayMessage", "g1")],
+            userActions.GetPendingUserActions().Select(a => (a.Id, a.Type, a.GroupId)));
+        Assert.Equal("site-a", ((ReasonAction)userActions.GetUserActionFromId("r1")).Source);
+
+        // A session removed after the logout cleared the tokens changes nothing.
+        service.SessionRemoved(JsonNode.Parse("""{"reason":"logout"}""")!);
+        Assert.Empty(tokenIds);
+        tokens.ClaimsToken = new ClaimsToken { Info = new ClaimsTokenInfo { TokenId = "claims-id" } };
+        service.SessionRemoved(JsonNode.Parse("""{"reason":"admin"}""")!);
+        service.TokenRenewalNotification(JsonNode.Parse("""{"id":"claims-id","timeLeft":60}""")!);
+        Assert.Equal([("claims-id", 0), ("claims-id", 60)], tokenIds);
+    }
+}
