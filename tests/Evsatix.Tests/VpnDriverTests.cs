@@ -3,10 +3,7 @@ using System.Diagnostics;
 using Shared.Base.Types;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components;
-using Shared.Client.Logic.Components.ClientApps;
-using Shared.Client.Logic.Components.Gateway;
-using Shared.Client.Logic.Components.Gateway.Factory;
-using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -20,7 +17,6 @@ using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
-using Shared.Vpn;
 using Stratus.WindowsClient.WindowsUtils.Pipe;
 
 namespace Evsatix.Tests;
@@ -146,24 +142,22 @@ public class VpnDriverTests
             },
         };
         var certificates = SiteRulesTests.Certificates(tokens, SiteRulesTests.ClientCertificate(DateTimeOffset.Now.AddDays(30)));
-        var sites = new SiteStatusProvider { SiteConfig = SiteConfigFactory.Create(tokens.AuthorizationData, certificates) };
+        var sites = new SiteStatusProvider();
         var userActions = new UserActionLifeCycleLogic();
         var actionCenter = new ActionCenter(userActions);
+        var uploaded = new BlockingCollection<(string Id, string Hostname, bool Zip)>();
+        var logs = Directory.CreateTempSubdirectory("evsatix-test-logs-");
+        File.WriteAllText(Path.Combine(logs.FullName, "log.log"), "a line");
 
         var driver = new DriverProcess(pipeName);
-        var vpnDriver = new PipeVpnDriver(new PipeClientFactory(pipeName, 1));
-        var vpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer((TimePassed)1, RetryTimer.Behavior.Inactive), sites, certificates);
-        var gatewayFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory(vpnDriver), tokens, null!, sites,
-            userActions, new LogPackageHandler(Path.GetTempPath()));
-        var gateways = new GatewayLogicCollection(gatewayFactory, sites, new ClientAppSource(), "test");
-        userActions.AddHandler(new RemedyHandler(userActions, new Controller(tokens, "123456"), () => new CredentialProvider("idp"),
-            site => (gateways.GetGatewayLogic(site) as GatewayLogic)?.Connection?.Gateway));
-        void Pump()
-        {
-            var now = Time.GetTimeInSecondsSinceStart();
-            vpnDriverLogic.Process(now);
-            gateways.Process(now);
-        }
+        var sitesLogic = new SitesLogic(new PipeVpnDriver(new PipeClientFactory(pipeName, 1)), tokens, certificates, sites, userActions,
+            new Controller(tokens, "123456"), () => new CredentialProvider("idp"), new LogPackageHandler(logs.FullName),
+            (id, hostname, zip) =>
+            {
+                uploaded.Add((id, hostname, File.Exists(zip)));
+                return Task.CompletedTask;
+            }, "test");
+        void Pump() => sitesLogic.Process(Time.GetTimeInSecondsSinceStart());
 
         try
         {
@@ -223,15 +217,24 @@ public class VpnDriverTests
             Assert.Equal("deploy site-a,site-b", driver.WaitFor("deploy", Pump));
             driver.WaitFor("session site-a granted", Pump);
 
-            // Without a configuration (logout) the sites are taken down.
-            sites.SiteConfig = null;
-            driver.WaitFor("undeploy", Pump);
+            // The gateway sends new gateways for a site: the sites are deployed again with them.
+            driver.Send("notify site-b gateway-config-relay {\"gateways\":[{\"name\":\"gw-b7\",\"hostname\":\"gw-b7.example\",\"weight\":1}]}");
+            Assert.Equal("status site-b connected gw-b7", driver.WaitFor("status site-b", Pump));
+
+            // The gateway asks for the logs: they are packed and uploaded.
+            driver.Send("notify site-a send-logs {\"id\":\"logs-1\",\"hostname\":\"host-1\"}");
+            Assert.True(uploaded.TryTake(out var upload, 10000));
+            Assert.Equal(("logs-1", "host-1", true), upload);
+
+            // Logout takes the sites down.
+            sitesLogic.Dispose();
+            driver.WaitFor("undeploy");
         }
         finally
         {
-            gateways.Dispose();
-            vpnDriverLogic.Dispose();
+            sitesLogic.Dispose();
             driver.Dispose();
+            logs.Delete(true);
         }
     }
 }

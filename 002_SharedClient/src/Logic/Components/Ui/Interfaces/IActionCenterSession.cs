@@ -12,7 +12,7 @@ public interface IActionCenterSession
     IUserAction GetUserActionFromId(string id);
 
     /// <summary>
-    /// Hands the user's answer to the action to the session's user action handlers.
+    /// Hands the user's answer to a user action to the handlers of the session.
     /// </summary>
     Task ProcessUserActionAsync(IUserAction action);
 }

@@ -15,14 +15,16 @@ public class RespondMessageContractLogic : EmpowerContractLogic<RespondGenericCo
     {
     }
 
+    /// <summary>
+    /// The user read the message: it is answered, which takes it away.
+    /// </summary>
     protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        if (actionCenter?.GetUserActionFromId(contract.Id!) is not DisplayMessageAction action)
+        if (actionCenter?.GetUserActionFromId(contract.Id) is not DisplayMessageAction action)
         {
-            return EmpowerJsonRpcResult.CreateError("No message is waiting for an answer.");
+            return EmpowerJsonRpcResult.CreateError($"No message '{contract.Id}'.");
         }
 
-        action.Processing = true;
         await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
         return EmpowerJsonRpcResult.CreateResult(true);
     }

@@ -1,0 +1,145 @@
+using Shared.Base.Types;
+using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Gateway.Factory;
+using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Provider;
+using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Tokens;
+using Shared.Debug;
+
+namespace Shared.Client.Logic.Components.Sites;
+
+/// <summary>
+/// The sites of a logged-in session: deploys them to the VPN driver whenever the entitlements or
+/// the certificates change, keeps the driver connected, runs the control channel of the gateway
+/// each site is connected on, turns the gateways' remedies into user actions and uploads the logs
+/// a gateway asks for. The session processes it on each pass and disposes it on logout, which
+/// takes the sites down.
+/// </summary>
+public class SitesLogic : IDisposable
+{
+    /// <summary>
+    /// Seconds between attempts to reach the VPN driver.
+    /// </summary>
+    private const int DriverReconnectSeconds = 2;
+
+    private readonly TokenProvider _tokenProvider;
+    private readonly ICertificateProvider _certificateProvider;
+    private readonly SiteStatusProvider _siteStatusProvider;
+    private readonly Func<string, string, string, Task> _uploadLogsAsync;
+    private readonly GatewayLogicCollection _gatewayLogics;
+    private AuthorizationData? _deployedAuthorization;
+    private string? _deployedVpnCertificate;
+    private string? _deployedCaCertificate;
+    private volatile bool _gatewaysUpdated;
+
+    /// <param name="vpnDriver">The driver of this mode: the VPN driver service (PipeVpnDriver) or the proxy driver.</param>
+    /// <param name="remedyActionHandler">The session's controller API, which takes the answers to remedies.</param>
+    /// <param name="identityProvider">The session's identity provider.</param>
+    /// <param name="uploadLogsAsync">Uploads a log package (id, hostname, zip path) to the controller.</param>
+    public SitesLogic(IVpnDriver vpnDriver, TokenProvider tokenProvider, ICertificateProvider certificateProvider,
+        SiteStatusProvider siteStatusProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
+        IRemedyActionHandler remedyActionHandler, Func<IdentityProvider?> identityProvider,
+        LogPackageHandler logPackageHandler, Func<string, string, string, Task> uploadLogsAsync, string debugName)
+    {
+        _tokenProvider = tokenProvider;
+        _certificateProvider = certificateProvider;
+        _siteStatusProvider = siteStatusProvider;
+        _uploadLogsAsync = uploadLogsAsync;
+        VpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer((TimePassed)DriverReconnectSeconds, RetryTimer.Behavior.Inactive),
+            siteStatusProvider, certificateProvider);
+        var gatewayLogicFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory((IVpnDriverControlChannelCommunication)vpnDriver),
+            tokenProvider, null!, siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
+        _gatewayLogics = new GatewayLogicCollection(gatewayLogicFactory, siteStatusProvider, ClientAppSource, debugName);
+        userActionLifeCycleLogic.AddHandler(new RemedyHandler(userActionLifeCycleLogic, remedyActionHandler, identityProvider,
+            site => (_gatewayLogics.GetGatewayLogic(site) as GatewayLogic)?.Connection?.Gateway));
+
+        _tokenProvider.OnGatewaysUpdated += HandleGatewaysUpdated;
+        _tokenProvider.OnSendLogs += HandleSendLogs;
+    }
+
+    public VpnDriverLogic VpnDriverLogic { get; }
+
+    /// <summary>
+    /// The apps the sites' gateways last offered.
+    /// </summary>
+    public ClientAppSource ClientAppSource { get; } = new();
+
+    public void Process(Time currentTime)
+    {
+        UpdateSiteConfig();
+        VpnDriverLogic.Process(currentTime);
+        _gatewayLogics.Process(currentTime);
+    }
+
+    /// <summary>
+    /// Opens the control channels of all sites again, as after a change of the device's addresses.
+    /// </summary>
+    public void ForceReconnect()
+    {
+        foreach (var siteId in _siteStatusProvider.Sites?.Statuses.Keys ?? Enumerable.Empty<string>())
+        {
+            _gatewayLogics.GetGatewayLogic(siteId)?.ForceReconnect();
+        }
+    }
+
+    /// <summary>
+    /// Takes the sites down at the driver and closes the control channels.
+    /// </summary>
+    public void Dispose()
+    {
+        _tokenProvider.OnGatewaysUpdated -= HandleGatewaysUpdated;
+        _tokenProvider.OnSendLogs -= HandleSendLogs;
+        _gatewayLogics.Dispose();
+        _siteStatusProvider.SiteConfig = null;
+        VpnDriverLogic.Dispose();
+    }
+
+    /// <summary>
+    /// A new configuration only when what it is made of changed, so the driver is not redeployed on
+    /// every pass.
+    /// </summary>
+    private void UpdateSiteConfig()
+    {
+        var authorization = _tokenProvider.AuthorizationData;
+        if (!_gatewaysUpdated && ReferenceEquals(authorization, _deployedAuthorization)
+            && _certificateProvider.VpnCertificate == _deployedVpnCertificate && _certificateProvider.CaCertificate == _deployedCaCertificate)
+        {
+            return;
+        }
+
+        _gatewaysUpdated = false;
+        _deployedAuthorization = authorization;
+        _deployedVpnCertificate = _certificateProvider.VpnCertificate;
+        _deployedCaCertificate = _certificateProvider.CaCertificate;
+        _siteStatusProvider.SiteConfig = SiteConfigFactory.Create(authorization, _certificateProvider);
+        Log.Info($"Site configuration: {_siteStatusProvider.SiteConfig?.ToString() ?? "none"}");
+    }
+
+    private void HandleGatewaysUpdated()
+    {
+        _gatewaysUpdated = true;
+    }
+
+    private void HandleSendLogs((string DebugName, string Id, string Hostname, string ZipPath) logs)
+    {
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await _uploadLogsAsync(logs.Id, logs.Hostname, logs.ZipPath).ConfigureAwait(false);
+                Log.Info($"Logs '{logs.Id}' asked for by '{logs.DebugName}' uploaded.");
+            }
+            catch (Exception e)
+            {
+                Log.Error($"Uploading the logs '{logs.Id}' failed: {e.Message}");
+            }
+        });
+    }
+}
