@@ -13,6 +13,7 @@
 //   send <site> <method> [json params]     a request (remedies), its answer is printed
 //   notify <site> <method> [json params]   a notification (token-revocation, gateway-config-relay,
 //                                          app-update, send-logs, session-removed, ...)
+//   fail <site>                            the site's control channel failed (send-to-error)
 //   error <code> <message>                 a driver error
 // Everything the client does is printed on standard output, one event a line.
 using System.IO.Pipes;
@@ -324,6 +325,10 @@ internal class Driver
 
                         Print($"{parts[0]} {parts[1]} {parts[2]} {message["id"]?.ToJsonString()}");
                         await NotifyClientAsync(VpnDriverRpcService.SendToMessageMethod, "staticid", parts[1], message);
+                        break;
+                    case "fail":
+                        Print($"fail {parts[1]}");
+                        await NotifyClientAsync(VpnDriverRpcService.SendToErrorMethod, "staticid", parts[1]);
                         break;
                     case "error":
                         await NotifyClientAsync(VpnDriverRpcService.ErrorMethod, int.Parse(parts[1]), string.Join(' ', parts.Skip(2)));

@@ -221,6 +221,12 @@ public class VpnDriverTests
             driver.Send("notify site-b gateway-config-relay {\"gateways\":[{\"name\":\"gw-b7\",\"hostname\":\"gw-b7.example\",\"weight\":1}]}");
             Assert.Equal("status site-b connected gw-b7", driver.WaitFor("status site-b", Pump));
 
+            // A control channel failing while its site is up moves the site to its next gateway.
+            driver.Send("fail site-a");
+            Assert.Equal("disconnect site-a gw-a2", driver.WaitFor("disconnect", Pump));
+            driver.WaitFor("session site-a granted", Pump);
+            Assert.Equal("gw-a1", sites.Sites!.Statuses["site-a"].Gateway);
+
             // The gateway asks for the logs: they are packed and uploaded.
             driver.Send("notify site-a send-logs {\"id\":\"logs-1\",\"hostname\":\"host-1\"}");
             Assert.True(uploaded.TryTake(out var upload, 10000));

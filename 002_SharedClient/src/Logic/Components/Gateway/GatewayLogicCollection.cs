@@ -1,25 +1,28 @@
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
-using Shared.Client.Logic.Provider.Interfaces;
+using Shared.Client.Logic.Provider;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.Gateway;
 
 /// <summary>
 /// The gateway logics of a session: one for each site the VPN driver reports connected, with the
-/// gateway it is connected on; a site that moves to another gateway gets a new one.
+/// gateway it is connected on; a site that moves to another gateway gets a new one. A control
+/// channel lost while its site stays connected is reported to the driver, which moves the site to
+/// its next gateway.
 /// </summary>
 public class GatewayLogicCollection : IDisposable
 {
     private readonly IGatewayLogicFactory _gatewayLogicFactory;
-    private readonly ISiteStatusProvider _siteStatusProvider;
+    private readonly SiteStatusProvider _siteStatusProvider;
     private readonly ClientAppSource _clientAppSource;
     private readonly string _debugName;
     private readonly Dictionary<string, (string Gateway, IGatewayLogic Logic)> _gatewayLogics = new();
 
-    public GatewayLogicCollection(IGatewayLogicFactory gatewayLogicFactory, ISiteStatusProvider siteStatusProvider,
+    public GatewayLogicCollection(IGatewayLogicFactory gatewayLogicFactory, SiteStatusProvider siteStatusProvider,
         ClientAppSource clientAppSource, string debugName)
     {
         _gatewayLogicFactory = gatewayLogicFactory;
@@ -40,6 +43,11 @@ public class GatewayLogicCollection : IDisposable
             {
                 entry.Logic.Dispose();
                 _gatewayLogics.Remove(siteId);
+            }
+            else if (entry.Logic is GatewayLogic { Connection.Closed: true })
+            {
+                Log.Info($"'{_debugName}': the control channel of '{siteId}' over '{entry.Gateway}' was lost.");
+                _siteStatusProvider.AddDisconnectedGateway(new DisconnectedGateway(siteId, entry.Gateway));
             }
         }
 
