@@ -11,12 +11,18 @@ using Shared.Client.Logic;
 using Shared.Client.Logic.Components;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.ControlChannel;
+using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Exceptions;
+using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Gateway;
 using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Exceptions;
+using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
@@ -37,6 +43,25 @@ public class SiteRulesTests
 
         protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
             targetMethod?.Name == nameof(ISecureStorage.FetchClientCertificate) ? Pkcs12 : null;
+    }
+
+    /// <summary>
+    /// The controller's answers to a renewal's second factor: "123" is right, "late" finds the
+    /// first authentication expired.
+    /// </summary>
+    public class RenewalController : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod?.Name switch
+        {
+            nameof(IControllerApi.InitializeOnBoardingOtpSeed) => new NoSeed("code"),
+            nameof(IControllerApi.ValidateOnBoardingOtpAsync) => (string)args![2]! switch
+            {
+                "123" => Task.FromResult(new PostAuthenticationResponse()),
+                "late" => Task.FromException<PostAuthenticationResponse>(new OnBoardingLoginException()),
+                _ => Task.FromException<PostAuthenticationResponse>(new ErrorMessageException("Invalid code.")),
+            },
+            _ => null,
+        };
     }
 
     /// <summary>
@@ -275,6 +300,36 @@ public class SiteRulesTests
         sites.Sites = new Sites(new() { ["site-a"] = new SiteStatus { Status = "connecting" } });
         Until(() => channels.Opened == 2 && gateway.SessionGranted, () => gateway.Process(Time.GetTimeInSecondsSinceStart() + (TimePassed)10));
         Assert.Equal(4, asked.Count);
+    }
+
+    [Fact]
+    public void ARenewalsSecondFactorIsAskedForAndItsOutcomeHandedBack()
+    {
+        var userActions = new UserActionLifeCycleLogic();
+        userActions.AddHandler(new RenewalMfaHandler(userActions, DispatchProxy.Create<IControllerApi, RenewalController>(), () => new CredentialProvider("idp")));
+        var outcomes = new List<string>();
+        RenewalMfaConsumable Renewal() => new("Code?", _ =>
+        {
+            outcomes.Add("renewed");
+            return Task.CompletedTask;
+        }, () => outcomes.Add("expired"), () => outcomes.Add("failed"), () => Task.CompletedTask);
+
+        userActions.ConsumeAsync(Renewal()).Wait();
+        var mfa = Assert.IsType<RenewalMfaAction>(userActions.GetUserActionFromId(RenewalMfaAction.ActionId));
+        Assert.Equal("Code?", mfa.Message);
+        mfa.Pin = "999";
+        userActions.ProcessAsync(mfa).Wait();
+        Assert.Equal("Invalid code.", userActions.GetUserActionFromId(RenewalMfaAction.ActionId).ErrorMessage.Message);
+        mfa.Pin = "123";
+        userActions.ProcessAsync(mfa).Wait();
+        Assert.Null(userActions.GetUserActionFromId(RenewalMfaAction.ActionId));
+
+        userActions.ConsumeAsync(Renewal()).Wait();
+        var late = (RenewalMfaAction)userActions.GetUserActionFromId(RenewalMfaAction.ActionId);
+        late.Pin = "late";
+        userActions.ProcessAsync(late).Wait();
+        Assert.Equal(["renewed", "expired"], outcomes);
+        Assert.Empty(userActions.GetPendingUserActions());
     }
 
     [Fact]

@@ -17,14 +17,21 @@ public class RespondMfaContractLogic : EmpowerContractLogic<RespondMfaContract>
 
     protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        if (actionCenter?.GetUserActionFromId(contract.Id!) is not RemedyOtpAction action)
+        var action = actionCenter?.GetUserActionFromId(contract.Id!);
+        switch (action)
         {
-            return EmpowerJsonRpcResult.CreateError("No second factor is waiting for an answer.");
+            case RemedyOtpAction remedy:
+                remedy.Pin = contract.Pin ?? "";
+                break;
+            case RenewalMfaAction renewal:
+                renewal.Pin = contract.Pin ?? "";
+                break;
+            default:
+                return EmpowerJsonRpcResult.CreateError("No second factor is waiting for an answer.");
         }
 
-        action.Pin = contract.Pin ?? "";
-        action.Processing = true;
-        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        action!.Processing = true;
+        await actionCenter!.ProcessUserActionAsync(action).ConfigureAwait(false);
         return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -17,13 +17,14 @@ public class RespondMfaPushContractLogic : EmpowerContractLogic<UserActionContra
 
     protected override async Task<EmpowerJsonRpcResult> ProcessAsync(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        if (actionCenter?.GetUserActionFromId(contract.Id!) is not RemedyOtpAction action)
+        var action = actionCenter?.GetUserActionFromId(contract.Id!);
+        if (action is not (RemedyOtpAction or RenewalMfaAction))
         {
             return EmpowerJsonRpcResult.CreateError("No second factor is waiting for an answer.");
         }
 
         action.Processing = true;
-        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        await actionCenter!.ProcessUserActionAsync(action).ConfigureAwait(false);
         return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
