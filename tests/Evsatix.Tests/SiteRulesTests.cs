@@ -23,6 +23,11 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Interfaces;
+using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
@@ -62,6 +67,40 @@ public class SiteRulesTests
             },
             _ => null,
         };
+    }
+
+    /// <summary>
+    /// A web login that is done at once, with a new SAML token.
+    /// </summary>
+    private sealed class WebLogin(SamlProvider provider) : ProviderHandler
+    {
+        public List<bool> Remedies { get; } = [];
+
+        public override async Task RenewTokenAsync(Func<Task> onInput, Guid? liveAppInstance, bool remedy, bool autoLogin)
+        {
+            Remedies.Add(remedy);
+            provider.Token = "saml-" + Remedies.Count;
+            await onInput();
+        }
+    }
+
+    /// <summary>
+    /// The controller takes a SAML token for a password remedy.
+    /// </summary>
+    private sealed class SamlController : IRemedyActionHandler
+    {
+        public List<string?> SamlTokens { get; } = [];
+
+        public bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed) => throw new InvalidOperationException();
+
+        public Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled) => throw new InvalidOperationException();
+
+        public bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage)
+        {
+            SamlTokens.Add(info.SamlToken);
+            errorMessage = null!;
+            return true;
+        }
     }
 
     /// <summary>
@@ -329,6 +368,30 @@ public class SiteRulesTests
         late.Pin = "late";
         userActions.ProcessAsync(late).Wait();
         Assert.Equal(["renewed", "expired"], outcomes);
+        Assert.Empty(userActions.GetPendingUserActions());
+    }
+
+    [Fact]
+    public void WebLoginsRenewTheLoginAndAnswerAPasswordRemedy()
+    {
+        var provider = new SamlProvider("idp");
+        var webLogin = new WebLogin(provider);
+        var controller = new SamlController();
+        var userActions = new UserActionLifeCycleLogic();
+        userActions.AddHandler(new TokenRenewalHandler(userActions, () => provider, _ => webLogin));
+        userActions.AddHandler(new RemedyHandler(userActions, controller, () => provider, _ => null, _ => webLogin));
+        var renewed = false;
+
+        userActions.ConsumeAsync(new TokenRenewalConsumable(() => renewed = true)).Wait();
+        userActions.ProcessAsync(userActions.GetUserActionFromId(RenewExternalAction.ActionId)).Wait();
+        Assert.True(renewed);
+
+        userActions.ConsumeAsync(new RemedyEnterPassword("Log in again", new RemedyProperties("pw", "p1", "idp"), "pw-1", null), new ConsumableProperties()).Wait();
+        var remedy = Assert.IsType<EnterPasswordExternalAction>(userActions.GetUserActionFromId("pw-1"));
+        Assert.Equal("idp", remedy.Name);
+        userActions.ProcessAsync(remedy).Wait();
+        Assert.Equal([false, true], webLogin.Remedies);
+        Assert.Equal(["saml-2"], controller.SamlTokens);
         Assert.Empty(userActions.GetPendingUserActions());
     }
 

@@ -58,7 +58,8 @@ public class SitesLogic : IDisposable
             tokenProvider, null!, siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
         _gatewayLogics = new GatewayLogicCollection(gatewayLogicFactory, siteStatusProvider, ClientAppSource, debugName);
         userActionLifeCycleLogic.AddHandler(new RemedyHandler(userActionLifeCycleLogic, remedyActionHandler, identityProvider,
-            site => (_gatewayLogics.GetGatewayLogic(site) as GatewayLogic)?.Connection?.Gateway));
+            site => (_gatewayLogics.GetGatewayLogic(site) as GatewayLogic)?.Connection?.Gateway,
+            userActionLifeCycleLogic.CreateProviderHandler));
 
         _tokenProvider.OnGatewaysUpdated += HandleGatewaysUpdated;
         _tokenProvider.OnSendLogs += HandleSendLogs;

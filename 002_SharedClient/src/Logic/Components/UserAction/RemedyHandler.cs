@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
 using Shared.Debug;
 
@@ -22,15 +23,19 @@ public class RemedyHandler : UserActionLifeCycleHandler
     private readonly IRemedyActionHandler _remedyActionHandler;
     private readonly Func<IdentityProvider?> _identityProvider;
     private readonly Func<string, ControlChannelGatewayClient?> _gatewayOfSite;
+    private readonly Func<IdentityProvider, ProviderHandler>? _createProviderHandler;
 
     /// <param name="identityProvider">The session's identity provider.</param>
     /// <param name="gatewayOfSite">The control channel of a site's gateway, null while it has none.</param>
+    /// <param name="createProviderHandler">Runs a web login at the external identity provider.</param>
     public RemedyHandler(UserActionLifeCycleLogic logic, IRemedyActionHandler remedyActionHandler,
-        Func<IdentityProvider?> identityProvider, Func<string, ControlChannelGatewayClient?> gatewayOfSite) : base(logic)
+        Func<IdentityProvider?> identityProvider, Func<string, ControlChannelGatewayClient?> gatewayOfSite,
+        Func<IdentityProvider, ProviderHandler>? createProviderHandler = null) : base(logic)
     {
         _remedyActionHandler = remedyActionHandler;
         _identityProvider = identityProvider;
         _gatewayOfSite = gatewayOfSite;
+        _createProviderHandler = createProviderHandler;
     }
 
     public override Task ConsumeAsync(IConsumable action, ConsumableProperties props)
@@ -42,6 +47,9 @@ public class RemedyHandler : UserActionLifeCycleHandler
                 break;
             case RemedyReason reason:
                 RequestAction(new ReasonAction(reason.ActionId, reason.Message, reason.RemedyProperties, props?.Source, reason.GroupId), props);
+                break;
+            case RemedyEnterPassword enterPassword when _identityProvider() is SamlProvider:
+                RequestAction(new EnterPasswordExternalAction(enterPassword.ActionId, enterPassword.Message, enterPassword.RemedyProperties, enterPassword.GroupId), props);
                 break;
             case RemedyEnterPassword enterPassword:
                 RequestAction(new EnterPasswordCredentialsAction(enterPassword.ActionId, enterPassword.Message, enterPassword.RemedyProperties, enterPassword.GroupId), props);
@@ -74,6 +82,13 @@ public class RemedyHandler : UserActionLifeCycleHandler
                 break;
             case RemedyOtpAction otp:
                 await AnswerOtpAsync(otp).ConfigureAwait(false);
+                break;
+            case EnterPasswordExternalAction external when _identityProvider() is SamlProvider saml && _createProviderHandler != null:
+                await _createProviderHandler(saml).RenewTokenAsync(async () =>
+                {
+                    var samlInfo = new EnterPasswordInfo { RemedyProperties = external.RemedyProperties, SamlToken = saml.Token };
+                    await AnswerAsync(external, _remedyActionHandler.ValidateEnterPassword(samlInfo, out var samlError) ? null : samlError).ConfigureAwait(false);
+                }, null, true, false).ConfigureAwait(false);
                 break;
             case EnterPasswordCredentialsAction enterPassword:
                 var info = new EnterPasswordInfo { RemedyProperties = enterPassword.RemedyProperties, Password = enterPassword.Password };

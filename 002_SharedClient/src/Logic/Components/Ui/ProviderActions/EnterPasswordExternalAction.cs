@@ -5,6 +5,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
     public class EnterPasswordExternalAction : UserAction
     {
+        public EnterPasswordExternalAction(string id, string message, RemedyProperties remedyProperties, string groupId)
+            : base(id, message, groupId: groupId)
+        {
+            RemedyProperties = remedyProperties;
+            Name = remedyProperties?.Name;
+        }
+
         public RemedyProperties RemedyProperties { get; }
         public string Name { get; }
 
