@@ -7,6 +7,8 @@ using System.Threading.Channels;
 using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
 using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.Sites;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components;
 using Shared.Client.Logic.Components.ClientApps;
@@ -65,6 +67,21 @@ public class SiteRulesTests
                 "late" => Task.FromException<PostAuthenticationResponse>(new OnBoardingLoginException()),
                 _ => Task.FromException<PostAuthenticationResponse>(new ErrorMessageException("Invalid code.")),
             },
+            _ => null,
+        };
+    }
+
+    /// <summary>
+    /// The device's DNS suffixes as the test sets them, and no network interfaces.
+    /// </summary>
+    public class DeviceNetwork : DispatchProxy
+    {
+        public static readonly List<string> Suffixes = [];
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) => targetMethod?.Name switch
+        {
+            nameof(ISystemInformationProvider.GetFilteredNetworkInterfaces) => Enumerable.Empty<System.Net.NetworkInformation.NetworkInterface>(),
+            nameof(ISystemInformationProvider.GetFilteredDnsSuffixes) => Suffixes.ToList(),
             _ => null,
         };
     }
@@ -251,6 +268,41 @@ public class SiteRulesTests
         sites.SetAllSitesDisconnected();
         Assert.Equal(["b", "a"], lost);
         Assert.All(sites.Sites.Statuses.Values, status => Assert.Equal(SiteState.Disconnected, status.SiteState));
+    }
+
+    [Fact]
+    public void ATrustedNetworkSuspendsTheSessionUntilItIsLeft()
+    {
+        var tokens = new TokenProvider { AuthorizationData = new AuthorizationData { TrustedNetworkCheckDnsSuffix = "corp.example" } };
+        var sites = new SiteStatusProvider();
+        var events = new List<string>();
+        using var sitesLogic = new SitesLogic(new PipeVpnDriver(new PipeClientFactory("evsatix.test.nodriver", 1)), tokens,
+            Certificates(tokens, null), sites, new UserActionLifeCycleLogic(), null!, () => null, new LogPackageHandler(Path.GetTempPath()),
+            (_, _, _) => Task.CompletedTask, "test", DispatchProxy.Create<ISystemInformationProvider, DeviceNetwork>());
+        sitesLogic.OnSuspendAsync += () =>
+        {
+            events.Add("suspend");
+            sites.Suspended = true;
+            return Task.CompletedTask;
+        };
+        sitesLogic.OnResume += () =>
+        {
+            events.Add("resume");
+            sites.Suspended = false;
+        };
+
+        DeviceNetwork.Suffixes.Add("corp.example.");
+        var now = Time.GetTimeInSecondsSinceStart();
+        sitesLogic.ProcessAsync(now).Wait();
+        Assert.Equal(["suspend"], events);
+        // Nothing is deployed while suspended.
+        sites.SiteConfig = new SiteConfig();
+        Assert.False(sites.ArePrerequisitesFulfilled());
+
+        DeviceNetwork.Suffixes.Clear();
+        sitesLogic.ProcessAsync(now + (TimePassed)31).Wait();
+        Assert.Equal(["suspend", "resume"], events);
+        Assert.True(sites.ArePrerequisitesFulfilled());
     }
 
     [Fact]

@@ -157,7 +157,7 @@ public class VpnDriverTests
                 uploaded.Add((id, hostname, File.Exists(zip)));
                 return Task.CompletedTask;
             }, "test");
-        void Pump() => sitesLogic.Process(Time.GetTimeInSecondsSinceStart());
+        void Pump() => sitesLogic.ProcessAsync(Time.GetTimeInSecondsSinceStart()).Wait();
 
         try
         {

@@ -64,7 +64,10 @@ public class SiteStatusProvider : ISiteStatusProvider
         }
     }
 
-    public bool ArePrerequisitesFulfilled() => SiteConfig != null;
+    /// <summary>
+    /// A suspended session keeps nothing deployed.
+    /// </summary>
+    public bool ArePrerequisitesFulfilled() => SiteConfig != null && !Suspended;
 
     public void AddDisconnectedGateway(DisconnectedGateway disconnectedGateway)
     {

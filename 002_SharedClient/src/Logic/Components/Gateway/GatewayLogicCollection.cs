@@ -36,6 +36,13 @@ public class GatewayLogicCollection : IDisposable
 
     public void Process(Time currentTime)
     {
+        // A suspended session has nothing deployed, so no control channel either.
+        if (_siteStatusProvider.Suspended)
+        {
+            Dispose();
+            return;
+        }
+
         var statuses = _siteStatusProvider.Sites?.Statuses ?? new Dictionary<string, SiteStatus>();
         foreach (var (siteId, entry) in _gatewayLogics.ToList())
         {

@@ -1,5 +1,7 @@
 using Shared.Base.Types;
+using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Gateway;
 using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
@@ -19,8 +21,9 @@ namespace Shared.Client.Logic.Components.Sites;
 /// The sites of a logged-in session: deploys them to the VPN driver whenever the entitlements or
 /// the certificates change, keeps the driver connected, runs the control channel of the gateway
 /// each site is connected on, turns the gateways' remedies into user actions and uploads the logs
-/// a gateway asks for. The session processes it on each pass and disposes it on logout, which
-/// takes the sites down.
+/// a gateway asks for; with the device's network watched, it reconnects the control channels when
+/// the device's addresses change. The session processes it on each pass and disposes it on logout,
+/// which takes the sites down.
 /// </summary>
 public class SitesLogic : IDisposable
 {
@@ -34,6 +37,7 @@ public class SitesLogic : IDisposable
     private readonly SiteStatusProvider _siteStatusProvider;
     private readonly Func<string, string, string, Task> _uploadLogsAsync;
     private readonly GatewayLogicCollection _gatewayLogics;
+    private readonly DeviceNetworkLogic? _deviceNetworkLogic;
     private AuthorizationData? _deployedAuthorization;
     private string? _deployedVpnCertificate;
     private string? _deployedCaCertificate;
@@ -43,10 +47,13 @@ public class SitesLogic : IDisposable
     /// <param name="remedyActionHandler">The session's controller API, which takes the answers to remedies.</param>
     /// <param name="identityProvider">The session's identity provider.</param>
     /// <param name="uploadLogsAsync">Uploads a log package (id, hostname, zip path) to the controller.</param>
+    /// <param name="systemInformationProvider">Watches the device's network when given: a trusted network suspends
+    /// the session (OnSuspendAsync, OnResume), a changed address reconnects the control channels.</param>
     public SitesLogic(IVpnDriver vpnDriver, TokenProvider tokenProvider, ICertificateProvider certificateProvider,
         SiteStatusProvider siteStatusProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
         IRemedyActionHandler remedyActionHandler, Func<IdentityProvider?> identityProvider,
-        LogPackageHandler logPackageHandler, Func<string, string, string, Task> uploadLogsAsync, string debugName)
+        LogPackageHandler logPackageHandler, Func<string, string, string, Task> uploadLogsAsync, string debugName,
+        ISystemInformationProvider? systemInformationProvider = null)
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
@@ -63,7 +70,26 @@ public class SitesLogic : IDisposable
 
         _tokenProvider.OnGatewaysUpdated += HandleGatewaysUpdated;
         _tokenProvider.OnSendLogs += HandleSendLogs;
+
+        if (systemInformationProvider != null)
+        {
+            _deviceNetworkLogic = new DeviceNetworkLogic(tokenProvider, siteStatusProvider, systemInformationProvider);
+            _deviceNetworkLogic.OnSuspendAsync += () => AsyncEvent.InvokeAsync(OnSuspendAsync);
+            _deviceNetworkLogic.OnResume += () => OnResume?.Invoke();
+            _deviceNetworkLogic.OnIpAddressChange += ForceReconnect;
+            _deviceNetworkLogic.Initialize();
+        }
     }
+
+    /// <summary>
+    /// The device is on a trusted network: the session suspends (which takes the sites down).
+    /// </summary>
+    public event Func<Task>? OnSuspendAsync;
+
+    /// <summary>
+    /// The device left the trusted network: the session resumes.
+    /// </summary>
+    public event Resume? OnResume;
 
     public VpnDriverLogic VpnDriverLogic { get; }
 
@@ -72,8 +98,13 @@ public class SitesLogic : IDisposable
     /// </summary>
     public ClientAppSource ClientAppSource { get; } = new();
 
-    public void Process(Time currentTime)
+    public async Task ProcessAsync(Time currentTime)
     {
+        if (_deviceNetworkLogic != null)
+        {
+            await _deviceNetworkLogic.ProcessAsync(currentTime).ConfigureAwait(false);
+        }
+
         UpdateSiteConfig();
         VpnDriverLogic.Process(currentTime);
         _gatewayLogics.Process(currentTime);
@@ -97,6 +128,7 @@ public class SitesLogic : IDisposable
     {
         _tokenProvider.OnGatewaysUpdated -= HandleGatewaysUpdated;
         _tokenProvider.OnSendLogs -= HandleSendLogs;
+        _deviceNetworkLogic?.Dispose();
         _gatewayLogics.Dispose();
         _siteStatusProvider.SiteConfig = null;
         VpnDriverLogic.Dispose();

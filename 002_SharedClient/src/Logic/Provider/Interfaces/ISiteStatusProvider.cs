@@ -23,7 +23,7 @@ public interface ISiteStatusProvider
     Components.Sites.Types.Sites? Sites { get; set; }
 
     /// <summary>
-    /// True when a site configuration to deploy exists.
+    /// True when a site configuration to deploy exists and the session is not suspended.
     /// </summary>
     bool ArePrerequisitesFulfilled();
 
