@@ -33,6 +33,7 @@ using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
+using Shared.Cryptography.Interface.Certificate;
 using Stratus.WindowsClient.WindowsUtils.Pipe;
 using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 
@@ -108,6 +109,8 @@ public class SiteRulesTests
     {
         public List<string?> SamlTokens { get; } = [];
 
+        public List<SignedData?> Signed { get; } = [];
+
         public bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed) => throw new InvalidOperationException();
 
         public Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled) => throw new InvalidOperationException();
@@ -115,8 +118,35 @@ public class SiteRulesTests
         public bool ValidateEnterPassword(EnterPasswordInfo info, out ErrorMessage errorMessage)
         {
             SamlTokens.Add(info.SamlToken);
+            Signed.Add(info.SignedData);
             errorMessage = null!;
             return true;
+        }
+    }
+
+    /// <summary>
+    /// A certificate whose key signs without a PIN.
+    /// </summary>
+    public class CertificateSigner : DispatchProxy
+    {
+        public static readonly RSA Key = RSA.Create(2048);
+        public static readonly X509Certificate2 Certificate =
+            new CertificateRequest("CN=user", Key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+        {
+            switch (targetMethod?.Name)
+            {
+                case nameof(ISignableSecureCertificate.GetSmartCardProperties):
+                    return new SmartCardProperties();
+                case nameof(ISignableSecureCertificate.SignSecureCertificateData):
+                    args![2] = false;
+                    return Key.SignData((byte[])args[1]!, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                case nameof(ISignableSecureCertificate.FetchSecureCertificateDer):
+                    return Certificate.RawData;
+                default:
+                    return null;
+            }
         }
     }
 
@@ -444,6 +474,27 @@ public class SiteRulesTests
         userActions.ProcessAsync(remedy).Wait();
         Assert.Equal([false, true], webLogin.Remedies);
         Assert.Equal(["saml-2"], controller.SamlTokens);
+        Assert.Empty(userActions.GetPendingUserActions());
+    }
+
+    [Fact]
+    public void APasswordRemedyIsAnsweredWithTheCertificatesSignature()
+    {
+        var provider = new Shared.Client.Logic.IdentityProviders.CertificateProvider("idp")
+        {
+            SecureCertificate = new SecureCertificate(DispatchProxy.Create<ISignableSecureCertificate, CertificateSigner>()),
+        };
+        var controller = new SamlController();
+        var userActions = new UserActionLifeCycleLogic();
+        userActions.AddHandler(new RemedyHandler(userActions, controller, () => provider, _ => null));
+
+        userActions.ConsumeAsync(new RemedyEnterPassword("Prove it", new RemedyProperties("cert", "p1", "idp"), "pw-2", null), new ConsumableProperties()).Wait();
+        userActions.ProcessAsync(Assert.IsType<EnterPasswordCertificateAction>(userActions.GetUserActionFromId("pw-2"))).Wait();
+
+        var signed = Assert.Single(controller.Signed)!;
+        using var certificate = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(signed.Certificate));
+        Assert.True(certificate.GetRSAPublicKey()!.VerifyData(Convert.FromBase64String(signed.Data), Convert.FromBase64String(signed.Signature),
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         Assert.Empty(userActions.GetPendingUserActions());
     }
 

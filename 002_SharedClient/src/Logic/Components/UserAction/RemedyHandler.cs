@@ -1,3 +1,5 @@
+using System.Security;
+using System.Security.Cryptography;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -9,6 +11,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
+using Shared.Client.Tokens;
 using Shared.Debug;
 
 namespace Shared.Client.Logic.Components.UserAction;
@@ -47,6 +50,13 @@ public class RemedyHandler : UserActionLifeCycleHandler
                 break;
             case RemedyReason reason:
                 RequestAction(new ReasonAction(reason.ActionId, reason.Message, reason.RemedyProperties, props?.Source, reason.GroupId), props);
+                break;
+            case RemedyEnterPassword enterPassword when _identityProvider() is CertificateProvider { SecureCertificate: { } certificate }:
+                RequestAction(certificate.Signer.GetSmartCardProperties(certificate).PinRequired
+                    ? new EnterPasswordCertificatePinAction(enterPassword.ActionId, enterPassword.Message, enterPassword.RemedyProperties,
+                        pin => Sign(certificate, pin), enterPassword.GroupId)
+                    : new EnterPasswordCertificateAction(enterPassword.ActionId, enterPassword.Message, enterPassword.RemedyProperties,
+                        () => Sign(certificate, null), enterPassword.GroupId), props);
                 break;
             case RemedyEnterPassword enterPassword when _identityProvider() is SamlProvider:
                 RequestAction(new EnterPasswordExternalAction(enterPassword.ActionId, enterPassword.Message, enterPassword.RemedyProperties, enterPassword.GroupId), props);
@@ -90,11 +100,71 @@ public class RemedyHandler : UserActionLifeCycleHandler
                     await AnswerAsync(external, _remedyActionHandler.ValidateEnterPassword(samlInfo, out var samlError) ? null : samlError).ConfigureAwait(false);
                 }, null, true, false).ConfigureAwait(false);
                 break;
+            case EnterPasswordCertificateAction certificate:
+                await AnswerSignedAsync(certificate, certificate.RemedyProperties, certificate.CreateSignedDataFunction).ConfigureAwait(false);
+                break;
+            case EnterPasswordCertificatePinAction certificatePin:
+                await AnswerSignedAsync(certificatePin, certificatePin.RemedyProperties,
+                    () => certificatePin.CreateSignedDataFunction(certificatePin.Pin)).ConfigureAwait(false);
+                break;
             case EnterPasswordCredentialsAction enterPassword:
                 var info = new EnterPasswordInfo { RemedyProperties = enterPassword.RemedyProperties, Password = enterPassword.Password };
                 await AnswerAsync(action, _remedyActionHandler.ValidateEnterPassword(info, out var errorMessage) ? null : errorMessage).ConfigureAwait(false);
                 break;
         }
+    }
+
+    /// <summary>
+    /// The controller checks the certificate's signature of random data in place of a password.
+    /// </summary>
+    private async Task AnswerSignedAsync(IUserAction action, RemedyProperties remedyProperties, Func<SignedData?> sign)
+    {
+        var signedData = sign();
+        if (signedData == null)
+        {
+            await AnswerAsync(action, new ErrorMessage(DisplayMessages.CertificateFailed)).ConfigureAwait(false);
+            return;
+        }
+
+        var info = new EnterPasswordInfo { RemedyProperties = remedyProperties, SignedData = signedData };
+        await AnswerAsync(action, _remedyActionHandler.ValidateEnterPassword(info, out var errorMessage) ? null : errorMessage).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Random data signed with the certificate's key (with the PIN when one is given); null when
+    /// the key does not sign.
+    /// </summary>
+    private static SignedData? Sign(SecureCertificate certificate, string? pin)
+    {
+        var data = RandomNumberGenerator.GetBytes(32);
+        byte[]? signature;
+        if (pin == null)
+        {
+            signature = certificate.Signer.SignSecureCertificateData(certificate, data, out _);
+        }
+        else
+        {
+            using var securePin = new SecureString();
+            foreach (var c in pin)
+            {
+                securePin.AppendChar(c);
+            }
+
+            signature = certificate.Signer.SignSecureCertificateDataUsingPin(certificate, data, securePin);
+        }
+
+        var der = certificate.Signer.FetchSecureCertificateDer(certificate);
+        if (signature == null || der == null)
+        {
+            return null;
+        }
+
+        return new SignedData
+        {
+            Data = Convert.ToBase64String(data),
+            Signature = Convert.ToBase64String(signature),
+            Certificate = Convert.ToBase64String(der),
+        };
     }
 
     private async Task AnswerReasonAsync(ReasonAction reason)

@@ -6,6 +6,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
     public class EnterPasswordCertificateAction : UserAction
     {
+        public EnterPasswordCertificateAction(string id, string message, RemedyProperties remedyProperties, Func<SignedData> createSignedDataFunction, string groupId)
+            : base(id, message, groupId: groupId)
+        {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
+
         public RemedyProperties RemedyProperties { get; }
         public Func<SignedData> CreateSignedDataFunction { get; }
 

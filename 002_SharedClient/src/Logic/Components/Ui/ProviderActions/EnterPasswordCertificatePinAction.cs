@@ -6,6 +6,13 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
     public class EnterPasswordCertificatePinAction : UserAction
     {
+        public EnterPasswordCertificatePinAction(string id, string message, RemedyProperties remedyProperties, Func<string, SignedData> createSignedDataFunction, string groupId)
+            : base(id, message, groupId: groupId)
+        {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
+
         public RemedyProperties RemedyProperties { get; }
         public Func<string, SignedData> CreateSignedDataFunction { get; }
         public string Pin { get; set; }
