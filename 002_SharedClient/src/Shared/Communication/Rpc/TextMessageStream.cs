@@ -13,6 +13,7 @@ internal class TextMessageStream : System.IO.Stream
     private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
     private byte[] _pending = [];
     private int _pendingOffset;
+    private bool _disposed;
 
     public TextMessageStream(ITextMessageCommunication communication)
     {
@@ -78,8 +79,10 @@ internal class TextMessageStream : System.IO.Stream
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing)
+        // The JSON-RPC handler's reader and writer each close the stream; the channel is closed once.
+        if (disposing && !_disposed)
         {
+            _disposed = true;
             _communication.Dispose();
         }
 
