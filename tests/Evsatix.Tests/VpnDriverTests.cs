@@ -139,6 +139,7 @@ public class VpnDriverTests
             AuthorizationData = new AuthorizationData
             {
                 Tokens = [Entitlement("site-a", "10.0.0.2", ("gw-a1", 1), ("gw-a2", 5)), Entitlement("site-b", "10.1.0.2", ("gw-b1", 1))],
+                SiteEntitlements = [new SiteEntitlements { SiteName = "site-a", Entitlements = [new Entitlement { Name = "wiki" }] }],
             },
         };
         var certificates = SiteRulesTests.Certificates(tokens, SiteRulesTests.ClientCertificate(DateTimeOffset.Now.AddDays(30)));
@@ -168,6 +169,8 @@ public class VpnDriverTests
             Assert.Equal("connected", sites.Sites!.Statuses["site-a"].Status);
             Assert.Equal("gw-a2", sites.Sites.Statuses["site-a"].Gateway);
             Assert.Equal("10.1.0.2", sites.Sites.Statuses["site-b"].Ip);
+            Assert.Equal([("site-a", true, "gw-a2", "wiki"), ("site-b", true, "gw-b1", "")],
+                sitesLogic.SiteDetails.Select(site => (site.Name, site.Connected, site.Gateway, string.Join(",", site.Entitlements!))));
 
             // A message shown and acknowledged.
             driver.Send("send site-a display-message {\"message\":\"Read this\",\"actionIdentifier\":\"msg-1\"}");

@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Gateway;
 using Shared.Client.Logic.Components.Gateway.Factory;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.VpnDriver;
@@ -70,6 +71,7 @@ public class SitesLogic : IDisposable
 
         _tokenProvider.OnGatewaysUpdated += HandleGatewaysUpdated;
         _tokenProvider.OnSendLogs += HandleSendLogs;
+        _siteStatusProvider.OnSitesUpdated += HandleSitesUpdated;
 
         if (systemInformationProvider != null)
         {
@@ -92,6 +94,38 @@ public class SitesLogic : IDisposable
     public event Resume? OnResume;
 
     public VpnDriverLogic VpnDriverLogic { get; }
+
+    /// <summary>
+    /// Raised when the driver's site statuses changed, for the interface's state.
+    /// </summary>
+    public event Action? OnSiteDetailsUpdated;
+
+    /// <summary>
+    /// Each entitled site: whether the driver has it connected, on which gateway, and the
+    /// entitlements it grants.
+    /// </summary>
+    public List<SiteDetails> SiteDetails
+    {
+        get
+        {
+            var authorization = _tokenProvider.AuthorizationData;
+            var statuses = _siteStatusProvider.Sites?.Statuses;
+            return authorization?.Tokens.Select(token =>
+            {
+                var name = token.SiteInfo.Name;
+                SiteStatus? status = null;
+                statuses?.TryGetValue(name, out status);
+                return new SiteDetails
+                {
+                    Name = name,
+                    Connected = status?.SiteState == SiteState.Connected,
+                    Gateway = status?.Gateway ?? "",
+                    Entitlements = authorization.SiteEntitlements.FirstOrDefault(site => site.SiteName == name)?.Entitlements
+                        .Select(entitlement => entitlement.Name).ToList() ?? [],
+                };
+            }).ToList() ?? [];
+        }
+    }
 
     /// <summary>
     /// The apps the sites' gateways last offered.
@@ -128,6 +162,7 @@ public class SitesLogic : IDisposable
     {
         _tokenProvider.OnGatewaysUpdated -= HandleGatewaysUpdated;
         _tokenProvider.OnSendLogs -= HandleSendLogs;
+        _siteStatusProvider.OnSitesUpdated -= HandleSitesUpdated;
         _deviceNetworkLogic?.Dispose();
         _gatewayLogics.Dispose();
         _siteStatusProvider.SiteConfig = null;
@@ -153,6 +188,11 @@ public class SitesLogic : IDisposable
         _deployedCaCertificate = _certificateProvider.CaCertificate;
         _siteStatusProvider.SiteConfig = SiteConfigFactory.Create(authorization, _certificateProvider);
         Log.Info($"Site configuration: {_siteStatusProvider.SiteConfig?.ToString() ?? "none"}");
+    }
+
+    private void HandleSitesUpdated(Types.Sites? sites)
+    {
+        OnSiteDetailsUpdated?.Invoke();
     }
 
     private void HandleGatewaysUpdated()
