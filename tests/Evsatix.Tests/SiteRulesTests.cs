@@ -111,7 +111,11 @@ public class SiteRulesTests
 
         public List<SignedData?> Signed { get; } = [];
 
-        public bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed) => throw new InvalidOperationException();
+        public bool InitializeOtpSeed(IdentityProvider identityProvider, Guid providerId, out IOtpSeed otpSeed)
+        {
+            otpSeed = new FIDO2Otp("challenge", false);
+            return true;
+        }
 
         public Task ValidateOtpAsync(IdentityProvider identityProvider, OtpRequestInformation info, Func<bool> isCanceled) => throw new InvalidOperationException();
 
@@ -496,6 +500,18 @@ public class SiteRulesTests
         Assert.True(certificate.GetRSAPublicKey()!.VerifyData(Convert.FromBase64String(signed.Data), Convert.FromBase64String(signed.Signature),
             HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         Assert.Empty(userActions.GetPendingUserActions());
+    }
+
+    [Fact]
+    public void ASecurityKeySecondFactorWantsAKey()
+    {
+        var userActions = new UserActionLifeCycleLogic();
+        userActions.AddHandler(new RemedyHandler(userActions, new SamlController(), () => new CredentialProvider("idp"), _ => null));
+
+        userActions.ConsumeAsync(new RemedyOtp("Touch your key", new RemedyProperties("fido", Guid.NewGuid(), "idp"), "key-1", null), new ConsumableProperties()).Wait();
+        var otp = Assert.IsType<RemedyOtpAction>(userActions.GetUserActionFromId("key-1"));
+        userActions.ProcessAsync(otp).Wait();
+        Assert.Equal("No security key was found.", userActions.GetUserActionFromId("key-1").ErrorMessage.Message);
     }
 
     [Fact]

@@ -16,6 +16,7 @@ public static class DisplayMessages
     public static string InvalidClaimsToken => "The login is no longer valid. Please log in again.";
     public static string InvalidControllerUrl => "The controller URL is not valid.";
     public static string InvalidIdentityProvider => "The identity provider is not valid.";
+    public static string Fido2NoAuthenticator => "No security key was found.";
     public static string InvalidOtp => "The one-time code is not correct.";
     public static string InvalidPassword => "The user name or password is not correct.";
     public static string LicenseError => "There is no valid license for this client.";

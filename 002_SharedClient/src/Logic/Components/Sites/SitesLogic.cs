@@ -15,6 +15,7 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Components.Sites;
 
@@ -48,13 +49,14 @@ public class SitesLogic : IDisposable
     /// <param name="remedyActionHandler">The session's controller API, which takes the answers to remedies.</param>
     /// <param name="identityProvider">The session's identity provider.</param>
     /// <param name="uploadLogsAsync">Uploads a log package (id, hostname, zip path) to the controller.</param>
+    /// <param name="fido2Handler">Finds the security key of a FIDO2 second factor a gateway asks for.</param>
     /// <param name="systemInformationProvider">Watches the device's network when given: a trusted network suspends
     /// the session (OnSuspendAsync, OnResume), a changed address reconnects the control channels.</param>
     public SitesLogic(IVpnDriver vpnDriver, TokenProvider tokenProvider, ICertificateProvider certificateProvider,
         SiteStatusProvider siteStatusProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
         IRemedyActionHandler remedyActionHandler, Func<IdentityProvider?> identityProvider,
         LogPackageHandler logPackageHandler, Func<string, string, string, Task> uploadLogsAsync, string debugName,
-        ISystemInformationProvider? systemInformationProvider = null)
+        ISystemInformationProvider? systemInformationProvider = null, Fido2Handler? fido2Handler = null)
     {
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
@@ -67,7 +69,7 @@ public class SitesLogic : IDisposable
         _gatewayLogics = new GatewayLogicCollection(gatewayLogicFactory, siteStatusProvider, ClientAppSource, debugName);
         userActionLifeCycleLogic.AddHandler(new RemedyHandler(userActionLifeCycleLogic, remedyActionHandler, identityProvider,
             site => (_gatewayLogics.GetGatewayLogic(site) as GatewayLogic)?.Connection?.Gateway,
-            userActionLifeCycleLogic.CreateProviderHandler));
+            userActionLifeCycleLogic.CreateProviderHandler, fido2Handler));
 
         _tokenProvider.OnGatewaysUpdated += HandleGatewaysUpdated;
         _tokenProvider.OnSendLogs += HandleSendLogs;

@@ -13,6 +13,7 @@ using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
@@ -27,18 +28,21 @@ public class RemedyHandler : UserActionLifeCycleHandler
     private readonly Func<IdentityProvider?> _identityProvider;
     private readonly Func<string, ControlChannelGatewayClient?> _gatewayOfSite;
     private readonly Func<IdentityProvider, ProviderHandler>? _createProviderHandler;
+    private readonly Fido2Handler? _fido2Handler;
 
     /// <param name="identityProvider">The session's identity provider.</param>
     /// <param name="gatewayOfSite">The control channel of a site's gateway, null while it has none.</param>
     /// <param name="createProviderHandler">Runs a web login at the external identity provider.</param>
+    /// <param name="fido2Handler">Finds the security key a FIDO2 second factor needs.</param>
     public RemedyHandler(UserActionLifeCycleLogic logic, IRemedyActionHandler remedyActionHandler,
         Func<IdentityProvider?> identityProvider, Func<string, ControlChannelGatewayClient?> gatewayOfSite,
-        Func<IdentityProvider, ProviderHandler>? createProviderHandler = null) : base(logic)
+        Func<IdentityProvider, ProviderHandler>? createProviderHandler = null, Fido2Handler? fido2Handler = null) : base(logic)
     {
         _remedyActionHandler = remedyActionHandler;
         _identityProvider = identityProvider;
         _gatewayOfSite = gatewayOfSite;
         _createProviderHandler = createProviderHandler;
+        _fido2Handler = fido2Handler;
     }
 
     public override Task ConsumeAsync(IConsumable action, ConsumableProperties props)
@@ -190,11 +194,18 @@ public class RemedyHandler : UserActionLifeCycleHandler
 
     private async Task AnswerOtpAsync(RemedyOtpAction otp)
     {
+        if (otp.OtpSeed is FIDO2Otp && _fido2Handler?.IsAuthenticatorPresent() != true)
+        {
+            await AnswerAsync(otp, new ErrorMessage(DisplayMessages.Fido2NoAuthenticator)).ConfigureAwait(false);
+            return;
+        }
+
         var info = new OtpRequestInformation
         {
             RemedyProperties = otp.RemedyProperties,
             Otp = otp.Pin,
             Push = otp.Push,
+            FIDO2 = otp.OtpSeed is FIDO2Otp,
             SendPassword = otp.OtpSeed is PushOtp { SendPassword: true },
             State = (otp.OtpSeed as RadiusChallenge)?.State,
         };

@@ -6,7 +6,11 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
+using Shared.Client.Resources;
 using Shared.Debug;
+using Shared.FIDO2;
 
 namespace Shared.Client.Logic.Components.UserAction;
 
@@ -18,13 +22,16 @@ public class RenewalMfaHandler : UserActionLifeCycleHandler
 {
     private readonly IControllerApi _controllerApi;
     private readonly Func<IdentityProvider?> _identityProvider;
+    private readonly Fido2Handler? _fido2Handler;
     private RenewalMfaConsumable? _renewal;
 
-    public RenewalMfaHandler(UserActionLifeCycleLogic logic, IControllerApi controllerApi, Func<IdentityProvider?> identityProvider)
+    public RenewalMfaHandler(UserActionLifeCycleLogic logic, IControllerApi controllerApi, Func<IdentityProvider?> identityProvider,
+        Fido2Handler? fido2Handler = null)
         : base(logic)
     {
         _controllerApi = controllerApi;
         _identityProvider = identityProvider;
+        _fido2Handler = fido2Handler;
     }
 
     public override Task ConsumeAsync(IConsumable action, ConsumableProperties props)
@@ -59,6 +66,13 @@ public class RenewalMfaHandler : UserActionLifeCycleHandler
 
         var renewal = _renewal;
         action.Processing = false;
+        if (mfa.OtpSeed is FIDO2Otp && _fido2Handler?.IsAuthenticatorPresent() != true)
+        {
+            action.ErrorMessage = new ErrorMessage(DisplayMessages.Fido2NoAuthenticator);
+            Logic.RequestNewInput(action);
+            return;
+        }
+
         try
         {
             var response = await _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider()!, mfa.OtpSeed, mfa.Pin,

@@ -15,8 +15,23 @@ public class RespondMfaFido2ContractLogic : EmpowerContractLogic<RespondGenericC
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        var action = actionCenter?.GetUserActionFromId(contract.Id!);
+        switch (action)
+        {
+            case RemedyOtpAction remedy:
+                remedy.Pin = "";
+                break;
+            case RenewalMfaAction renewal:
+                renewal.Pin = "";
+                break;
+            default:
+                return EmpowerJsonRpcResult.CreateError("No second factor is waiting for a security key.");
+        }
+
+        action.Processing = true;
+        await actionCenter!.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

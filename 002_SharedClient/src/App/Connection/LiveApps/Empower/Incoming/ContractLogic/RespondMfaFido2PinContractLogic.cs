@@ -15,8 +15,23 @@ public class RespondMfaFido2PinContractLogic : EmpowerContractLogic<RespondMfaCo
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        var action = actionCenter?.GetUserActionFromId(contract.Id!);
+        switch (action)
+        {
+            case RemedyOtpAction remedy:
+                remedy.Pin = contract.Pin ?? "";
+                break;
+            case RenewalMfaAction renewal:
+                renewal.Pin = contract.Pin ?? "";
+                break;
+            default:
+                return EmpowerJsonRpcResult.CreateError("No second factor is waiting for a security key.");
+        }
+
+        action.Processing = true;
+        await actionCenter!.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
