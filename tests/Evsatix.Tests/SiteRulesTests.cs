@@ -472,6 +472,18 @@ public class SiteRulesTests
         userActions.ProcessAsync(userActions.GetUserActionFromId(RenewExternalAction.ActionId)).Wait();
         Assert.True(renewed);
 
+        // A password login is renewed with the password given.
+        var credentials = new CredentialProvider("pw") { Credentials = new Credentials("bob", "old") };
+        var passwordActions = new UserActionLifeCycleLogic();
+        passwordActions.AddHandler(new TokenRenewalHandler(passwordActions, () => credentials, _ => webLogin));
+        renewed = false;
+        passwordActions.ConsumeAsync(new TokenRenewalConsumable(() => renewed = true)).Wait();
+        var renewal = Assert.IsType<RenewCredentialsAction>(passwordActions.GetUserActionFromId(RenewCredentialsAction.ActionId));
+        renewal.Password = "new";
+        passwordActions.ProcessAsync(renewal).Wait();
+        Assert.True(renewed);
+        Assert.Equal(new Credentials("bob", "new"), credentials.Credentials);
+
         userActions.ConsumeAsync(new RemedyEnterPassword("Log in again", new RemedyProperties("pw", "p1", "idp"), "pw-1", null), new ConsumableProperties()).Wait();
         var remedy = Assert.IsType<EnterPasswordExternalAction>(userActions.GetUserActionFromId("pw-1"));
         Assert.Equal("idp", remedy.Name);

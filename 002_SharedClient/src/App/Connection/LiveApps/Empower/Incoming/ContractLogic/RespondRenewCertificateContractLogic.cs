@@ -15,8 +15,15 @@ public class RespondRenewCertificateContractLogic : EmpowerContractLogic<Respond
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (actionCenter?.GetUserActionFromId(contract.Id!) is not RenewCertificateAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError("No login renewal is waiting for an answer.");
+        }
+
+        action.Processing = true;
+        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

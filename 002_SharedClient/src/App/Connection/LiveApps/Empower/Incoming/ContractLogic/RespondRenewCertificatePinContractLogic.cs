@@ -15,8 +15,16 @@ public class RespondRenewCertificatePinContractLogic : EmpowerContractLogic<Resp
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondCertificatePinContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondCertificatePinContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (actionCenter?.GetUserActionFromId(contract.Id!) is not RenewCertificateAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError("No login renewal is waiting for an answer.");
+        }
+
+        action.Pin = contract.Pin ?? "";
+        action.Processing = true;
+        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -15,8 +15,16 @@ public class RespondRenewCredentialsContractLogic : EmpowerContractLogic<Respond
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(RespondCredentialsContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondCredentialsContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 7");
+        if (actionCenter?.GetUserActionFromId(contract.Id!) is not RenewCredentialsAction action)
+        {
+            return EmpowerJsonRpcResult.CreateError("No login renewal is waiting for an answer.");
+        }
+
+        action.Password = contract.Password ?? "";
+        action.Processing = true;
+        await actionCenter.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
