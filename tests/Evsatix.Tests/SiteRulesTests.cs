@@ -340,45 +340,57 @@ public class SiteRulesTests
     }
 
     [Fact]
-    public void ARefusedClientCertificateIsRenewedUnlessANewCaIsPending()
+    public void ARefusedClientCertificateIsRenewedUnlessANewCaIsPendingAndTheNewOneDeployed()
     {
         var pipeName = "evsatix.test.driver." + Guid.NewGuid().ToString("N");
         var tokens = new TokenProvider { AuthorizationData = new AuthorizationData { Tokens = [Entitlement("site-a", ("gw-1", ConnectionHandshake.Tls))] } };
-        var certificates = Certificates(tokens, ClientCertificate(DateTimeOffset.Now.AddDays(-1)));
-        var sites = new SiteStatusProvider { SiteConfig = SiteConfigFactory.Create(tokens.AuthorizationData, certificates) };
+        var storage = DispatchProxy.Create<ISecureStorage, CertificateStorage>();
+        ((CertificateStorage)(object)storage).Pkcs12 = ClientCertificate(DateTimeOffset.Now.AddDays(-1));
+        var certificates = new CertificateProvider(storage, tokens);
+        tokens.ClaimsToken = new ClaimsToken();
+        Assert.True(certificates.RetrieveVpnCertificate(null!, storage, "vpn"));
+        var sites = new SiteStatusProvider();
         var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"), ["--pipe", pipeName])
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
         };
         using var driver = Process.Start(startInfo)!;
-        var vpnDriverLogic = new VpnDriverLogic(new PipeVpnDriver(new PipeClientFactory(pipeName, 1)),
-            new RetryTimer((TimePassed)1, RetryTimer.Behavior.Inactive), sites, certificates);
+        var sitesLogic = new SitesLogic(new PipeVpnDriver(new PipeClientFactory(pipeName, 1)), tokens, certificates, sites,
+            new UserActionLifeCycleLogic(), null!, () => null, new LogPackageHandler(Path.GetTempPath()), (_, _, _) => Task.CompletedTask, "test");
+        void Pump() => sitesLogic.ProcessAsync(Time.GetTimeInSecondsSinceStart()).Wait();
+        Task Printed(string start) => Task.Run(() =>
+        {
+            string? line;
+            while ((line = driver.StandardOutput.ReadLine()) != null && !line.StartsWith(start))
+            {
+            }
+        });
+
         try
         {
             Assert.StartsWith("listening", driver.StandardOutput.ReadLine());
-            void Refused()
-            {
-                string? line;
-                while ((line = driver.StandardOutput.ReadLine()) != null && !line.StartsWith("deploy refused: the client certificate has expired"))
-                {
-                }
-            }
-
-            var refused = Task.Run(Refused);
-            Until(() => refused.IsCompleted, () => vpnDriverLogic.Process(Time.GetTimeInSecondsSinceStart()));
-            Until(() => certificates.CertificationForceUpdate == CertificationForceUpdate.VpnCert, () => vpnDriverLogic.Process(Time.GetTimeInSecondsSinceStart()));
+            var refused = Printed("deploy refused: the client certificate has expired");
+            Until(() => refused.IsCompleted, Pump);
+            Until(() => certificates.CertificationForceUpdate == CertificationForceUpdate.VpnCert, Pump);
 
             certificates.CertificationForceUpdate = CertificationForceUpdate.NextCaCert;
-            refused = Task.Run(Refused);
-            Until(() => refused.IsCompleted, () => vpnDriverLogic.Process(Time.GetTimeInSecondsSinceStart()));
+            refused = Printed("deploy refused: the client certificate has expired");
+            Until(() => refused.IsCompleted, Pump);
             Thread.Sleep(200);
             Assert.Equal(CertificationForceUpdate.NextCaCert, certificates.CertificationForceUpdate);
             Assert.Null(sites.Sites);
+
+            // The renewed certificate (as the controller logic stores it) is deployed.
+            certificates.CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
+            ((CertificateStorage)(object)storage).Pkcs12 = ClientCertificate(DateTimeOffset.Now.AddDays(1));
+            Assert.True(certificates.RetrieveVpnCertificate(null!, storage, "vpn"));
+            var deployed = Printed("deploy site-a");
+            Until(() => deployed.IsCompleted && sites.Sites?.Statuses["site-a"].SiteState == SiteState.Connected, Pump);
         }
         finally
         {
-            vpnDriverLogic.Dispose();
+            sitesLogic.Dispose();
             driver.Kill(true);
         }
     }
