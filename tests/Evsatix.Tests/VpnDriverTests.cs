@@ -164,8 +164,8 @@ public class VpnDriverTests
         {
             // Both sites deployed and connected, site-a on its gateway of highest weight.
             Assert.Equal("deploy site-a,site-b", driver.WaitFor("deploy", Pump));
-            driver.WaitFor("session site-a granted for claims-1", Pump);
-            driver.WaitFor("session site-b granted for claims-1", Pump);
+            Assert.Equal(["session site-a granted for claims-1", "session site-b granted for claims-1"],
+                new[] { driver.WaitFor("session", Pump), driver.WaitFor("session", Pump) }.Order());
             Assert.Equal("connected", sites.Sites!.Statuses["site-a"].Status);
             Assert.Equal("gw-a2", sites.Sites.Statuses["site-a"].Gateway);
             Assert.Equal("10.1.0.2", sites.Sites.Statuses["site-b"].Ip);

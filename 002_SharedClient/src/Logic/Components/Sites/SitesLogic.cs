@@ -45,6 +45,12 @@ public class SitesLogic : IDisposable
     private string? _deployedCaCertificate;
     private volatile bool _gatewaysUpdated;
 
+    /// <summary>
+    /// The VPN driver logic's pass in progress: reaching a driver that is not there waits for the
+    /// connection timeout, which the session's pass does not wait for.
+    /// </summary>
+    private Task _driverPass = Task.CompletedTask;
+
     /// <param name="vpnDriver">The driver of this mode: the VPN driver service (PipeVpnDriver) or the proxy driver.</param>
     /// <param name="remedyActionHandler">The session's controller API, which takes the answers to remedies.</param>
     /// <param name="identityProvider">The session's identity provider.</param>
@@ -142,7 +148,14 @@ public class SitesLogic : IDisposable
         }
 
         UpdateSiteConfig();
-        VpnDriverLogic.Process(currentTime);
+        if (_driverPass.IsCompleted)
+        {
+            var finished = _driverPass;
+            _driverPass = Task.Run(() => VpnDriverLogic.Process(currentTime));
+            // What escapes the driver logic (an incompatible driver) reaches the session.
+            await finished.ConfigureAwait(false);
+        }
+
         _gatewayLogics.Process(currentTime);
     }
 
@@ -168,6 +181,15 @@ public class SitesLogic : IDisposable
         _deviceNetworkLogic?.Dispose();
         _gatewayLogics.Dispose();
         _siteStatusProvider.SiteConfig = null;
+        try
+        {
+            _driverPass.Wait();
+        }
+        catch (AggregateException e)
+        {
+            Log.Warn($"The last pass of the VPN driver logic failed: {e.InnerException?.Message}");
+        }
+
         VpnDriverLogic.Dispose();
     }
 
