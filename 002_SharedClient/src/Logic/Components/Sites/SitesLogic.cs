@@ -181,16 +181,8 @@ public class SitesLogic : IDisposable
         _deviceNetworkLogic?.Dispose();
         _gatewayLogics.Dispose();
         _siteStatusProvider.SiteConfig = null;
-        try
-        {
-            _driverPass.Wait();
-        }
-        catch (AggregateException e)
-        {
-            Log.Warn($"The last pass of the VPN driver logic failed: {e.InnerException?.Message}");
-        }
-
-        VpnDriverLogic.Dispose();
+        // After the pass in progress, which may still be waiting for the driver.
+        _driverPass.ContinueWith(_ => VpnDriverLogic.Dispose(), TaskScheduler.Default);
     }
 
     /// <summary>
