@@ -15,8 +15,16 @@ public class RespondMfaPushContractLogic : EmpowerContractLogic<UserActionContra
     {
     }
 
-    protected override EmpowerJsonRpcResult Process(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
+    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(UserActionContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 8");
+        var action = actionCenter?.GetUserActionFromId(contract.Id!);
+        if (action is not (RemedyOtpAction or RenewalMfaAction))
+        {
+            return EmpowerJsonRpcResult.CreateError("No second factor is waiting for an answer.");
+        }
+
+        action.Processing = true;
+        await actionCenter!.ProcessUserActionAsync(action).ConfigureAwait(false);
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
