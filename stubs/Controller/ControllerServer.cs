@@ -148,6 +148,33 @@ public sealed class ControllerServer : IAsyncDisposable
             Console.WriteLine($"Logged out '{session.User.Username}'.");
             return Results.Ok();
         }));
+        // Remedies: the user's TOTP code (of otpSecret) or password gives a new claims token; log
+        // packages are taken and their size printed.
+        app.MapPost("/" + ControllerCoreApi.OtpSeedPath, (HttpContext context) => WithSession(context, session =>
+            session.User.OtpSecret == null
+                ? Error(StatusCodes.Status404NotFound, "No second factor for this user.")
+                : Results.Json(new OtpInitializationResponseContract { Type = "Secret", Secret = session.User.OtpSecret })));
+        app.MapPost("/" + ControllerCoreApi.OtpPath, (Dictionary<string, string?> request, HttpContext context) => WithSession(context, session =>
+            session.User.OtpSecret != null && Totp.Verify(session.User.OtpSecret, request.GetValueOrDefault("otp"), DateTimeOffset.UtcNow)
+                ? Results.Json(Remedied(session.User, request.GetValueOrDefault("claimSuffix")))
+                : Error(StatusCodes.Status401Unauthorized, "The code is not correct.")));
+        app.MapPost("/" + ControllerCoreApi.EnterPasswordPath, (Dictionary<string, System.Text.Json.JsonElement> request, HttpContext context) =>
+            WithSession(context, session =>
+                request.TryGetValue("password", out var password) && password.ValueKind == System.Text.Json.JsonValueKind.String
+                && password.GetString() == session.User.Password
+                    ? Results.Json(Remedied(session.User, request.TryGetValue("claimSuffix", out var suffix) ? suffix.GetString() : null))
+                    : Error(StatusCodes.Status400BadRequest, "The password is not correct.")));
+        app.MapPost("/" + ControllerCoreApi.LogsPath, async (HttpContext context) =>
+        {
+            using var body = new MemoryStream();
+            await context.Request.Body.CopyToAsync(body);
+            return WithSession(context, _ =>
+            {
+                var id = context.Request.Query["id"].ToString();
+                Console.WriteLine($"Logs '{id}' from '{context.Request.Query["hostname"]}': {body.Length} bytes.");
+                return Results.Ok();
+            });
+        });
         app.MapPost("/" + ControllerCoreApi.DeviceScriptsPath, (DeviceScriptsRequestContract request, HttpContext context) =>
             WithSession(context, _ => Results.Json(new List<DeviceScriptFileContract>())));
 
@@ -337,6 +364,16 @@ public sealed class ControllerServer : IAsyncDisposable
         var authentication = Issue(user);
         authentication.OnBoardingCookie = cookie;
         return Results.Json(authentication);
+    }
+
+    /// <summary>
+    /// The claims token of a new session of the user, for a passed remedy.
+    /// </summary>
+    private ClaimsToken Remedied(UserEntry user, string? claimSuffix)
+    {
+        var claimsToken = Issue(user).ClaimsToken!;
+        Console.WriteLine($"Remedy '{claimSuffix}' passed by '{user.Username}'.");
+        return claimsToken;
     }
 
     private AuthenticationData Issue(UserEntry user)

@@ -10,6 +10,7 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
+using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -52,6 +53,9 @@ public class SessionLogicFactory
         _statusProvider = statusProvider;
     }
 
+    private static string LogsDirectory =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Evsatix", "Logs");
+
     public Task<ISessionLogic> CreateAsync(Profile profile)
     {
         var setup = _setup ?? throw new InvalidOperationException("The session factory has no setup yet.");
@@ -76,6 +80,10 @@ public class SessionLogicFactory
         var providerHandlerFactory = new ProviderHandlerFactory(_appConfiguration.ExternalAuthenticationHandler, actionCenter);
         userActionLifeCycleLogic.ProviderHandlerFactory = providerHandlerFactory;
         userActionLifeCycleLogic.AddHandler(new LoginNoticeHandler(userActionLifeCycleLogic));
+        userActionLifeCycleLogic.AddHandler(new RenewalMfaHandler(userActionLifeCycleLogic, controllerApi, () => profile.IdentityProvider,
+            _appConfiguration.Fido2Handler));
+        userActionLifeCycleLogic.AddHandler(new TokenRenewalHandler(userActionLifeCycleLogic, () => profile.IdentityProvider,
+            userActionLifeCycleLogic.CreateProviderHandler));
         var appSettings = statusProvider.AppSettings;
 
         var siteStatusProvider = new SiteStatusProvider();
@@ -99,6 +107,11 @@ public class SessionLogicFactory
                 controllerLogic.OnCollectiveFailoverTriggeredAsync += () => FailoverAsync();
                 return controllerLogic;
             },
+            CreateSitesLogic = sessionProfile => new Components.Sites.SitesLogic(
+                _vpnDriverFactory?.Invoke() ?? new PipeVpnDriver(_vpnDriverCommunicationFactory!),
+                tokenProvider, certificateProvider, siteStatusProvider, userActionLifeCycleLogic, controllerApi,
+                () => sessionProfile.IdentityProvider, new Components.LogPackageHandler(LogsDirectory), controllerApi.UploadLogsAsync,
+                sessionProfile.ToLogString(), _appConfiguration.SystemInformationProvider, _appConfiguration.Fido2Handler),
             CreateOnBoardingHandler = loginData =>
                 new ConnectOnBoardingOtpLoginHandler(actionCenter, appSettings, controllerLoginApi, loginData,
                     _appConfiguration.Fido2Handler),

@@ -260,24 +260,61 @@ public class ControllerCoreApi
         Send(RequireClient(), HttpMethod.Post, LogoutPath, null, claimsToken);
     }
 
+    /// <summary>
+    /// The operations that answer what a gateway asks of the user (remedies) and its log
+    /// requests; the controller stand-in uses the same paths.
+    /// </summary>
+    public const string OtpSeedPath = "api/remedy/otp-seed";
+    public const string OtpPath = "api/remedy/otp";
+    public const string EnterPasswordPath = "api/remedy/password";
+    public const string LogsPath = "api/logs";
+
     public IOtpSeed InitializeOtpSeed(ClaimsToken? claimsToken, Guid providerId, string? password)
     {
-        throw new NotImplementedException("issue 8");
+        var request = new Dictionary<string, string?> { ["providerId"] = providerId.ToString("D"), ["password"] = password };
+        return ReadJson<OtpInitializationResponseContract>(Send(RequireClient(), HttpMethod.Post, OtpSeedPath, Json(request), claimsToken)).ToSeed();
     }
 
+    /// <summary>
+    /// The claims token that carries the remedy's claim once the second factor passed.
+    /// </summary>
     public ClaimsToken? GetOtpAuthenticationClaimsToken(ClaimsToken? claimsToken, OtpRequestInformation info)
     {
-        throw new NotImplementedException("issue 8");
+        var request = new Dictionary<string, string?>
+        {
+            ["otp"] = info.Otp,
+            ["claimSuffix"] = info.RemedyProperties.ClaimSuffix,
+            ["providerId"] = info.RemedyProperties.ProviderId,
+            ["state"] = info.State,
+        };
+        return ReadJson<ClaimsToken>(Send(RequireClient(), HttpMethod.Post, OtpPath, Json(request), claimsToken));
     }
 
     public ClaimsToken? GetEnterPasswordClaimsToken(ClaimsToken? claimsToken, EnterPasswordInfo info)
     {
-        throw new NotImplementedException("issue 8");
+        var request = new Dictionary<string, object?>
+        {
+            ["password"] = info.Password,
+            ["samlToken"] = info.SamlToken,
+            ["signedData"] = info.SignedData,
+            ["claimSuffix"] = info.RemedyProperties.ClaimSuffix,
+            ["providerId"] = info.RemedyProperties.ProviderId,
+        };
+        return ReadJson<ClaimsToken>(Send(RequireClient(), HttpMethod.Post, EnterPasswordPath, Json(request), claimsToken));
     }
 
+    /// <summary>
+    /// The log package as a zip body, with the id and host the gateway gave.
+    /// </summary>
     public Task UploadLogsAsync(ClaimsToken? claimsToken, string zipPath, string id, string hostname)
     {
-        throw new NotImplementedException("issue 8");
+        return Task.Run(() =>
+        {
+            var content = new ByteArrayContent(File.ReadAllBytes(zipPath));
+            content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
+            Send(RequireClient(), HttpMethod.Post,
+                $"{LogsPath}?id={Uri.EscapeDataString(id)}&hostname={Uri.EscapeDataString(hostname)}", content, claimsToken);
+        });
     }
 
     private static ClaimsTokenRequestContract CreateClaimsTokenRequest(IdentityProvider provider, DeviceInfo deviceInfo)

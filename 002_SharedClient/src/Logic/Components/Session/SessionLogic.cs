@@ -35,6 +35,7 @@ public class SessionLogic : ISessionLogic
     private ErrorMessage? _loginError;
     private ErrorMessage? _logoutError;
     private ControllerLogic? _controllerLogic;
+    private Sites.SitesLogic? _sitesLogic;
     private bool _controllerInitialized;
     private bool _loggedIn;
     private bool _loggedOut;
@@ -58,7 +59,21 @@ public class SessionLogic : ISessionLogic
     /// <summary>
     /// Logged in without sites connected until the VPN driver reports them.
     /// </summary>
-    public ConnectionStatus ConnectionStatus => _loggedIn ? ConnectionStatus.ConnectedNone : ConnectionStatus.Idle;
+    public ConnectionStatus ConnectionStatus
+    {
+        get
+        {
+            if (!_loggedIn)
+            {
+                return ConnectionStatus.Idle;
+            }
+
+            var sites = _sitesLogic?.SiteDetails ?? [];
+            var connected = sites.Count(site => site.Connected);
+            return connected == 0 ? ConnectionStatus.ConnectedNone
+                : connected == sites.Count ? ConnectionStatus.ConnectedAll : ConnectionStatus.ConnectedSome;
+        }
+    }
 
     public bool IsSuspended { get; private set; }
 
@@ -76,6 +91,13 @@ public class SessionLogic : ISessionLogic
     /// </summary>
     public async Task ProcessAsync(Time currentTime)
     {
+        // The sites run while suspended too: they take the deployment down, and the device
+        // network watch resumes the session when it leaves a trusted network.
+        if (_sitesLogic != null && !_disposed)
+        {
+            await _sitesLogic.ProcessAsync(currentTime).ConfigureAwait(false);
+        }
+
         if (IsSuspended || _disposed)
         {
             return;
@@ -128,6 +150,8 @@ public class SessionLogic : ISessionLogic
         Log.Info($"Logging out of {Profile.ToLogString()}.");
         var controllerLogic = _controllerLogic;
         _controllerLogic = null;
+        _sitesLogic?.Dispose();
+        _sitesLogic = null;
         _loggedIn = false;
         _controllerInitialized = false;
         _logoutError = errorMessage;
@@ -206,6 +230,7 @@ public class SessionLogic : ISessionLogic
             await _controllerLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        _sitesLogic?.Dispose();
         _parts.ControllerLoginApi.Dispose();
     }
 
@@ -317,6 +342,13 @@ public class SessionLogic : ISessionLogic
         _logoutError = null;
         UnavailableAt = DateTimeOffset.MinValue;
         _controllerLogic = _parts.CreateControllerLogic(Profile, Logout);
+        _sitesLogic = _parts.CreateSitesLogic?.Invoke(Profile);
+        if (_sitesLogic != null)
+        {
+            _sitesLogic.OnSuspendAsync += () => SuspendAsync(false);
+            _sitesLogic.OnResume += Resume;
+            _sitesLogic.OnSiteDetailsUpdated += _parts.SendCurrentState;
+        }
         SessionDetailsHandler.SessionDetails.Sites =
             _parts.TokenProvider.AuthorizationData?.Tokens.Select(token => token.SiteInfo.Name).ToList() ?? [];
         _loggedIn = true;

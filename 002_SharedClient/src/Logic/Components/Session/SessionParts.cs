@@ -45,4 +45,9 @@ public class SessionParts
     public required Func<LoginData, ILoginHandler> CreateOnBoardingHandler { get; init; }
 
     public required Action SendCurrentState { get; init; }
+
+    /// <summary>
+    /// Makes the sites part of a logged-in session: the VPN driver link, gateways and remedies.
+    /// </summary>
+    public Func<Profile, Sites.SitesLogic>? CreateSitesLogic { get; init; }
 }
