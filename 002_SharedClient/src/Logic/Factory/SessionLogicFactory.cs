@@ -76,7 +76,7 @@ public class SessionLogicFactory
         controllerApi.OnClientUpdateOfferedAsync += statusProvider.OfferClientUpdateAsync;
         var controllerLoginApi = new ControllerLoginApi(controllerApi, certificateProvider, secureStorage, tokenProvider, false);
         var userActionLifeCycleLogic = new UserActionLifeCycleLogic();
-        var actionCenter = new ActionCenter(userActionLifeCycleLogic);
+        var actionCenter = new ActionCenter(userActionLifeCycleLogic, _appConfiguration.ShortcutHandler);
         var providerHandlerFactory = new ProviderHandlerFactory(_appConfiguration.ExternalAuthenticationHandler, actionCenter);
         userActionLifeCycleLogic.ProviderHandlerFactory = providerHandlerFactory;
         userActionLifeCycleLogic.AddHandler(new LoginNoticeHandler(userActionLifeCycleLogic));

@@ -10,6 +10,6 @@ public static class ClientAppParser
     /// </summary>
     public static IReadOnlyList<ClientApp> ParseSiteApps(string siteName, AppsContract appsContract)
     {
-        return appsContract?.Apps?.Keys.Select(name => new ClientApp(siteName, name)).ToList() ?? new List<ClientApp>();
+        return appsContract?.Apps?.Select(app => new ClientApp(siteName, app.Key, app.Value?.Url)).ToList() ?? new List<ClientApp>();
     }
 }

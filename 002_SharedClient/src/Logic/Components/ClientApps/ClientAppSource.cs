@@ -7,5 +7,20 @@ namespace Shared.Client.Logic.Components.ClientApps;
 /// </summary>
 public class ClientAppSource
 {
-    public IReadOnlyList<ClientApp> ClientApps { get; set; } = new List<ClientApp>();
+    private IReadOnlyList<ClientApp> _clientApps = new List<ClientApp>();
+
+    /// <summary>
+    /// Raised when the gateway reported its apps anew.
+    /// </summary>
+    public event Action? OnClientAppsUpdated;
+
+    public IReadOnlyList<ClientApp> ClientApps
+    {
+        get => _clientApps;
+        set
+        {
+            _clientApps = value;
+            OnClientAppsUpdated?.Invoke();
+        }
+    }
 }

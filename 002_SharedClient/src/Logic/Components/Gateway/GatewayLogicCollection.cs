@@ -1,5 +1,7 @@
+using System.Collections.Concurrent;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
@@ -12,24 +14,32 @@ namespace Shared.Client.Logic.Components.Gateway;
 /// The gateway logics of a session: one for each site the VPN driver reports connected, with the
 /// gateway it is connected on; a site that moves to another gateway gets a new one. A control
 /// channel lost while its site stays connected is reported to the driver, which moves the site to
-/// its next gateway.
+/// its next gateway. Each site keeps the apps its gateways last reported.
 /// </summary>
 public class GatewayLogicCollection : IDisposable
 {
     private readonly IGatewayLogicFactory _gatewayLogicFactory;
     private readonly SiteStatusProvider _siteStatusProvider;
-    private readonly ClientAppSource _clientAppSource;
+    private readonly ConcurrentDictionary<string, ClientAppSource> _clientAppSources = new();
     private readonly string _debugName;
     private readonly Dictionary<string, (string Gateway, IGatewayLogic Logic)> _gatewayLogics = new();
 
-    public GatewayLogicCollection(IGatewayLogicFactory gatewayLogicFactory, SiteStatusProvider siteStatusProvider,
-        ClientAppSource clientAppSource, string debugName)
+    public GatewayLogicCollection(IGatewayLogicFactory gatewayLogicFactory, SiteStatusProvider siteStatusProvider, string debugName)
     {
         _gatewayLogicFactory = gatewayLogicFactory;
         _siteStatusProvider = siteStatusProvider;
-        _clientAppSource = clientAppSource;
         _debugName = debugName;
     }
+
+    /// <summary>
+    /// Raised when a site's gateway reported its apps.
+    /// </summary>
+    public event Action? OnClientAppsUpdated;
+
+    /// <summary>
+    /// The apps of all sites.
+    /// </summary>
+    public IReadOnlyList<ClientApp> ClientApps => _clientAppSources.Values.SelectMany(source => source.ClientApps).ToList();
 
     public IGatewayLogic? GetGatewayLogic(string siteId) =>
         _gatewayLogics.TryGetValue(siteId, out var entry) ? entry.Logic : null;
@@ -65,7 +75,13 @@ public class GatewayLogicCollection : IDisposable
                 continue;
             }
 
-            var gatewayLogic = _gatewayLogicFactory.CreateGatewayLogic(siteId, status.Gateway, $"{_debugName}/{siteId}/{status.Gateway}", _clientAppSource);
+            var clientAppSource = _clientAppSources.GetOrAdd(siteId, _ =>
+            {
+                var source = new ClientAppSource();
+                source.OnClientAppsUpdated += () => OnClientAppsUpdated?.Invoke();
+                return source;
+            });
+            var gatewayLogic = _gatewayLogicFactory.CreateGatewayLogic(siteId, status.Gateway, $"{_debugName}/{siteId}/{status.Gateway}", clientAppSource);
             if (gatewayLogic == null)
             {
                 Log.Warn($"'{_debugName}': no entitlement for site '{siteId}' on gateway '{status.Gateway}'.");

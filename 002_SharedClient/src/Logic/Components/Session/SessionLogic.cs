@@ -49,6 +49,7 @@ public class SessionLogic : ISessionLogic
         _secureStorage = secureStorage;
         _createLoginHandler = createLoginHandler;
         ActionCenter = parts.ActionCenter;
+        parts.ActionCenter.AppShortcutStore.ClientApps = () => _sitesLogic?.ClientApps ?? [];
         parts.TokenProvider.OnTokenIdUpdated += HandleTokenIdUpdated;
     }
 
@@ -78,6 +79,8 @@ public class SessionLogic : ISessionLogic
     public bool IsSuspended { get; private set; }
 
     public IActionCenter? ActionCenter { get; }
+
+    public IReadOnlyList<Sites.Types.SiteDetails> SiteDetails => _sitesLogic?.SiteDetails ?? [];
 
     public SessionDetailsHandler SessionDetailsHandler { get; } = new();
 

@@ -1,6 +1,6 @@
 using Shared.Base.Types;
 using Shared.Client.DeviceClaims.Interfaces;
-using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Gateway;
 using Shared.Client.Logic.Components.Gateway.Factory;
@@ -72,7 +72,8 @@ public class SitesLogic : IDisposable
             siteStatusProvider, certificateProvider);
         var gatewayLogicFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory((IVpnDriverControlChannelCommunication)vpnDriver),
             tokenProvider, null!, siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
-        _gatewayLogics = new GatewayLogicCollection(gatewayLogicFactory, siteStatusProvider, ClientAppSource, debugName);
+        _gatewayLogics = new GatewayLogicCollection(gatewayLogicFactory, siteStatusProvider, debugName);
+        _gatewayLogics.OnClientAppsUpdated += () => OnSiteDetailsUpdated?.Invoke();
         userActionLifeCycleLogic.AddHandler(new RemedyHandler(userActionLifeCycleLogic, remedyActionHandler, identityProvider,
             site => (_gatewayLogics.GetGatewayLogic(site) as GatewayLogic)?.Connection?.Gateway,
             userActionLifeCycleLogic.CreateProviderHandler, fido2Handler));
@@ -104,7 +105,7 @@ public class SitesLogic : IDisposable
     public VpnDriverLogic VpnDriverLogic { get; }
 
     /// <summary>
-    /// Raised when the driver's site statuses changed, for the interface's state.
+    /// Raised when the driver's site statuses or the sites' apps changed, for the interface's state.
     /// </summary>
     public event Action? OnSiteDetailsUpdated;
 
@@ -138,7 +139,7 @@ public class SitesLogic : IDisposable
     /// <summary>
     /// The apps the sites' gateways last offered.
     /// </summary>
-    public ClientAppSource ClientAppSource { get; } = new();
+    public IReadOnlyList<ClientApp> ClientApps => _gatewayLogics.ClientApps;
 
     public async Task ProcessAsync(Time currentTime)
     {

@@ -8,18 +8,25 @@ namespace Shared.Client.Logic.Components.Ui;
 
 /// <summary>
 /// The actions of one session that wait for the user: the login steps of its login handlers and
-/// the user actions of its life cycle logic, login steps first.
+/// the user actions of its life cycle logic, login steps first; and the app shortcuts its sites
+/// offer, launched with the shortcut handler of the program's mode.
 /// </summary>
 public class ActionCenter : IActionCenter, IActionCenterSession
 {
     private readonly object _lock = new();
     private readonly List<ILoginAction> _loginActions = new();
     private readonly UserActionLifeCycleLogic _userActionLifeCycleLogic;
+    private readonly IShortcutHandler _shortcutHandler;
 
-    public ActionCenter(UserActionLifeCycleLogic userActionLifeCycleLogic)
+    /// <param name="shortcutHandler">Opens the app shortcuts; without one, none is opened.</param>
+    public ActionCenter(UserActionLifeCycleLogic userActionLifeCycleLogic, IShortcutHandler? shortcutHandler = null)
     {
         _userActionLifeCycleLogic = userActionLifeCycleLogic;
         _userActionLifeCycleLogic.OnPendingUserActionsUpdatedAsync += NotifyOnPendingConsumerActionsUpdatedAsync;
+        _shortcutHandler = shortcutHandler ?? new DummyShortcutHandler();
+        // A link the handler passes on is opened by the interface.
+        _shortcutHandler.WeblinkActivated += SendWeblink;
+        AppShortcutStore.OnAppShortcutLaunched += (_, _, _) => OnSendCurrentState?.Invoke();
     }
 
     public event Func<Task> OnPendingConsumerActionsUpdatedAsync;
@@ -53,6 +60,13 @@ public class ActionCenter : IActionCenter, IActionCenterSession
         }
 
         return _userActionLifeCycleLogic.GetUserActionFromId(id);
+    }
+
+    public bool TriggerApp(string id)
+    {
+        var triggered = AppShortcutStore.Trigger(id, _shortcutHandler);
+        OnSendCurrentState?.Invoke();
+        return triggered;
     }
 
     public Task ProcessUserActionAsync(IUserAction action)

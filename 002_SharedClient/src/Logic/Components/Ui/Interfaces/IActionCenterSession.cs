@@ -15,4 +15,9 @@ public interface IActionCenterSession
     /// Hands the user's answer to a user action to the handlers of the session.
     /// </summary>
     Task ProcessUserActionAsync(IUserAction action);
+
+    /// <summary>
+    /// Launches the app shortcut of that name; false when the session's sites offer none.
+    /// </summary>
+    bool TriggerApp(string id);
 }

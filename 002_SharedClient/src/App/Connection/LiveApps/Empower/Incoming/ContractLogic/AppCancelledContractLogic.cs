@@ -15,8 +15,18 @@ public class AppCancelledContractLogic : EmpowerContractLogic<AppCancelledContra
     {
     }
 
+    /// <summary>
+    /// The triggered app (without an id, the only one) is no longer waited for: it leaves the
+    /// state's triggered apps and its launch is not reported.
+    /// </summary>
     protected override EmpowerJsonRpcResult Process(AppCancelledContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 8");
+        if (!statusProvider.AppShortcutStore.Cancel(contract.Id))
+        {
+            return EmpowerJsonRpcResult.CreateError(contract.Id == null ? "Not exactly one app is triggered." : $"No triggered app '{contract.Id}'.");
+        }
+
+        statusProvider.SendCurrentState();
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }

@@ -15,8 +15,17 @@ public class AppTriggeredContractLogic : EmpowerContractLogic<AppTriggeredContra
     {
     }
 
+    /// <summary>
+    /// The app of that name among the session's app shortcuts is launched with the mode's shortcut
+    /// handler; the state shows it triggered until the launch ends.
+    /// </summary>
     protected override EmpowerJsonRpcResult Process(AppTriggeredContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
     {
-        throw new NotImplementedException("issue 8");
+        if (contract.Id == null || actionCenter == null || !actionCenter.TriggerApp(contract.Id))
+        {
+            return EmpowerJsonRpcResult.CreateError($"No app '{contract.Id}'.");
+        }
+
+        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
