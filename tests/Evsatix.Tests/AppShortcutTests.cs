@@ -1,0 +1,92 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Text.Json.Nodes;
+
+namespace Evsatix.Tests;
+
+/// <summary>
+/// An app a site's gateway offers (through the VPN driver stand-in on "evsatixdriver"), shown to
+/// the UI and launched from it.
+/// </summary>
+public class AppShortcutTests
+{
+    private static object Data => new
+    {
+        apiVersions = new[] { 1 },
+        identityProviders = new object[] { new { id = "11111111-1111-1111-1111-111111111111", name = "local", type = "credentials" } },
+        users = new object[] { new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office" } } },
+        sites = new object[]
+        {
+            new { name = "office", id = "44444444-4444-4444-4444-444444444444", gateways = new[] { new { name = "office-gw1", host = "127.0.0.1", vpnProtocol = "dtls", weight = 100 } } },
+        },
+    };
+
+    private static void Until(Func<bool> done, string what)
+    {
+        var stopwatch = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(stopwatch.ElapsedMilliseconds < 20000, $"Never saw {what}.");
+            Thread.Sleep(100);
+        }
+    }
+
+    [Fact]
+    public async Task AGatewaysAppTriggeredFromTheUiIsOpenedAsAWeblink()
+    {
+        using var runner = new ProgramRunner();
+        await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
+        using var driver = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"))
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardInput = true,
+        })!;
+        var printed = new ConcurrentQueue<string>();
+        driver.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data != null) printed.Enqueue(e.Data);
+        };
+        driver.BeginOutputReadLine();
+        var name = "r3a-" + Guid.NewGuid().ToString("N");
+        using var client = runner.Start(new Dictionary<string, string> { ["HOME"] = runner.ConfigFolder }, "client", "-u", name);
+        try
+        {
+            using var ui = new UiConnection("evsatix.ui." + name);
+            ui.Call("ready");
+            JsonNode State()
+            {
+                ui.Call("getEntitlements", [""]);
+                return ui.LastNotification("currentState")!["params"]!;
+            }
+
+            ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
+            Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            ui.Call("loginCredentials", ["bob", "bob-password"]);
+            Until(() => printed.Any(line => line.StartsWith("session office granted")), "the gateway's session");
+
+            driver.StandardInput.WriteLine("notify office app-update {\"apps\":{\"wiki\":{\"url\":\"https://wiki.office.example/\"}}}");
+            Until(() => State()["appShortcuts"]?["apps"]?.AsArray().Count == 1, "the app in the state");
+            Assert.Equal("No app 'mail'.", ui.Call("appTriggered", ["mail"])["result"]!["error"]!.GetValue<string>());
+
+            Assert.Null(ui.Call("appTriggered", ["wiki"])["result"]!["error"]);
+            Until(() => State()["appShortcuts"]!["launched"]!.AsArray().Count == 1, "the launch");
+            Assert.Equal("https://wiki.office.example/", ui.LastNotification("weblink")!["params"]!["url"]!.GetValue<string>());
+            Assert.Equal("""[{"uri":"https://wiki.office.example/","source":"office","succeeded":true}]""",
+                State()["appShortcuts"]!["launched"]!.ToJsonString());
+            // Launched, it is no longer triggered: there is nothing to cancel.
+            Assert.NotNull(ui.Call("appCancelled", [])["result"]!["error"]);
+
+            ui.Send("quit");
+            Assert.True(client.WaitForExit(20000));
+        }
+        finally
+        {
+            if (!client.HasExited)
+            {
+                client.Kill(true);
+            }
+
+            driver.Kill(true);
+        }
+    }
+}
