@@ -154,6 +154,8 @@ public class SessionRulesTests
     {
         public ConnectionStatus Status { get; set; }
 
+        public IReadOnlyList<Shared.Client.Logic.Components.Sites.Types.SiteDetails> SiteDetails => [];
+
         public Action? OnSuspend { get; set; }
 
         public Profile Profile { get; } = profile;
