@@ -55,7 +55,7 @@ public interface ISessionLogic : IAsyncDisposable
     /// The session's sites as a service's status report shows them: each site of its
     /// configuration with the driver's state and gateway, and its entitlements.
     /// </summary>
-    IReadOnlyList<SiteDetails> SiteDetails => throw new NotImplementedException("issue 8");
+    IReadOnlyList<SiteDetails> SiteDetails => [];
 
     /// <summary>
     /// Writes what the session knows into the folder of a log package.

@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -74,6 +75,8 @@ public class SessionLogic : ISessionLogic
                 : connected == sites.Count ? ConnectionStatus.ConnectedAll : ConnectionStatus.ConnectedSome;
         }
     }
+
+    public IReadOnlyList<SiteDetails> SiteDetails => _sitesLogic?.SiteDetails ?? [];
 
     public bool IsSuspended { get; private set; }
 

@@ -82,7 +82,11 @@ public class SetupLogic
                 selectedProfileId = newProfileId;
             }
 
-            _currentSetup.SetProfile(selectedProfileId);
+            // The periodic pass of a service re-selects only a changed profile.
+            if (_currentSetup.SelectedProfile?.ExtractedId != selectedProfileId)
+            {
+                _currentSetup.SetProfile(selectedProfileId);
+            }
         }));
 
         // Raised when the work is queued, not when it runs.
