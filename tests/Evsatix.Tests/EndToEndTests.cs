@@ -1,0 +1,211 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Evsatix.Stubs.Gateway;
+
+namespace Evsatix.Tests;
+
+/// <summary>
+/// The headless service from the program's start, configured with the configurator, signing in at
+/// the controller stand-in and connecting its sites through the VPN driver stand-in; both the
+/// service and the driver keep their pipes in the test's own folder.
+/// </summary>
+public class HeadlessEndToEndTests
+{
+    private static object Data => new
+    {
+        apiVersions = new[] { 1 },
+        identityProviders = new object[] { new { id = "11111111-1111-1111-1111-111111111111", name = "local", type = "credentials" } },
+        users = new object[] { new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office" } } },
+        sites = new object[]
+        {
+            new { name = "office", id = "44444444-4444-4444-4444-444444444444", gateways = new[] { new { name = "office-gw1", host = "127.0.0.1", vpnProtocol = "dtls", weight = 100 } } },
+        },
+    };
+
+    [Fact]
+    public async Task TheConfiguredServiceSignsInConnectsItsSitesAndResetLogsOut()
+    {
+        using var runner = new ProgramRunner();
+        var environment = new Dictionary<string, string> { ["TMPDIR"] = runner.ConfigFolder };
+        await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
+        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"))
+        {
+            RedirectStandardOutput = true, RedirectStandardInput = true, Environment = { ["TMPDIR"] = runner.ConfigFolder }
+        };
+        using var driver = Process.Start(startInfo)!;
+        var printed = new ConcurrentQueue<string>();
+        driver.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data != null) printed.Enqueue(e.Data);
+        };
+        driver.BeginOutputReadLine();
+        using var service = runner.Start(environment, "headless");
+        (int ExitCode, string Output) Configurator(params string[] args) => runner.Run(environment, ["configurator", .. args]);
+        try
+        {
+            // A wrong password: the sign-in's error, 78.
+            Assert.Equal(0, Configurator("set", "-o", controller.ProfileUrl("local"), "-u", "bob", "-p", "wrong").ExitCode);
+            var status = EndToEnd.Eventually(() => Configurator("get", "-s"), result => result.ExitCode == 78);
+            Assert.Contains("- Login failed.", status.Output);
+
+            Assert.Equal(0, Configurator("set", "-u", "bob", "-p", "bob-password").ExitCode);
+            status = EndToEnd.Eventually(() => Configurator("get", "-s"), result => result.Output.Contains("ConnectedAll"));
+            Assert.Equal(0, status.ExitCode);
+            var details = Configurator("get", "-d");
+            Assert.Equal(0, details.ExitCode);
+            Assert.Contains(string.Join(Environment.NewLine, "[  SITE: OFFICE  ]", "- Connected: True", "- Gateway: office-gw1",
+                "- Entitlements: office"), details.Output);
+            // Deployed once: the service's periodic setup pass selects the profile it made only once.
+            Assert.Equal(["deploy office"], printed.Where(line => line.Contains("deploy")));
+            Assert.Single(Regex.Matches(runner.ReadLog("service"), "Selecting profile"));
+
+            Assert.Equal(0, Configurator("reset", "-c").ExitCode);
+            EndToEnd.Until(() => printed.Contains("undeploy"), "the undeploy");
+            Assert.Contains("- No profile link is configured.", Configurator("get", "-c").Output);
+            Assert.Contains("Idle", Configurator("get", "-s").Output);
+        }
+        finally
+        {
+            Process.Start("kill", ["-TERM", service.Id.ToString()]).WaitForExit();
+            if (!service.WaitForExit(10000))
+            {
+                service.Kill(true);
+            }
+
+            driver.Kill(true);
+        }
+    }
+}
+
+/// <summary>
+/// The proxy-client build from the program's start: a login at the controller stand-in brings the
+/// site up through the gateway stand-in, which trusts the controller's CA; a request through the
+/// local proxy reaches the HTTP server behind the gateway, and logout restores the proxy settings.
+/// </summary>
+[Collection(ProxyDevice.Collection)]
+public class ProxyClientEndToEndTests
+{
+    [Fact]
+    public async Task ALoginBringsTheSiteUpThroughTheGatewayAndItsProxyAndLogoutRestoresTheSettings()
+    {
+        using var runner = new ProgramRunner();
+        // The controller names the gateway on a port free now; the gateway then takes the CA the
+        // controller made.
+        var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var gatewayPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var state = Path.Combine(runner.ConfigFolder, "controller");
+        await using var controller = await ControllerStandIn.StartAsync(state, new
+        {
+            apiVersions = new[] { 1 },
+            identityProviders = new object[] { new { id = "11111111-1111-1111-1111-111111111111", name = "local", type = "credentials" } },
+            users = new object[] { new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office" } } },
+            sites = new object[]
+            {
+                new
+                {
+                    name = "office", id = "44444444-4444-4444-4444-444444444444", routes = new[] { WebServer.Address + "/32" },
+                    gateways = new[] { new { name = "office-gw1", host = $"127.0.0.1:{gatewayPort}", vpnProtocol = "tls", weight = 100 } },
+                },
+            },
+        });
+        var ca = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(state, "ca.pfx"), null);
+        using var gateway = new GatewayServer(ca, "localhost", gatewayPort, []);
+        gateway.Start();
+        using var web = new WebServer();
+        var program = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+            "001_StratusWindowsClient", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))) + "-proxy",
+            "net10.0", "Evsatix"));
+        var registry = Path.Combine(runner.ConfigFolder, "registry");
+        var name = "r3b-" + Guid.NewGuid().ToString("N");
+        var startInfo = new ProcessStartInfo(program, ["client", "-u", name])
+        {
+            RedirectStandardOutput = true,
+            Environment =
+            {
+                ["XDG_CONFIG_HOME"] = runner.ConfigFolder, ["XDG_DATA_HOME"] = Path.Combine(runner.ConfigFolder, "data"),
+                ["HOME"] = runner.ConfigFolder, ["EVSATIX_REGISTRY_DIR"] = registry
+            }
+        };
+        using var client = Process.Start(startInfo)!;
+        string? PacUrl()
+        {
+            var file = Path.Combine(registry, "CurrentUser.json");
+            var settings = File.Exists(file)
+                ? JsonNode.Parse(File.ReadAllText(file))![@"Software\Microsoft\Windows\CurrentVersion\Internet Settings"]
+                : null;
+            return settings?["AutoConfigURL"]?["data"]?.GetValue<string>();
+        }
+
+        try
+        {
+            using var ui = new UiConnection("evsatix.ui." + name);
+            ui.Call("ready");
+            JsonNode State()
+            {
+                ui.Call("getEntitlements", [""]);
+                return ui.LastNotification("currentState")!["params"]!;
+            }
+
+            ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
+            EndToEnd.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            ui.Call("loginCredentials", ["bob", "bob-password"]);
+            EndToEnd.Until(() => State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "the site up");
+            Assert.Contains("CN=bob", gateway.Clients.Single());
+
+            EndToEnd.Until(() => PacUrl()?.Contains("/sdp_proxy_pac_") == true, "the PAC URL in the registry");
+            var script = ProxyClientTests.WaitForPac(PacUrl()!, s => s.Contains(WebServer.Address));
+            var proxyPort = int.Parse(Regex.Match(script, @"PROXY localhost:(\d+)").Groups[1].Value);
+            using (var connection = new TcpClient("127.0.0.1", proxyPort))
+            {
+                var url = $"http://{WebServer.Address}:{web.Port}/behind-the-gateway";
+                connection.GetStream().Write(Encoding.ASCII.GetBytes($"GET {url} HTTP/1.1\r\nHost: {WebServer.Address}\r\nConnection: close\r\n\r\n"));
+                connection.GetStream().ReadTimeout = 10000;
+                var answer = new StreamReader(connection.GetStream(), Encoding.ASCII).ReadToEnd();
+                Assert.StartsWith("HTTP/1.1 200", answer);
+                Assert.EndsWith("GET /behind-the-gateway", answer);
+            }
+
+            Assert.Contains($"{WebServer.Address}:{web.Port}", gateway.Carried);
+
+            EndToEnd.Until(() => runner.ReadLog("lite").Contains("Session granted by 'office-gw1'."), "the gateway's session");
+            ui.Call("logout", [""]);
+            EndToEnd.Until(() => PacUrl() == null, "the proxy settings restored");
+            ui.Send("quit");
+            Assert.True(client.WaitForExit(20000));
+        }
+        finally
+        {
+            if (!client.HasExited)
+            {
+                client.Kill(true);
+            }
+        }
+    }
+}
+
+internal static class EndToEnd
+{
+    public static void Until(Func<bool> done, string what)
+    {
+        var stopwatch = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(stopwatch.ElapsedMilliseconds < 20000, $"Never saw {what}.");
+            Thread.Sleep(100);
+        }
+    }
+
+    public static T Eventually<T>(Func<T> attempt, Func<T, bool> done)
+    {
+        var result = default(T)!;
+        Until(() => done(result = attempt()), "the expected answer");
+        return result;
+    }
+}
