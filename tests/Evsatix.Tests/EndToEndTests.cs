@@ -177,8 +177,14 @@ public class ProxyClientEndToEndTests
             EndToEnd.Until(() => runner.ReadLog("lite").Contains("Session granted by 'office-gw1'."), "the gateway's session");
             ui.Call("logout", [""]);
             EndToEnd.Until(() => PacUrl() == null, "the proxy settings restored");
+
+            // So does quitting while logged in, before the process ends.
+            EndToEnd.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login again");
+            ui.Call("loginCredentials", ["bob", "bob-password"]);
+            EndToEnd.Until(() => PacUrl() != null, "the PAC URL again");
             ui.Send("quit");
             Assert.True(client.WaitForExit(20000));
+            Assert.Null(PacUrl());
         }
         finally
         {

@@ -233,7 +233,14 @@ public class SessionLogic : ISessionLogic
             await _controllerLogic.DisposeAsync().ConfigureAwait(false);
         }
 
-        _sitesLogic?.Dispose();
+        if (_sitesLogic != null)
+        {
+            _sitesLogic.Dispose();
+            // The process may end next: the driver link (the proxy client's device, which restores
+            // the system's proxy settings) is closed first, for a while at most.
+            await Task.WhenAny(_sitesLogic.Closed, Task.Delay(TimeSpan.FromSeconds(10))).ConfigureAwait(false);
+        }
+
         _parts.ControllerLoginApi.Dispose();
     }
 

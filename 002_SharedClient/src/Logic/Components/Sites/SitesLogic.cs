@@ -109,6 +109,11 @@ public class SitesLogic : IDisposable
     public event Action? OnSiteDetailsUpdated;
 
     /// <summary>
+    /// Done once Dispose has closed the driver link.
+    /// </summary>
+    public Task Closed { get; private set; } = Task.CompletedTask;
+
+    /// <summary>
     /// Each entitled site: whether the driver has it connected, on which gateway, and the
     /// entitlements it grants.
     /// </summary>
@@ -182,7 +187,7 @@ public class SitesLogic : IDisposable
         _gatewayLogics.Dispose();
         _siteStatusProvider.SiteConfig = null;
         // After the pass in progress, which may still be waiting for the driver.
-        _driverPass.ContinueWith(_ => VpnDriverLogic.Dispose(), TaskScheduler.Default);
+        Closed = _driverPass.ContinueWith(_ => VpnDriverLogic.Dispose(), TaskScheduler.Default);
     }
 
     /// <summary>
