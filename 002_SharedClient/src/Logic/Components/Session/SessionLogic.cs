@@ -4,6 +4,7 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -76,11 +77,11 @@ public class SessionLogic : ISessionLogic
         }
     }
 
+    public IReadOnlyList<SiteDetails> SiteDetails => _sitesLogic?.SiteDetails ?? [];
+
     public bool IsSuspended { get; private set; }
 
     public IActionCenter? ActionCenter { get; }
-
-    public IReadOnlyList<Sites.Types.SiteDetails> SiteDetails => _sitesLogic?.SiteDetails ?? [];
 
     public SessionDetailsHandler SessionDetailsHandler { get; } = new();
 
@@ -233,7 +234,14 @@ public class SessionLogic : ISessionLogic
             await _controllerLogic.DisposeAsync().ConfigureAwait(false);
         }
 
-        _sitesLogic?.Dispose();
+        if (_sitesLogic != null)
+        {
+            _sitesLogic.Dispose();
+            // The process may end next: the driver link (the proxy client's device, which restores
+            // the system's proxy settings) is closed first, for a while at most.
+            await Task.WhenAny(_sitesLogic.Closed, Task.Delay(TimeSpan.FromSeconds(10))).ConfigureAwait(false);
+        }
+
         _parts.ControllerLoginApi.Dispose();
     }
 
