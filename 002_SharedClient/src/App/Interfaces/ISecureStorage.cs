@@ -62,6 +62,12 @@ public interface ISecureStorage
     Credentials FetchCredentials(string profileId);
 
     /// <summary>
+    /// Whether credentials are remembered for the profile, without fetching them (a service's
+    /// storage hands its pair out only once).
+    /// </summary>
+    bool HasCredentials(string profileId);
+
+    /// <summary>
     /// The user's certificates that may log in (client authentication, with a private key).
     /// </summary>
     List<SecureCertificate> FetchAuthenticationCertificates();

@@ -65,8 +65,9 @@ public class SessionLogicFactory
 
         var tokenProvider = new TokenProvider();
         var certificateProvider = new Provider.CertificateProvider(secureStorage, tokenProvider);
+        var deviceClaimsHandler = _appConfiguration.CreateDeviceClaimsHandler(setup, _appConfiguration, _clientType);
         var controllerApi = new ControllerApi(secureStorage, _appConfiguration.SystemInformationProvider, certificateProvider,
-            tokenProvider, setup, _appConfiguration.CreateDeviceClaimsHandler(setup, _appConfiguration, _clientType),
+            tokenProvider, setup, deviceClaimsHandler,
             new OverrideSrcIpProvider(), timeouts.ConnectionTimeout);
         // An administrator's profile configuration that comes with a refused authorization is
         // handed to the setup at once, as the collective of this profile's CA.
@@ -96,7 +97,8 @@ public class SessionLogicFactory
             ControllerLoginApi = controllerLoginApi,
             UserActionLifeCycleLogic = userActionLifeCycleLogic,
             ActionCenter = actionCenter,
-            ShouldAutoLogin = () => statusProvider.ShouldAutoLogin,
+            // The pre-logon service has no UI to ask: it logs in with the credentials the logon screen stored.
+            ShouldAutoLogin = () => statusProvider.ShouldAutoLogin || _clientType == ClientType.Plap,
             SendCurrentState = statusProvider.SendCurrentState,
             CreateControllerLogic = (sessionProfile, logout) =>
             {
@@ -105,6 +107,8 @@ public class SessionLogicFactory
                     timeouts.DeviceClaimsUpdateInterval);
                 controllerLogic.OnLogout += logout;
                 controllerLogic.OnCollectiveFailoverTriggeredAsync += () => FailoverAsync();
+                // Claims that need collecting again (such as a user's pipe for the pre-logon service) are sent at the next pass.
+                deviceClaimsHandler.OnDeviceClaimsNeedUpdate += controllerLogic.ForceDeviceClaimUpdate;
                 return controllerLogic;
             },
             CreateSitesLogic = sessionProfile => new Components.Sites.SitesLogic(

@@ -172,13 +172,13 @@ public class Setup
     }
 
     /// <summary>
-    /// Removes the profile, its stored credentials and its session.
+    /// Removes the profile and its session; its stored credentials stay (the pre-logon service
+    /// clears its profiles with the credentials of the next login stored).
     /// </summary>
     public void RemoveProfile(Profile profile)
     {
         Log.Info("Removing " + profile.ToLogString() + ".");
         _secureStorage.RemoveProfile(profile.ExtractedId);
-        _secureStorage.RemoveCredentials(profile.ExtractedId);
         _profiles.RemoveAll(p => p.ExtractedId == profile.ExtractedId);
         _sessionCollection.QueueSessionRemoval(profile);
         if (SelectedProfile?.ExtractedId == profile.ExtractedId)

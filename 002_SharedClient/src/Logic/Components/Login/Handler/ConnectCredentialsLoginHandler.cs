@@ -35,15 +35,15 @@ public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLog
     /// </summary>
     protected override bool CanAutoLogin(bool allowAutoLogin)
     {
-        return allowAutoLogin && StoredCredentials() != null;
+        return allowAutoLogin && _secureStorage.HasCredentials(_profileId);
     }
 
     protected override Task DefaultActionDataAsync(CredentialsLoginAction action)
     {
-        var stored = StoredCredentials();
-        action.Username ??= stored?.Username ?? _provider.Credentials?.Username;
-        action.UseStoredCredentials = stored != null;
-        action.RememberMe = stored != null;
+        var stored = _secureStorage.HasCredentials(_profileId);
+        action.Username ??= _provider.Credentials?.Username;
+        action.UseStoredCredentials = stored;
+        action.RememberMe = stored;
         return Task.CompletedTask;
     }
 
