@@ -15,7 +15,7 @@ namespace Evsatix.Tests;
 /// through session files of the test's own. The programs it starts as the session's user are
 /// scripts that run the program and the UI stand-in with the test's folders.
 /// </summary>
-public sealed class PlapTests : IDisposable
+public sealed partial class PlapTests : IDisposable
 {
     private const string Arp = @"HKLM\Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\Evsatix\";
 
