@@ -392,6 +392,14 @@ namespace Shared.Client.Logic.Components.Ui
             }
         }
 
+        /// <summary>
+        /// Drops the credentials stored for a profile, as when the UI removes it.
+        /// </summary>
+        public void RemoveStoredCredentials(string profileId)
+        {
+            _secureStorage.RemoveCredentials(profileId);
+        }
+
         public void SetAutoStart(bool autoStart)
         {
             AppSettings.AutoStart = autoStart;

@@ -7,7 +7,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 /// <summary>
-/// Removes the profile the UI names from the setup.
+/// Removes the profile the UI names from the setup, with its stored credentials.
 /// </summary>
 public class RemoveProfileContractLogic : EmpowerContractLogic<SetProfileContract>
 {
@@ -24,6 +24,7 @@ public class RemoveProfileContractLogic : EmpowerContractLogic<SetProfileContrac
         }
 
         statusProvider.SetupLogic.RemoveProfileAsync(profile);
+        statusProvider.RemoveStoredCredentials(profile.ExtractedId);
         return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
