@@ -21,16 +21,6 @@ public class AppShortcutTests
         },
     };
 
-    private static void Until(Func<bool> done, string what)
-    {
-        var stopwatch = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(stopwatch.ElapsedMilliseconds < 20000, $"Never saw {what}.");
-            Thread.Sleep(100);
-        }
-    }
-
     [Fact]
     public async Task AGatewaysAppTriggeredFromTheUiIsOpenedAsAWeblink()
     {
@@ -60,16 +50,16 @@ public class AppShortcutTests
             }
 
             ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
-            Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            Wait.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
-            Until(() => printed.Any(line => line.StartsWith("session office granted")), "the gateway's session");
+            Wait.Until(() => printed.Any(line => line.StartsWith("session office granted")), "the gateway's session");
 
             driver.StandardInput.WriteLine("notify office app-update {\"apps\":{\"wiki\":{\"url\":\"https://wiki.office.example/\"}}}");
-            Until(() => State()["appShortcuts"]?["apps"]?.AsArray().Count == 1, "the app in the state");
+            Wait.Until(() => State()["appShortcuts"]?["apps"]?.AsArray().Count == 1, "the app in the state");
             Assert.Equal("No app 'mail'.", ui.Call("appTriggered", ["mail"])["result"]!["error"]!.GetValue<string>());
 
             Assert.Null(ui.Call("appTriggered", ["wiki"])["result"]!["error"]);
-            Until(() => State()["appShortcuts"]!["launched"]!.AsArray().Count == 1, "the launch");
+            Wait.Until(() => State()["appShortcuts"]!["launched"]!.AsArray().Count == 1, "the launch");
             Assert.Equal("https://wiki.office.example/", ui.LastNotification("weblink")!["params"]!["url"]!.GetValue<string>());
             Assert.Equal("""[{"uri":"https://wiki.office.example/","source":"office","succeeded":true}]""",
                 State()["appShortcuts"]!["launched"]!.ToJsonString());

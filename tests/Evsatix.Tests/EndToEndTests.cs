@@ -50,11 +50,11 @@ public class HeadlessEndToEndTests
         {
             // A wrong password: the sign-in's error, 78.
             Assert.Equal(0, Configurator("set", "-o", controller.ProfileUrl("local"), "-u", "bob", "-p", "wrong").ExitCode);
-            var status = EndToEnd.Eventually(() => Configurator("get", "-s"), result => result.ExitCode == 78);
+            var status = Wait.Eventually(() => Configurator("get", "-s"), result => result.ExitCode == 78);
             Assert.Contains("- Login failed.", status.Output);
 
             Assert.Equal(0, Configurator("set", "-u", "bob", "-p", "bob-password").ExitCode);
-            status = EndToEnd.Eventually(() => Configurator("get", "-s"), result => result.Output.Contains("ConnectedAll"));
+            status = Wait.Eventually(() => Configurator("get", "-s"), result => result.Output.Contains("ConnectedAll"));
             Assert.Equal(0, status.ExitCode);
             var details = Configurator("get", "-d");
             Assert.Equal(0, details.ExitCode);
@@ -65,7 +65,7 @@ public class HeadlessEndToEndTests
             Assert.Single(Regex.Matches(runner.ReadLog("service"), "Selecting profile"));
 
             Assert.Equal(0, Configurator("reset", "-c").ExitCode);
-            EndToEnd.Until(() => printed.Contains("undeploy"), "the undeploy");
+            Wait.Until(() => printed.Contains("undeploy"), "the undeploy");
             Assert.Contains("- No profile link is configured.", Configurator("get", "-c").Output);
             Assert.Contains("Idle", Configurator("get", "-s").Output);
         }
@@ -154,12 +154,12 @@ public class ProxyClientEndToEndTests
             }
 
             ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
-            EndToEnd.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            Wait.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
-            EndToEnd.Until(() => State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "the site up");
+            Wait.Until(() => State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "the site up");
             Assert.Contains("CN=bob", gateway.Clients.Single());
 
-            EndToEnd.Until(() => PacUrl()?.Contains("/sdp_proxy_pac_") == true, "the PAC URL in the registry");
+            Wait.Until(() => PacUrl()?.Contains("/sdp_proxy_pac_") == true, "the PAC URL in the registry");
             var script = ProxyClientTests.WaitForPac(PacUrl()!, s => s.Contains(WebServer.Address));
             var proxyPort = int.Parse(Regex.Match(script, @"PROXY localhost:(\d+)").Groups[1].Value);
             using (var connection = new TcpClient("127.0.0.1", proxyPort))
@@ -174,14 +174,14 @@ public class ProxyClientEndToEndTests
 
             Assert.Contains($"{WebServer.Address}:{web.Port}", gateway.Carried);
 
-            EndToEnd.Until(() => runner.ReadLog("lite").Contains("Session granted by 'office-gw1'."), "the gateway's session");
+            Wait.Until(() => runner.ReadLog("lite").Contains("Session granted by 'office-gw1'."), "the gateway's session");
             ui.Call("logout", [""]);
-            EndToEnd.Until(() => PacUrl() == null, "the proxy settings restored");
+            Wait.Until(() => PacUrl() == null, "the proxy settings restored");
 
             // So does quitting while logged in, before the process ends.
-            EndToEnd.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login again");
+            Wait.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login again");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
-            EndToEnd.Until(() => PacUrl() != null, "the PAC URL again");
+            Wait.Until(() => PacUrl() != null, "the PAC URL again");
             ui.Send("quit");
             Assert.True(client.WaitForExit(20000));
             Assert.Null(PacUrl());
@@ -193,25 +193,5 @@ public class ProxyClientEndToEndTests
                 client.Kill(true);
             }
         }
-    }
-}
-
-internal static class EndToEnd
-{
-    public static void Until(Func<bool> done, string what)
-    {
-        var stopwatch = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(stopwatch.ElapsedMilliseconds < 20000, $"Never saw {what}.");
-            Thread.Sleep(100);
-        }
-    }
-
-    public static T Eventually<T>(Func<T> attempt, Func<T, bool> done)
-    {
-        var result = default(T)!;
-        Until(() => done(result = attempt()), "the expected answer");
-        return result;
     }
 }

@@ -50,18 +50,7 @@ public sealed class HeadlessTests : IDisposable
         return service.ExitCode;
     }
 
-    private static T Eventually<T>(Func<T> attempt, Func<T, bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        var result = attempt();
-        while (!done(result) && DateTime.UtcNow < deadline)
-        {
-            Thread.Sleep(200);
-            result = attempt();
-        }
-
-        return result;
-    }
+    private static T Eventually<T>(Func<T> attempt, Func<T, bool> done) => Wait.Latest(attempt, done, 10);
 
     private void SetRegistry(string name, int value)
     {

@@ -158,18 +158,7 @@ public sealed partial class PlapTests : IDisposable
         return service.ExitCode;
     }
 
-    private static T Eventually<T>(Func<T> attempt, Func<T, bool> done)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
-        var result = attempt();
-        while (!done(result) && DateTime.UtcNow < deadline)
-        {
-            Thread.Sleep(200);
-            result = attempt();
-        }
-
-        return result;
-    }
+    private static T Eventually<T>(Func<T> attempt, Func<T, bool> done) => Wait.Latest(attempt, done, 15);
 
     private string ReadIfExists(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
 

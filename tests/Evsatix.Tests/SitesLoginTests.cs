@@ -25,16 +25,6 @@ public class SitesLoginTests
         },
     };
 
-    private static void Until(Func<bool> done, string what)
-    {
-        var stopwatch = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(stopwatch.ElapsedMilliseconds < 20000, $"Never saw {what}.");
-            Thread.Sleep(100);
-        }
-    }
-
     [Fact]
     public async Task ALoginsSitesConnectAnswerTheirGatewaysRemediesAndGoDownAtLogout()
     {
@@ -67,33 +57,33 @@ public class SitesLoginTests
             JsonNode? Pending(string id) => State()["pendingActions"]!.AsArray().FirstOrDefault(a => a!["id"]?.GetValue<string>() == id);
 
             ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
-            Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            Wait.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
-            Until(() => State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "both sites connected");
-            Until(() => printed.Count(line => line.StartsWith("session ")) == 2, "both gateways' sessions");
+            Wait.Until(() => State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "both sites connected");
+            Wait.Until(() => printed.Count(line => line.StartsWith("session ")) == 2, "both gateways' sessions");
 
             // A message, shown and answered.
             driver.StandardInput.WriteLine("send office display-message {\"message\":\"Hello\",\"actionIdentifier\":\"m1\"}");
-            Until(() => Pending("m1")?["type"]?.GetValue<string>() == "displayMessage", "the message");
+            Wait.Until(() => Pending("m1")?["type"]?.GetValue<string>() == "displayMessage", "the message");
             Assert.Null(ui.Call("respondMessage", ["m1"])["result"]!["error"]);
-            Until(() => Pending("m1") == null, "the answered message gone");
+            Wait.Until(() => Pending("m1") == null, "the answered message gone");
 
             // A second factor: a wrong code is refused, the right one opens the gateway's session anew.
             driver.StandardInput.WriteLine("send lab otp-authentication {\"message\":\"Code?\",\"actionIdentifier\":\"o1\",\"claimSuffix\":\"mfa\",\"providerId\":\"11111111-1111-1111-1111-111111111111\",\"name\":\"local\"}");
-            Until(() => Pending("o1") != null, "the second factor");
+            Wait.Until(() => Pending("o1") != null, "the second factor");
             ui.Call("respondMfaCode", ["o1", "000000"]);
-            Until(() => Pending("o1")?["errorMessage"]?["message"] != null, "the refused code");
+            Wait.Until(() => Pending("o1")?["errorMessage"]?["message"] != null, "the refused code");
             ui.Call("respondMfaCode", ["o1", Totp.Code(OtpSecret, DateTimeOffset.UtcNow)]);
-            Until(() => Pending("o1") == null && printed.Count(line => line.StartsWith("session lab granted")) == 2, "the new session of lab");
+            Wait.Until(() => Pending("o1") == null && printed.Count(line => line.StartsWith("session lab granted")) == 2, "the new session of lab");
 
             // A reason goes back to the gateway.
             driver.StandardInput.WriteLine("send office reason {\"message\":\"Why?\",\"actionIdentifier\":\"r1\",\"claimSuffix\":\"why\",\"providerId\":\"\"}");
-            Until(() => Pending("r1") != null, "the reason request");
+            Wait.Until(() => Pending("r1") != null, "the reason request");
             ui.Call("respondReason", ["r1", "Maintenance"]);
-            Until(() => printed.Contains("reason office r1 Maintenance"), "the reason at the gateway");
+            Wait.Until(() => printed.Contains("reason office r1 Maintenance"), "the reason at the gateway");
 
             ui.Call("logout", [""]);
-            Until(() => printed.Contains("undeploy"), "the undeploy");
+            Wait.Until(() => printed.Contains("undeploy"), "the undeploy");
             ui.Send("quit");
             Assert.True(client.WaitForExit(20000));
         }
