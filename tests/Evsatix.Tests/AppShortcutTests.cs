@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 
 namespace Evsatix.Tests;
@@ -26,17 +24,8 @@ public class AppShortcutTests
     {
         using var runner = new ProgramRunner();
         await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
-        using var driver = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"))
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardInput = true,
-        })!;
-        var printed = new ConcurrentQueue<string>();
-        driver.OutputDataReceived += (_, e) =>
-        {
-            if (e.Data != null) printed.Enqueue(e.Data);
-        };
-        driver.BeginOutputReadLine();
+        var driver = new VpnDriverStandIn();
+        var printed = driver.Printed;
         var name = "r3a-" + Guid.NewGuid().ToString("N");
         using var client = runner.Start(new Dictionary<string, string> { ["HOME"] = runner.ConfigFolder }, "client", "-u", name);
         try
@@ -54,7 +43,7 @@ public class AppShortcutTests
             ui.Call("loginCredentials", ["bob", "bob-password"]);
             Wait.Until(() => printed.Any(line => line.StartsWith("session office granted")), "the gateway's session");
 
-            driver.StandardInput.WriteLine("notify office app-update {\"apps\":{\"wiki\":{\"url\":\"https://wiki.office.example/\"}}}");
+            driver.Send("notify office app-update {\"apps\":{\"wiki\":{\"url\":\"https://wiki.office.example/\"}}}");
             Wait.Until(() => State()["appShortcuts"]?["apps"]?.AsArray().Count == 1, "the app in the state");
             Assert.Equal("No app 'mail'.", ui.Call("appTriggered", ["mail"])["result"]!["error"]!.GetValue<string>());
 
@@ -76,7 +65,7 @@ public class AppShortcutTests
                 client.Kill(true);
             }
 
-            driver.Kill(true);
+            driver.Dispose();
         }
     }
 }

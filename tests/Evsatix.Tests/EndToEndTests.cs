@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -33,17 +32,8 @@ public class HeadlessEndToEndTests
         using var runner = new ProgramRunner();
         var environment = new Dictionary<string, string> { ["TMPDIR"] = runner.ConfigFolder };
         await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
-        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"))
-        {
-            RedirectStandardOutput = true, RedirectStandardInput = true, Environment = { ["TMPDIR"] = runner.ConfigFolder }
-        };
-        using var driver = Process.Start(startInfo)!;
-        var printed = new ConcurrentQueue<string>();
-        driver.OutputDataReceived += (_, e) =>
-        {
-            if (e.Data != null) printed.Enqueue(e.Data);
-        };
-        driver.BeginOutputReadLine();
+        var driver = new VpnDriverStandIn(runner.ConfigFolder);
+        var printed = driver.Printed;
         using var service = runner.Start(environment, "headless");
         (int ExitCode, string Output) Configurator(params string[] args) => runner.Run(environment, ["configurator", .. args]);
         try
@@ -77,7 +67,7 @@ public class HeadlessEndToEndTests
                 service.Kill(true);
             }
 
-            driver.Kill(true);
+            driver.Dispose();
         }
     }
 }

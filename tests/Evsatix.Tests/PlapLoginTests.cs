@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Evsatix.Stubs.Controller;
 using Shared.Client.Resources;
@@ -45,13 +44,7 @@ public sealed partial class PlapTests
                 new { name = "office", id = "44444444-4444-4444-4444-444444444444", gateways = new[] { new { name = "office-gw1", host = "127.0.0.1", vpnProtocol = "dtls", weight = 100 } } },
             },
         });
-        using var driver = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"))
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardInput = true,
-            Environment = { ["TMPDIR"] = _runner.ConfigFolder },
-        })!;
-        _ = driver.StandardOutput.ReadToEndAsync();
+        var driver = new VpnDriverStandIn(_runner.ConfigFolder);
         // The UI stays a while, as a user's would.
         Script("ui.sh", $"export XDG_CONFIG_HOME='{_runner.ConfigFolder}' TMPDIR='{_runner.ConfigFolder}'\n" +
                         $"exec '{UiStandIn}' \"$@\" ready \"wait 2000\" > '{_uiOutput}' 2>&1");
@@ -88,7 +81,7 @@ public sealed partial class PlapTests
         }
         finally
         {
-            driver.Kill(true);
+            driver.Dispose();
         }
     }
 }

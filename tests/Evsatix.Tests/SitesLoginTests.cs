@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using Evsatix.Stubs.Controller;
 
@@ -30,18 +28,8 @@ public class SitesLoginTests
     {
         using var runner = new ProgramRunner();
         await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
-        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"))
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardInput = true,
-        };
-        using var driver = Process.Start(startInfo)!;
-        var printed = new ConcurrentQueue<string>();
-        driver.OutputDataReceived += (_, e) =>
-        {
-            if (e.Data != null) printed.Enqueue(e.Data);
-        };
-        driver.BeginOutputReadLine();
+        var driver = new VpnDriverStandIn();
+        var printed = driver.Printed;
         var name = "i8-" + Guid.NewGuid().ToString("N");
         using var client = runner.Start(new Dictionary<string, string> { ["HOME"] = runner.ConfigFolder }, "client", "-u", name);
         try
@@ -63,13 +51,13 @@ public class SitesLoginTests
             Wait.Until(() => printed.Count(line => line.StartsWith("session ")) == 2, "both gateways' sessions");
 
             // A message, shown and answered.
-            driver.StandardInput.WriteLine("send office display-message {\"message\":\"Hello\",\"actionIdentifier\":\"m1\"}");
+            driver.Send("send office display-message {\"message\":\"Hello\",\"actionIdentifier\":\"m1\"}");
             Wait.Until(() => Pending("m1")?["type"]?.GetValue<string>() == "displayMessage", "the message");
             Assert.Null(ui.Call("respondMessage", ["m1"])["result"]!["error"]);
             Wait.Until(() => Pending("m1") == null, "the answered message gone");
 
             // A second factor: a wrong code is refused, the right one opens the gateway's session anew.
-            driver.StandardInput.WriteLine("send lab otp-authentication {\"message\":\"Code?\",\"actionIdentifier\":\"o1\",\"claimSuffix\":\"mfa\",\"providerId\":\"11111111-1111-1111-1111-111111111111\",\"name\":\"local\"}");
+            driver.Send("send lab otp-authentication {\"message\":\"Code?\",\"actionIdentifier\":\"o1\",\"claimSuffix\":\"mfa\",\"providerId\":\"11111111-1111-1111-1111-111111111111\",\"name\":\"local\"}");
             Wait.Until(() => Pending("o1") != null, "the second factor");
             ui.Call("respondMfaCode", ["o1", "000000"]);
             Wait.Until(() => Pending("o1")?["errorMessage"]?["message"] != null, "the refused code");
@@ -77,7 +65,7 @@ public class SitesLoginTests
             Wait.Until(() => Pending("o1") == null && printed.Count(line => line.StartsWith("session lab granted")) == 2, "the new session of lab");
 
             // A reason goes back to the gateway.
-            driver.StandardInput.WriteLine("send office reason {\"message\":\"Why?\",\"actionIdentifier\":\"r1\",\"claimSuffix\":\"why\",\"providerId\":\"\"}");
+            driver.Send("send office reason {\"message\":\"Why?\",\"actionIdentifier\":\"r1\",\"claimSuffix\":\"why\",\"providerId\":\"\"}");
             Wait.Until(() => Pending("r1") != null, "the reason request");
             ui.Call("respondReason", ["r1", "Maintenance"]);
             Wait.Until(() => printed.Contains("reason office r1 Maintenance"), "the reason at the gateway");
@@ -94,7 +82,7 @@ public class SitesLoginTests
                 client.Kill(true);
             }
 
-            driver.Kill(true);
+            driver.Dispose();
         }
     }
 }

@@ -32,28 +32,16 @@ public class VpnDriverTests
     /// </summary>
     private sealed class DriverProcess : IDisposable
     {
-        private readonly Process _process;
         private readonly BlockingCollection<string> _lines = new();
+        private readonly VpnDriverStandIn _driver;
 
         public DriverProcess(string pipeName)
         {
-            var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "EvsatixVpnDriver"))
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-            };
-            startInfo.ArgumentList.Add("--pipe");
-            startInfo.ArgumentList.Add(pipeName);
-            _process = Process.Start(startInfo)!;
-            _process.OutputDataReceived += (_, e) =>
-            {
-                if (e.Data != null) _lines.Add(e.Data);
-            };
-            _process.BeginOutputReadLine();
+            _driver = new VpnDriverStandIn(pipeName: pipeName, printed: _lines.Add);
             WaitFor("listening");
         }
 
-        public void Send(string command) => _process.StandardInput.WriteLine(command);
+        public void Send(string command) => _driver.Send(command);
 
         /// <summary>
         /// The next line starting so, while the client logic keeps running.
@@ -75,16 +63,7 @@ public class VpnDriverTests
             throw new TimeoutException($"The driver never printed '{start}', only: {string.Join(" | ", seen)}");
         }
 
-        public void Dispose()
-        {
-            if (!_process.HasExited)
-            {
-                _process.Kill(true);
-                _process.WaitForExit();
-            }
-
-            _process.Dispose();
-        }
+        public void Dispose() => _driver.Dispose();
     }
 
     /// <summary>
