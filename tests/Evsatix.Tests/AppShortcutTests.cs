@@ -24,14 +24,10 @@ public class AppShortcutTests
     {
         using var runner = new ProgramRunner();
         await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
-        var driver = new VpnDriverStandIn();
+        using var driver = new VpnDriverStandIn();
         var printed = driver.Printed;
-        var name = "r3a-" + Guid.NewGuid().ToString("N");
-        using var client = runner.Start(new Dictionary<string, string> { ["HOME"] = runner.ConfigFolder }, "client", "-u", name);
-        try
+        runner.RunClient("r3a-", ui =>
         {
-            using var ui = new UiConnection("evsatix.ui." + name);
-            ui.Call("ready");
             JsonNode State()
             {
                 ui.Call("getEntitlements", [""]);
@@ -54,18 +50,6 @@ public class AppShortcutTests
                 State()["appShortcuts"]!["launched"]!.ToJsonString());
             // Launched, it is no longer triggered: there is nothing to cancel.
             Assert.NotNull(ui.Call("appCancelled", [])["result"]!["error"]);
-
-            ui.Send("quit");
-            Assert.True(client.WaitForExit(20000));
-        }
-        finally
-        {
-            if (!client.HasExited)
-            {
-                client.Kill(true);
-            }
-
-            driver.Dispose();
-        }
+        });
     }
 }

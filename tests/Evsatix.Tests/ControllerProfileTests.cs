@@ -14,27 +14,7 @@ namespace Evsatix.Tests;
 /// </summary>
 public class ControllerProfileTests
 {
-    private static void RunClient(ProgramRunner runner, Action<UiConnection> session)
-    {
-        var name = "i67-" + Guid.NewGuid().ToString("N");
-        // The user's certificate stores live under HOME: the test's own.
-        using var client = runner.Start(new Dictionary<string, string> { ["HOME"] = runner.ConfigFolder }, "client", "-u", name);
-        try
-        {
-            using var ui = new UiConnection("evsatix.ui." + name);
-            ui.Call("ready");
-            session(ui);
-            ui.Send("quit");
-            Assert.True(client.WaitForExit(20000));
-        }
-        finally
-        {
-            if (!client.HasExited)
-            {
-                client.Kill(true);
-            }
-        }
-    }
+    private static void RunClient(ProgramRunner runner, Action<UiConnection> session) => runner.RunClient("i67-", session);
 
     private static JsonNode Result(JsonNode reply) => reply["result"]!;
 

@@ -61,12 +61,7 @@ public class HeadlessEndToEndTests
         }
         finally
         {
-            Process.Start("kill", ["-TERM", service.Id.ToString()]).WaitForExit();
-            if (!service.WaitForExit(10000))
-            {
-                service.Kill(true);
-            }
-
+            ProgramRunner.Terminate(service);
             driver.Dispose();
         }
     }

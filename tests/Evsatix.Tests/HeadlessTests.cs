@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace Evsatix.Tests;
 
 /// <summary>
@@ -31,24 +29,7 @@ public sealed class HeadlessTests : IDisposable
     /// <summary>
     /// Runs the service while the body runs, then ends it with SIGTERM; returns its exit code.
     /// </summary>
-    private int WithService(string logLevel, Action body)
-    {
-        using var service = _runner.Start(_environment, "headless", "-l", logLevel);
-        try
-        {
-            body();
-        }
-        finally
-        {
-            Process.Start("kill", ["-TERM", service.Id.ToString()]).WaitForExit();
-            if (!service.WaitForExit(10000))
-            {
-                service.Kill(true);
-            }
-        }
-
-        return service.ExitCode;
-    }
+    private int WithService(string logLevel, Action body) => _runner.WithService(_environment, ["headless", "-l", logLevel], body);
 
     private static T Eventually<T>(Func<T> attempt, Func<T, bool> done) => Wait.Latest(attempt, done, 10);
 

@@ -138,25 +138,11 @@ public sealed partial class PlapTests : IDisposable
     /// <summary>
     /// Runs the service while the body runs, then ends it with SIGTERM; returns its exit code.
     /// </summary>
-    private int WithService(string verb, Action body)
+    private int WithService(string verb, Action body) => _runner.WithService(_environment, [verb, "-l", "debug"], () =>
     {
-        using var service = _runner.Start(_environment, verb, "-l", "debug");
-        try
-        {
-            Eventually(() => File.Exists(Path.Combine(_runner.ConfigFolder, "CoreFxPipe_evsatix.plap.service")), done => done);
-            body();
-        }
-        finally
-        {
-            Process.Start("kill", ["-TERM", service.Id.ToString()]).WaitForExit();
-            if (!service.WaitForExit(10000))
-            {
-                service.Kill(true);
-            }
-        }
-
-        return service.ExitCode;
-    }
+        Eventually(() => File.Exists(Path.Combine(_runner.ConfigFolder, "CoreFxPipe_evsatix.plap.service")), done => done);
+        body();
+    });
 
     private static T Eventually<T>(Func<T> attempt, Func<T, bool> done) => Wait.Latest(attempt, done, 15);
 

@@ -48,6 +48,61 @@ public sealed class ProgramRunner : IDisposable
         return Process.Start(startInfo)!;
     }
 
+    /// <summary>
+    /// Runs the client verb (HOME the test's own: the user's certificate stores live under it),
+    /// its UI connected and ready while the session runs, then quits it.
+    /// </summary>
+    public void RunClient(string namePrefix, Action<UiConnection> session)
+    {
+        var name = namePrefix + Guid.NewGuid().ToString("N");
+        using var client = Start(new Dictionary<string, string> { ["HOME"] = ConfigFolder }, "client", "-u", name);
+        try
+        {
+            using var ui = new UiConnection("evsatix.ui." + name);
+            ui.Call("ready");
+            session(ui);
+            ui.Send("quit");
+            Assert.True(client.WaitForExit(20000));
+        }
+        finally
+        {
+            if (!client.HasExited)
+            {
+                client.Kill(true);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Runs a service while the body runs, then ends it with SIGTERM; returns its exit code.
+    /// </summary>
+    public int WithService(IDictionary<string, string> environment, string[] args, Action body)
+    {
+        using var service = Start(environment, args);
+        try
+        {
+            body();
+        }
+        finally
+        {
+            Terminate(service);
+        }
+
+        return service.ExitCode;
+    }
+
+    /// <summary>
+    /// Ends a service with SIGTERM, killing it if it is still running 10 s later.
+    /// </summary>
+    public static void Terminate(Process service)
+    {
+        Process.Start("kill", ["-TERM", service.Id.ToString()]).WaitForExit();
+        if (!service.WaitForExit(10000))
+        {
+            service.Kill(true);
+        }
+    }
+
     public string ReadLog(string name)
     {
         return File.ReadAllText(Path.Combine(ConfigFolder, "Evsatix", "Logs", name + ".log"));

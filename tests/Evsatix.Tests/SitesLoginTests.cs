@@ -28,14 +28,10 @@ public class SitesLoginTests
     {
         using var runner = new ProgramRunner();
         await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
-        var driver = new VpnDriverStandIn();
+        using var driver = new VpnDriverStandIn();
         var printed = driver.Printed;
-        var name = "i8-" + Guid.NewGuid().ToString("N");
-        using var client = runner.Start(new Dictionary<string, string> { ["HOME"] = runner.ConfigFolder }, "client", "-u", name);
-        try
+        runner.RunClient("i8-", ui =>
         {
-            using var ui = new UiConnection("evsatix.ui." + name);
-            ui.Call("ready");
             JsonNode State()
             {
                 ui.Call("getEntitlements", [""]);
@@ -72,17 +68,6 @@ public class SitesLoginTests
 
             ui.Call("logout", [""]);
             Wait.Until(() => printed.Contains("undeploy"), "the undeploy");
-            ui.Send("quit");
-            Assert.True(client.WaitForExit(20000));
-        }
-        finally
-        {
-            if (!client.HasExited)
-            {
-                client.Kill(true);
-            }
-
-            driver.Dispose();
-        }
+        });
     }
 }
