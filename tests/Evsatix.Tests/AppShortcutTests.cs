@@ -8,22 +8,11 @@ namespace Evsatix.Tests;
 /// </summary>
 public class AppShortcutTests
 {
-    private static object Data => new
-    {
-        apiVersions = new[] { 1 },
-        identityProviders = new object[] { new { id = "11111111-1111-1111-1111-111111111111", name = "local", type = "credentials" } },
-        users = new object[] { new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office" } } },
-        sites = new object[]
-        {
-            new { name = "office", id = "44444444-4444-4444-4444-444444444444", gateways = new[] { new { name = "office-gw1", host = "127.0.0.1", vpnProtocol = "dtls", weight = 100 } } },
-        },
-    };
-
     [Fact]
     public async Task AGatewaysAppTriggeredFromTheUiIsOpenedAsAWeblink()
     {
         using var runner = new ProgramRunner();
-        await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
+        await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), ControllerStandIn.BobAtTheOffice);
         using var driver = new VpnDriverStandIn();
         var printed = driver.Printed;
         runner.RunClient("r3a-", ui =>

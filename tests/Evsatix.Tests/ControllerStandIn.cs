@@ -90,6 +90,20 @@ public sealed partial class ControllerStandIn : IAsyncDisposable
         },
     };
 
+    /// <summary>
+    /// One user, bob (local credentials), entitled to one site, office, with one gateway.
+    /// </summary>
+    public static object BobAtTheOffice => new
+    {
+        apiVersions = new[] { 1 },
+        identityProviders = new object[] { new { id = "11111111-1111-1111-1111-111111111111", name = "local", type = "credentials" } },
+        users = new object[] { new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office" } } },
+        sites = new object[]
+        {
+            new { name = "office", id = "44444444-4444-4444-4444-444444444444", gateways = new[] { new { name = "office-gw1", host = "127.0.0.1", vpnProtocol = "dtls", weight = 100 } } },
+        },
+    };
+
     public async ValueTask DisposeAsync()
     {
         if (!_process.HasExited)

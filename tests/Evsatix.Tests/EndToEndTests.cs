@@ -15,23 +15,12 @@ namespace Evsatix.Tests;
 /// </summary>
 public class HeadlessEndToEndTests
 {
-    private static object Data => new
-    {
-        apiVersions = new[] { 1 },
-        identityProviders = new object[] { new { id = "11111111-1111-1111-1111-111111111111", name = "local", type = "credentials" } },
-        users = new object[] { new { username = "bob", password = "bob-password", provider = "local", sites = new[] { "office" } } },
-        sites = new object[]
-        {
-            new { name = "office", id = "44444444-4444-4444-4444-444444444444", gateways = new[] { new { name = "office-gw1", host = "127.0.0.1", vpnProtocol = "dtls", weight = 100 } } },
-        },
-    };
-
     [Fact]
     public async Task TheConfiguredServiceSignsInConnectsItsSitesAndResetLogsOut()
     {
         using var runner = new ProgramRunner();
         var environment = new Dictionary<string, string> { ["TMPDIR"] = runner.ConfigFolder };
-        await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), Data);
+        await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), ControllerStandIn.BobAtTheOffice);
         var driver = new VpnDriverStandIn(runner.ConfigFolder);
         var printed = driver.Printed;
         using var service = runner.Start(environment, "headless");
