@@ -7,8 +7,6 @@ namespace Evsatix.Tests;
 /// </summary>
 public class ClientTests
 {
-    private const string SettingsSection = "Torlavio.Stratus.WindowsClient.Properties.Application";
-
     private static (string Output, int ExitCode) RunUntilQuit(ProgramRunner runner, Action<UiConnection> session,
         params string[] args)
     {
@@ -32,23 +30,6 @@ public class ClientTests
 
         return (output.Result, client.ExitCode);
     }
-
-    private static string UserConfig(params (string Name, string Value)[] settings) =>
-        $"""
-         <?xml version="1.0" encoding="utf-8"?>
-         <configuration>
-           <configSections>
-             <sectionGroup name="userSettings" type="System.Configuration.UserSettingsGroup, System.Configuration.ConfigurationManager">
-               <section name="{SettingsSection}" type="System.Configuration.ClientSettingsSection, System.Configuration.ConfigurationManager" allowExeDefinition="MachineToLocalUser" requirePermission="false" />
-             </sectionGroup>
-           </configSections>
-           <userSettings>
-             <{SettingsSection}>
-               {string.Join(Environment.NewLine, settings.Select(s => $"<setting name=\"{s.Name}\" serializeAs=\"String\">{Environment.NewLine}<value>{s.Value}</value>{Environment.NewLine}</setting>"))}
-             </{SettingsSection}>
-           </userSettings>
-         </configuration>
-         """;
 
     [Fact]
     public void ReadyPushesTheStateAndQuitEndsTheProgram()
@@ -80,7 +61,7 @@ public class ClientTests
         using var runner = new ProgramRunner();
         var oldFolder = Path.Combine(runner.ConfigFolder, "Evsatix", "Evsatix_SDP_Service_Url_old");
         Directory.CreateDirectory(Path.Combine(oldFolder, "0.9.0.0"));
-        File.WriteAllText(Path.Combine(oldFolder, "0.9.0.0", "user.config"), UserConfig(("AutoSaml", "True"), ("PinCaching", "True")));
+        File.WriteAllText(Path.Combine(oldFolder, "0.9.0.0", "user.config"), ProgramRunner.UserConfig(("AutoSaml", "True"), ("PinCaching", "True")));
 
         RunUntilQuit(runner, ui =>
         {
@@ -101,7 +82,7 @@ public class ClientTests
         // A first start writes the settings file of this version; its saved level is then raised.
         RunUntilQuit(runner, _ => { });
         var configFile = Directory.GetFiles(Path.Combine(runner.ConfigFolder, "Evsatix"), "user.config", SearchOption.AllDirectories).Single();
-        File.WriteAllText(configFile, UserConfig(("UpgradeRequired", "False"), ("LastMigration", "1"), ("LogLevel", "Debug")));
+        File.WriteAllText(configFile, ProgramRunner.UserConfig(("UpgradeRequired", "False"), ("LastMigration", "1"), ("LogLevel", "Debug")));
 
         var (output, _) = RunUntilQuit(runner, ui => ui.Call("ready"), "-c", "-l", "info");
         Assert.Contains("[Debug]", output);

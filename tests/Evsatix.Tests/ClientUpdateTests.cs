@@ -28,7 +28,6 @@ namespace Evsatix.Tests;
 /// </summary>
 public class ClientUpdateTests
 {
-    private const string SettingsSection = "Torlavio.Stratus.WindowsClient.Properties.Application";
     private const string Arp = @"HKLM\Software\Microsoft\Windows\CurrentVersion\Uninstall\Evsatix\";
 
     [Fact]
@@ -47,7 +46,7 @@ public class ClientUpdateTests
         var installer = Path.Combine(runner.ConfigFolder, "EvsatixSetup.exe");
         File.WriteAllText(installer, "not a signed installer");
         var configFile = Directory.GetFiles(Path.Combine(runner.ConfigFolder, "Evsatix"), "user.config", SearchOption.AllDirectories).Single();
-        File.WriteAllText(configFile, UserConfig(("UpgradeRequired", "False"), ("LastMigration", "1"),
+        File.WriteAllText(configFile, ProgramRunner.UserConfig(("UpgradeRequired", "False"), ("LastMigration", "1"),
             ("HasPendingVersionUpdate", "True"), ("UpdateExecutableName", installer)));
 
         using var service = runner.Start(environment, "updater", "-l", "debug");
@@ -296,23 +295,6 @@ public class ClientUpdateTests
 
         return Process.Start(startInfo)!;
     }
-
-    private static string UserConfig(params (string Name, string Value)[] settings) =>
-        $"""
-         <?xml version="1.0" encoding="utf-8"?>
-         <configuration>
-           <configSections>
-             <sectionGroup name="userSettings" type="System.Configuration.UserSettingsGroup, System.Configuration.ConfigurationManager">
-               <section name="{SettingsSection}" type="System.Configuration.ClientSettingsSection, System.Configuration.ConfigurationManager" allowExeDefinition="MachineToLocalUser" requirePermission="false" />
-             </sectionGroup>
-           </configSections>
-           <userSettings>
-             <{SettingsSection}>
-               {string.Join(Environment.NewLine, settings.Select(s => $"<setting name=\"{s.Name}\" serializeAs=\"String\">{Environment.NewLine}<value>{s.Value}</value>{Environment.NewLine}</setting>"))}
-             </{SettingsSection}>
-           </userSettings>
-         </configuration>
-         """;
 
     /// <summary>
     /// The update logic with the desktop client's hooks in the test's hands.

@@ -8,6 +8,8 @@ namespace Evsatix.Tests;
 /// </summary>
 public sealed class ProgramRunner : IDisposable
 {
+    private const string SettingsSection = "Torlavio.Stratus.WindowsClient.Properties.Application";
+
     public string ConfigFolder { get; } = Directory.CreateTempSubdirectory("evsatix-test-").FullName;
 
     public (int ExitCode, string Output) Run(IDictionary<string, string>? environment, params string[] args)
@@ -102,6 +104,26 @@ public sealed class ProgramRunner : IDisposable
             service.Kill(true);
         }
     }
+
+    /// <summary>
+    /// A user.config of the program's settings with these values.
+    /// </summary>
+    public static string UserConfig(params (string Name, string Value)[] settings) =>
+        $"""
+         <?xml version="1.0" encoding="utf-8"?>
+         <configuration>
+           <configSections>
+             <sectionGroup name="userSettings" type="System.Configuration.UserSettingsGroup, System.Configuration.ConfigurationManager">
+               <section name="{SettingsSection}" type="System.Configuration.ClientSettingsSection, System.Configuration.ConfigurationManager" allowExeDefinition="MachineToLocalUser" requirePermission="false" />
+             </sectionGroup>
+           </configSections>
+           <userSettings>
+             <{SettingsSection}>
+               {string.Join(Environment.NewLine, settings.Select(s => $"<setting name=\"{s.Name}\" serializeAs=\"String\">{Environment.NewLine}<value>{s.Value}</value>{Environment.NewLine}</setting>"))}
+             </{SettingsSection}>
+           </userSettings>
+         </configuration>
+         """;
 
     public string ReadLog(string name)
     {
