@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace Evsatix.Tests;
 
 /// <summary>
@@ -17,26 +15,20 @@ public class AppShortcutTests
         var printed = driver.Printed;
         runner.RunClient("r3a-", ui =>
         {
-            JsonNode State()
-            {
-                ui.Call("getEntitlements", [""]);
-                return ui.LastNotification("currentState")!["params"]!;
-            }
-
             ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
-            Wait.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            Wait.Until(() => ui.State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
             Wait.Until(() => printed.Any(line => line.StartsWith("session office granted")), "the gateway's session");
 
             driver.Send("notify office app-update {\"apps\":{\"wiki\":{\"url\":\"https://wiki.office.example/\"}}}");
-            Wait.Until(() => State()["appShortcuts"]?["apps"]?.AsArray().Count == 1, "the app in the state");
+            Wait.Until(() => ui.State()["appShortcuts"]?["apps"]?.AsArray().Count == 1, "the app in the state");
             Assert.Equal("No app 'mail'.", ui.Call("appTriggered", ["mail"])["result"]!["error"]!.GetValue<string>());
 
             Assert.Null(ui.Call("appTriggered", ["wiki"])["result"]!["error"]);
-            Wait.Until(() => State()["appShortcuts"]!["launched"]!.AsArray().Count == 1, "the launch");
+            Wait.Until(() => ui.State()["appShortcuts"]!["launched"]!.AsArray().Count == 1, "the launch");
             Assert.Equal("https://wiki.office.example/", ui.LastNotification("weblink")!["params"]!["url"]!.GetValue<string>());
             Assert.Equal("""[{"uri":"https://wiki.office.example/","source":"office","succeeded":true}]""",
-                State()["appShortcuts"]!["launched"]!.ToJsonString());
+                ui.State()["appShortcuts"]!["launched"]!.ToJsonString());
             // Launched, it is no longer triggered: there is nothing to cancel.
             Assert.NotNull(ui.Call("appCancelled", [])["result"]!["error"]);
         });

@@ -121,16 +121,10 @@ public class ProxyClientEndToEndTests
         {
             using var ui = new UiConnection("evsatix.ui." + name);
             ui.Call("ready");
-            JsonNode State()
-            {
-                ui.Call("getEntitlements", [""]);
-                return ui.LastNotification("currentState")!["params"]!;
-            }
-
             ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
-            Wait.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            Wait.Until(() => ui.State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
-            Wait.Until(() => State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "the site up");
+            Wait.Until(() => ui.State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "the site up");
             Assert.Contains("CN=bob", gateway.Clients.Single());
 
             Wait.Until(() => PacUrl()?.Contains("/sdp_proxy_pac_") == true, "the PAC URL in the registry");
@@ -153,7 +147,7 @@ public class ProxyClientEndToEndTests
             Wait.Until(() => PacUrl() == null, "the proxy settings restored");
 
             // So does quitting while logged in, before the process ends.
-            Wait.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login again");
+            Wait.Until(() => ui.State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login again");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
             Wait.Until(() => PacUrl() != null, "the PAC URL again");
             ui.Send("quit");

@@ -48,8 +48,7 @@ public class LoginTests
         var deadline = DateTime.UtcNow.AddSeconds(20);
         while (true)
         {
-            ui.Call("getEntitlements", [""]);
-            var state = ui.LastNotification("currentState")!["params"]!;
+            var state = ui.State();
             if (condition(state))
             {
                 return state;

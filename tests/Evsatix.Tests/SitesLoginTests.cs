@@ -32,18 +32,12 @@ public class SitesLoginTests
         var printed = driver.Printed;
         runner.RunClient("i8-", ui =>
         {
-            JsonNode State()
-            {
-                ui.Call("getEntitlements", [""]);
-                return ui.LastNotification("currentState")!["params"]!;
-            }
-
-            JsonNode? Pending(string id) => State()["pendingActions"]!.AsArray().FirstOrDefault(a => a!["id"]?.GetValue<string>() == id);
+            JsonNode? Pending(string id) => ui.State()["pendingActions"]!.AsArray().FirstOrDefault(a => a!["id"]?.GetValue<string>() == id);
 
             ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
-            Wait.Until(() => State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            Wait.Until(() => ui.State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
-            Wait.Until(() => State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "both sites connected");
+            Wait.Until(() => ui.State()["connectionStatus"]!.GetValue<string>() == "ConnectedAll", "both sites connected");
             Wait.Until(() => printed.Count(line => line.StartsWith("session ")) == 2, "both gateways' sessions");
 
             // A message, shown and answered.

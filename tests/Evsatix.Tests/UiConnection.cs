@@ -69,6 +69,15 @@ public sealed class UiConnection : IDisposable
         _writer.WriteLine(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = ++_id, ["method"] = method }.ToJsonString());
     }
 
+    /// <summary>
+    /// The client's current state, as a call that sends it asks for it.
+    /// </summary>
+    public JsonNode State()
+    {
+        Call("getEntitlements", [""]);
+        return LastNotification("currentState")!["params"]!;
+    }
+
     public JsonNode? LastNotification(string method) => Received.LastOrDefault(m => m["method"]?.GetValue<string>() == method);
 
     public void Dispose()
