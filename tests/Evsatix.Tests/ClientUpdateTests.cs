@@ -252,7 +252,7 @@ public class ClientUpdateTests
     private static void RunClient(ProgramRunner runner, IDictionary<string, string> environment, Action<UiConnection> session)
     {
         var name = Guid.NewGuid().ToString("N")[..8];
-        using var client = StartInOwnSession(runner, environment, "client", "-u", name);
+        using var client = runner.StartInOwnSession(environment, "client", "-u", name);
         try
         {
             using (var ui = new UiConnection(Path.Combine(environment["TMPDIR"], "CoreFxPipe_evsatix.ui." + name)))
@@ -270,30 +270,6 @@ public class ClientUpdateTests
                 client.Kill(true);
             }
         }
-    }
-
-    /// <summary>
-    /// As the runner starts the program, but in a session of its own: the client's single-instance
-    /// lock is kept per session, apart from the clients of other tests.
-    /// </summary>
-    private static Process StartInOwnSession(ProgramRunner runner, IDictionary<string, string> environment, params string[] args)
-    {
-        var startInfo = new ProcessStartInfo("setsid", [Path.Combine(AppContext.BaseDirectory, "Evsatix"), .. args])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            RedirectStandardInput = true,
-        };
-        startInfo.Environment["XDG_CONFIG_HOME"] = runner.ConfigFolder;
-        startInfo.Environment["XDG_DATA_HOME"] = Path.Combine(runner.ConfigFolder, "data");
-        startInfo.Environment.Remove("DISPLAY");
-        startInfo.Environment.Remove("WAYLAND_DISPLAY");
-        foreach (var (key, value) in environment)
-        {
-            startInfo.Environment[key] = value;
-        }
-
-        return Process.Start(startInfo)!;
     }
 
     /// <summary>

@@ -93,12 +93,9 @@ public class ProxyClientEndToEndTests
         using var gateway = new GatewayServer(ca, "localhost", gatewayPort, []);
         gateway.Start();
         using var web = new WebServer();
-        var program = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-            "001_StratusWindowsClient", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))) + "-proxy",
-            "net10.0", "Evsatix"));
         var registry = Path.Combine(runner.ConfigFolder, "registry");
         var name = "r3b-" + Guid.NewGuid().ToString("N");
-        var startInfo = new ProcessStartInfo(program, ["client", "-u", name])
+        var startInfo = new ProcessStartInfo(ProgramRunner.ProxyProgram, ["client", "-u", name])
         {
             RedirectStandardOutput = true,
             Environment =

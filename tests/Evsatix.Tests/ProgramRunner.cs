@@ -25,9 +25,26 @@ public sealed class ProgramRunner : IDisposable
     /// <summary>
     /// Starts the program and leaves it running; the caller ends it.
     /// </summary>
-    public Process Start(IDictionary<string, string>? environment, params string[] args)
+    public Process Start(IDictionary<string, string>? environment, params string[] args) =>
+        StartProcess(Path.Combine(AppContext.BaseDirectory, "Evsatix"), args, environment);
+
+    /// <summary>
+    /// As Start, but in a session of its own: the client's single-instance lock is kept per
+    /// session, apart from the clients of other tests.
+    /// </summary>
+    public Process StartInOwnSession(IDictionary<string, string> environment, params string[] args) =>
+        StartProcess("setsid", [Path.Combine(AppContext.BaseDirectory, "Evsatix"), .. args], environment);
+
+    /// <summary>
+    /// The proxy-client build of the program, beside this build's.
+    /// </summary>
+    public static string ProxyProgram => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+        "001_StratusWindowsClient", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))) + "-proxy",
+        "net10.0", "Evsatix"));
+
+    private Process StartProcess(string fileName, string[] args, IDictionary<string, string>? environment)
     {
-        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Evsatix"))
+        var startInfo = new ProcessStartInfo(fileName)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,

@@ -29,12 +29,9 @@ public class ProxyClientTests
     [Fact]
     public void TheProxyClientBuildRunsTheClientVerbAsTheProxyApplication()
     {
-        var program = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-            "001_StratusWindowsClient", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))) + "-proxy",
-            "net10.0", "Evsatix"));
         using var runner = new ProgramRunner();
         var name = Guid.NewGuid().ToString("N");
-        var startInfo = new System.Diagnostics.ProcessStartInfo(program, ["client", "-u", name])
+        var startInfo = new System.Diagnostics.ProcessStartInfo(ProgramRunner.ProxyProgram, ["client", "-u", name])
         {
             RedirectStandardOutput = true,
             Environment =
