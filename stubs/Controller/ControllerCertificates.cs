@@ -107,13 +107,13 @@ public sealed class ControllerCertificates
     }
 
     /// <summary>
-    /// True for a certificate (base64 DER) this CA issued, whose key signed it when a signature
-    /// (base64, SHA-512 RSA) is given; the common name is the user it names.
+    /// True for a certificate (base64 DER) this CA issued, whose key signed it (base64, SHA-512
+    /// RSA); the common name is the user it names.
     /// </summary>
     public bool IsIssuedByCa(string? certificateDer, string? signature, out string? commonName)
     {
         commonName = null;
-        if (string.IsNullOrEmpty(certificateDer))
+        if (string.IsNullOrEmpty(certificateDer) || string.IsNullOrEmpty(signature))
         {
             return false;
         }
@@ -128,14 +128,11 @@ public sealed class ControllerCertificates
             return false;
         }
 
-        if (!string.IsNullOrEmpty(signature))
+        using var key = certificate.GetRSAPublicKey();
+        if (key == null || !key.VerifyData(certificate.RawData, Convert.FromBase64String(signature), HashAlgorithmName.SHA512,
+                RSASignaturePadding.Pkcs1))
         {
-            using var key = certificate.GetRSAPublicKey();
-            if (key == null || !key.VerifyData(certificate.RawData, Convert.FromBase64String(signature), HashAlgorithmName.SHA512,
-                    RSASignaturePadding.Pkcs1))
-            {
-                return false;
-            }
+            return false;
         }
 
         commonName = certificate.GetNameInfo(X509NameType.SimpleName, false);

@@ -200,25 +200,57 @@ public class LoginTests
     {
         using var runner = new ProgramRunner();
         await using var controller = await StartControllerAsync(runner);
-        // The stand-in wrote the user's certificate; it goes into the user's personal store as
-        // .NET keeps it on Linux, under the HOME the client gets.
-        var pkcs12 = File.ReadAllBytes(Path.Combine(controller.StateFolder, "frank.pfx"));
-        using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(pkcs12, null);
-        var store = Path.Combine(runner.ConfigFolder, ".dotnet", "corefx", "cryptography", "x509stores", "my");
-        Directory.CreateDirectory(store);
-        File.WriteAllBytes(Path.Combine(store, certificate.Thumbprint + ".pfx"), pkcs12);
+        var thumbprint = StoreUserCertificate(runner, controller);
 
         RunClient(runner, ui =>
         {
             AddProfile(ui, controller, "smartcard");
             var state = WaitForState(ui, s => Action(s, "certificateLogin")?["certificates"]?.AsArray().Count > 0, "the certificate login");
-            var thumbprint = Action(state, "certificateLogin")!["certificates"]![0]!["id"]!.GetValue<string>();
-            Assert.Equal(certificate.Thumbprint, thumbprint);
+            Assert.Equal(thumbprint, Action(state, "certificateLogin")!["certificates"]![0]!["id"]!.GetValue<string>());
 
             Assert.NotNull(ui.Call("loginCertificate", ["no-such-thumbprint"])["result"]!["error"]);
             ui.Call("loginCertificate", [thumbprint]);
             Assert.Equal(["lab"], Sites(WaitForState(ui, LoggedIn, "the certificate login")));
         });
+    }
+
+    [Fact]
+    public async Task ACertificateOnASmartCardAsksForItsPinAndRefusesAWrongOne()
+    {
+        using var runner = new ProgramRunner();
+        await using var controller = await StartControllerAsync(runner);
+        var thumbprint = StoreUserCertificate(runner, controller);
+        var card = Directory.CreateDirectory(Path.Combine(runner.ConfigFolder, "EvsatixHost", "smartcard")).FullName;
+        File.WriteAllText(Path.Combine(card, thumbprint + ".pin"), "2468");
+
+        RunClient(runner, ui =>
+        {
+            AddProfile(ui, controller, "smartcard");
+            WaitForState(ui, s => Action(s, "certificateLogin")?["certificates"]?.AsArray().Count > 0, "the certificate login");
+            ui.Call("loginCertificate", [thumbprint]);
+            WaitForState(ui, s => Action(s, "certificateLogin")?["showPinUi"]?.GetValue<bool>() == true, "the PIN entry");
+
+            ui.Call("loginCertificatePin", ["1357"]);
+            var refused = WaitForState(ui, s => ActionError(s, "certificateLogin") != null, "the refused PIN");
+            Assert.True(Action(refused, "certificateLogin")!["showPinUi"]!.GetValue<bool>());
+
+            ui.Call("loginCertificatePin", ["2468"]);
+            Assert.Equal(["lab"], Sites(WaitForState(ui, LoggedIn, "the smart-card login")));
+        });
+    }
+
+    /// <summary>
+    /// The stand-in wrote the user's certificate; it goes into the user's personal store as .NET
+    /// keeps it on Linux, under the HOME the client gets.
+    /// </summary>
+    private static string StoreUserCertificate(ProgramRunner runner, ControllerStandIn controller)
+    {
+        var pkcs12 = File.ReadAllBytes(Path.Combine(controller.StateFolder, "frank.pfx"));
+        using var certificate = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(pkcs12, null);
+        var store = Path.Combine(runner.ConfigFolder, ".dotnet", "corefx", "cryptography", "x509stores", "my");
+        Directory.CreateDirectory(store);
+        File.WriteAllBytes(Path.Combine(store, certificate.Thumbprint + ".pfx"), pkcs12);
+        return certificate.Thumbprint;
     }
 
     private static JsonNode WaitForNotification(UiConnection ui, string method)

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
@@ -12,8 +13,8 @@ namespace Shared.Client.Logic.Components.Login.Handler;
 
 /// <summary>
 /// Login with one of the user's certificates. The certificate's key signs the certificate for the
-/// controller; a key that needs a PIN asks the user for it first (and the PIN may be cached), and
-/// a cancelled PIN goes back to the choice of certificate.
+/// controller; a key that needs a PIN asks the user for it first (and the PIN may be cached), a
+/// refused PIN is asked again, and a cancelled PIN goes back to the choice of certificate.
 /// </summary>
 public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLoginAction>
 {
@@ -93,9 +94,34 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
 
         byte[]? signature;
         var pin = action.Pin ?? (action.UsePinCaching ? certificate.Signer.FetchCertificatePin(certificate.Id) : null);
+        if (pin == null && certificate.Signer.GetSmartCardProperties(certificate).PinRequired)
+        {
+            action.ShowPinUi = true;
+            await RequestNewInputAsync(action).ConfigureAwait(false);
+            return;
+        }
+
         if (pin != null)
         {
-            signature = certificate.Signer.SignSecureCertificateDataUsingPin(certificate, der, pin);
+            try
+            {
+                signature = certificate.Signer.SignSecureCertificateDataUsingPin(certificate, der, pin);
+            }
+            catch (CryptographicException e)
+            {
+                Log.Info($"The certificate's key refused the PIN: {e.Message}");
+                certificate.Signer.RemoveCertificatePin(certificate.Id!);
+                action.ErrorMessage = new ErrorMessage(DisplayMessages.CertificateFailed);
+                action.Pin = null;
+                action.ShowPinUi = true;
+                await RequestNewInputAsync(action).ConfigureAwait(false);
+                return;
+            }
+
+            if (action.UsePinCaching)
+            {
+                certificate.Signer.StoreCertificatePin(certificate.Id!, pin);
+            }
         }
         else
         {
