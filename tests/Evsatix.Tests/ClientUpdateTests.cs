@@ -34,12 +34,8 @@ public class ClientUpdateTests
     public void APendingUpdateGoesToTheUpdateServiceAtStartAndOnTheUisAnswerWhichRefusesItUnsigned()
     {
         using var runner = new ProgramRunner();
-        // Pipes and the single-instance lock of these processes live in a folder of this test's own.
-        var tmp = Directory.CreateDirectory(Path.Combine(runner.ConfigFolder, "t")).FullName;
-        var environment = new Dictionary<string, string> { ["TMPDIR"] = tmp };
-        var registry = Directory.CreateDirectory(Path.Combine(runner.ConfigFolder, "EvsatixHost", "registry")).FullName;
-        File.WriteAllText(Path.Combine(registry, "LocalMachine.json"),
-            JsonSerializer.Serialize(new Dictionary<string, Dictionary<string, string>> { [""] = new() { [Arp] = "installed", [Arp + "AutoUpdateEnabled"] = "1" } }));
+        var environment = AutoUpdateEnabled(runner);
+        var tmp = environment["TMPDIR"];
 
         // A first start writes the settings file; then a downloaded installer is left pending.
         RunClient(runner, environment, ui => ui.Call("ready"));
@@ -78,6 +74,31 @@ public class ClientUpdateTests
         Assert.Equal(2, CountOf(updaterLog, $"Verifying certificate of '{Path.Combine(tmp, "Evsatix")}"));
         Assert.Equal(2, CountOf(updaterLog, "Certificate could not be verified"));
         Assert.Equal(2, CountOf(runner.ReadLog("log"), "Update service could not start the installer"));
+    }
+
+    [Fact]
+    public async Task AVersionTheControllerOffersIsDownloadedAtLoginAndRefusedUnsigned()
+    {
+        using var runner = new ProgramRunner();
+        var environment = AutoUpdateEnabled(runner);
+        var controllerFolder = Directory.CreateDirectory(Path.Combine(runner.ConfigFolder, "controller")).FullName;
+        File.WriteAllText(Path.Combine(controllerFolder, "EvsatixSetup-99.exe"), "not a signed installer");
+        var data = JsonSerializer.SerializeToNode(ControllerStandIn.BobAtTheOffice)!;
+        data["clientUpdate"] = new JsonObject { ["version"] = "99.0.0.0", ["installer"] = "EvsatixSetup-99.exe" };
+        await using var controller = await ControllerStandIn.StartAsync(controllerFolder, data);
+
+        RunClient(runner, environment, ui =>
+        {
+            ui.Call("setProvidedUrl", [controller.ProfileUrl("local")]);
+            Wait.Until(() => ui.State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login");
+            ui.Call("loginCredentials", ["bob", "bob-password"]);
+            Wait.Until(() => runner.ReadLog("log").Contains("could not be verified"), "the check of the download");
+
+            var state = ui.State();
+            Assert.DoesNotContain(state["pendingActions"]!.AsArray(), a => a!["type"]!.GetValue<string>() == "clientNewUpdate");
+            Assert.False(state["hasPendingVersionUpdate"]!.GetValue<bool>());
+        });
+        Assert.Equal("not a signed installer", File.ReadAllText(Path.Combine(environment["TMPDIR"], "Evsatix", "EvsatixSetup-99.exe")));
     }
 
     [Fact]
@@ -248,6 +269,18 @@ public class ClientUpdateTests
     private static void WaitFor(Func<bool> condition) => WaitForAsync(condition).GetAwaiter().GetResult();
 
     private static int CountOf(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;
+
+    /// <summary>
+    /// The client with auto-update on (as the installer sets it), its pipes, single-instance lock
+    /// and downloads in a temporary folder of the test's own.
+    /// </summary>
+    private static Dictionary<string, string> AutoUpdateEnabled(ProgramRunner runner)
+    {
+        var registry = Directory.CreateDirectory(Path.Combine(runner.ConfigFolder, "EvsatixHost", "registry")).FullName;
+        File.WriteAllText(Path.Combine(registry, "LocalMachine.json"),
+            JsonSerializer.Serialize(new Dictionary<string, Dictionary<string, string>> { [""] = new() { [Arp] = "installed", [Arp + "AutoUpdateEnabled"] = "1" } }));
+        return new Dictionary<string, string> { ["TMPDIR"] = Directory.CreateDirectory(Path.Combine(runner.ConfigFolder, "t")).FullName };
+    }
 
     private static void RunClient(ProgramRunner runner, IDictionary<string, string> environment, Action<UiConnection> session)
     {
