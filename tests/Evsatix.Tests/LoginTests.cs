@@ -215,7 +215,7 @@ public class LoginTests
     }
 
     [Fact]
-    public async Task ACertificateOnASmartCardAsksForItsPinAndRefusesAWrongOne()
+    public async Task ACertificateOnASmartCardAsksForItsPinRefusesAWrongOneAndGoesBackWhenCancelled()
     {
         using var runner = new ProgramRunner();
         await using var controller = await StartControllerAsync(runner);
@@ -233,6 +233,11 @@ public class LoginTests
             ui.Call("loginCertificatePin", ["1357"]);
             var refused = WaitForState(ui, s => ActionError(s, "certificateLogin") != null, "the refused PIN");
             Assert.True(Action(refused, "certificateLogin")!["showPinUi"]!.GetValue<bool>());
+            // A cancelled PIN goes back to the choice of certificate, which asks for it again.
+            ui.Call("loginCertificatePinCancel");
+            WaitForState(ui, s => Action(s, "certificateLogin")?["showPinUi"]?.GetValue<bool>() == false, "the choice of certificate");
+            ui.Call("loginCertificate", [thumbprint]);
+            WaitForState(ui, s => Action(s, "certificateLogin")?["showPinUi"]?.GetValue<bool>() == true, "the PIN entry again");
 
             ui.Call("loginCertificatePin", ["2468"]);
             Assert.Equal(["lab"], Sites(WaitForState(ui, LoggedIn, "the smart-card login")));
