@@ -136,7 +136,7 @@ public class RemedyHandler : UserActionLifeCycleHandler
 
     /// <summary>
     /// Random data signed with the certificate's key (with the PIN when one is given); null when
-    /// the key does not sign.
+    /// the key does not sign or refuses the PIN.
     /// </summary>
     private static SignedData? Sign(SecureCertificate certificate, string? pin)
     {
@@ -154,7 +154,15 @@ public class RemedyHandler : UserActionLifeCycleHandler
                 securePin.AppendChar(c);
             }
 
-            signature = certificate.Signer.SignSecureCertificateDataUsingPin(certificate, data, securePin);
+            try
+            {
+                signature = certificate.Signer.SignSecureCertificateDataUsingPin(certificate, data, securePin);
+            }
+            catch (CryptographicException e)
+            {
+                Log.Info($"The certificate's key refused the PIN: {e.Message}");
+                return null;
+            }
         }
 
         var der = certificate.Signer.FetchSecureCertificateDer(certificate);
