@@ -11,8 +11,16 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 /// </summary>
 public class RespondMfaContractLogic : EmpowerContractLogic<RespondMfaContract>
 {
-    public RespondMfaContractLogic(RespondMfaContract contract) : base(contract)
+    private readonly string _noActionError;
+
+    public RespondMfaContractLogic(RespondMfaContract contract) : this(contract, "No second factor is waiting for an answer.")
     {
+    }
+
+    /// <param name="noActionError">The error when no second factor waits for this answer.</param>
+    protected RespondMfaContractLogic(RespondMfaContract contract, string noActionError) : base(contract)
+    {
+        _noActionError = noActionError;
     }
 
     protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
@@ -27,7 +35,7 @@ public class RespondMfaContractLogic : EmpowerContractLogic<RespondMfaContract>
                 renewal.Pin = contract.Pin ?? "";
                 break;
             default:
-                return EmpowerJsonRpcResult.CreateError("No second factor is waiting for an answer.");
+                return EmpowerJsonRpcResult.CreateError(_noActionError);
         }
 
         action!.Processing = true;

@@ -1,37 +1,14 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
-using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
-using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.Ui.Interfaces;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 /// <summary>
 /// Answers a second-factor user action with the FIDO2 PIN.
 /// </summary>
-public class RespondMfaFido2PinContractLogic : EmpowerContractLogic<RespondMfaContract>
+public class RespondMfaFido2PinContractLogic : RespondMfaContractLogic
 {
-    public RespondMfaFido2PinContractLogic(RespondMfaContract contract) : base(contract)
+    public RespondMfaFido2PinContractLogic(RespondMfaContract contract)
+        : base(contract, "No second factor is waiting for a security key.")
     {
-    }
-
-    protected override async Task<EmpowerJsonRpcResult> ProcessAsync(RespondMfaContract contract, ILoginAction? loginAction, StatusProvider statusProvider, IActionCenterSession? actionCenter)
-    {
-        var action = actionCenter?.GetUserActionFromId(contract.Id!);
-        switch (action)
-        {
-            case RemedyOtpAction remedy:
-                remedy.Pin = contract.Pin ?? "";
-                break;
-            case RenewalMfaAction renewal:
-                renewal.Pin = contract.Pin ?? "";
-                break;
-            default:
-                return EmpowerJsonRpcResult.CreateError("No second factor is waiting for a security key.");
-        }
-
-        action.Processing = true;
-        await actionCenter!.ProcessUserActionAsync(action).ConfigureAwait(false);
-        return EmpowerJsonRpcResult.CreateResult(true);
     }
 }
