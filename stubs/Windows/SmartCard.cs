@@ -151,21 +151,25 @@ namespace System.Security.Cryptography
     }
 }
 
-/// <summary>
-/// RSACertificateExtensions.GetRSAPrivateKey as Windows answers it, with the key as an RSACng. The
-/// framework's class of that name is public too, so a class under its name would make the call
-/// ambiguous; the global namespace is searched before the program's imported namespaces.
-/// </summary>
-internal static class CngCertificateExtensions
+namespace Stratus.WindowsClient
 {
-    private static readonly MethodInfo PlatformGetRSAPrivateKey = typeof(X509Certificate2).Assembly
-        .GetType("System.Security.Cryptography.X509Certificates.RSACertificateExtensions")!
-        .GetMethod(nameof(GetRSAPrivateKey), [typeof(X509Certificate2)])!;
-
-    public static RSA? GetRSAPrivateKey(this X509Certificate2 certificate)
+    /// <summary>
+    /// RSACertificateExtensions.GetRSAPrivateKey as Windows answers it, with the key as an RSACng.
+    /// The framework's class of that name is public too, so a class under its name would make the
+    /// call ambiguous; in namespace Stratus.WindowsClient the program's calls find it first, as
+    /// they find the file access extensions.
+    /// </summary>
+    public static class CngCertificateExtensions
     {
-        return PlatformGetRSAPrivateKey.Invoke(null, [certificate]) is RSA key
-            ? new RSACng(new CngKey(key, CngKey.CardPin(certificate.Thumbprint)))
-            : null;
+        private static readonly MethodInfo PlatformGetRSAPrivateKey = typeof(X509Certificate2).Assembly
+            .GetType("System.Security.Cryptography.X509Certificates.RSACertificateExtensions")!
+            .GetMethod(nameof(GetRSAPrivateKey), [typeof(X509Certificate2)])!;
+
+        public static RSA? GetRSAPrivateKey(this X509Certificate2 certificate)
+        {
+            return PlatformGetRSAPrivateKey.Invoke(null, [certificate]) is RSA key
+                ? new RSACng(new CngKey(key, CngKey.CardPin(certificate.Thumbprint)))
+                : null;
+        }
     }
 }
