@@ -118,7 +118,8 @@ public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLog
                 return;
             }
 
-            if (action.UsePinCaching)
+            // A PIN that came from the cache is there already.
+            if (action.UsePinCaching && action.Pin != null)
             {
                 certificate.Signer.StoreCertificatePin(certificate.Id!, pin);
             }
