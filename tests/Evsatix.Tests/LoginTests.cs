@@ -38,7 +38,8 @@ public class LoginTests
         },
     };
 
-    private static void RunClient(ProgramRunner runner, Action<UiConnection> session) => runner.RunClient("i67-", session);
+    private static void RunClient(ProgramRunner runner, Action<UiConnection> session, TimeSpan uiDelay = default) =>
+        runner.RunClient("i67-", session, uiDelay);
 
     /// <summary>
     /// The state once it satisfies the condition; the UI asks for it again until then.
@@ -110,7 +111,10 @@ public class LoginTests
             WaitForState(ui, s => Action(s, "messageOfTheDay") == null, "the answered message of the day gone");
         });
 
-        // Remembered: the next start logs in by itself, and a logout goes back to the login.
+        // Remembered: the next start logs in by itself, also when the UI connects after the session's first tick.
+        RunClient(runner, ui => WaitForState(ui, LoggedIn, "the login with the stored credentials"), TimeSpan.FromSeconds(3));
+
+        // And a logout goes back to the login.
         RunClient(runner, ui =>
         {
             WaitForState(ui, LoggedIn, "the login with the stored credentials");

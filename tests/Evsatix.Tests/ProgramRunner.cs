@@ -69,14 +69,15 @@ public sealed class ProgramRunner : IDisposable
 
     /// <summary>
     /// Runs the client verb (HOME the test's own: the user's certificate stores live under it),
-    /// its UI connected and ready while the session runs, then quits it.
+    /// its UI connected (after uiDelay) and ready while the session runs, then quits it.
     /// </summary>
-    public void RunClient(string namePrefix, Action<UiConnection> session)
+    public void RunClient(string namePrefix, Action<UiConnection> session, TimeSpan uiDelay = default)
     {
         var name = namePrefix + Guid.NewGuid().ToString("N");
         using var client = Start(new Dictionary<string, string> { ["HOME"] = ConfigFolder }, "client", "-u", name);
         try
         {
+            Thread.Sleep(uiDelay);
             using var ui = new UiConnection("evsatix.ui." + name);
             ui.Call("ready");
             session(ui);

@@ -55,6 +55,7 @@ public class LogicFactory : IAsyncDisposable
         SessionCollectionLogic = new SessionCollectionLogic(sessionLogicFactory, sessionCollection, new NullClientIdleLogic());
         // Assigned once: the setter subscribes the status provider each time it runs.
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
+        StatusProvider.OnReady += () => (sessionCollection.CurrentSessionLogic as SessionLogic)?.Ready();
 
         EmpowerLiveAppFactory = new EmpowerLiveAppFactory(StatusProvider, clientType == ClientType.Web);
     }

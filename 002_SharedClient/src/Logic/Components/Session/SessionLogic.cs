@@ -40,6 +40,7 @@ public class SessionLogic : ISessionLogic
     private bool _controllerInitialized;
     private bool _loggedIn;
     private bool _loggedOut;
+    private bool _autoLoginAllowed;
     private bool _disposed;
 
     public SessionLogic(Profile profile, SessionParts parts, ISecureStorage secureStorage,
@@ -172,6 +173,24 @@ public class SessionLogic : ISessionLogic
         _logoutTask = LogoutAtControllerAsync(controllerLogic);
     }
 
+    /// <summary>
+    /// The UI is ready: a login begun before it without the automatic login ends when the UI now
+    /// allows that, and the next tick begins one that tries it.
+    /// </summary>
+    public void Ready()
+    {
+        IAsyncDisposable? handler;
+        lock (_lock)
+        {
+            handler = _autoLoginAllowed || _loggedIn || _loggedOut || _disposed ? null : _loginHandler as IAsyncDisposable;
+        }
+
+        if (handler != null && _parts.ShouldAutoLogin())
+        {
+            _ = handler.DisposeAsync().AsTask();
+        }
+    }
+
     public bool IsLicenseExpiredErrorMessage() => _loginError?.Message == DisplayMessages.LicenseError;
 
     public void ClearLoginErrorMessage()
@@ -262,8 +281,13 @@ public class SessionLogic : ISessionLogic
 
             var loginData = new LoginData(Profile.IdentityProvider, Profile.ControllerUrl);
             var handler = _createLoginHandler(loginData);
-            _loginHandler = handler;
-            var (loggedIn, result) = await handler.AutoLoginAsync(_parts.ShouldAutoLogin() && !_loggedOut).ConfigureAwait(false);
+            lock (_lock)
+            {
+                _loginHandler = handler;
+                _autoLoginAllowed = _parts.ShouldAutoLogin() && !_loggedOut;
+            }
+
+            var (loggedIn, result) = await handler.AutoLoginAsync(_autoLoginAllowed).ConfigureAwait(false);
             if (!loggedIn)
             {
                 result = _loginError != null || _logoutError != null

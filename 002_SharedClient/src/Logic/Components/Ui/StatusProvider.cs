@@ -373,11 +373,9 @@ namespace Shared.Client.Logic.Components.Ui
                 }
             }
 
+            ShouldAutoLogin = readyParams.AutoLogin;
             OnReady?.Invoke();
             SendCurrentState();
-            // Set after OnReady and the state push, so handlers of those still see the old
-            // auto-login value.
-            ShouldAutoLogin = readyParams.AutoLogin;
         }
 
         /// <summary>
