@@ -71,7 +71,7 @@ internal class MigrateSingleExecutableConfigPath : MigrationTemplate
         Log.Debug($"Config file: {configFile}");
         // The config file sits in a version folder under the app folder, so two Parent steps give
         // the app folder that is the migration target.
-        var configFolderBefore = new DirectoryInfo(configFile).Parent?.Parent;
+        var configFolderBefore = string.IsNullOrEmpty(configFile) ? null : new DirectoryInfo(configFile).Parent?.Parent;
         if (configFolderBefore is null)
         {
             Log.Error($"Invalid config file path '{configFile}'");
