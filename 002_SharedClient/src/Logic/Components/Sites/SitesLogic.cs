@@ -34,6 +34,7 @@ public class SitesLogic : IDisposable
     /// </summary>
     private const int DriverReconnectSeconds = 2;
 
+    private readonly IVpnDriver _vpnDriver;
     private readonly TokenProvider _tokenProvider;
     private readonly ICertificateProvider _certificateProvider;
     private readonly SiteStatusProvider _siteStatusProvider;
@@ -64,6 +65,7 @@ public class SitesLogic : IDisposable
         LogPackageHandler logPackageHandler, Func<string, string, string, Task> uploadLogsAsync, string debugName,
         ISystemInformationProvider? systemInformationProvider = null, Fido2Handler? fido2Handler = null)
     {
+        _vpnDriver = vpnDriver;
         _tokenProvider = tokenProvider;
         _certificateProvider = certificateProvider;
         _siteStatusProvider = siteStatusProvider;
@@ -177,7 +179,7 @@ public class SitesLogic : IDisposable
     }
 
     /// <summary>
-    /// Takes the sites down at the driver and closes the control channels.
+    /// Takes the sites down at the driver, closes the control channels and disposes the driver.
     /// </summary>
     public void Dispose()
     {
@@ -188,7 +190,7 @@ public class SitesLogic : IDisposable
         _gatewayLogics.Dispose();
         _siteStatusProvider.SiteConfig = null;
         // After the pass in progress, which may still be waiting for the driver.
-        Closed = _driverPass.ContinueWith(_ => VpnDriverLogic.Dispose(), TaskScheduler.Default);
+        Closed = _driverPass.ContinueWith(_ => { VpnDriverLogic.Dispose(); (_vpnDriver as IDisposable)?.Dispose(); }, TaskScheduler.Default);
     }
 
     /// <summary>
