@@ -127,6 +127,7 @@ public class ProxyClientEndToEndTests
             Wait.Until(() => PacUrl()?.Contains("/sdp_proxy_pac_") == true, "the PAC URL in the registry");
             var script = ProxyClientTests.WaitForPac(PacUrl()!, s => s.Contains(WebServer.Address));
             var proxyPort = int.Parse(Regex.Match(script, @"PROXY localhost:(\d+)").Groups[1].Value);
+            var pacPort = new Uri(PacUrl()!).Port;
             using (var connection = new TcpClient("127.0.0.1", proxyPort))
             {
                 var url = $"http://{WebServer.Address}:{web.Port}/behind-the-gateway";
@@ -147,6 +148,9 @@ public class ProxyClientEndToEndTests
             Wait.Until(() => ui.State()["pendingActions"]!.AsArray().Any(a => a!["type"]!.GetValue<string>() == "credentialsLogin"), "the login again");
             ui.Call("loginCredentials", ["bob", "bob-password"]);
             Wait.Until(() => PacUrl() != null, "the PAC URL again");
+            // The first session's proxy and PAC listeners closed at its logout: the second login takes their ports.
+            Assert.Equal(pacPort, new Uri(PacUrl()!).Port);
+            Assert.Contains($"PROXY localhost:{proxyPort}", ProxyClientTests.WaitForPac(PacUrl()!, s => s.Contains(WebServer.Address)));
             ui.Send("quit");
             Assert.True(client.WaitForExit(20000));
             Assert.Null(PacUrl());
