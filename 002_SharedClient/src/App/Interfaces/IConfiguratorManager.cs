@@ -44,5 +44,10 @@ public interface IConfiguratorManager
 
     void RemoveAuthenticationCertificateName();
 
+    /// <summary>
+    /// The stored certificate named PreferredAuthenticationCertificateName, or null.
+    /// </summary>
+    SecureCertificate? GetAuthenticationCert();
+
     List<SecureCertificate> GetLocalComputerCertificates();
 }

@@ -46,6 +46,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public override Task ServiceResponseAsync(IConfiguratorManager configurationManager)
         {
+            SelectedCertificate = configurationManager.GetAuthenticationCert();
             return SubmitAsync();
         }
     }
