@@ -47,6 +47,16 @@ internal class HeadlessConfigHandler : ServiceConfigHandler
         }
     }
 
+    /// <summary>
+    /// Signing out, as when the configuration is removed, drops the errors of the old one.
+    /// </summary>
+    public override void Logout()
+    {
+        _setupError = null;
+        _loginError = null;
+        base.Logout();
+    }
+
     protected override string GetError()
     {
         return _loginError ?? _setupError ?? "";
