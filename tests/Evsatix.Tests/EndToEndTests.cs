@@ -54,6 +54,55 @@ public class HeadlessEndToEndTests
             driver.Dispose();
         }
     }
+
+    [Fact]
+    public async Task TheServiceSignsInWithTheStoredCertificateAlsoAfterARestart()
+    {
+        using var runner = new ProgramRunner();
+        // HOME the test's own: the service's certificate store lives under it.
+        var environment = new Dictionary<string, string> { ["TMPDIR"] = runner.ConfigFolder, ["HOME"] = runner.ConfigFolder };
+        await using var controller = await ControllerStandIn.StartAsync(Path.Combine(runner.ConfigFolder, "controller"), new
+        {
+            apiVersions = new[] { 1 },
+            identityProviders = new object[] { new { id = "33333333-3333-3333-3333-333333333333", name = "smartcard", type = "certificate" } },
+            users = new object[] { new { username = "carla", provider = "smartcard", sites = new[] { "office" } } },
+            sites = new object[] { new { name = "office", id = "44444444-4444-4444-4444-444444444444", gateways = new[] { new { name = "office-gw1", host = "127.0.0.1", vpnProtocol = "dtls", weight = 100 } } } },
+        });
+        var pfx = Path.Combine(runner.ConfigFolder, "carla.pfx");
+        using (var certificate = X509CertificateLoader.LoadPkcs12FromFile(Path.Combine(controller.StateFolder, "carla.pfx"), null, X509KeyStorageFlags.Exportable))
+        {
+            File.WriteAllBytes(pfx, certificate.Export(X509ContentType.Pkcs12, "carla-password"));
+        }
+
+        var driver = new VpnDriverStandIn(runner.ConfigFolder);
+        var service = runner.Start(environment, "headless");
+        (int ExitCode, string Output) Configurator(params string[] args) => runner.Run(environment, ["configurator", .. args]);
+        try
+        {
+            // No certificate yet: the sign-in fails, and reset -c leaves no stale error.
+            Assert.Equal(0, Configurator("set", "-o", controller.ProfileUrl("smartcard")).ExitCode);
+            Assert.Contains("- Login with the certificate failed.", Wait.Eventually(() => Configurator("get", "-s"), result => result.ExitCode == 78).Output);
+            Assert.Equal(0, Configurator("reset", "-c").ExitCode);
+            Assert.DoesNotContain("Login with the certificate failed.", Configurator("get", "-s").Output);
+
+            Assert.Contains("could not be opened", Configurator("set", "-a", pfx, "-b", "wrong").Output);
+            Assert.Equal(0, Configurator("set", "-o", controller.ProfileUrl("smartcard"), "-a", pfx, "-b", "carla-password").ExitCode);
+            Wait.Until(() => Configurator("get", "-s").Output.Contains("ConnectedAll"), "the certificate's sign-in");
+            Assert.Contains("[  SITE: OFFICE  ]", Configurator("get", "-d").Output);
+
+            ProgramRunner.Terminate(service);
+            service.Dispose();
+            service = runner.Start(environment, "headless");
+            Wait.Until(() => Configurator("get", "-s").Output.Contains("ConnectedAll"), "the sign-in after the restart");
+            Assert.Equal(2, driver.Printed.Count(line => line == "deploy office"));
+        }
+        finally
+        {
+            ProgramRunner.Terminate(service);
+            service.Dispose();
+            driver.Dispose();
+        }
+    }
 }
 
 /// <summary>
