@@ -60,8 +60,13 @@ public class SitesLoginTests
             ui.Call("respondReason", ["r1", "Maintenance"]);
             Wait.Until(() => printed.Contains("reason office r1 Maintenance"), "the reason at the gateway");
 
+            // A password a gateway asks for goes with the session at logout: an answer then is refused.
+            driver.Send("send office password-authentication {\"message\":\"Password?\",\"actionIdentifier\":\"p1\",\"claimSuffix\":\"pw\",\"providerId\":\"11111111-1111-1111-1111-111111111111\",\"name\":\"local\"}");
+            Wait.Until(() => Pending("p1") != null, "the password request");
             ui.Call("logout", [""]);
             Wait.Until(() => printed.Contains("undeploy"), "the undeploy");
+            Assert.Null(Pending("p1"));
+            Assert.NotNull(ui.Call("respondEnterPassword", ["p1", "bob-password"])["result"]!["error"]);
         });
     }
 }

@@ -41,6 +41,7 @@ public class SitesLogic : IDisposable
     private readonly Func<string, string, string, Task> _uploadLogsAsync;
     private readonly GatewayLogicCollection _gatewayLogics;
     private readonly DeviceNetworkLogic? _deviceNetworkLogic;
+    private readonly RemedyHandler _remedyHandler;
     private AuthorizationData? _deployedAuthorization;
     private string? _deployedVpnCertificate;
     private string? _deployedCaCertificate;
@@ -76,9 +77,10 @@ public class SitesLogic : IDisposable
             tokenProvider, null!, siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);
         _gatewayLogics = new GatewayLogicCollection(gatewayLogicFactory, siteStatusProvider, debugName);
         _gatewayLogics.OnClientAppsUpdated += () => OnSiteDetailsUpdated?.Invoke();
-        userActionLifeCycleLogic.AddHandler(new RemedyHandler(userActionLifeCycleLogic, remedyActionHandler, identityProvider,
+        _remedyHandler = new RemedyHandler(userActionLifeCycleLogic, remedyActionHandler, identityProvider,
             site => (_gatewayLogics.GetGatewayLogic(site) as GatewayLogic)?.Connection?.Gateway,
-            userActionLifeCycleLogic.CreateProviderHandler, fido2Handler));
+            userActionLifeCycleLogic.CreateProviderHandler, fido2Handler);
+        userActionLifeCycleLogic.AddHandler(_remedyHandler);
 
         _tokenProvider.OnGatewaysUpdated += HandleGatewaysUpdated;
         _tokenProvider.OnSendLogs += HandleSendLogs;
@@ -179,10 +181,12 @@ public class SitesLogic : IDisposable
     }
 
     /// <summary>
-    /// Takes the sites down at the driver, closes the control channels and disposes the driver.
+    /// Takes the sites down at the driver, closes the control channels and disposes the driver; the
+    /// remedies the gateways asked for go with them.
     /// </summary>
     public void Dispose()
     {
+        _ = _remedyHandler.RemoveAsync();
         _tokenProvider.OnGatewaysUpdated -= HandleGatewaysUpdated;
         _tokenProvider.OnSendLogs -= HandleSendLogs;
         _siteStatusProvider.OnSitesUpdated -= HandleSitesUpdated;

@@ -84,6 +84,18 @@ public class RemedyHandler : UserActionLifeCycleHandler
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// The sites that asked for remedies are gone (the session logged out): the handler stops and
+    /// takes away the actions it made, so an answer to one is refused as for any unknown action.
+    /// </summary>
+    public Task RemoveAsync()
+    {
+        Logic.RemoveHandler(this);
+        return Logic.RemoveRequestsAsync(typeof(DisplayMessageAction), typeof(ReasonAction), typeof(EnterPasswordCertificatePinAction),
+            typeof(EnterPasswordCertificateAction), typeof(EnterPasswordExternalAction), typeof(EnterPasswordCredentialsAction),
+            typeof(RemedyOtpAction));
+    }
+
     public override async Task ProcessAsync(IUserAction action)
     {
         switch (action)

@@ -29,6 +29,11 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
         _handlers.Add(handler);
     }
 
+    public void RemoveHandler(UserActionLifeCycleHandler handler)
+    {
+        _handlers.Remove(handler);
+    }
+
     public List<IUserAction> GetPendingUserActions()
     {
         lock (_lock)
@@ -67,14 +72,14 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     }
 
     /// <summary>
-    /// Takes away every pending action of the given type.
+    /// Takes away every pending action of the given types.
     /// </summary>
-    public Task RemoveRequestsAsync(Type actionType)
+    public Task RemoveRequestsAsync(params Type[] actionTypes)
     {
         int removed;
         lock (_lock)
         {
-            removed = _pendingUserActions.RemoveAll(action => actionType.IsInstanceOfType(action));
+            removed = _pendingUserActions.RemoveAll(action => actionTypes.Any(actionType => actionType.IsInstanceOfType(action)));
         }
 
         return removed > 0 ? NotifyAsync() : Task.CompletedTask;
@@ -102,7 +107,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     public async Task ConsumeAsync(IConsumable consumable, ConsumableProperties properties)
     {
         Log.Debug($"Consume '{consumable.GetType().Name}'.");
-        foreach (var handler in _handlers)
+        foreach (var handler in _handlers.ToList())
         {
             await handler.ConsumeAsync(consumable, properties).ConfigureAwait(false);
         }
@@ -113,7 +118,7 @@ public class UserActionLifeCycleLogic : IRemedyConsumer
     /// </summary>
     public async Task ProcessAsync(IUserAction action)
     {
-        foreach (var handler in _handlers)
+        foreach (var handler in _handlers.ToList())
         {
             await handler.ProcessAsync(action).ConfigureAwait(false);
         }
