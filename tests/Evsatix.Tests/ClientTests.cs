@@ -8,10 +8,13 @@ namespace Evsatix.Tests;
 public class ClientTests
 {
     private static (string Output, int ExitCode) RunUntilQuit(ProgramRunner runner, Action<UiConnection> session,
-        params string[] args)
+        params string[] args) => RunUntilQuit(runner, null, session, args);
+
+    private static (string Output, int ExitCode) RunUntilQuit(ProgramRunner runner, IDictionary<string, string>? environment,
+        Action<UiConnection> session, params string[] args)
     {
         var name = Guid.NewGuid().ToString("N");
-        using var client = runner.Start(null, ["client", "-u", name, .. args]);
+        using var client = runner.Start(environment, ["client", "-u", name, .. args]);
         var output = client.StandardOutput.ReadToEndAsync();
         try
         {
@@ -35,7 +38,9 @@ public class ClientTests
     public void ReadyPushesTheStateAndQuitEndsTheProgram()
     {
         using var runner = new ProgramRunner();
-        var (_, code) = RunUntilQuit(runner, ui =>
+        // A user without a config folder yet.
+        var environment = new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = Path.Combine(runner.ConfigFolder, "new-user") };
+        var (_, code) = RunUntilQuit(runner, environment, ui =>
         {
             ui.Call("ready");
             var state = ui.LastNotification("currentState")!["params"]!;
@@ -48,7 +53,7 @@ public class ClientTests
 
         Assert.Equal(0, code);
         // The setting is kept for the next start.
-        RunUntilQuit(runner, ui =>
+        RunUntilQuit(runner, environment, ui =>
         {
             ui.Call("ready");
             Assert.True(ui.LastNotification("currentState")!["params"]!["autoSaml"]!.GetValue<bool>());
