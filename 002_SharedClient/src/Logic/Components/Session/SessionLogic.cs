@@ -310,6 +310,10 @@ public class SessionLogic : ISessionLogic
                         _loginHandler = handler;
                         result = await handler.StartAsync().ConfigureAwait(false);
                         break;
+                    case LoginState.Setup when handler is IAsyncDisposable disposable:
+                        // Ended by Ready, perhaps before its form was shown: the form goes as well.
+                        await disposable.DisposeAsync().ConfigureAwait(false);
+                        return;
                     default:
                         _loginError = result.ErrorMessage;
                         return;
