@@ -35,10 +35,15 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
         public bool IsDisposed { get; private set; }
 
         /// <summary>
-        /// Raises OnDisconnected on every call; there is no guard against disposing twice.
+        /// Raises OnDisconnected once; a read that disposed this object before it threw does not
+        /// dispose it again.
         /// </summary>
         public void Dispose()
         {
+            if (IsDisposed)
+            {
+                return;
+            }
             IsDisposed = true;
             _pipeStream.Dispose();
             OnDisconnected?.Invoke();

@@ -108,9 +108,15 @@ namespace Stratus.WindowsClient.WindowsUtils.Pipe
                         {
                             Log.Warn(LogExtensions.CreateCallerLog(_debugName,
                                 $"Pipe error occurred. Error: {ex.GetType().Name} - '{ex.Message}'"));
-                            if (_pipeServer.IsConnected)
+                            // A pipe whose client hung up is broken, not connected, and still has
+                            // to be disconnected before it can wait again; Disconnect throws
+                            // InvalidOperationException only when there is nothing to disconnect.
+                            try
                             {
                                 _pipeServer.Disconnect();
+                            }
+                            catch (InvalidOperationException)
+                            {
                             }
                         }
                         else

@@ -25,12 +25,9 @@ internal class PipeServerCommunication : IPipeStream
     {
         try
         {
-            // Disconnect throws on a pipe that is not connected, so it is called only while a
-            // client is attached; the disposing caller keeps ownership of the stream itself.
-            if (mCommunication.IsConnected)
-            {
-                mCommunication.Disconnect();
-            }
+            // A pipe whose client hung up is broken and reports not connected, yet it still has to
+            // be disconnected; the disposing caller keeps ownership of the stream itself.
+            mCommunication.Disconnect();
         }
         catch (System.InvalidOperationException e)
         {

@@ -62,11 +62,12 @@ public class PipeServiceListener : IServiceListener, IPipeStreamTransceiver
     {
         var communication = new TextLineStreamToMessageCommunication(octetCommunication);
         ITextMessageCommunication? messageCommunication = _liveAppHandler.CreateLiveApp(communication);
-        // When no live app could be created the raw connection is disposed, but the pipe-stream
-        // event below still fires for a PipeCommunication.
+        // When no live app could be created the raw connection is disposed, and no pipe-stream
+        // event fires for it.
         if (messageCommunication == null)
         {
             octetCommunication.Dispose();
+            return;
         }
 
         if (octetCommunication is PipeCommunication pipeCommunication)
