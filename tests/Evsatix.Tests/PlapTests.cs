@@ -258,8 +258,13 @@ public sealed partial class PlapTests : IDisposable
             var impersonator = new PlapImpersonator();
             var transceiver = new Transceiver();
             impersonator.AddStreamListener(transceiver);
+            // An older pipe that closes after the latest one opened leaves the latest one in use.
+            using var olderServer = new NamedPipeServerStream(name + "older", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            var older = new PipeCommunication(new PipeServerCommunication(olderServer));
+            transceiver.Open(older);
             var communication = new PipeCommunication(new PipeServerCommunication(server));
             transceiver.Open(communication);
+            older.Dispose();
 
             var identity = await impersonator.ImpersonateAsync(async () =>
             {

@@ -54,7 +54,14 @@ public class PlapApp : ApplicationContext
             return;
         }
 
-        InstallOnReboot.Install();
+        try
+        {
+            InstallOnReboot.Install();
+        }
+        catch (Exception e)
+        {
+            Log.Warn($"could not install the update waiting for the reboot with reason {e.Message}");
+        }
         
         try
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using Shared.Debug;
 using Stratus.WindowsClient.WindowsUtils.Pipe;
@@ -43,16 +44,17 @@ public class PlapImpersonator
 
         // Written outside the lock; the last stream opened wins.
         _pipeCommunication = pipeCommunication;
-        _pipeCommunication.OnDisconnected += PipeCommunicationOnDisconnected;
+        pipeCommunication.OnDisconnected += () => PipeCommunicationOnDisconnected(pipeCommunication);
 
         OnNewImpersonatorAvailable?.Invoke();
     }
 
-    private void PipeCommunicationOnDisconnected()
+    private void PipeCommunicationOnDisconnected(PipeCommunication pipeCommunication)
     {
         Log.Debug("Pipe stream disconnected");
         
-        _pipeCommunication = null;
+        // Only the current pipe is cleared; an older pipe that disconnects later leaves it.
+        Interlocked.CompareExchange(ref _pipeCommunication, null, pipeCommunication);
     }
 
     /// <summary>
@@ -60,14 +62,15 @@ public class PlapImpersonator
     /// </summary>
     public async Task<T> ImpersonateAsync<T>(Func<Task<T>> func)
     {
-        if (_pipeCommunication == null)
+        var pipeCommunication = _pipeCommunication;
+        if (pipeCommunication == null)
         {
             throw new InvalidOperationException("No pipe to impersonate over.");
         }
         
         T returnValue = default;
         
-        await _pipeCommunication.ImpersonateAsync(async () =>
+        await pipeCommunication.ImpersonateAsync(async () =>
         {
             returnValue = await func().ConfigureAwait(false);
         }).ConfigureAwait(false);
@@ -77,11 +80,12 @@ public class PlapImpersonator
 
     public T ImpersonateOrRun<T>(Func<T> func)
     {
-        if (_pipeCommunication != null)
+        var pipeCommunication = _pipeCommunication;
+        if (pipeCommunication != null)
         {
             T returnValue = default;
             
-            _pipeCommunication.Impersonate(() =>
+            pipeCommunication.Impersonate(() =>
             {
                 returnValue = func();
             });
@@ -97,11 +101,12 @@ public class PlapImpersonator
 
     public async Task<T> ImpersonateOrRunAsync<T>(Func<Task<T>> func)
     {
-        if (_pipeCommunication != null)
+        var pipeCommunication = _pipeCommunication;
+        if (pipeCommunication != null)
         {
             T returnValue = default;
             
-            await _pipeCommunication.ImpersonateAsync(async () =>
+            await pipeCommunication.ImpersonateAsync(async () =>
             {
                 returnValue = await func().ConfigureAwait(false);
             }).ConfigureAwait(false);

@@ -52,8 +52,11 @@ namespace Stratus.WindowsClient.Plap.Login
             // The settings stop reporting service mode while a per-user process runs, so device
             // claims are then collected by impersonating that user.
             _settingsManager.OverrideIsService(false);
-            _userLoginContext = _userLoginContextFactory.Create(user);
-            if (await _userLoginContext.RunAsync().ConfigureAwait(false))
+            // A context already running for this user, as after a reconnect, is replaced and
+            // released. The new one is kept in a local, as a logout may clear the field meanwhile.
+            _userLoginContext?.Dispose();
+            var userLoginContext = _userLoginContext = _userLoginContextFactory.Create(user);
+            if (await userLoginContext.RunAsync().ConfigureAwait(false))
             {
                 Shared.Debug.Log.Info("User process successfully started.");
                 UserPlapSessionIsActive = true;
@@ -61,10 +64,12 @@ namespace Stratus.WindowsClient.Plap.Login
             }
 
             // On failure the context is disposed but the field still holds it; a later removal
-            // disposes it again through RemoveLoginContext.
+            // disposes it again through RemoveLoginContext. No per-user process runs, so the
+            // settings report service mode again.
             Shared.Debug.Log.Error("User process could not be started.");
-            _userLoginContext.Dispose();
+            userLoginContext.Dispose();
             UserPlapSessionIsActive = false;
+            _settingsManager.OverrideIsService(true);
         }
 
         /// <summary>

@@ -62,6 +62,8 @@ public class PlapLoginHandler : ServiceConfigHandler, IDisposable
     public void Dispose()
     {
         _stopRunning = true;
+        _statusProvider.OnPendingConsumerActionsUpdatedAsync -= ConsumerActionsUpdatedAsync;
+        _statusProvider.SetupLogic.OnInitializeSetupResult -= HandleInitializeSetupResult;
     }
 
     private void CleanState()
