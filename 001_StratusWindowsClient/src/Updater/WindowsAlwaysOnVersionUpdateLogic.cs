@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Shared.Debug;
 using Stratus.WindowsClient.Updater.Service;
 
@@ -31,21 +32,20 @@ namespace Stratus.WindowsClient.Updater
         public bool RunFromPath(string filePath)
         {
             // The same _installReady flag gates both pipe-driven installs and auto-updates, so
-            // only one install can start at a time. The check and the set are not atomic.
-            if (_installReady == false)
+            // only one install can start at a time. The check and the set are one atomic exchange.
+            // A refused or failed pipe request sets the flag back; an accepted one keeps it until
+            // its installation ends.
+            if (Interlocked.Exchange(ref _installReady, false) == false)
             {
                 return false;
             }
-
-            // A refused or failed pipe request sets the flag back; an accepted one keeps it until
-            // the service is replaced.
-            _installReady = false;
 
             var accepted = false;
             try
             {
                 // Pipe installs add " /A" to the silent arguments, giving "/S /O /X /A".
                 _installer = new Service.Installer(InstallerArgs + InstallerAutoStartArg);
+                _installer.OnInstallationEnded += () => _installReady = true;
                 accepted = _installer.RunFromPath(filePath);
                 return accepted;
             }
@@ -75,8 +75,7 @@ namespace Stratus.WindowsClient.Updater
                 return false;
             }
 
-            _installReady = false;
-            return true;
+            return Interlocked.Exchange(ref _installReady, false);
         }
 
         protected override void OnUpdateError()

@@ -64,6 +64,8 @@ namespace Stratus.WindowsClient.Updater.Service
             // Cleared so a later Dispose finds no process; GetProcess on the empty value then
             // lands in the catch.
             _process = default(ProcessExtensions.ProcessInformation?);
+            _jsonRpc?.Dispose();
+            _jsonRpc = null;
         }
 
         public bool Start()
@@ -99,10 +101,10 @@ namespace Stratus.WindowsClient.Updater.Service
             }
 
             Log.Debug("Starting client connection");
-            // Connection failures are only logged, so Start still returns true and later sends
-            // throw IOException.
+            // Connection failures are logged, and Start returns false, as no command can reach
+            // the UI.
             StartClientConnection();
-            return true;
+            return _jsonRpc is not null;
         }
 
         private void StartClientConnection()

@@ -28,6 +28,11 @@ namespace Stratus.WindowsClient.Updater.Service
 		private readonly object _installationLock;
 		private bool _installationInProgress;
 
+		/// <summary>
+		/// Raised when an accepted installation has ended, whether it succeeded or not.
+		/// </summary>
+		public event Action? OnInstallationEnded;
+
 		// Constants
 		private const int InstallerCopyMaxRetries = 3;
 		private const int InstallerCopyTimeout = 500;
@@ -110,6 +115,7 @@ namespace Stratus.WindowsClient.Updater.Service
 			{
 				await StartInstallationAsync(temporaryInstallerPath).ConfigureAwait(false);
 				_installationInProgress = false;
+				OnInstallationEnded?.Invoke();
 			});
 			return true;
 		}

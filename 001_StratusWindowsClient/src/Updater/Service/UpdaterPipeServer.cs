@@ -23,8 +23,7 @@ namespace Stratus.WindowsClient.Updater.Service
 		private readonly IInstaller _installer;
 		private readonly ICommunicationServer _pipeServer;
 		/// <summary>
-		/// Each new connection replaces this with a fresh JsonRpc; the previous one is not disposed
-		/// here.
+		/// Each new connection replaces this with a fresh JsonRpc and disposes the previous one.
 		/// </summary>
 		private JsonRpc _jsonRpc;
 
@@ -58,9 +57,19 @@ namespace Stratus.WindowsClient.Updater.Service
 		/// </summary>
 		private void PipeServerOnConnectionOpen(ICommunication communication)
 		{
-			var textStreamCommunication = new TextLineStreamToMessageCommunication(communication);
-			_jsonRpc = JsonRpcFactory.CreateJsonRpc(textStreamCommunication, serviceName: "UpdaterServerRpc", target: new ClientJsonRpcService(_installer));
-			_jsonRpc.StartListening();
+			lock (_lock)
+			{
+				// A connection that arrives while Dispose runs is closed, not served.
+				if (_pipeServer.IsDisposed)
+				{
+					communication.Dispose();
+					return;
+				}
+				_jsonRpc?.Dispose();
+				var textStreamCommunication = new TextLineStreamToMessageCommunication(communication);
+				_jsonRpc = JsonRpcFactory.CreateJsonRpc(textStreamCommunication, serviceName: "UpdaterServerRpc", target: new ClientJsonRpcService(_installer));
+				_jsonRpc.StartListening();
+			}
 		}
 
 		public void Dispose()
