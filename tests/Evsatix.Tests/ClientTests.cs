@@ -102,6 +102,19 @@ public class ClientTests
     }
 
     [Fact]
+    public void AStoredControllerHostNameWithoutSchemeIsSetUpAsAnHttpsUrl()
+    {
+        using var runner = new ProgramRunner();
+        RunUntilQuit(runner, _ => { });
+        var configFile = Directory.GetFiles(Path.Combine(runner.ConfigFolder, "Evsatix"), "user.config", SearchOption.AllDirectories).Single();
+        File.WriteAllText(configFile, ProgramRunner.UserConfig(("UpgradeRequired", "False"), ("LastMigration", "1"),
+            ("ControllerUrl", "controller.example/?fingerprint=ab&amp;provider=local")));
+
+        // The setup tries the stored controller (which does not resolve here).
+        RunUntilQuit(runner, ui => Wait.Until(() => runner.ReadLog("log").Contains("'https://controller.example/'"), "the stored controller tried"));
+    }
+
+    [Fact]
     public void ASecondClientEndsWhileTheFirstRuns()
     {
         using var runner = new ProgramRunner();

@@ -45,7 +45,10 @@ public class SettingsManager : ISettingsManager
                     controllerUrl = decryptedControllerUrl;
                 }
 
-                return new Uri(controllerUrl);
+                // A host name without a scheme is an https URL, as the service's settings take it.
+                return Uri.IsWellFormedUriString(controllerUrl, UriKind.Absolute)
+                    ? new Uri(controllerUrl)
+                    : new Uri($"https://{controllerUrl}");
             }
 
             ApplicationSettings.Default.ControllerUrl = "";

@@ -36,7 +36,8 @@ public class DpApiStorage<T>
             var path = Path.GetDirectoryName(_filePath);
             if (path == null) return;
             Directory.CreateDirectory(path);
-            using var fs = File.Create(_filePath);
+            // Opened, not created anew, so a file another thread made and wrote meanwhile keeps its data.
+            using var fs = File.Open(_filePath, FileMode.OpenOrCreate);
         }
     }
 
