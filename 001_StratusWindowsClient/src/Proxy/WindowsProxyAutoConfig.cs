@@ -66,10 +66,10 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
             }
 
             // Opened writable; both keys must exist before anything is changed.
-            var settingsRegKey =
+            using var settingsRegKey =
                 Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
                     @"Software\Microsoft\Windows\CurrentVersion\Internet Settings", true);
-            var connectionsRegKey =
+            using var connectionsRegKey =
                 Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
                     @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections", true);
             var isUseProxyEnabled = false;
@@ -103,7 +103,7 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
                 var settings = (byte[])connectionsRegKey.GetValue("DefaultConnectionSettings");
 
                 // Blobs of 8 bytes or fewer are written back unchanged, since the flags byte at
-                // offset 8 does not exist.
+                // offset 8 does not exist; a missing blob is not written.
                 if (settings is { Length: > 8 })
                 {
                     // Captured before any change so the USE_PROXY bit counts toward the current
@@ -129,7 +129,10 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
                     }
                 }
 
-                connectionsRegKey.SetValue("DefaultConnectionSettings", settings, RegistryValueKind.Binary);
+                if (settings != null)
+                {
+                    connectionsRegKey.SetValue("DefaultConnectionSettings", settings, RegistryValueKind.Binary);
+                }
             }
 
             var isProxyEnabled = false;
@@ -163,7 +166,10 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
                         }
                     }
 
-                    connectionsRegKey.SetValue("DefaultConnectionSettings", settings, RegistryValueKind.Binary);
+                    if (settings != null)
+                    {
+                        connectionsRegKey.SetValue("DefaultConnectionSettings", settings, RegistryValueKind.Binary);
+                    }
                 }
             }
 
@@ -225,10 +231,10 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
     {
         try
         {
-            var settingsRegKey =
+            using var settingsRegKey =
                 Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
                     @"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
-            var connectionsRegKey =
+            using var connectionsRegKey =
                 Microsoft.Win32.Registry.CurrentUser.OpenSubKey(
                     @"Software\Microsoft\Windows\CurrentVersion\Internet Settings\Connections");
 

@@ -18,17 +18,19 @@ internal static class Graphics
     public static string ConvertToBitmap(string jpeg)
     {
         Bitmap bitmap;
-        // The decoded JPEG stream is disposed once the pixels have been copied into a new Bitmap,
-        // so the result no longer depends on it.
+        // The decoded JPEG stream and image are disposed once the pixels have been copied into a
+        // new Bitmap, so the result no longer depends on them.
         using (MemoryStream jpegStream = new(Convert.FromBase64String(jpeg)))
+        using (Image image = Image.FromStream(jpegStream))
         {
-            bitmap = new Bitmap(Image.FromStream(jpegStream));
+            bitmap = new Bitmap(image);
         }
 
         MemoryStream bitmapStream = new();
         // The output is the BMP encoding; bad base-64 throws FormatException and bad image data
         // throws ArgumentException.
         bitmap.Save(bitmapStream, System.Drawing.Imaging.ImageFormat.Bmp);
+        bitmap.Dispose();
         return Convert.ToBase64String(bitmapStream.ToArray());
     }
 }

@@ -19,6 +19,11 @@ public static class SmbUri
     /// Win32 ERROR_ALREADY_ASSIGNED: a session to this share already exists.
     /// </summary>
     private const int ErrorAlreadyAssigned = 85;
+    /// <summary>
+    /// Win32 ERROR_SESSION_CREDENTIAL_CONFLICT: a session to this server already exists under
+    /// other credentials, and Explorer opens the share with it.
+    /// </summary>
+    private const int ErrorSessionCredentialConflict = 1219;
     private const int ResourceTypeDisk = 0x00000001;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
@@ -57,7 +62,7 @@ public static class SmbUri
     /// <summary>
     ///     Registers SMB credentials for a share using
     ///     <c>WNetAddConnection2W</c>. Treats
-    ///     <c>ERROR_ALREADY_ASSIGNED</c> as success.
+    ///     <c>ERROR_ALREADY_ASSIGNED</c> and <c>ERROR_SESSION_CREDENTIAL_CONFLICT</c> as success.
     /// </summary>
     private static void ConnectToShare(string shareRoot, string? user, string? password)
     {
@@ -74,6 +79,7 @@ public static class SmbUri
         {
             case NoError:
             case ErrorAlreadyAssigned:
+            case ErrorSessionCredentialConflict:
                 return;
             default:
                 // The system message for the code is added so the log holds more than the bare

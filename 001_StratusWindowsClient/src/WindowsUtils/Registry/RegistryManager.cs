@@ -26,8 +26,8 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         /// </summary>
         private bool KeyExists(string keyName)
         {
-            RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-            RegistryKey rk = baseKey.OpenSubKey(_subKey);
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
+            using RegistryKey rk = baseKey.OpenSubKey(_subKey);
             if (rk is null)
             {
                 return false;
@@ -55,8 +55,8 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         /// </summary>
         public string ReadString(string keyName)
         {
-            RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-            RegistryKey rk = baseKey.OpenSubKey(_subKey);
+            using RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
+            using RegistryKey rk = baseKey.OpenSubKey(_subKey);
             try
             {
                 var retObj = rk?.GetValue(keyName);
@@ -111,8 +111,8 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         {
             try
             {
-                RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-                RegistryKey sk1 = baseKey.CreateSubKey(_subKey);
+                using RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
+                using RegistryKey sk1 = baseKey.CreateSubKey(_subKey);
                 sk1?.DeleteValue(keyName);
                 return true;
             }
