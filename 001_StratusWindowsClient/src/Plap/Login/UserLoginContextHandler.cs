@@ -59,7 +59,8 @@ namespace Stratus.WindowsClient.Plap.Login
             if (await userLoginContext.RunAsync().ConfigureAwait(false))
             {
                 Shared.Debug.Log.Info("User process successfully started.");
-                UserPlapSessionIsActive = true;
+                // A logout while the process started has removed the context; the session stays inactive.
+                UserPlapSessionIsActive = _userLoginContext == userLoginContext;
                 return;
             }
 
