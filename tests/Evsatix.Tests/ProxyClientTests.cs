@@ -374,6 +374,73 @@ public class ProxyDeviceRuleTests
         device.Device.Logout();
     }
 
+    [Fact]
+    public void AStaticRouteStaysWhenTheGatewayNoLongerSendsIt()
+    {
+        var ca = Certificates.CreateCa();
+        using var gateway = new GatewayServer(ca, "localhost", 0, ["10.77.0.0/16"]);
+        gateway.Start();
+        using var device = new ProxyDevice();
+        device.Device.Deploy(Deployment(["10.77.0.0/16"], ("site-s", gateway.Port)), Certificates.ClientP12(ca, "u"), ca.ExportCertificatePem());
+
+        var url = device.AutoConfig.WaitForPacUrl();
+        gateway.SendRoutes(["10.2.0.0/16"]);
+        Assert.Contains("10.77.0.0", ProxyClientTests.WaitForPac(url, s => s.Contains("10.2.0.0")));
+        device.Device.Logout();
+    }
+
+    [Fact]
+    public void ASiteConnectedAfterALogoutOrARestartIsClosedAgain()
+    {
+        var ca = Certificates.CreateCa();
+        using var gateway = new GatewayServer(ca, "localhost", 0, []);
+        gateway.Start();
+        using var device = new ProxyDevice();
+        var (p12, caPem) = (Certificates.ClientP12(ca, "u"), ca.ExportCertificatePem());
+
+        // The gateway is reached through a relay that holds the connection until it is let go.
+        var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        var relayPort = ((IPEndPoint)relay.LocalEndpoint).Port;
+        var held = new SemaphoreSlim(0);
+        var release = new SemaphoreSlim(0);
+        async Task Relay()
+        {
+            using var inbound = await relay.AcceptTcpClientAsync();
+            held.Release();
+            await release.WaitAsync();
+            using var outbound = new TcpClient("127.0.0.1", gateway.Port);
+            await Task.WhenAny(inbound.GetStream().CopyToAsync(outbound.GetStream()), outbound.GetStream().CopyToAsync(inbound.GetStream()));
+        }
+
+        // A logout while the site connects.
+        var relayed = Relay();
+        var deploying = Task.Run(() => device.Device.Deploy(Deployment([], ("site-l", relayPort)), p12, caPem));
+        Assert.True(held.Wait(10000));
+        device.Device.Logout();
+        release.Release();
+        Assert.True(deploying.Wait(10000));
+        Assert.True(relayed.Wait(10000));
+
+        // A restart while a site of the earlier run connects.
+        relayed = Relay();
+        device.Device.Deploy(Deployment([], ("site-d", gateway.Port), ("site-r", relayPort)), p12, caPem);
+        Assert.True(held.Wait(10000));
+        device.Device.Restart();
+        Thread.Sleep(2000);
+        release.Release();
+        Assert.True(relayed.Wait(10000));
+        relay.Stop();
+        device.Device.Logout();
+    }
+
+    private static string Deployment(List<string> routes, params (string Name, int Port)[] sites) =>
+        Shared.Utility.Json.Serializer.ToJson(new VpnDeployment
+        {
+            Sites = [.. sites.Select(site => new VpnSite { Name = site.Name, Ip4 = "100.64.0.5", EntitlementBasedRouting = true,
+                Routes = routes, Gateways = [Gateway("gw", site.Port)] })]
+        });
+
     private static readonly Lazy<(string P12, string Ca)> Credentials = new(() =>
     {
         var ca = Certificates.CreateCa();

@@ -59,20 +59,22 @@ namespace Shared.Proxy
         private string _enforcePacScript = String.Empty;
         private volatile bool _keepConnecting = true;
         private int _sitesGivenUp;
+        private volatile int _redeployCount;
+        GCHandle _self;
 
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
         {
 
             // The GCHandle for this device is passed to native code as the error callback
-            // parameter. It keeps the instance reachable from native code.
-            var self = GCHandle.Alloc(this);
+            // parameter. It keeps the instance reachable from native code until Stop frees it.
+            _self = GCHandle.Alloc(this);
             _proxyPtr = SdpProxyWrapper.sdp_proxy_new();
             SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
             SdpProxyWrapper.sdp_proxy_set_pac_listen_host(_proxyPtr, listenHost);
             SdpProxyWrapper.sdp_proxy_set_listen_port_range(_proxyPtr, listenPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_pac_listen_port_range(_proxyPtr, listenPacScriptPort, maxListenPorts);
             SdpProxyWrapper.sdp_proxy_set_logcallback(_proxyPtr, proxyLogCallback, (int)Shared.Debug.Log.Level);
-            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(self));
+            SdpProxyWrapper.sdp_proxy_set_errorcallback(_proxyPtr, proxyErrorCallback, GCHandle.ToIntPtr(_self));
             SdpProxyWrapper.sdp_proxy_set_paccallback(_proxyPtr, proxyPacCallback);
             _proxyRunning = false;
             _proxyAutoConfig = proxyAutoConfig ?? new NullProxyAutoConfig();
@@ -140,6 +142,7 @@ namespace Shared.Proxy
                 _sdpProxyThread.Join();
                 SdpProxyWrapper.sdp_proxy_free(_proxyPtr);
                 _proxyPtr = IntPtr.Zero;
+                _self.Free();
                 Log.Info("SdpProxy loop thread stopped.");
             }
         }
@@ -504,11 +507,18 @@ namespace Shared.Proxy
                 string? prevIp6 = null;
                 _keepConnecting = true;
                 _sitesGivenUp = 0;
-                // The native proxy is reset before any earlier gateways are replaced. This is done
-                // only when sites from a previous run are still registered.
+                // Connect loops of an earlier run see the new count and stop.
+                _redeployCount++;
+                // The native proxy is reset and the tunnels of the sites it drops are closed before
+                // any earlier gateways are replaced. This is done only when sites from a previous
+                // run are still registered.
                 if (_vpnProxySites.Count > 0)
                 {
                     SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                    foreach (var oldSite in _vpnProxySites.Values)
+                    {
+                        oldSite.CloseTunnel(false);
+                    }
                     _vpnProxySites.Clear();
                 }
                 foreach (var site in _vpnDeployment.Sites)
@@ -538,7 +548,7 @@ namespace Shared.Proxy
                 // have, or until no site is left connecting (all gave up, or logout stopped them).
                 // It polls every 500 ms.
                 bool waiting;
-                int siteCount = _vpnDeployment.Sites.Count;
+                int siteCount = _vpnDeployment?.Sites.Count ?? 0;
                 do
                 {
                     lock (_vpnProxySites)
@@ -760,11 +770,18 @@ namespace Shared.Proxy
 
             // The connection loop runs here so it can wait while there is no internet; other redeployment requests may still run concurrently (ReconnectSite)
             int numOfRetries = 0;
-            while (_keepConnecting)
+            int redeployCount = _redeployCount;
+            while (_keepConnecting && redeployCount == _redeployCount)
             {
                 var vpnErrorCode = site.Connect(p12, ca);
                 if (vpnErrorCode == VpnErrorCode.None)
                 {
+                    // A logout or a newer deployment during the attempt leaves this site out.
+                    if (!_keepConnecting || redeployCount != _redeployCount)
+                    {
+                        site.CloseTunnel(false);
+                        return;
+                    }
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
                     // These handles become the native callback parameters for control packets and
                     // close events on this gateway.

@@ -708,7 +708,9 @@ namespace Shared.Proxy
 
             foreach(var route in existingRoutes)
             {
-                if (routes.Exists(x => x.Equals(route)) == false)
+                // Static routes were never added as dynamic ones, so they are not removed either.
+                if (routes.Exists(x => x.Equals(route)) == false &&
+                    Routes.Exists(x => x.Equals(route)) == false)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was removed, removing from SdpProxy"));
                     if (excluded)
