@@ -93,14 +93,15 @@ public class ProxyVpnDriver : IVpnDriver, IDisposable, IVpnDriverControlChannelC
         // Skipped while disconnected, so a config offered before Connect is not stored and must be
         // offered again later. A reference to the config already deployed is also ignored.
         if (!Connected || _siteConfig == siteConfig) return;
-        _siteConfig = siteConfig;
 
         Log.Debug($"Site Config received to deploy '{siteConfig}'");
+        OutOfSync = true;
         string deployment = Serializer.ToJson(SiteConfigToDeploy.ConvertToVpnDeployment(siteConfig));
         Log.Debug("Deploying '" + deployment + "'.");
-        _proxyVpnDevice.Deploy(deployment, _siteConfig.ClientCertificateP12, _siteConfig.CaCert);
-        // Reached only after Deploy returns; if Deploy throws, OutOfSync keeps its previous value
-        // while _siteConfig already holds the new config.
+        _proxyVpnDevice.Deploy(deployment, siteConfig.ClientCertificateP12, siteConfig.CaCert);
+        // Stored only after Deploy returns; if it throws, the driver stays out of sync and the
+        // same config is deployed again on the next call.
+        _siteConfig = siteConfig;
         OutOfSync = false;
     }
 
