@@ -12,6 +12,8 @@ using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.IdentityProviders;
 using CertificateProvider = Shared.Client.Logic.Provider.CertificateProvider;
 using Shared.Client.Logic.Provider;
@@ -107,6 +109,39 @@ public class VpnDriverTests
         },
         TokenInfo = new TokenInfo { TokenId = "entitlement-id-" + site, AllocatedIpv4 = ipv4 },
     };
+
+    /// <summary>
+    /// The driver's side of the control channels in memory: what is sent, and who listens.
+    /// </summary>
+    private sealed class Communication : IVpnDriverControlChannelCommunication
+    {
+        public List<string> Sent { get; } = [];
+
+        public int Listeners => (OnControlChannelMessageReceived?.GetInvocationList().Length ?? 0) +
+            (OnControlChannelErrorReceived?.GetInvocationList().Length ?? 0) + (OnConnectionChanged?.GetInvocationList().Length ?? 0);
+
+        public event ControlChannelMessageReceivedDelegate? OnControlChannelMessageReceived;
+
+        public event ControlChannelErrorReceivedDelegate? OnControlChannelErrorReceived;
+
+        public event ConnectionChangedDelegate? OnConnectionChanged;
+
+        public void SendControlChannelMessage(VpnDriverControlChannelMessageContract contract) =>
+            Sent.Add(contract.SiteId + " " + ((System.Text.Json.JsonDocument)contract.Message!).RootElement.GetRawText());
+    }
+
+    [Fact]
+    public void AControlChannelSendsEachCompleteLineAndLeavesTheDriverWhenDisposed()
+    {
+        var communication = new Communication();
+        var channel = new VpnDriverControlChannelFactory(communication).Create("site-a");
+        channel.SendMessage("{\"id\":1}\n{\"id\":");
+        channel.SendMessage("2}\n{\"id\":3}\n");
+        Assert.Equal(["site-a {\"id\":1}", "site-a {\"id\":2}", "site-a {\"id\":3}"], communication.Sent);
+
+        channel.Dispose();
+        Assert.Equal(0, communication.Listeners);
+    }
 
     [Fact]
     public void LoggedInSitesConnectThroughTheDriverAndTheirGatewaysAskForRemedies()

@@ -129,10 +129,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
                     return;
                 }
 
-                // Everything buffered so far, including text after the newline, is parsed as one
-                // JSON document; invalid JSON throws and that text is already discarded.
-                string messageBuffer = _sendBuffer;
-                _sendBuffer = "";
+                // The buffer up to the first newline is parsed as one JSON document; the text after
+                // it stays buffered. Invalid JSON throws and that line is already discarded.
+                string messageBuffer = _sendBuffer.Substring(0, _sendBuffer.IndexOf('\n') + 1);
+                _sendBuffer = _sendBuffer.Substring(messageBuffer.Length);
 
                 JsonDocument document = JsonDocument.Parse(messageBuffer);
                 var contract = new VpnDriverControlChannelMessageContract
@@ -143,6 +143,8 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 // Sent under the lock so messages from concurrent writers stay in order and never
                 // interleave.
                 _vpnDriverCommunication.SendControlChannelMessage(contract);
+                // A further complete line already buffered is sent as well.
+                SendMessage("");
             }
         }
 
@@ -164,6 +166,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 // closed channel.
                 _cancellationTokenSource.Cancel();
                 _incomingMessages.Writer.Complete();
+                _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+                _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+                _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
             }
             catch (ThreadAbortException) { }
         }
