@@ -557,6 +557,10 @@ public class SiteRulesTests
         Assert.Equal(1, updated);
         Assert.Equal(["gw-7", "gw-8"], site.SiteInfo.Gateways.Select(g => g.Name));
         Assert.All(site.SiteInfo.Gateways, g => Assert.Equal(ConnectionHandshake.Dtls, g.VpnProtocol));
+        // A relay without gateways leaves the site's gateways, and the next relay is taken.
+        service.GatewayConfigRelay(JsonNode.Parse("""{"gateways":[]}""")!);
+        service.GatewayConfigRelay(JsonNode.Parse("""{"gateways":[{"name":"gw-9","hostname":"gw-9.example","weight":1}]}""")!);
+        Assert.Equal(["gw-9"], site.SiteInfo.Gateways.Select(g => g.Name));
 
         service.AppUpdate(new() { ["wiki"] = new(), ["mail"] = new() });
         Assert.Equal(["site-a/wiki", "site-a/mail"], apps.ClientApps.Select(a => a.Site + "/" + a.Name));

@@ -63,10 +63,11 @@ namespace Shared.Client.Logic.Components.ControlChannel
             List<GatewayInfo> originalGateways = entitlementToken.SiteInfo.Gateways;
 
             // The existing list must have at least one entry, because the VPN protocol of the
-            // first entry is copied onto every replacement gateway.
-            if (!originalGateways.Any())
+            // first entry is copied onto every replacement gateway; a relay without gateways is
+            // not applied, so the list is never left empty.
+            if (!originalGateways.Any() || !gatewayConfigRelay.Gateways.Any())
             {
-                Log.Warn(_debugName.CreateCallerLog("No gateways found for site with id '" + _connectionId + "'. Cannot process gateway config relay."));
+                Log.Warn(_debugName.CreateCallerLog("No gateways found for site with id '" + _connectionId + "' or in the relay. Cannot process gateway config relay."));
                 return;
             }
 
@@ -74,8 +75,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             List<Types.GatewayUpdate> newGateways = gatewayConfigRelay.Gateways;
 
             // The token's gateway list is replaced in place rather than swapped for a new list, so
-            // anything holding a reference to it sees the new gateways. An empty relay leaves the
-            // site with no gateways.
+            // anything holding a reference to it sees the new gateways.
             originalGateways.Clear();
             originalGateways.AddRange(newGateways.Select(gateway =>
             {
