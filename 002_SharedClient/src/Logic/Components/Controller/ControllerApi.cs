@@ -455,16 +455,19 @@ namespace Shared.Client.Logic.Components.Controller
                 // prefix.
                 string onBoardingKey = ControllerOnBoarding.DistinguishedOnBoardingCookieKey(certificateProvider.CaCertificate, identityProvider, systemInformationProvider.DeviceInfo);
 
-                // A cancelled flow still keeps the on-boarding cookie, so the device counts as
-                // on-boarded next time. Tokens and device claims are not updated, and null is
-                // returned instead of a response.
-                if (isCanceled() && onBoardingKey != null)
+                // A cancelled flow still keeps the on-boarding cookie when there is a key for it, so
+                // the device counts as on-boarded next time. Tokens and device claims are not
+                // updated, and null is returned instead of a response.
+                if (isCanceled())
                 {
                     Log.Info("On-boarding with OTP succeeded but the user had canceled the OTP. Discarding the authentication response but storing the on-boarding cookie.");
 
                     // Probably the on-boarding succeeded unknown for the user (e.g., second authentication in push OTP,
                     // when windows is slow to turn the PC off)
-                    secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationData.OnBoardingCookie);
+                    if (onBoardingKey != null)
+                    {
+                        secureStorage.StoreOnBoardingCookie(onBoardingKey, authenticationData.OnBoardingCookie);
+                    }
                     return null;
                 }
 

@@ -70,7 +70,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         try
         {
             loginResult = await _taskSource.Task;
-            Log.Debug($"Task completed on autologin with next state '{loginResult}'");
+            Log.Debug($"Task completed on autologin with next state '{loginResult.LoginState}'");
             // NeedsProcessing counts as unsuccessful, since more rounds are still needed before
             // the login is complete.
             return (loginResult.LoginState != LoginState.NeedsProcessing, loginResult);
