@@ -60,7 +60,7 @@ namespace Shared.Proxy
         private volatile bool _keepConnecting = true;
         private int _sitesGivenUp;
         private volatile int _redeployCount;
-        GCHandle _self;
+        private GCHandle _self;
 
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
         {
