@@ -5,7 +5,6 @@ using Shared.Service.Interfaces;
 using Stratus.WindowsClient.Application.Service;
 using Stratus.WindowsClient.Plap.Login;
 using Stratus.WindowsClient.WindowsUtils;
-using Spot = Stratus.WindowsClient.WindowsUtils.Session;
 namespace Stratus.WindowsClient.Plap;
 
 /// <summary>
@@ -55,14 +54,14 @@ public class PlapWindowsService : WindowsService
     {
         // A second logon event for a session that is already tracked is ignored, so the handler is
         // told about each session user only once.
-        var user = Spot.Get(sessionId);
+        var user = Session.Get(sessionId);
         if (user != null)
         {
             Log.Debug($"User with sessionId '{sessionId}' already exists as '{user.Name}'");
             return;
         }
 
-        user = Spot.Add(sessionId);
+        user = Session.Add(sessionId);
         if (user is not null)
         {
             Log.Info($"New user '{user.Name}' found with sessionId '{sessionId}'");
@@ -78,8 +77,8 @@ public class PlapWindowsService : WindowsService
     {
         // The user is looked up before removal so the handler can still be given it; the remove
         // runs even when no user was tracked.
-        var user = Spot.Get(sessionId);
-        Spot.Remove(sessionId);
+        var user = Session.Get(sessionId);
+        Session.Remove(sessionId);
         if (user is null)
         {
             Log.Warn($"User with sessionId '{sessionId}' doesn't exist but was removed");
