@@ -493,11 +493,11 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
         }
 
         // Reopens the named container so signing goes through a provider instance bound to the
-        // stored key; 1 is the exchange key number, 2 the signature key.
+        // stored key and its key number.
         var cspParameters = new CspParameters
         {
             KeyContainerName = rsaProvider.CspKeyContainerInfo.KeyContainerName,
-            KeyNumber = rsaProvider.CspKeyContainerInfo.KeyNumber == KeyNumber.Exchange ? 1 : 2,
+            KeyNumber = rsaProvider.CspKeyContainerInfo.KeyNumber == KeyNumber.Exchange ? (int)KeyNumber.Exchange : (int)KeyNumber.Signature,
         };
 
         if (rsaProvider.CspKeyContainerInfo.MachineKeyStore)
@@ -505,11 +505,11 @@ public class SecureStorage : ISecureStorage, ISignableSecureCertificate
             cspParameters.Flags = CspProviderFlags.UseMachineKeyStore;
         }
 
-        using var _ = new RSACryptoServiceProvider(cspParameters)
+        using var keyContainerProvider = new RSACryptoServiceProvider(cspParameters)
         {
             PersistKeyInCsp = true,
         };
 
-        return _.SignData(data, SHA512OID);
+        return keyContainerProvider.SignData(data, SHA512OID);
     }
 }
