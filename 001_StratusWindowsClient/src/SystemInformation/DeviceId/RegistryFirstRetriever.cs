@@ -5,20 +5,20 @@ namespace Stratus.WindowsClient.SystemInformation.DeviceId;
 
 public class RegistryFirstRetriever : IDeviceIdRetriever
 {
-    private readonly IDeviceIdRetriever _retriever;
-    private readonly IDeviceIdRetriever _retriever2;
-    private readonly IDeviceIdRetriever _retriever3;
+    private readonly IDeviceIdRetriever _registryRetriever;
+    private readonly IDeviceIdRetriever _wmicRetriever;
+    private readonly IDeviceIdRetriever _machineGuidRetriever;
 
     public RegistryFirstRetriever()
     {
         // will return id for custom created devices
-        _retriever = new RegistryDeviceIdRetriever();
+        _registryRetriever = new RegistryDeviceIdRetriever();
 
         // will return id from assigned BIOS 
-        _retriever2 = new WmicDeviceIdRetriever();
+        _wmicRetriever = new WmicDeviceIdRetriever();
 
         // will return id for OS install
-        _retriever3 = new MachineGuidRetriever();
+        _machineGuidRetriever = new MachineGuidRetriever();
     }
 
     /// <summary>
@@ -27,6 +27,6 @@ public class RegistryFirstRetriever : IDeviceIdRetriever
     /// </summary>
     public Option<string> RetrieveDeviceId()
     {
-        return _retriever.RetrieveDeviceId().Else(_retriever2.RetrieveDeviceId).Else(_retriever3.RetrieveDeviceId);
+        return _registryRetriever.RetrieveDeviceId().Else(_wmicRetriever.RetrieveDeviceId).Else(_machineGuidRetriever.RetrieveDeviceId);
     }
 }
