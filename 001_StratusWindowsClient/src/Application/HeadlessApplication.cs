@@ -95,11 +95,10 @@ namespace Stratus.WindowsClient.Application
         [SupportedOSPlatform("windows")]
         public override Task<int> Start(WindowsLogicConfiguration windowsConfig)
         {
-            var adminAccessRule = PipeServerFactory.AdminAccessRule;
             // The pipe ACL contains only the administrator rule.
             var pipeAcl = new List<PipeAccessRule>
             {
-                adminAccessRule
+                PipeServerFactory.AdminAccessRule
             };
 
             var serverCommunicationFactory = new PipeServerFactory("evsatix.headless.service",

@@ -207,8 +207,7 @@ namespace Stratus.WindowsClient.Application
 
         public static int CheckRegularApplicationRequirements(IDeviceIdRetriever deviceIdRetriever)
         {
-            int code = WindowsRequirementsCheck.DeviceId(deviceIdRetriever);
-            return code;
+            return WindowsRequirementsCheck.DeviceId(deviceIdRetriever);
         }
 
         public async Task<int> Start(WindowsLogicConfiguration windowsConfig)

@@ -12,8 +12,7 @@ internal static class ProgramPaths
 
     private static string? GetRegistryInstallLocation()
     {
-        var query = RegistryQueries.RegistryApplicationInstallationDirectory;
-        return RegistryManager.ReadRegValue(query, RegistryView.Default);
+        return RegistryManager.ReadRegValue(RegistryQueries.RegistryApplicationInstallationDirectory, RegistryView.Default);
     }
 
     private static string GetLocalConfigPath()

@@ -70,13 +70,12 @@ namespace Stratus.WindowsClient.WindowsUtils
         public static bool IsSessionActive(uint sessionId)
         {
             const int wtsActive = 0;
-            var wtsConnectStateClass = NativeMethods.WtsInfoClass.WtsConnectState;
 
             int bytesReturned;
             // Starts at 8, which is not 0, so a failed or empty query counts as not active.
             var wtsConnectState = 8;
 
-            if (NativeMethods.WTSQuerySessionInformation(System.IntPtr.Zero, sessionId, wtsConnectStateClass, out var buffer, out bytesReturned))
+            if (NativeMethods.WTSQuerySessionInformation(System.IntPtr.Zero, sessionId, NativeMethods.WtsInfoClass.WtsConnectState, out var buffer, out bytesReturned))
             {
                 if (bytesReturned > 1)
                 {

@@ -53,8 +53,7 @@ internal class MigrateSingleExecutableConfigPath : MigrationTemplate
             //   1.0.0.0 is from the AssemblyVersionAttribute.
             //   For versioning to work, you have to supply a value for the AssemblyVersion - the default value "1.0.0.0" won't work
             var config = ConfigurationManager.OpenExeConfiguration(userLevel);
-            var path = config.FilePath;
-            return path;
+            return config.FilePath;
         }
         catch (ConfigurationException e)
         {

@@ -53,12 +53,11 @@ internal class PlapJsonRpcService : ConfiguratorJsonRpcService
         // Clears the domain from any earlier login so that a later LDAP check does not use a stale
         // value.
         _domain = null;
-        var response = new StatusResponseContract
+        return new StatusResponseContract
         {
             Status = (await _plapLoginHandler.InitializeAsync(username, domain,_plapSessionConsumer.PlapUser,
                 _plapSessionConsumer.UserPlapSessionIsActive)).ToString()
         };
-        return response;
     }
 
     [JsonRpcMethod("check-initialize")]
@@ -99,11 +98,10 @@ internal class PlapJsonRpcService : ConfiguratorJsonRpcService
     [JsonRpcMethod("request-onboarding")]
     public async Task<GenericContract> RequestOnboardingAsync(string pin)
     {
-        var response = new GenericContract
+        return new GenericContract
         {
             Success = await _plapLoginHandler.OnboardAsync(pin).ConfigureAwait(false)
         };
-        return response;
     }
 
     [JsonRpcMethod("get-login-status")]

@@ -23,12 +23,9 @@ public class UpdateService : ISystemService, IAsyncDisposable
 
     public UpdateService()
     {
-        {
-            _installer = new Installer("/S /X");
-            _updaterPipeServer = new UpdaterPipeServer(_installer, "evsatix.updater.service", "UpdaterPipeServer");
-            var upgradeDir = RegistryManager.ReadRegValue(RegistryQueries.RegistryUpdaterUpgradeLocationQuery);
-            _upgradeDir = upgradeDir;
-        }
+        _installer = new Installer("/S /X");
+        _updaterPipeServer = new UpdaterPipeServer(_installer, "evsatix.updater.service", "UpdaterPipeServer");
+        _upgradeDir = RegistryManager.ReadRegValue(RegistryQueries.RegistryUpdaterUpgradeLocationQuery);
     }
 
     public ValueTask DisposeAsync()

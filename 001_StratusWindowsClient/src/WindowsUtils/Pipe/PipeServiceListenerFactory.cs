@@ -26,12 +26,10 @@ public class PipeServiceListenerFactory : IServiceListenerFactory
     {
         // No allowedUser is passed, so any interactive user allowed by the pipe ACL can connect to
         // listeners built here.
-        IServiceListener serviceListener = new PipeServiceListener(
+        return new PipeServiceListener(
             mStreamEmpowerLiveAppFactory,
             mPipeServerName,
             mQuitOnConnectionLost,
             mDebugName);
-
-        return serviceListener;
     }
 }

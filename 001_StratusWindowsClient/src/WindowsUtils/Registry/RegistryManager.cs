@@ -62,8 +62,7 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
                 var retObj = rk?.GetValue(keyName);
                 if (retObj is byte[] byteData)
                 {
-                    var hexString = Convert.ToHexString(byteData);
-                    return hexString;
+                    return Convert.ToHexString(byteData);
                 }
                 return retObj?.ToString();
             }
