@@ -121,7 +121,7 @@ namespace Stratus.WindowsClient.Application
                 Log.Warn($"Failed to upgrade user configuration because: {ex.Message}. Skipping upgrade.");
                 // A damaged user configuration file is deleted so the next load starts from
                 // defaults instead of failing again.
-                Shared.Utility.Filesystem.RemoveFileIfExists(((ConfigurationException)ex).Filename);
+                Shared.Utility.Filesystem.RemoveFileIfExists(ex.Filename);
             }
 
             // Cleared and saved whether or not the upgrade succeeded, so a broken file does not

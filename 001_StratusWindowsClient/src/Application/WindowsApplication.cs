@@ -84,7 +84,7 @@ namespace Stratus.WindowsClient.Application
             {
                 Log.Warn($"Failed to upgrade user configuration because: {ex.Message}. Skipping upgrade.");
                 // A damaged user configuration file is deleted so the next start loads defaults.
-                Shared.Utility.Filesystem.RemoveFileIfExists(((ConfigurationException)ex).Filename);
+                Shared.Utility.Filesystem.RemoveFileIfExists(ex.Filename);
             }
 
             // Cleared even after a failed upgrade so migration is not retried on every start.

@@ -63,7 +63,7 @@ namespace Stratus.WindowsClient.Updater.Service
 
             // Cleared so a later Dispose finds no process; GetProcess on the empty value then
             // lands in the catch.
-            _process = default(ProcessExtensions.ProcessInformation?);
+            _process = null;
             _jsonRpc?.Dispose();
             _jsonRpc = null;
         }
