@@ -17,9 +17,9 @@ public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandle
 {
     private readonly bool isMultiUserMode;
  
-    public WindowsExternalAuthenticationHandler(bool isMultUser)
+    public WindowsExternalAuthenticationHandler(bool isMultiUser)
     {
-        this.isMultiUserMode = isMultUser;
+        this.isMultiUserMode = isMultiUser;
     }
 
     protected override HttpServer CreateHttpServer (ExternalProviderService service)
@@ -30,7 +30,7 @@ public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandle
         return RestServerFactory.CreateWwwFormRestServer(httpPort, service);
     }
 
-    public override void OpenBrowserAndNavigate(string url, bool saml, bool remedy, Guid? c = null)
+    public override void OpenBrowserAndNavigate(string url, bool saml, bool remedy, Guid? liveAppInstance = null)
     {
         // A nonzero registry flag sends SAML sign-in to Edge started minimized, except for remedy
         // flows. If Edge fails to start, the default browser is tried next.
@@ -93,8 +93,8 @@ public class WindowsExternalAuthenticationHandler : ExternalAuthenticationHandle
         try
         {
             var browser = WindowsUtils.Registry.RegistryManager.ReadRegValue(RegistryQueries.RegistryDefaultBrowser);
-            const string keyValue = @"\shell\open\command";
-            key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(browser + keyValue, false);
+            const string commandSubKey = @"\shell\open\command";
+            key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(browser + commandSubKey, false);
 
             // The command is lowercased and its quotes removed so the exe suffix can be found.
             var path = key?.GetValue(null)?.ToString()?.ToLower().Replace("\"", "");

@@ -34,7 +34,7 @@ namespace Stratus.WindowsClient.Updater
             _fileDownloader.OnDownloadErroredAsync += OnDownloadErrorAsync;
         }
 
-        private async Task OnDownloadCompleteAsync(string filePath, bool forceUpdate, bool c)
+        private async Task OnDownloadCompleteAsync(string filePath, bool forceUpdate, bool cachedFile)
         {
             _filePath = filePath;
             // The downloaded path is stored before the update runs, so the parameterless
