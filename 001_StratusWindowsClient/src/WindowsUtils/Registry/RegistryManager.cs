@@ -106,13 +106,13 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         /// CreateSubKey also creates the subkey when it is missing. DeleteValue throws when the
         /// value is absent, so that case returns false.
         /// </summary>
-        private bool DeleteKey(string keyName)
+        private bool DeleteValue(string keyName)
         {
             try
             {
                 using RegistryKey baseKey = RegistryKey.OpenBaseKey(_registryHive, _registryView);
-                using RegistryKey sk1 = baseKey.CreateSubKey(_subKey);
-                sk1?.DeleteValue(keyName);
+                using RegistryKey key = baseKey.CreateSubKey(_subKey);
+                key?.DeleteValue(keyName);
                 return true;
             }
             catch (Exception)
@@ -148,38 +148,38 @@ namespace Stratus.WindowsClient.WindowsUtils.Registry
         public static bool RegKeyExists(
             RegistryQuery query, RegistryView view = RegistryView.Default)
         {
-            var openKey = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
-            return openKey.KeyExists(query.Value);
+            var manager = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
+            return manager.KeyExists(query.Value);
         }
         public static string ReadRegValue(
             RegistryQuery query, RegistryView view = RegistryView.Default)
         {
-            var openKey = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
-            return openKey.ReadString(query.Value);
+            var manager = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
+            return manager.ReadString(query.Value);
         }
         public static int ReadRegValueInt(
             RegistryQuery query, RegistryView view = RegistryView.Default)
         {
-            var openKey = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
-            return openKey.ReadInt(query.Value);
+            var manager = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
+            return manager.ReadInt(query.Value);
         }
         public static bool WriteRegValue<T>(
             RegistryQuery query, T value, RegistryView view = RegistryView.Default)
         {
-            var openKey = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
-            return openKey.Write(query.Value, value);
+            var manager = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
+            return manager.Write(query.Value, value);
         }
         public static bool RemoveRegValue(
             RegistryQuery query, RegistryView view = RegistryView.Default)
         {
-            var openKey = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
-            return openKey.DeleteKey(query.Value);
+            var manager = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
+            return manager.DeleteValue(query.Value);
         }
         public static bool RemoveRegSubkey(
             RegistryQuery query, RegistryView view = RegistryView.Default)
         {
-            var openKey = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
-            return openKey.DeleteSubKeyTree();
+            var manager = new RegistryManager(ParseRegistryHive(query.Root), view, query.Key);
+            return manager.DeleteSubKeyTree();
         }
         /// <summary>
         /// Accepts long and short hive names, matched with case. Any other text, including "",
