@@ -7,7 +7,7 @@ public class RdpUriParserTests
     [Fact]
     public void MapsKnownParametersToMstscArguments()
     {
-        var args = RdpUriParser.Parser(
+        var args = RdpUriParser.Parse(
             "rdp://full%20address=s:host.example.com:3390&desktopwidth=i:1280&use%20multimon=i:1&screen%20mode%20id=i:2&gatewayhostname=s:gw.example.com/");
 
         Assert.Equal(new[] { "/v:host.example.com:3390", "/w:1280", "/multimon", "/f", "/g:gw.example.com" }, args);
@@ -16,7 +16,7 @@ public class RdpUriParserTests
     [Fact]
     public void DropsEntriesThatBreakARule()
     {
-        var args = RdpUriParser.Parser(
+        var args = RdpUriParser.Parse(
             "rdp://full%20address=s:-bad host&desktopheight=i:5000&desktopwidth=i:+800&use%20multimon=i:0" +
             "&Full%20Address=s:other&prompt%20for%20credentials%20on%20client=s:1&=s:x&screen%20mode%20id=i:1");
 
@@ -26,7 +26,7 @@ public class RdpUriParserTests
     [Fact]
     public void RejectsOtherSchemes()
     {
-        Assert.Empty(RdpUriParser.Parser("http://full%20address=s:host"));
+        Assert.Empty(RdpUriParser.Parse("http://full%20address=s:host"));
     }
 }
 

@@ -145,7 +145,7 @@ namespace Stratus.WindowsClient.Application
                 Console.WriteLine("mstsc.exe is not installed");
                 return -1;
             }
-            List<string>? parsedArgs = RdpUriParser.Parser(uri);
+            List<string>? parsedArgs = RdpUriParser.Parse(uri);
             // An empty list means the link gave nothing usable, and mstsc is not started with no
             // arguments.
             if (parsedArgs.Count == 0)

@@ -90,7 +90,7 @@ public static class RdpUriParser
     rdp://full%20address=s:host.domain.com:1098&use%20multimon=i:1
     rdp://full%20address=s:host.domain.com:1090&use%20multimon=i:1&screen%20mode%20id=i:2&desktopwidth=i:1920&desktopheight=i:1080
     */
-    public static List<string> Parser(string uri)
+    public static List<string> Parse(string uri)
     {
         List<string> result = new();
 
