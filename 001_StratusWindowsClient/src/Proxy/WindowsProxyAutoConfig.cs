@@ -210,8 +210,6 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
             }
 
             /* After registry change is made notify the system about it */
-            const int INTERNET_OPTION_SETTINGS_CHANGED = 39;
-            const int INTERNET_OPTION_REFRESH = 37;
             // WinINet caches proxy settings; without these calls running applications keep using
             // the old proxy until they restart.
             InternetSetOption(IntPtr.Zero, INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);
@@ -271,35 +269,35 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
                 {
                     foreach (var proxy in proxyServers)
                     {
-                        var prox = proxy.Split('=');
+                        var typeAndValue = proxy.Split('=');
 
-                        if (prox.Length == 2)
+                        if (typeAndValue.Length == 2)
                         {
-                            var type = prox[0];
-                            var proxyValue = prox[1];
+                            var type = typeAndValue[0];
+                            var proxyValue = typeAndValue[1];
                             // The last ':' splits host from port, so "http=[::1]:8080" gives host
                             // "[::1]" and port "8080".
-                            var lastSemiColonIndex = proxyValue.LastIndexOf(':');
-                            if (lastSemiColonIndex != -1)
+                            var lastColonIndex = proxyValue.LastIndexOf(':');
+                            if (lastColonIndex != -1)
                             {
-                                var proxyProtocol = proxyValue.Substring(0, lastSemiColonIndex);
-                                var proxyPort = proxyValue.Substring(lastSemiColonIndex + 1);
+                                var proxyHost = proxyValue.Substring(0, lastColonIndex);
+                                var proxyPort = proxyValue.Substring(lastColonIndex + 1);
                                 switch (type)
                                 {
                                     case "http":
-                                        proxyConfig.HttpProxy = new ProxyProperties(proxyProtocol, proxyPort,
+                                        proxyConfig.HttpProxy = new ProxyProperties(proxyHost, proxyPort,
                                             isProxyEnabled);
                                         break;
                                     case "https":
-                                        proxyConfig.HttpsProxy = new ProxyProperties(proxyProtocol, proxyPort,
+                                        proxyConfig.HttpsProxy = new ProxyProperties(proxyHost, proxyPort,
                                             isProxyEnabled);
                                         break;
                                     case "ftp":
-                                        proxyConfig.FtpProxy = new ProxyProperties(proxyProtocol, proxyPort,
+                                        proxyConfig.FtpProxy = new ProxyProperties(proxyHost, proxyPort,
                                             isProxyEnabled);
                                         break;
                                     case "socks":
-                                        proxyConfig.SocksProxy = new ProxyProperties(proxyProtocol, proxyPort,
+                                        proxyConfig.SocksProxy = new ProxyProperties(proxyHost, proxyPort,
                                             isProxyEnabled);
                                         break;
                                     default:
@@ -323,13 +321,13 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
                 {
                     // Single proxy. No type specified
                     var proxy = proxyServers[0];
-                    var lastSemiColonIndex = proxy.LastIndexOf(':');
+                    var lastColonIndex = proxy.LastIndexOf(':');
 
-                    if (lastSemiColonIndex != -1)
+                    if (lastColonIndex != -1)
                     {
-                        var proxyProtocol = proxy.Substring(0, lastSemiColonIndex);
-                        var proxyPort = proxy.Substring(lastSemiColonIndex + 1);
-                        proxyConfig.HttpProxy = new ProxyProperties(proxyProtocol, proxyPort, isProxyEnabled);
+                        var proxyHost = proxy.Substring(0, lastColonIndex);
+                        var proxyPort = proxy.Substring(lastColonIndex + 1);
+                        proxyConfig.HttpProxy = new ProxyProperties(proxyHost, proxyPort, isProxyEnabled);
                     }
                     else
                     {
@@ -368,7 +366,7 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
     /// AppDomain data key under which the proxy settings at startup are stored for restoring after
     /// a crash.
     /// </summary>
-    public const string _currentInternetConfiguration = "7D75AFAB-832C-4A55-AAE6-0EF634A6586F";
+    public const string CurrentInternetConfigurationKey = "7D75AFAB-832C-4A55-AAE6-0EF634A6586F";
 
     /// <summary>
     /// Call once before changing proxy settings; each call adds another handler, so repeated calls
@@ -380,7 +378,7 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
         OsProxyConfig config = windowsProxyAutoConfig.GetOsProxyConfig();
 
         AppDomain currentDomain = AppDomain.CurrentDomain;
-        currentDomain.SetData(_currentInternetConfiguration, config);
+        currentDomain.SetData(CurrentInternetConfigurationKey, config);
         currentDomain.UnhandledException += UnhandledException;
     }
 
@@ -390,7 +388,7 @@ public class WindowsProxyAutoConfig: IProxyAutoConfig
     /// </summary>
     public static void UnhandledException(object sender, UnhandledExceptionEventArgs args)
     {
-        OsProxyConfig config = (OsProxyConfig)AppDomain.CurrentDomain.GetData(_currentInternetConfiguration);
+        OsProxyConfig config = (OsProxyConfig)AppDomain.CurrentDomain.GetData(CurrentInternetConfigurationKey);
         WindowsProxyAutoConfig windowsProxyAutoConfig = new WindowsProxyAutoConfig();
         windowsProxyAutoConfig.SetOsProxyConfig(config ?? new OsProxyConfig());
     }
