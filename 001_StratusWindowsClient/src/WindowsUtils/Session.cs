@@ -10,7 +10,7 @@ namespace Stratus.WindowsClient.WindowsUtils
     /// </summary>
     public static class Session
     {
-        private static readonly Dictionary<int, WindowsUser> User = new Dictionary<int, WindowsUser>();
+        private static readonly Dictionary<int, WindowsUser> Users = new Dictionary<int, WindowsUser>();
 
         /// <summary>
         /// Returns null, and stores nothing, when the session has no user name. The domain may stay
@@ -39,17 +39,17 @@ namespace Stratus.WindowsClient.WindowsUtils
             var windowsUser = new WindowsUser(userName, domainName);
             // Dictionary.Add throws if the session id is already stored, so the caller must call
             // Remove first.
-            User.Add(sessionId, windowsUser);
+            Users.Add(sessionId, windowsUser);
             return windowsUser;
         }
 
         public static bool Remove(int sessionId)
         {
-            return User.Remove(sessionId);
+            return Users.Remove(sessionId);
         }
         public static WindowsUser Get(int sessionId)
         {
-            return User.ContainsKey(sessionId) ? User[sessionId] : null;
+            return Users.ContainsKey(sessionId) ? Users[sessionId] : null;
         }
 
         /// <summary>
