@@ -31,7 +31,7 @@ internal class PipeServerCommunication : IPipeStream
         }
         catch (System.InvalidOperationException e)
         {
-            Shared.Debug.Log.Warn("Disconnecting failed '" + e.Message + "'", "C:\\BuildAgent\\work\\cabf95aa4bca1f9d\\src\\client\\Windows\\Client\\WindowsUtils\\Pipe\\PipeServerCommunication.cs", "Dispose", 25);
+            Log.Warn("Disconnecting failed '" + e.Message + "'");
         }
     }
 
@@ -99,7 +99,7 @@ internal class PipeServerCommunication : IPipeStream
 
     public void Impersonate(ImpersonateScope scope)
     {
-        Log.Debug("Running impersonation on client stream", "C:\\BuildAgent\\work\\cabf95aa4bca1f9d\\src\\client\\Windows\\Client\\WindowsUtils\\Pipe\\PipeServerCommunication.cs", "Impersonate", 91);
+        Log.Debug("Running impersonation on client stream");
         // The scope runs on the calling thread under the pipe client's token, and the server's own
         // identity comes back when RunAsClient returns.
         mCommunication.RunAsClient(new PipeStreamImpersonationWorker(scope.Invoke));
@@ -107,7 +107,7 @@ internal class PipeServerCommunication : IPipeStream
 
     public async Task ImpersonateAsync(ImpersonateScopeAsync scope)
     {
-        Log.Debug("Running impersonation on client stream", "C:\\BuildAgent\\work\\cabf95aa4bca1f9d\\src\\client\\Windows\\Client\\WindowsUtils\\Pipe\\PipeServerCommunication.cs", "ImpersonateAsync", 97);
+        Log.Debug("Running impersonation on client stream");
         System.Security.Principal.WindowsIdentity? clientIdentity = null;
         try
         {

@@ -50,7 +50,7 @@ internal class PipeServerFactory : IServiceServerCommunicationFactory
         NamedPipeServerStream serverStream = NamedPipeServerStreamAcl.Create(mPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity, HandleInheritability.None, 0);
 
         var server = new PipeServer(serverStream, mDebugName, mAllowedUser, mConnectionAuthorizer);
-        Log.Debug("Creating PipeServer with name '" + mPipeName + "'", "C:\\BuildAgent\\work\\cabf95aa4bca1f9d\\src\\client\\Windows\\Client\\WindowsUtils\\Pipe\\PipeServerFactory.cs", "Create", 61);
+        Log.Debug("Creating PipeServer with name '" + mPipeName + "'");
         // Passing start false lets the caller wire up OnConnectionOpen before any client is
         // accepted.
         if (start)
