@@ -15,7 +15,7 @@ namespace Stratus.WindowsClient.Updater.Service
         private readonly IInstaller _installer = installer;
 
         [JsonRpcMethod("update", UseSingleObjectParameterDeserialization = true)]
-        public bool update(UpdateContract updateContract)
+        public bool Update(UpdateContract updateContract)
         {
             Log.Debug($"Received update request with contract: '{updateContract.ToJson()}'");
             // The return value tells the caller whether the install was accepted, or refused
