@@ -25,7 +25,7 @@ public class SetupLogic
     private readonly Func<IControllerLoginApi> _controllerLoginApiFactory;
     private readonly ConcurrentQueue<Task> _taskProcessingQueue = new ConcurrentQueue<Task>();
 
-    private readonly RetryTimer _headlessRetryRetryTimer;
+    private readonly RetryTimer _headlessRetryTimer;
 
     public delegate void InitializeSetupResult(string errorMessage);
 
@@ -43,7 +43,7 @@ public class SetupLogic
 
         // The retry interval grows from 1 to 30 and starts inactive. RetrieveSetupAsync arms it
         // for service and web clients, and a successful CreateProfile resets it.
-        _headlessRetryRetryTimer = new RetryTimerIncreasing((TimePassed)1, (TimePassed)30,
+        _headlessRetryTimer = new RetryTimerIncreasing(1, 30,
             RetryTimer.Behavior.Inactive);
 
         RetrieveSetupAsync();
@@ -55,7 +55,7 @@ public class SetupLogic
         {            
             if (_settingsManager.IsService || _settingsManager.IsWeb)
             {
-                _headlessRetryRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
+                _headlessRetryTimer.RestartTimer(Time.GetTimeInSecondsSinceStart(), RetryTimer.Behavior.Normal);
             }
             
             // Pending administrator configurations are applied before Preload, so the profiles
@@ -131,8 +131,7 @@ public class SetupLogic
         {
             try
             {
-                var createdProfile = CreateProfile(validConfiguredProfile);
-                createdProfiles.Add(createdProfile);
+                createdProfiles.Add(CreateProfile(validConfiguredProfile));
             }
             catch (ErrorMessageException e)
             {
@@ -241,18 +240,18 @@ public class SetupLogic
                 parsedUrlConfigContract.IdentityProviderName, 
                 parsedUrlConfigContract.NextCaFingerprint,
                 out var identityProvider,
-                out var caRegisterUrl, 
-                out var mobileApplicationCallbackScheme
+                out var newCertificate, 
+                out var newCertificateFingerprint
                 );
             
             var profile = new Profile( 
                 parsedUrlConfigContract.ProfileName ?? (controllerUrl.Host + "-" + identityProvider.Name),
                 profileControllerUrl,
-                mobileApplicationCallbackScheme ?? parsedUrlConfigContract.CaFingerprint,
+                newCertificateFingerprint ?? parsedUrlConfigContract.CaFingerprint,
                 identityProvider);
 
-            _currentSetup.StoreProfile(profile, caRegisterUrl); 
-            _headlessRetryRetryTimer.Reset();
+            _currentSetup.StoreProfile(profile, newCertificate); 
+            _headlessRetryTimer.Reset();
             return profile;
         }
         catch (UrlException e)
@@ -285,8 +284,7 @@ public class SetupLogic
         {
             try
             {
-                var configurations = contracts.ToProfileConfigurations();
-                ApplyProfileConfiguration(configurations, identifier);
+                ApplyProfileConfiguration(contracts.ToProfileConfigurations(), identifier);
             }
             catch (Exception e)
             {
@@ -441,11 +439,11 @@ public class SetupLogic
     {
         // This null value is passed in the slot that CreateProfile fills with the next CA
         // fingerprint.
-        string caRegisterUrl = null;
+        string nextCaFingerprint = null;
         using var controller = _controllerLoginApiFactory();
         controller.InitializeController(profile.ControllerUrl, profile.CaFingerprint,
-            profile.IdentityProviderName, caRegisterUrl, out var identityProvider, out var responseCaRegisterUrl, out var nativeLoginCallbackScheme);
-        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), responseCaRegisterUrl);
+            profile.IdentityProviderName, nextCaFingerprint, out var identityProvider, out var newCertificate, out _);
+        _currentSetup.StoreProfile(new Profile(profile, identityProvider, configuringCollectiveIdentifier), newCertificate);
     }
 
     public void SetProfileAsync(string profileId)
@@ -533,7 +531,7 @@ public class SetupLogic
         }
         else if (_settingsManager.IsService || _settingsManager.IsWeb)
         {
-            if (!_headlessRetryRetryTimer.HasTimedOut(currentTime))
+            if (!_headlessRetryTimer.HasTimedOut(currentTime))
             {
                 return false;
             }
