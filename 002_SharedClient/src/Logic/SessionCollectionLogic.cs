@@ -72,7 +72,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         /// Returns the earliest UnavailableAt among the sessions sharing the current profile's
         /// group, or MinValue when the group is not found. Requires a current session.
         /// </summary>
-        public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+        public DateTimeOffset GetFirstUnavailableAtInGroup()
         {
             var profile = CurrentSessionLogic.Profile;
             if (_sessionCollection.TryGetSessionLogics(profile, out var sessionLogics))

@@ -310,9 +310,9 @@ namespace Shared.Client.Logic.Components.Ui
             _sessionCollectionLogic.ClearFailoverJustCompleted();
         }
 
-        public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+        public DateTimeOffset GetFirstUnavailableAtInGroup()
         {
-            return _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+            return _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
         }
 
         public void ReloadWebProfiles()
