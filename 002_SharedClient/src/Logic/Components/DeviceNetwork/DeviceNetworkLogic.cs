@@ -42,7 +42,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
         _tokenProvider = tokenProvider;
         _siteStatusProvider = siteStatusProvider;
         _systemInformationProvider = systemInformationProvider;
-        _checkDeviceNetworkRetryTimer = new((TimePassed)NetworkCheckFrequency, RetryTimer.Behavior.Inactive);
+        _checkDeviceNetworkRetryTimer = new(NetworkCheckFrequency, RetryTimer.Behavior.Inactive);
     }
 
     public event Func<Task>? OnSuspendAsync;
@@ -185,7 +185,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
     {
         _checkDeviceNetworkRetryTimer.Reset();
         // The 3 extra seconds let the address change settle before the next poll.
-        _checkDeviceNetworkRetryTimer.AddTimeoutBuffer((TimePassed)3);
+        _checkDeviceNetworkRetryTimer.AddTimeoutBuffer(3);
     }
 
     public void Dispose()

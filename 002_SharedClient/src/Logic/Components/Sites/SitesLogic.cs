@@ -71,7 +71,7 @@ public class SitesLogic : IDisposable
         _certificateProvider = certificateProvider;
         _siteStatusProvider = siteStatusProvider;
         _uploadLogsAsync = uploadLogsAsync;
-        VpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer((TimePassed)DriverReconnectSeconds, RetryTimer.Behavior.Inactive),
+        VpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer(DriverReconnectSeconds, RetryTimer.Behavior.Inactive),
             siteStatusProvider, certificateProvider);
         var gatewayLogicFactory = new GatewayLogicFactory(new VpnDriverControlChannelFactory((IVpnDriverControlChannelCommunication)vpnDriver),
             tokenProvider, null!, siteStatusProvider, userActionLifeCycleLogic, logPackageHandler);

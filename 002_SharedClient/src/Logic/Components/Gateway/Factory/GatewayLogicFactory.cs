@@ -49,8 +49,8 @@ public class GatewayLogicFactory : IGatewayLogicFactory
         ControlChannelFactory connectedInternetFacingControlChannelFactory = new(entitlementToken.SiteInfo.ApiVersion, siteId, gatewayName, debugName, _vpnCommunicationFactory, _remedyConsumer, _siteStatusProvider, _tokenProvider, clientAppSource, _logPackageHandler);
         // Session requests back off from 1 up to 30, data tunnel reconnects from 3 up to 10, both
         // starting inactive.
-        RetryTimerIncreasing sessionRequestBackOffRetryTimer = new((TimePassed)1, (TimePassed)30, RetryTimer.Behavior.Inactive);
-        RetryTimerIncreasing dataTunnelReconnectBackOffRetryTimer = new((TimePassed)3, (TimePassed)10, RetryTimer.Behavior.Inactive);
+        RetryTimerIncreasing sessionRequestBackOffRetryTimer = new(1, 30, RetryTimer.Behavior.Inactive);
+        RetryTimerIncreasing dataTunnelReconnectBackOffRetryTimer = new(3, 10, RetryTimer.Behavior.Inactive);
         Log.Info(debugName.CreateCallerLog($"Connected to '{gatewayName}'"));
 
         return new GatewayLogic(siteId, gatewayName, debugName, connectedInternetFacingControlChannelFactory, _tokenProvider, _deviceTokenConsumer, sessionRequestBackOffRetryTimer, dataTunnelReconnectBackOffRetryTimer);
