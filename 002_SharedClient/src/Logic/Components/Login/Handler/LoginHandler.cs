@@ -87,8 +87,8 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         await DefaultActionDataAsync(_consumerLoginAction).ConfigureAwait(false);
         // The handlers are attached only in StartAsync, and FinishAsync detaches them, so UI
         // events reach this handler only between the two calls.
-        _consumerLoginAction.OnUserInputAsync += HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync += HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync += HandleLoginActionInputAsync;
+        _consumerLoginAction.OnCancelAsync += HandleLoginActionCancelAsync;
         await RequestNewInputAsync(_consumerLoginAction).ConfigureAwait(false);
 
         // Clear the logout error message display
@@ -117,7 +117,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         return await _taskSource.Task;
     }
 
-    private async Task HandleInputAsyncLoginLoginActionAsync()
+    private async Task HandleLoginActionInputAsync()
     {
         if (_consumerLoginAction.GoToLogin)
         {
@@ -138,7 +138,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
     }
 
-    private async Task HandleCancelAsyncLoginLoginActionAsync()
+    private async Task HandleLoginActionCancelAsync()
     {
         Log.Debug("Process cancel for action");
         // The UI is put into the authenticating state before the subclass decides whether the
@@ -164,8 +164,8 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         Log.Debug($"Finish handler with new state '{result.LoginState}'");
         // Handlers are detached before cleanup, so a late UI event cannot start another round on a
         // handler that is being torn down.
-        _consumerLoginAction.OnUserInputAsync -= HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync -= HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync -= HandleLoginActionInputAsync;
+        _consumerLoginAction.OnCancelAsync -= HandleLoginActionCancelAsync;
         await CleanUpAsync(_consumerLoginAction).ConfigureAwait(false);
         await ActionCenter.RemoveRequestAsync(_consumerLoginAction, true).ConfigureAwait(false);
 

@@ -25,12 +25,12 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         /// </summary>
         public void SetCertificateThumbprint(string certificateThumbprint)
         {
-            var previouslySeletedCertificateThumbprint = SelectedCertificate?.Id;
+            var previouslySelectedCertificateThumbprint = SelectedCertificate?.Id;
             SelectedCertificate = Certificates?.Find(cert => cert.Id == certificateThumbprint);
 
             // Any change of selection, including to or from null, marks the pin to be cleared,
             // since the old pin belonged to the old certificate.
-            if (previouslySeletedCertificateThumbprint != SelectedCertificate?.Id)
+            if (previouslySelectedCertificateThumbprint != SelectedCertificate?.Id)
             {
                 CleanPin = true;
             }
