@@ -96,7 +96,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             // A zero result turns on multi-user mode; a missing library leaves it off silently,
             // any other result is logged and also leaves it off.
             SslWrapper.ShimMumResult shimMumResult = SslWrapper.shim_mum_enable();
-            if (shimMumResult == 0)
+            if (shimMumResult == SslWrapper.ShimMumResult.Success)
             {
                 _isMultiClient = true;
                 Log.Info("Multi-user mode enabled");
@@ -213,10 +213,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         public void SetLogLevel(LogLevel logLevel)
         {
             Log.Trace("setloglevel");
-            string logLevelString = logLevel.ToString();
             // A remote error makes SendRequest<int> return 0 after raising OnError, so only an
             // explicit nonzero result from the driver fails here.
-            int result = SendRequest<int>("setloglevel", logLevelString);
+            int result = SendRequest<int>("setloglevel", logLevel.ToString());
 
             if (result != 0)
             {

@@ -162,7 +162,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             if (_trySetLogLevel)
             {
                 Log.Info(_debugName.CreateCallerLog($"Setting log level to '{Log.Level}'."));
-                _vpnDriver.SetLogLevel(global::Shared.Debug.Log.Level);
+                _vpnDriver.SetLogLevel(Log.Level);
                 // Cleared only after success; a throwing SetLogLevel leaves the flag set and it is
                 // retried on the next timeout.
                 _trySetLogLevel = false;
