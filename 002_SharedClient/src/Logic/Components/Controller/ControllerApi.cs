@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Threading.Tasks;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
@@ -163,7 +164,7 @@ namespace Shared.Client.Logic.Components.Controller
                     Log.Info(siteEntitlements.ToEntitlementLogString());
                     // Policy names from all sites are merged into a sorted set, so each name is
                     // logged once in alphabetical order.
-                    policies.UnionWith(siteEntitlements.Entitlements.SelectMany(entitlement => entitlement.PolicyNames).ToHashSet());
+                    policies.UnionWith(siteEntitlements.Entitlements.SelectMany(entitlement => entitlement.PolicyNames));
                 }
                 Log.Info($"Policies: {string.Join(", ", policies)}");
                 if (authorizationData.RingfenceRules is {Count: > 0})
@@ -240,10 +241,10 @@ namespace Shared.Client.Logic.Components.Controller
 
         private bool RetrieveVpnCertificate()
         {
-            string userName = tokenProvider.ClaimsToken.Info.DistinguishedName;
+            string distinguishedName = tokenProvider.ClaimsToken.Info.DistinguishedName;
             // The storage name combines the controller URL and the user. Example: two users on one
             // controller keep separate VPN certificates.
-            string certificateSecureStorageName = ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, userName);
+            string certificateSecureStorageName = ControllerCertificate.CreateCertificateStorageName(_coreApi.ControllerUrl, distinguishedName);
             return certificateProvider.RetrieveVpnCertificate(this, secureStorage, certificateSecureStorageName);
         }
 
@@ -479,7 +480,7 @@ namespace Shared.Client.Logic.Components.Controller
             catch (HttpException e) when (e is not HttpPreconditionFailedException)
             {
                 string controllerMessage = null;
-                if (e.StatusCode == 401)
+                if (e.StatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     var authenticationError = Serializer.ToObject<AuthenticationErrorContract>(e.Body);
                     // A "Login" failure means the first authentication timed out. The token is
@@ -496,7 +497,7 @@ namespace Shared.Client.Logic.Components.Controller
 
                 // A RADIUS challenge with a state is restarted on 401 or 500, carrying any
                 // controller message with it.
-                if ((seed as RadiusChallenge)?.State is { Length: > 0 } && e.StatusCode is 401 or 500)
+                if ((seed as RadiusChallenge)?.State is { Length: > 0 } && e.StatusCode is (int)HttpStatusCode.Unauthorized or (int)HttpStatusCode.InternalServerError)
                 {
                     throw new RadiusReinitializeException(e, controllerMessage);
                 }
@@ -572,14 +573,14 @@ namespace Shared.Client.Logic.Components.Controller
             catch (HttpException e)
             {
                 string controllerMessage = null;
-                if (e.StatusCode == 401)
+                if (e.StatusCode == (int)HttpStatusCode.Unauthorized)
                 {
                     controllerMessage = Serializer.ToObject<RestErrorContract>(e.Body).Message;
                 }
 
                 // A non-null RADIUS state triggers a restart on 401 or 500. The body is parsed
                 // only on 401, so a 500 restart carries no controller message.
-                if (info.State != null && e.StatusCode is 401 or 500)
+                if (info.State != null && e.StatusCode is (int)HttpStatusCode.Unauthorized or (int)HttpStatusCode.InternalServerError)
                 {
                     throw new RadiusReinitializeException(e, controllerMessage);
                 }

@@ -80,7 +80,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// With checkAll false only the controller URL is required. Token retrieval passes true
         /// because it also needs the identity provider.
         /// </summary>
-        private void IsOperationValid(bool checkAll = false)
+        private void EnsureOperationValid(bool checkAll = false)
         {
             if (_controllerUrl == null)
             {
@@ -264,7 +264,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public async Task LoginAsync(LoginData loginData, AuthenticationDisplayMessages displayMessages)
         {
-            IsOperationValid();
+            EnsureOperationValid();
             // The provider from the login data replaces the one found during initialization, so
             // that is the provider all later token requests use.
             _identityProvider = loginData.IdentityProvider;
@@ -278,7 +278,7 @@ namespace Shared.Client.Logic.Components.Controller
                 await LoginControllerAsync(loginData, displayMessages).ConfigureAwait(false);
                 await RetrieveEntitlementTokenAsync(loginData).ConfigureAwait(false);
 
-                await UpdateVpnTokenAsync().ConfigureAwait(false);
+                await UpdateVpnCertificateAsync().ConfigureAwait(false);
 
                 Log.Debug("Successfully retrieved all tokens during login.");
             }
@@ -321,7 +321,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public async Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
 
             try
             {
@@ -331,7 +331,7 @@ namespace Shared.Client.Logic.Components.Controller
 
                 await RetrieveEntitlementTokenAsync(loginData).ConfigureAwait(false);
 
-                await UpdateVpnTokenAsync().ConfigureAwait(false);
+                await UpdateVpnCertificateAsync().ConfigureAwait(false);
 
                 Log.Debug("Successfully retrieved all tokens during login.");
             }
@@ -552,7 +552,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private async Task RetrieveEntitlementTokenAsync(LoginData loginData)
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
 
             try
             {
@@ -625,9 +625,9 @@ namespace Shared.Client.Logic.Components.Controller
             loginData.ForceKeepMeSignedIn = authorizationData.ClientSettings?.KeepMeSignedIn;
         }
 
-        private async Task UpdateVpnTokenAsync()
+        private async Task UpdateVpnCertificateAsync()
         {
-            IsOperationValid(true);
+            EnsureOperationValid(true);
             try
             {
                 Log.Info("Updating vpn certificate.");
