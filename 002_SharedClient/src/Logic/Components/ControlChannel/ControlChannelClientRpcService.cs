@@ -2,6 +2,7 @@ using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;
 using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Log = Shared.Debug.Log;
@@ -186,7 +187,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             catch (Exception e)
             {
                 Log.Error($"Failed to collect logs. {e}");
-                throw new RemoteInvocationException($"Failed to collect logs. {e.Message}", -32000, null);
+                throw new RemoteInvocationException($"Failed to collect logs. {e.Message}", (int)JsonRpcErrorCode.InvocationError, null);
             }
         }
 
@@ -218,7 +219,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             }
 
             Log.Warn("Failed to convert control channel contract.");
-            throw new RemoteInvocationException("Invalid request", -32600, null);
+            throw new RemoteInvocationException("Invalid request", (int)JsonRpcErrorCode.InvalidRequest, null);
         }
     }
 }

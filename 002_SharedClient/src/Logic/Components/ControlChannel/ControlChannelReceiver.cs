@@ -25,7 +25,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
     /// </summary>
     public class ControlChannelReceiver : IControlChannelRemedyEvents
     {
-        private readonly string _connectionId;
+        private readonly string _siteId;
         private readonly string _debugName;
         private readonly IRemedyConsumer _remedyConsumer;
         private readonly ITokenProvider _tokenProvider;
@@ -35,7 +35,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
         public ControlChannelReceiver(string siteId, string debugName, IRemedyConsumer remedyConsumer, ITokenProvider tokenProvider, ClientAppSource clientAppSource, LogPackageHandler logPackageHandler)
         {
-            _connectionId = siteId;
+            _siteId = siteId;
             _debugName = debugName;
             _remedyConsumer = remedyConsumer;
             _tokenProvider = tokenProvider;
@@ -52,11 +52,11 @@ namespace Shared.Client.Logic.Components.ControlChannel
             Log.Info($"Gateway config relay is received by '{_debugName}'. {gatewayConfigRelay}");
 
             // The site id doubles as the key for looking up the entitlement token.
-            EntitlementToken? entitlementToken = _tokenProvider.GetEntitlementToken(_connectionId);
+            EntitlementToken? entitlementToken = _tokenProvider.GetEntitlementToken(_siteId);
 
             if (entitlementToken is null)
             {
-                Log.Warn(_debugName.CreateCallerLog("Could not find entitlement for site with id '" + _connectionId + "'"));
+                Log.Warn(_debugName.CreateCallerLog("Could not find entitlement for site with id '" + _siteId + "'"));
                 return;
             }
 
@@ -67,17 +67,16 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // not applied, so the list is never left empty.
             if (!originalGateways.Any() || !gatewayConfigRelay.Gateways.Any())
             {
-                Log.Warn(_debugName.CreateCallerLog("No gateways found for site with id '" + _connectionId + "' or in the relay. Cannot process gateway config relay."));
+                Log.Warn(_debugName.CreateCallerLog("No gateways found for site with id '" + _siteId + "' or in the relay. Cannot process gateway config relay."));
                 return;
             }
 
             ConnectionHandshake vpnProtocol = originalGateways.First().VpnProtocol;
-            List<Types.GatewayUpdate> newGateways = gatewayConfigRelay.Gateways;
 
             // The token's gateway list is replaced in place rather than swapped for a new list, so
             // anything holding a reference to it sees the new gateways.
             originalGateways.Clear();
-            originalGateways.AddRange(newGateways.Select(gateway =>
+            originalGateways.AddRange(gatewayConfigRelay.Gateways.Select(gateway =>
             {
                 return new GatewayInfo
                 {
@@ -135,7 +134,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         /// The notification carries no token id, so the current claims token id is reused, with a
         /// time left of 0.
         /// </summary>
-        public void HandleSessionRemoved(SessionRemoved reason)
+        public void HandleSessionRemoved(SessionRemoved sessionRemoved)
         {
             // After a logout the tokens are gone and there is nothing left to remove.
             if (_tokenProvider.ClaimsToken is null)
@@ -153,16 +152,15 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
         public void HandleAppUpdate(AppsContract appsContract)
         {
-            EntitlementToken? entitlementToken = _tokenProvider.GetEntitlementToken(_connectionId);
+            EntitlementToken? entitlementToken = _tokenProvider.GetEntitlementToken(_siteId);
 
             if (entitlementToken is null)
             {
-                Log.Warn(_debugName.CreateCallerLog("Could not find entitlement for site with id '" + _connectionId + "'"));
+                Log.Warn(_debugName.CreateCallerLog("Could not find entitlement for site with id '" + _siteId + "'"));
                 return;
             }
 
-            var siteInfo = entitlementToken.SiteInfo;
-            _clientAppSource.ClientApps = ClientAppParser.ParseSiteApps(siteInfo.Name, appsContract);
+            _clientAppSource.ClientApps = ClientAppParser.ParseSiteApps(entitlementToken.SiteInfo.Name, appsContract);
         }
 
         public void HandleSendLogs(string id, string hostname)

@@ -29,7 +29,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
         public Action<AsyncRequestResult<bool>, string> CreateRequest()
         {
-            return new Action<AsyncRequestResult<bool>, string>(CollectResult);
+            return CollectResult;
         }
 
         private void CollectResult(AsyncRequestResult<bool> requestResult, string requesterName)

@@ -22,7 +22,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
 
         void HandleTokenRevocation(TokenRevocation tokenRevocation);
 
-        void HandleSessionRemoved(SessionRemoved reason);
+        void HandleSessionRemoved(SessionRemoved sessionRemoved);
 
         void HandleAppUpdate(AppsContract appsContract);
 
