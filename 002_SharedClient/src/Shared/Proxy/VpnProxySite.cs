@@ -436,9 +436,7 @@ namespace Shared.Proxy
                             break;
                         }
                     }
-                    string resstr = Encoding.UTF8.GetString(res, pos, payloadLen);
-
-                    _vpnDevice.SendTo(Name, resstr);
+                    _vpnDevice.SendTo(Name, Encoding.UTF8.GetString(res, pos, payloadLen));
                     break;
                 case VpnSubTypeExcludedRoutes:
                 case VpnSubTypeRoutes:
@@ -450,27 +448,27 @@ namespace Shared.Proxy
                         break;
                     }
 
-                    byte c = payloadLen > 0 ? packet[CTRL_MSG_HDR_SIZE] : (byte)0;
-                    Log.Debug(_debugName.CreateCallerLog($"Compression '{c}'"));
-                    byte[] r = packet;
-                    int p = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
-                    int b = payloadLen > 0 ? payloadLen - CTRL_COMPRESSION_HDR_SIZE : 0;
+                    byte routesCompression = payloadLen > 0 ? packet[CTRL_MSG_HDR_SIZE] : (byte)0;
+                    Log.Debug(_debugName.CreateCallerLog($"Compression '{routesCompression}'"));
+                    byte[] routesData = packet;
+                    int routesPos = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
+                    int routesLen = payloadLen > 0 ? payloadLen - CTRL_COMPRESSION_HDR_SIZE : 0;
 
-                    if (c != Uncompressed)
+                    if (routesCompression != Uncompressed)
                     {
-                        if (c == ZlibCompression)
+                        if (routesCompression == ZlibCompression)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Got compressed routes"));
                             // 32k message can blow up to 1 MB with the wrong VT or crypto
-                            var m = new byte[(int)Math.Min((long)b * 64, Array.MaxLength)];
-                            b = SslWrapper.shim_unpack(c, r, p, b, m, m.Length);
-                            if (b < 0)
+                            var decompressedRoutes = new byte[(int)Math.Min((long)routesLen * 64, Array.MaxLength)];
+                            routesLen = SslWrapper.shim_unpack(routesCompression, routesData, routesPos, routesLen, decompressedRoutes, decompressedRoutes.Length);
+                            if (routesLen < 0)
                             {
                                 Log.Debug(_debugName.CreateCallerLog("Failed to unpack routes"));
                                 break;
                             }
-                            r = m;
-                            p = 0;
+                            routesData = decompressedRoutes;
+                            routesPos = 0;
                         }
                         else
                         {
@@ -480,53 +478,53 @@ namespace Shared.Proxy
                     }
 
                     var dynamicRoutes = new List<string>();
-                    endpos = b + p;
+                    endpos = routesLen + routesPos;
 
                     // Each route record is a family byte, a prefix-length byte, then 4 or 16
                     // address bytes. Parsing stops at the first short or unknown record, and
                     // routes read up to that point are still applied.
-                    while (p < endpos)
+                    while (routesPos < endpos)
                     {
-                        if (p + 2 > endpos)
+                        if (routesPos + 2 > endpos)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {p}/{endpos}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {routesPos}/{endpos}"));
                             break;
                         }
-                        var pv = r[p];
-                        var subnet = r[p + 1];
-                        p += 2;
+                        var family = routesData[routesPos];
+                        var subnet = routesData[routesPos + 1];
+                        routesPos += 2;
                         string newroute = null;
 
-                        if (pv == IpRouteInet4 && subnet <= 32)
+                        if (family == IpRouteInet4 && subnet <= 32)
                         {
-                            if (p + 4 > endpos)
+                            if (routesPos + 4 > endpos)
                             {
-                                Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {p}/{endpos}"));
+                                Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {routesPos}/{endpos}"));
                                 break;
                             }
                             var ipv4_bytes = new byte[4];
-                            Array.Copy(r, p, ipv4_bytes, 0, 4);
+                            Array.Copy(routesData, routesPos, ipv4_bytes, 0, 4);
                             // IPv4 routes are kept only when the site has an IPv4 address, and
                             // only if the prefix is not zero and the address is routable. Records
                             // that fail this are skipped but still consumed.
                             if (Ip4 != null && subnet > 0 && IsIP4Routeable(ipv4_bytes))
                                 newroute = (new IPAddress(ipv4_bytes))?.ToString() + "/" + subnet.ToString();
 
-                            p += 4;
+                            routesPos += 4;
                         }
-                        else if (pv == IpRouteInet6 && subnet <= 128)
+                        else if (family == IpRouteInet6 && subnet <= 128)
                         {
-                            if (p + 16 > endpos)
+                            if (routesPos + 16 > endpos)
                             {
-                                Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {p}/{endpos}"));
+                                Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {routesPos}/{endpos}"));
                                 break;
                             }
                             var ipv6_bytes = new byte[16];
-                            Array.Copy(r, p, ipv6_bytes, 0, 16);
+                            Array.Copy(routesData, routesPos, ipv6_bytes, 0, 16);
                             if (Ip6 != null && subnet > 0 && IsIP6Routeable(ipv6_bytes))
                                 newroute = (new IPAddress(ipv6_bytes))?.ToString() + "/" + subnet.ToString();
 
-                            p += 16;
+                            routesPos += 16;
                         }
                         else
                         {
@@ -557,13 +555,13 @@ namespace Shared.Proxy
                     // subtype, byte 5 the inner compression, and bytes 6 to 9 hold a big-endian
                     // count of the bytes still to come after this fragment. Fragment data is
                     // copied from offset 10.
-                    uint length = GetUInt32(packet, 6);
-                    uint len2 = (uint)(payloadLen - CTRL_FRAGMENT_HDR_SIZE);
+                    uint remainingLen = GetUInt32(packet, 6);
+                    uint fragmentLen = (uint)(payloadLen - CTRL_FRAGMENT_HDR_SIZE);
                     // The reassembly buffer keeps room for a 4-byte control header and a
                     // compression byte in front of the data, so the total is capped at
                     // Array.MaxLength minus 5. A larger message is dropped and any partial
                     // reassembly is discarded.
-                    if ((ulong)length + len2 > (ulong)(Array.MaxLength - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE))
+                    if ((ulong)remainingLen + fragmentLen > (ulong)(Array.MaxLength - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE))
                     {
                         Log.Debug(_debugName.CreateCallerLog("Too large fragmented message"));
                         fragmentPacketPos = 0;
@@ -577,8 +575,8 @@ namespace Shared.Proxy
                     {
                         fragmentSubtype = packet[4];
                         fragmentCompression = packet[5];
-                        fragmentTotalLength = length + len2;
-                        fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + (int)len2];
+                        fragmentTotalLength = remainingLen + fragmentLen;
+                        fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + (int)fragmentLen];
                     }
                     else
                     {
@@ -587,14 +585,14 @@ namespace Shared.Proxy
                         // still missing. Otherwise the partial message is discarded, and the next
                         // fragment has to start a new one.
                         if (packet[4] != fragmentSubtype || packet[5] != fragmentCompression || 
-                            fragmentTotalLength - fragmentPacketPos != length + len2)
+                            fragmentTotalLength - fragmentPacketPos != remainingLen + fragmentLen)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Out of order fragment"));
                             fragmentPacketPos = 0;
                             fragmentPacket = null;
                             break;
                         }
-                        long needed = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + (long)fragmentPacketPos + len2;
+                        long needed = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + (long)fragmentPacketPos + fragmentLen;
                         if (fragmentPacket.Length < needed)
                         {
                             long full = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + (long)fragmentTotalLength;
@@ -606,8 +604,8 @@ namespace Shared.Proxy
                             Array.Resize(ref fragmentPacket, (int)newSize);
                         }
                     }
-                    Array.Copy(packet, 10, fragmentPacket, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + fragmentPacketPos, len2);
-                    fragmentPacketPos += len2;
+                    Array.Copy(packet, 10, fragmentPacket, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + fragmentPacketPos, fragmentLen);
+                    fragmentPacketPos += fragmentLen;
                     // Once all bytes are in, a control header is written in front of the data and
                     // the message is handled again as an ordinary packet. The length bytes are
                     // left at zero because the recursive call does not check the header. State is
@@ -693,10 +691,10 @@ namespace Shared.Proxy
             return true;
         }
 
-        private uint GetUInt32(byte[] x, int pos)
+        private uint GetUInt32(byte[] buffer, int pos)
         {
             // This reads four bytes big-endian. For example, 00 00 01 02 gives 258.
-            return ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | ((uint)x[pos + 3]);
+            return ((uint)buffer[pos] << 24) | ((uint)buffer[pos + 1] << 16) | ((uint)buffer[pos + 2] << 8) | ((uint)buffer[pos + 3]);
         }
 
         // update dynamic routes
@@ -761,7 +759,7 @@ namespace Shared.Proxy
             byte[] buf = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + len];
             buf[0] = VpnTypeCtrl;
             buf[1] = VpnSubTypeJsonRpc;
-            buf[4] = Uncompressed;
+            buf[CTRL_MSG_HDR_SIZE] = Uncompressed;
             System.Buffer.BlockCopy(arr, 0, buf, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, len);
             bool result;
             // Messages of 100 bytes or less are always sent uncompressed.
@@ -770,11 +768,11 @@ namespace Shared.Proxy
                 // The compressed output goes into the same buffer, capped at the uncompressed
                 // length. Compression is used only when shim_pack returns a positive size.
                 // Otherwise the plain copy made just above is sent as it is.
-                int c = SslWrapper.shim_pack(ZlibCompression, arr, len, buf, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, len);
-                if (c > 0)
+                int packedLen = SslWrapper.shim_pack(ZlibCompression, arr, len, buf, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, len);
+                if (packedLen > 0)
                 {
-                    len = c;
-                    buf[4] = ZlibCompression;
+                    len = packedLen;
+                    buf[CTRL_MSG_HDR_SIZE] = ZlibCompression;
                 }
             }
             // From here on, len counts the compression byte as well, since the 2-byte length field
@@ -787,7 +785,7 @@ namespace Shared.Proxy
                 Log.Debug(_debugName.CreateCallerLog($"Packet size too large for DTLS: {len + CTRL_MSG_HDR_SIZE}"));
                 result = false;
             }
-            else if (len > 65535) // Max size of 2 byte length
+            else if (len > ushort.MaxValue) // Max size of 2 byte length
             {
                 // Need to split packet, since it is too large.
                 // We know that due to shifting, that the packet will fit into 64k...
@@ -796,11 +794,11 @@ namespace Shared.Proxy
                 // This removes the compression byte counted above, because fragments carry their
                 // compression in the fragment header and copy only the body.
                 len--;
-                byte[] buf2 = new byte[MAX_PACKET_SIZE];
+                byte[] fragment = new byte[MAX_PACKET_SIZE];
                 while (sentlen < len)
                 {
-                    buf2[0] = VpnTypeCtrl;
-                    buf2[1] = VpnSubTypeFragment;
+                    fragment[0] = VpnTypeCtrl;
+                    fragment[1] = VpnSubTypeFragment;
                     int payloadLen = len - sentlen;
                     if (payloadLen > MAX_FRAGMENT_DATA_LEN)
                     {
@@ -808,21 +806,21 @@ namespace Shared.Proxy
                     }
                     // The length field counts the 6-byte fragment header plus the data. At most
                     // 65,529 + 6 = 65,535 bytes are sent, which still fits in two bytes.
-                    buf2[2] = (byte)((payloadLen + CTRL_FRAGMENT_HDR_SIZE) >> 8);
-                    buf2[3] = (byte)((payloadLen + CTRL_FRAGMENT_HDR_SIZE) & 0xFF);
-                    buf2[4] = VpnSubTypeJsonRpc;
-                    buf2[5] = buf[4];
+                    fragment[2] = (byte)((payloadLen + CTRL_FRAGMENT_HDR_SIZE) >> 8);
+                    fragment[3] = (byte)((payloadLen + CTRL_FRAGMENT_HDR_SIZE) & 0xFF);
+                    fragment[4] = VpnSubTypeJsonRpc;
+                    fragment[5] = buf[CTRL_MSG_HDR_SIZE];
                     // The bytes left after this fragment are written big-endian, matching what the
                     // receiver compares against. For a 150,000-byte body the fragments carry
                     // 65,529, 65,529 and 18,942 bytes, with remaining counts of 84,471, 18,942 and
                     // 0.
                     int seqLen = len - sentlen - payloadLen;
-                    buf2[6] = (byte)((seqLen >> 24) & 0xFF);
-                    buf2[7] = (byte)((seqLen >> 16) & 0xFF);
-                    buf2[8] = (byte)((seqLen >> 8) & 0xFF);
-                    buf2[9] = (byte)((seqLen >> 0) & 0xFF);
-                    System.Array.Copy(buf, CTRL_COMPRESSION_HDR_SIZE + CTRL_MSG_HDR_SIZE + sentlen, buf2, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, payloadLen);
-                    if (SslWrapper.shim_write(_tunnel, buf2, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + payloadLen, 0) != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + payloadLen)
+                    fragment[6] = (byte)((seqLen >> 24) & 0xFF);
+                    fragment[7] = (byte)((seqLen >> 16) & 0xFF);
+                    fragment[8] = (byte)((seqLen >> 8) & 0xFF);
+                    fragment[9] = (byte)((seqLen >> 0) & 0xFF);
+                    System.Array.Copy(buf, CTRL_COMPRESSION_HDR_SIZE + CTRL_MSG_HDR_SIZE + sentlen, fragment, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, payloadLen);
+                    if (SslWrapper.shim_write(_tunnel, fragment, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + payloadLen, 0) != CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + payloadLen)
                     {
                         result = false;
                         break;
