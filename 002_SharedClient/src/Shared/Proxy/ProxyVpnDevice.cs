@@ -105,12 +105,12 @@ namespace Shared.Proxy
             {
                 // ProxyOverride is a ';' separated list. Each entry except "<local>" is handed to
                 // the native proxy as a no-proxy pattern.
-                var noProxyDomain = _currentOsProxyConfig.ProxyOverride.Split(';');
-                foreach (var nopd in noProxyDomain)
+                var noProxyDomains = _currentOsProxyConfig.ProxyOverride.Split(';');
+                foreach (var noProxyDomain in noProxyDomains)
                 {
-                    if (nopd == "<local>") continue;
-                    Log.Info("Not using any proxy for hostnames or IPs matching: " + nopd);
-                    SdpProxyWrapper.sdp_proxy_add_noproxy_regexp(_proxyPtr, nopd);
+                    if (noProxyDomain == "<local>") continue;
+                    Log.Info("Not using any proxy for hostnames or IPs matching: " + noProxyDomain);
+                    SdpProxyWrapper.sdp_proxy_add_noproxy_regexp(_proxyPtr, noProxyDomain);
                 }
             }
             Log.Info("Running Evsatix Sdp Proxy");
@@ -273,11 +273,11 @@ namespace Shared.Proxy
             lock (_sites)
             {
                 var statuses = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, vpnErrorCode, natMode);
-                foreach (var status2 in statuses)
+                foreach (var siteStatus in statuses)
                 {
                     // Merges into the existing statuses, so sites that were not reported keep
                     // their last state.
-                    _sites.Statuses[status2.Key] = status2.Value;
+                    _sites.Statuses[siteStatus.Key] = siteStatus.Value;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
             }
@@ -473,7 +473,7 @@ namespace Shared.Proxy
                     site.Value.Host = null;
                     site.Value.Ip = null;
                     site.Value.NatMode = null;
-                    site.Value.Status = "disconnected";
+                    site.Value.Status = SiteConfigToDeploy.StatusDisconnected;
                     site.Value.VpnErrorCode = VpnErrorCode.None;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
@@ -804,11 +804,11 @@ namespace Shared.Proxy
                     Log.Info("Registering routes for '" + site.Name + "'");
                     foreach (var route in site.Routes)
                     {
-                        var shortIp = route.Split('/');
+                        var ipPrefix = route.Split('/');
                         // A route is added only if the site has an address of the same family. A
                         // colon in the prefix part marks IPv6.
-                        if ((shortIp[0].IndexOf(':') == -1 && site.Ip4 != null) ||
-                            (shortIp[0].IndexOf(':') != -1 && site.Ip6 != null))
+                        if ((ipPrefix[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                            (ipPrefix[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {
                             AddSiteRoute(site.ProxySiteId, route);
                             Log.Debug("Site '" + site.Name + "' Static route: " + route);
@@ -818,9 +818,9 @@ namespace Shared.Proxy
 
                     foreach (var route in site.ExcludedRoutes)
                     {
-                        var shortIp = route.Split('/');
-                        if ((shortIp[0].IndexOf(':') == -1 && site.Ip4 != null) ||
-                            (shortIp[0].IndexOf(':') != -1 && site.Ip6 != null))
+                        var ipPrefix = route.Split('/');
+                        if ((ipPrefix[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                            (ipPrefix[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {
                             AddSiteExcludedRoute(site.ProxySiteId, route);
                             Log.Debug("Site '" + site.Name + "' Excluded route: " + route);
@@ -829,9 +829,9 @@ namespace Shared.Proxy
 
                     foreach (var route in site.DynamicRoutes)
                     {
-                        var shortIp = route.Split('/');
-                        if ((shortIp[0].IndexOf(':') == -1 && site.Ip4 != null) ||
-                            (shortIp[0].IndexOf(':') != -1 && site.Ip6 != null))
+                        var ipPrefix = route.Split('/');
+                        if ((ipPrefix[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                            (ipPrefix[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {           
                             AddSiteRoute(site.ProxySiteId, route);
                             Log.Debug("Site '" + site.Name + "' Dynamic route: " + route);
@@ -841,9 +841,9 @@ namespace Shared.Proxy
 
                     foreach (var route in site.DynamicExcludedRoutes)
                     {
-                        var shortIp = route.Split('/');
-                        if ((shortIp[0].IndexOf(':') == -1 && site.Ip4 != null) ||
-                            (shortIp[0].IndexOf(':') != -1 && site.Ip6 != null))
+                        var ipPrefix = route.Split('/');
+                        if ((ipPrefix[0].IndexOf(':') == -1 && site.Ip4 != null) ||
+                            (ipPrefix[0].IndexOf(':') != -1 && site.Ip6 != null))
                         {
                             AddSiteExcludedRoute(site.ProxySiteId, route);
                             Log.Debug("Site '" + site.Name + "' Dynamic excluded route: " + route);
@@ -885,40 +885,40 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipPrefix = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var ipPrefix = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, ipPrefix[0], ipPrefix[1], siteId);
             }
         }
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipPrefix = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var ipPrefix = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, ipPrefix[0], ipPrefix[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipPrefix = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var ipPrefix = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, ipPrefix[0], ipPrefix[1], siteId);
             }
         }
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipPrefix = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var ipPrefix = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, ipPrefix[0], ipPrefix[1], siteId);
             }
         }
