@@ -27,18 +27,17 @@ public class EncryptedStorage
     {
         // AES 256 bit key or the data blob
         var aesKey = Crypto.Generate256BitsOfRandomEntropy();
-        // AES 256 bit key to encrypt the aesKey because it will be encrypted multiple times, once for each of the provided encryption keys.
+        // 256 random bits to encrypt the aesKey with, because it will be encrypted multiple times, once for each of the provided encryption keys.
         // Use a different random bytes as salt to encrypt the AES Key.
-        var secondAesKey = Crypto.Generate256BitsOfRandomEntropy();
+        var salt = Crypto.Generate256BitsOfRandomEntropy();
         // Encrypt the data blob once
-        var encBlob = Crypto.Encrypt(System.Text.Encoding.UTF8.GetBytes(blob), secondAesKey, aesKey);
+        var encBlob = Crypto.Encrypt(System.Text.Encoding.UTF8.GetBytes(blob), salt, aesKey);
 
         var encryptedKeys = new List<byte[]>();
         // For each encryption key, encoded the AES key using another AES encryption key.
         foreach (var k in encryptionKeys)
         {
-            var encKey = Crypto.Encrypt(aesKey, secondAesKey, k);
-            encryptedKeys.Add(encKey);
+            encryptedKeys.Add(Crypto.Encrypt(aesKey, salt, k));
         }
 
         return new EncryptedStorage {EncryptedKeys = encryptedKeys, EncryptedBlob = encBlob};
@@ -55,8 +54,8 @@ public class EncryptedStorage
                 try
                 {
                     var aesKey = Crypto.Decrypt(encKey, k);
-                    var encBlob = Crypto.Decrypt(EncryptedBlob, aesKey);
-                    return System.Text.Encoding.UTF8.GetString(encBlob);
+                    var blobBytes = Crypto.Decrypt(EncryptedBlob, aesKey);
+                    return System.Text.Encoding.UTF8.GetString(blobBytes);
                 }
                 catch (System.Security.Cryptography.CryptographicException)
                 {
@@ -66,8 +65,8 @@ public class EncryptedStorage
                     {
                         global::Shared.Debug.Log.Warn("Failed to decrypt key. Will try legacy decryption.");
                         var aesKey = Crypto.DecryptLegacy(encKey, k);
-                        var encBlob = Crypto.Decrypt(EncryptedBlob, aesKey);
-                        return System.Text.Encoding.UTF8.GetString(encBlob);
+                        var blobBytes = Crypto.Decrypt(EncryptedBlob, aesKey);
+                        return System.Text.Encoding.UTF8.GetString(blobBytes);
                     }
                     catch (Exception ex)
                     {
