@@ -1,3 +1,5 @@
+using System.Net;
+
 namespace Shared.Http;
 
 public static class HttpResponseCode
@@ -8,6 +10,6 @@ public static class HttpResponseCode
     /// </summary>
     public static bool IsHttpErrorInvalidInput(int statusCode)
     {
-        return statusCode is 400 or 401 or 403;
+        return statusCode is (int)HttpStatusCode.BadRequest or (int)HttpStatusCode.Unauthorized or (int)HttpStatusCode.Forbidden;
     }
 }

@@ -14,20 +14,20 @@ public static class LongThread
     /// </summary>
     public static LongThreadHandle Run(ThreadStart func, string name)
     {
-        int thisThread;
+        int threadNumber;
         // The lock keeps counter numbers unique when threads start concurrently. The count never
         // decreases.
         lock (ThreadCountLocker)
         {
-            thisThread = ++_threadCount;
+            threadNumber = ++_threadCount;
         }
 
         if (Debug.Log.IsTraceEnabled)
-            Debug.Log.Trace($"Starting thread {name} (count #{thisThread})");
+            Debug.Log.Trace($"Starting thread {name} (count #{threadNumber})");
         var t = new System.Threading.Thread(func) {Name = name};
         t.Start();
         if (Debug.Log.IsTraceEnabled)
-            Debug.Log.Trace($"Started thread {name} (count #{thisThread}, Id:{t.ManagedThreadId})");
+            Debug.Log.Trace($"Started thread {name} (count #{threadNumber}, Id:{t.ManagedThreadId})");
 
         return new(t);
     }
