@@ -55,7 +55,7 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler
     /// JSON. Scripts whose checksum changed since the last update are downloaded again (when
     /// scripts may run here); the on-demand claims the controller asks for are named in it.
     /// </summary>
-    protected Task UpdateDeviceClaimsAsync(string deviceClaimsToken, List<OnDemandClaimContract> onDemandClaims,
+    protected Task UpdateDeviceClaimsAsync(string previousDeviceClaimsToken, List<OnDemandClaimContract> onDemandClaims,
         List<DeviceScriptChecksumContract> deviceScriptChecksums,
         Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction)
     {
@@ -85,7 +85,7 @@ public class DeviceClaimsHandler : IDeviceClaimsHandler
                 .ToDictionary(script => script.Name, script => script.Checksum),
         };
         DeviceClaimsToken = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(System.Text.Json.JsonSerializer.Serialize(claims)));
-        Log.Debug(deviceClaimsToken == DeviceClaimsToken ? "Device claims unchanged." : "Device claims updated.");
+        Log.Debug(previousDeviceClaimsToken == DeviceClaimsToken ? "Device claims unchanged." : "Device claims updated.");
         return Task.CompletedTask;
     }
 
